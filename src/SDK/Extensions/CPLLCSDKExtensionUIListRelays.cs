@@ -1,0 +1,789 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Crestron.DeviceDrivers.EntityModel.Data;
+using SOLNOTEC.Support;
+
+namespace SOLNOTEC.SDK.Extension {
+  public partial class CPLLCSDKExtensionUIListRelays: CPLLCSDKExtensionUIBase { // a list of named simple relays
+    //
+    // A simple list of named On/Off relays - ideal for lighting fixtures, sound masking speakers, etc.
+    //
+    #region Constants...
+    //
+    // Constants...
+    //
+    public const int cMaximum = 48; // default number of relays in the list (Int, default 48)
+    public const int cLimit = 50; // hard limit for the number of relays (0..49)
+    public const string cmdOn = "on"; // turn item on
+    public const string cmdOff = "off"; // turn item off
+    public const string cmdToggle = "toggle"; // toggle item on/off
+    public const string cmdCycle = "cycle"; // turn item off before on if on
+    #endregion
+
+    #region Delegates...
+    //
+    // Delegates...
+    //
+    public Action<int, string> onCommand; // client handler called from command(index, cmd) - assigned by client
+    public Action<int, int, string> onSubCommand; // client handler called for a sub-item - (itemIndex, subIndex, cmd)
+    #endregion
+
+    #region Attributes...
+    //
+    // Attributes that can be set by client if needed...
+    //
+    private string itemName;
+    public string Item { get => itemName; }
+    private void setItem(string b) { itemName = b; }
+    public int Count => namedIndices.Count;
+    string idStem = null; // A string prefix for ID's (string, null=Control Name)
+    public string IdStem { get => idStem; set => idStem = value; }
+    bool withCycle = true; // true if the list has a cycle command (Bool, default true)
+    public bool hasCycle { get => withCycle; set => withCycle = value; }
+    //
+    // These attributes must be set before Initialize is called by the client program:
+    //
+    bool namesFromDevice = false; // True to supply the relay names from the device (Bool, default false)
+    public bool fromDevice { get => namesFromDevice; set => namesFromDevice = value; }
+    bool withAll = false; // true to show the "all on" / "all off" buttons (Bool, default false)
+    public bool hasAll { get => withAll; set => withAll = value; }
+    bool withTimer = false; // whether to show an optional timer control for each item (Bool, default false)
+    public bool hasTimer { get => withTimer; set => withTimer = value; }
+    long timerMax = 120; // maximum number of timer minutes if there is a timer control for each item (I8, 120)
+    public long TimerMax { get => timerMax; set => timerMax = value; }
+    long timerDefault = 5; // default number of timer minutes if there is a timer control for each item (I8, 5)
+    public long TimerDefault { get => timerDefault; set => timerDefault = value; }
+    string commandOn = "on"; // the caption of the command used to turn an item on (String)
+    public string CommandOn { get => commandOn; set => commandOn = value; }
+    string commandOff = "off"; // the caption of the command used to turn an item off (String)
+    public string CommandOff { get => commandOff; set => commandOff = value; }
+    string stateOn = "on"; // the caption when an item is On (String)
+    public string StateOn { get => stateOn; set => stateOn = value; }
+    string stateOff = "off"; // the caption when an item is Off (String)
+    public string StateOff { get => stateOff; set => stateOff = value; }
+    string eventOn = "is on"; // the Event caption when an item comes On (String)
+    public string EventOn { get => eventOn; set => eventOn = value; }
+    string eventOff = "is off"; // the Event caption when an item goes Off (String)
+    public string EventOff { get => eventOff; set => eventOff = value; }
+    string tileOn = "on"; // the secondary caption of the sub-item summary (String)
+    public string TileOn { get => tileOn; set => tileOn = value; }
+    #endregion
+
+    #region Sub-item attributes...
+    //
+    // Optional per-item sub-list: each list item can carry a list of named sub-items (set with setSubItems)
+    // plus an All On / All Off pair of buttons above the sub-toggles. Sub-item state is pushed with setSubState.
+    //
+    bool withSubItems = false; // true if each list item has an optional sub-list (Bool, false)
+    public bool hasSubItems { get => withSubItems; set => withSubItems = value; }
+    int subMax = 30; // maximum number of sub-items per list item (Int, default 30)
+    public int SubMax { get => subMax; set => subMax = value; }
+    string subAllOn = "All On"; // caption of the per-item "all sub-items on" button (String)
+    public string SubAllOn { get => subAllOn; set => subAllOn = value; }
+    string subAllOff = "All Off"; // caption of the per-item "all sub-items off" button (String)
+    public string SubAllOff { get => subAllOff; set => subAllOff = value; }
+    string subIconOn = "flip-switch:on"; // icon of the per-item "all sub-items on" button (String)
+    public string SubIconOn { get => subIconOn; set => subIconOn = value; }
+    string subIconOff = "flip-switch:off"; // icon of the per-item "all sub-items off" button (String)
+    public string SubIconOff { get => subIconOff; set => subIconOff = value; }
+    #endregion
+
+    #region Internal models by index...
+    //
+    // Internal models by index...
+    //
+    readonly List<CPLLCSDKExtensionUIToggleSwitch> relaySwitches = new List<CPLLCSDKExtensionUIToggleSwitch>();
+    readonly List<CPLLCSDKExtensionUIToggleSwitch> timerSwitches = new List<CPLLCSDKExtensionUIToggleSwitch>();
+    readonly List<CPLLCSDKExtensionUISlider<long>> timerSliders = new List<CPLLCSDKExtensionUISlider<long>>();
+    CPLLCSDKExtensionUIButton allOnButton, allOffButton; // the flat all-relays buttons (one of each)
+    #endregion
+
+    #region Parallel arrays by index...
+    //
+    // Parallel arrays by index...
+    //
+    readonly List<string> relayNames = new List<string>(); // the name of each relay index ("" when unnamed)
+    readonly List<int> namedIndices = new List<int>(); // the named relay indices
+    readonly Dictionary<int, string> defaultNames = new Dictionary<int, string>(); // per-index default names (Int => String)
+    bool?[] relayStates; // the model...On=true; Off=false; Unknown=null
+    bool[] relayAvailable; // true if the relay is available
+    #endregion
+
+    #region Countdown tracking...
+    //
+    // Countdown tracking (only when hasTimer) - an independent countdown per index, persisted across restart.
+    //
+    readonly object timerLock = new object();
+    SOLNOTECTimer[] timers; // SOLNOTECTimer per index, null=none
+    long[] runMinutes; // the minutes the latest run of each index was scheduled for
+    Dictionary<int, long> liveRuns = new Dictionary<int, long>(); // the live countdowns - index => UTC ticks when the index turns off
+    Dictionary<int, long> savedRuns; // the restored countdowns - index => UTC ticks, null until restored
+    readonly HashSet<int> pendingClears = new HashSet<int>(); // indices whose persisted run must be dropped once restored
+    #endregion
+
+    #region Sub-item state...
+    //
+    // Sub-item state...
+    //
+    readonly Dictionary<int, SubList> subLists = new Dictionary<int, SubList>(); // the sub-list by parent index, under the subLock
+    readonly object subLock = new object();
+    #endregion
+
+    #region Startup/Link state...
+    //
+    // Startup/Link state...
+    //
+    bool linked; // true after Link
+    bool testing; // the isTesting value passed to Link
+    bool propertiesEstablished; // true after establishProperties
+    bool actionsEstablished; // true after establishActions
+    string itemId; // the Item without spaces
+    string itemKey; // the Item without spaces, first letter lower case
+    #endregion
+
+    #region Extension constructor...
+    //
+    // Extension constructor...
+    //
+    public CPLLCSDKExtensionUIListRelays(ICPLLCOwner owner, string type, int id, string item, int number = cMaximum) { // number of available relays...
+      if (string.IsNullOrWhiteSpace(item)) throw new ArgumentException("UiListRelays: Item invalid or missing", "item");
+      cfe(owner);
+      cfe(owner?.Settings);
+      cfe(type);
+      cfe(id);
+      cff(Math.Max(0, Math.Min(number, cLimit))); // the number of relays for this List, up to cLimit
+      setItem(item.Trim());
+      itemId = CPLLCSDKUIX.uiRemoveSpaces(this.Item);
+      itemKey = string.Format("{0}{1}", char.ToLowerInvariant(itemId[0]), itemId.Substring(1));
+      Prefix = "UiListRelays"; // for Console, Database, Debug, etc.
+      hasVisible = false;
+      hasEnable = false;
+      relayStates = new bool?[cff()];
+      relayAvailable = Enumerable.ToArray(Enumerable.Repeat(true, cff()));
+      timers = new SOLNOTECTimer[cff()];
+      runMinutes = new long[cff()];
+      for (var i = 0; i < cff(); i++) {
+        relaySwitches.Add(new CPLLCSDKExtensionUIToggleSwitch(owner, this.Item, id + i, StateOn, StateOff) { hasSequence = false, hasSave = false });
+        timerSwitches.Add(new CPLLCSDKExtensionUIToggleSwitch(owner, this.Item, id + cLimit + i, StateOn, StateOff) { hasSequence = false, hasSave = false });
+        timerSliders.Add(new CPLLCSDKExtensionUISlider<long>(owner, ioLabel(i), id + i, "Minutes") { hasSequence = false, useGroup = false });
+      }
+      allOnButton = new CPLLCSDKExtensionUIButton(owner, this.Item, id + 100, new CPLLCSDKUIXButton { icon = "flip-switch:off", text = "All Off", uiText = "All Off" }) { hasSequence=false, hasEvent=false};
+      allOffButton = new CPLLCSDKExtensionUIButton(owner, this.Item, id + 100 + 1, new CPLLCSDKUIXButton { icon = "flip-switch:on", text = "All On", uiText = "All On" }) { hasSequence=false, hasEvent=false};
+    }
+    #endregion
+
+    #region Commands...
+    //
+    // The per-relay commands...
+    //
+    static readonly string[] commands = new string[] { "on", "off", "toggle", "cycle" };
+    #endregion
+
+    #region Naming helpers...
+    //
+    // Naming helpers...
+    //
+    public string ioText(int index) => string.Format("{0}-{1}", IdStem ?? itemKey, index + 1); // the Id of the relay name attribute
+    public string ioLabel(int index) => string.Format("{0} {1}", Item, index + 1); // the relay label
+    public string prValues => itemKey + "Values"; // the property with the available relay names
+    public string prMinutes => itemKey + "Minutes"; // the property with the minutes range
+    public string caCommand(string command) => string.Format("{0}{1}{2}", itemKey, char.ToUpperInvariant(command[0]), command.Substring(1)); // per-relay actions
+    public string caName(string command) => Item + " " + displayCommand(command);
+    public string caAll(string command) => string.Format("{0}All{1}{2}", itemKey, char.ToUpperInvariant(command[0]), command.Substring(1)); // the all-relays actions
+    public string uiPage(int index) => string.Format("{0}-{1}", itemId, index + 1); // the Page Id of an index
+    bool usesPages() => hasTimer || hasSubItems; // whether each relay has its own page
+    string pageTitleProperty(int b) => string.Format("{0} {1} {2}", Prefix, faq(), b + 1); // the property holding the Page title of a relay
+    static string eventOnKey(int b) => string.Format("{0} on", b + 1); // the Event key when a relay turns on
+    static string eventOffKey(int b) => string.Format("{0} off", b + 1); // the Event key when a relay turns off
+    string displayCommand(string b) => b == cmdOn ? CommandOn : b == cmdOff ? CommandOff : string.Format("{0}{1}", char.ToUpperInvariant(b[0]), b.Substring(1)); // the display form of a command
+    #endregion
+
+    #region Extension lifecycle...
+    //
+    // Dispose of this extension (timers off, and the control objects)...
+    //
+    public override void Dispose() {
+      onConsole?.Invoke(Id + ", " + far() + " - Dispose()");
+      for (int fj = 0; fj < cff(); fj++) cancelTimer(fj, true, true);
+      foreach (CPLLCSDKExtensionUIToggleSwitch a in relaySwitches) a.Dispose();
+      foreach (CPLLCSDKExtensionUIToggleSwitch a in timerSwitches) a.Dispose();
+      foreach (CPLLCSDKExtensionUISlider<long> a in timerSliders) a.Dispose();
+      allOnButton.Dispose();
+      allOffButton.Dispose();
+      lock (subLock) foreach (var f in subLists.Values) {
+        foreach (CPLLCSDKExtensionUIToggleSwitch a in f.Switches) a.Dispose();
+        f.AllOnButton.Dispose();
+        f.AllOffButton.Dispose();
+      }
+    }
+    //
+    // Link this extension to the bus...
+    //
+    public override void Link(bool isTesting = false) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - Link({isTesting})");
+      base.Link(isTesting);
+      for (int fj = 0; fj < cff(); fj++) {
+        int fk = fj;
+        var i = relaySwitches[fj];
+        i.onConsole = cen; i.onException = onException;
+        i.onValueChanged = b => relayToggled(fk, b);
+        i.OnText = StateOn; i.OffText = StateOff;
+        i.Link(isTesting);
+        i = timerSwitches[fj];
+        i.onConsole = cen; i.onException = onException;
+        i.onValueChanged = b => command(fk, b ? cmdOn : cmdOff);
+        i.OnText = StateOn; i.OffText = StateOff;
+        i.Link(isTesting);
+        var j = timerSliders[fj];
+        j.onConsole = cen; j.onException = onException;
+        j.Link(isTesting);
+      }
+      allOnButton.onConsole = cen; allOnButton.onException = onException;
+      allOnButton.onButtonPressed = onAllOnPressed;
+      allOnButton.Link(isTesting);
+      allOffButton.onConsole = cen; allOffButton.onException = onException;
+      allOffButton.onButtonPressed = onAllOffPressed;
+      allOffButton.Link(isTesting);
+      testing = isTesting;
+      linked = true;
+      lock (subLock) foreach (var item in subLists) linkSubList(item.Key, item.Value, 0, true);
+    }
+    //
+    // Link a sub-list's buttons and the sub-toggles from a position on...
+    //
+    void linkSubList(int b, SubList d, int e, bool g) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - sub-item [{b}], linkSubList({e}) for {d.Switches.Count}");
+      if (e == 0 && g) {
+        d.AllOnButton.onConsole = cen; d.AllOnButton.onException = onException; d.AllOnButton.onButtonPressed = () => command(b, cmdOn); d.AllOnButton.Link(testing);
+        d.AllOffButton.onConsole = cen; d.AllOffButton.onException = onException; d.AllOffButton.onButtonPressed = () => command(b, cmdOff); d.AllOffButton.Link(testing);
+      }
+      for (int h = e; h < d.Switches.Count; h++) {
+        var i = d.Switches[h];
+        int j = h;
+        i.onConsole = cen; i.onException = onException;
+        i.onValueChanged = k => subToggled(b, j, k);
+        i.OnText = StateOn; i.OffText = StateOff;
+        i.Link(testing);
+      }
+    }
+    #endregion
+
+    #region Public API - lookup, state and configuration...
+    //
+    // The index of a named relay (-1 when not found)...
+    //
+    public int find(string name) {
+      if (string.IsNullOrWhiteSpace(name)) return -1;
+      foreach (int fj in namedIndices) if (string.Equals(relayNames[fj], name.Trim(), StringComparison.OrdinalIgnoreCase)) return fj;
+      return -1;
+    }
+    // True when the index has a valid name...
+    //
+    public bool isNamed(int index) => index >= 0 && index < relayNames.Count && relayNames[index] != string.Empty;
+    // The index name ("" when out of range or unnamed)...
+    //
+    public string getName(int index) => index < 0 || index >= relayNames.Count ? string.Empty : relayNames[index];
+    // The index state (false when Unknown or out of range)...
+    //
+    public bool isOn(int index) => index >= 0 && index < cff() && relayStates[index].GetValueOrDefault();
+    public long getMinutes(int index) => index < 0 || index >= cff() ? 0 : timerSliders[index].Value; // the minutes currently set for the index
+    public long getRunMinutes(int index) => index < 0 || index >= cff() ? 0 : runMinutes[index]; // the minutes the latest run of the index was scheduled for
+    public void setDefaultName(int index, string name) { // pre-name an index; the Relay Name attribute overrides this (blank = use the default)
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - setDefaultName({index}, {name})");
+      if (index < 0 || index >= cff() || string.IsNullOrWhiteSpace(name)) return;
+      defaultNames[index] = name.Trim();
+    }
+    public void clearDefaultNames() { // discard every default name set by setDefaultName(...)
+      onConsole?.Invoke(Id + ", " + far() + " - clearDefaultNames()");
+      defaultNames.Clear();
+    }
+    // The count of named, on, and available relays...
+    //
+    public int countOn() => Enumerable.Count(namedIndices, isOnAndAvailable);
+    // Set the sub-list of an index (one name per sub-item, in order; null/empty = none)...
+    //
+    // Parameters...
+    //
+    // index (Int, 0-based): The relay index...
+    // names (String[], null/empty=none): The names of the sub-items...
+    // returns (bool): true when the sub-list changed.
+    //
+    public bool setSubItems(int index, IList<string> names) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - setSubItems({index}, {names?.Count} names)");
+      if (!hasSubItems || index < 0 || index >= cff()) return false;
+      var n = Math.Max(0, Math.Min(SubMax, cLimit));
+      var list = Enumerable.ToList(Enumerable.Select(Enumerable.Take(names ?? new List<string>(), n), a => a));
+      lock (subLock) {
+        if (!subLists.TryGetValue(index, out var f)) { // create the sub-list on demand
+          int sid = faq() + 4000 + (index * 2);
+          f = new SubList {
+            AllOnButton = new CPLLCSDKExtensionUIButton(cfe(), Item, sid, new CPLLCSDKUIXButton { icon = SubIconOn, text = "All " + CommandOn, uiText = SubAllOn }) { hasSequence=false, hasEvent=false },
+            AllOffButton = new CPLLCSDKExtensionUIButton(cfe(), Item, sid + 1, new CPLLCSDKUIXButton { icon = SubIconOff, text = "All " + CommandOff, uiText = SubAllOff }) { hasSequence=false, hasEvent=false }
+          };
+          subLists[index] = f;
+          if (linked) linkSubList(index, f, 0, true);
+          if (propertiesEstablished) establishSubProperties(f, 0, true);
+          if (actionsEstablished) establishSubActions(f, 0, true);
+        }
+        if (f.Names.SequenceEqual(list)) return false; // no change
+        int c = f.Switches.Count;
+        while (f.Switches.Count < list.Count) f.Switches.Add(new CPLLCSDKExtensionUIToggleSwitch(cfe(), Item, faq() + 1000 + (index * cLimit) + f.Switches.Count, "on", "off") { hasSequence=false, hasSave=false });
+        if (f.Switches.Count > c) {
+          if (linked) linkSubList(index, f, c, false);
+          if (propertiesEstablished) establishSubProperties(f, c, false);
+          if (actionsEstablished) establishSubActions(f, c, false);
+        }
+        f.Names.Clear();
+        f.Names.AddRange(list);
+        while (f.States.Count < list.Count) f.States.Add(null); // keep the sub array lengths in step (state is pushed separately with setSubState)
+        while (f.Available.Count < list.Count) f.Available.Add(true);
+        if (f.States.Count > list.Count) f.States.RemoveRange(list.Count, f.States.Count - list.Count);
+        if (f.Available.Count > list.Count) f.Available.RemoveRange(list.Count, f.Available.Count - list.Count);
+      }
+      if (cfe().isInitialized) refreshSubList(index);
+      return true;
+    }
+    //
+    // This index's sub-item count (0 => no sub-list)...
+    //
+    public int subCount(int index) {
+      lock (subLock) { return subLists.TryGetValue(index, out var f) ? f.cow() : 0; }
+    }
+    // Push one sub-item's state (and availability)...
+    //
+    public void setSubState(int index, int sub, bool on, bool available = true) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - setSubState({index}, {sub}, {on}, {available})");
+      lock (subLock) {
+        if (!subLists.TryGetValue(index, out var f) || sub < 0 || sub >= f.cow()) return;
+        f.States[sub] = on;
+        f.Available[sub] = available;
+        applySubState(f, sub);
+      }
+      if (isNamed(index)) {
+        refreshPage(index);
+      }
+    }
+    void establishSubActions(SubList b, int d, bool e) { // the sub-list's actions from a position on...
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - sub-item establishActions({d}) for {b.Switches.Count}");
+      if (d == 0 && e) { b.AllOnButton.establishActions(); b.AllOffButton.establishActions(); }
+      for (int h = d; h < b.Switches.Count; h++) b.Switches[h].establishActions();
+    }
+    // Send the sub command of a sub-toggle...
+    //
+    void subToggled(int b, int d, bool e) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - subToggled({b}, {d}, {e}) IsActive={isActive}");
+      if (!isActive || !isNamed(b) || d < 0 || d >= subCount(b)) return;
+      onSubCommand?.Invoke(b, d, e ? cmdOn : cmdOff);
+    }
+    //
+    // Refresh a sub-list's UI...
+    //
+    void refreshSubList(int b) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - refreshSubList({b})");
+      lock (subLock) { if (!subLists.TryGetValue(b, out var f)) return; for (int h = 0; h < f.cow(); h++) { f.Switches[h].initializeUI(f.Names[h]); applySubState(f, h); } f.AllOnButton.initializeUI(); f.AllOffButton.initializeUI(); }
+    }
+    //
+    // Apply one sub-item's last-known state/availability to its sub-toggle...
+    //
+    static void applySubState(SubList b, int d) {
+      var i = b.Switches[d];
+      i.setLabel(b.Names[d]);
+      i.setValue(b.States[d].GetValueOrDefault());
+      if (!b.Available[d]) { i.setSecondary("unavailable"); return; }
+      if (!b.States[d].HasValue) i.setSecondary(string.Empty);
+    }
+    // Generate one index's sub-list ui source...
+    //
+    // Parameters...
+    //
+    // index (Int, 0-based): The relay index...
+    // indent (Int, spaces): The indentation
+    // returns (String): The ui source (empty, when there is no sub-list)
+    private string createSubListUI(int b, int d) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - createSubItemsUI({b})");
+      lock (subLock) { if (!subLists.TryGetValue(b, out var f) || f.cow() == 0) return string.Empty; var g = CPLLCSDKUIX.uiButtonGroupBegin(d) + f.AllOnButton.createUI(d + 3) + f.AllOffButton.createUI(d + 3) + CPLLCSDKUIX.uiButtonGroupEnd(d); if (f.cow() == 1) return g + f.Switches[0].createUI(d); g += CPLLCSDKUIX.uiControlGroupBegin(d); for (int j = 0; j < f.cow(); j++) g += f.Switches[j].createUI(d + 3); return g + CPLLCSDKUIX.uiControlGroupEnd(d); }
+    }
+    // The "X of Y On" summary of a sub-list (null = no sub-list)...
+    string subSummary(int b) { lock (subLock) { if (!subLists.TryGetValue(b, out var f) || f.cow() == 0) return null; return $"{Enumerable.Count(f.States, a => a == true)} of {f.cow()} {TileOn}"; } }
+    #endregion
+
+    #region Extension base overrides (attributes, properties and actions)...
+    //
+    // Extension base overrides...
+    //
+    public override void establishAttributes() {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - establishAttributes({cff()}, Timer={hasTimer})");
+      if (!fromDevice) { for (var i = 0; i < cff(); i++) cfe().nd.addString(ioText(i), ioLabel(i), "Relay Name", string.Empty, false, false); }
+      if (hasTimer) { // the running countdowns are persisted in a saved attribute
+        cfe().nd.addSaved<string>(timerStoreKey(), string.Empty);
+        foreach (var j in timerSliders) {
+          j.Label = "Minutes";
+          j.setRange(0, TimerMax, 1);
+          j.establishAttributes(Math.Max(0, Math.Min(TimerDefault, TimerMax)));
+        }
+      }
+    }
+    public override void retrieveAttributes() {
+      onConsole?.Invoke(Id + ", " + far() + " - retrieveAttributes()");
+      relayNames.Clear();
+      namedIndices.Clear();
+      var values = new List<DriverEntityAvailableValue>();
+      for (int i = 0; i < cff(); i++) {
+        string nv = fromDevice ? string.Empty : cfe().nd.getString(ioText(i))?.Trim() ?? string.Empty;
+        if (nv == string.Empty && defaultNames.TryGetValue(i, out string d)) nv = d;
+        relayNames.Add(nv);
+        if (hasTimer) timerSliders[i].retrieveAttributes();
+        if (nv == string.Empty) cancelTimer(i, false, false); else { namedIndices.Add(i); values.Add(CPLLCIO.CreateAvailableValue(nv, nv)); }
+      }
+      for (var i = 0; i < relaySwitches.Count; i++) relaySwitches[i].Navigation = usesPages() && i < namedIndices.Count ? uiPage(namedIndices[i]) : null;
+      removeProperty(prValues);
+      base.addProperty<IEnumerable<DriverEntityAvailableValue>>(prValues, null, null, false, null).Value = values;
+      initializeUI();
+      if (hasTimer && ensureRestored()) foreach (var j in namedIndices.ToList()) if (relayStates[j].GetValueOrDefault()) restoreRun(j); // re-arm each restored countdown
+    }
+    public override void establishProperties() {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - establishProperties, Timer={hasTimer}, All={hasAll}, Sub={hasSubItems}");
+      foreach (var k in relaySwitches) k.establishProperties();
+      if (hasTimer) {
+        base.addProperty<DriverEntityValueRange>(prMinutes, null, null, false, null).Value = new DriverEntityValueRange(0d, (double)TimerMax, 1d);
+        for (int j = 0; j < cff(); j++) {
+          timerSwitches[j].establishProperties();
+          timerSliders[j].establishProperties();
+        }
+      }
+      if (usesPages()) for (int j = 0; j < cff(); j++) { base.addProperty<string>(pageTitleProperty(j), null, null, false, null); base.addProperty<string>(CPLLCSDKUIX.uiPageSubTitle(uiPage(j)), null, null, false, null); }
+      if (hasAll) { allOnButton.establishProperties(); allOffButton.establishProperties(); }
+      propertiesEstablished = true;
+      lock (subLock) foreach (var l in subLists.Values) establishSubProperties(l, 0, true);
+    }
+    void establishSubProperties(SubList b, int d, bool e) { // the sub-list's properties from a position on...
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - sub-item establishProperties({d}) for {b.Switches.Count}");
+      if (d == 0 && e) { b.AllOnButton.establishProperties(); b.AllOffButton.establishProperties(); }
+      for (int h = d; h < b.Switches.Count; h++) b.Switches[h].establishProperties();
+    }
+    public override void establishActions() {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - establishActions({Count})");
+      foreach (var m in relaySwitches) m.establishActions();
+      if (hasTimer) for (int n = 0; n < cff(); n++) { timerSwitches[n].establishActions(); timerSliders[n].establishActions(); }
+      if (hasAll) { allOnButton.establishActions(); allOffButton.establishActions(); }
+      actionsEstablished = true;
+      lock (subLock) foreach (var item in subLists.Values) establishSubActions(item, 0, true);
+      foreach (string o in commands) {
+        removeAction(caCommand(o));
+        if (this.Count != 0 && (o != cmdCycle || this.hasCycle)) {
+          if (o == cmdOn && hasTimer) this.addSequenceAction<string, long>(caCommand(o), caName(o), itemKey, "minutes", (name, minutes) => commandByName(o, name, minutes), -1L, prValues, prMinutes);
+          else this.addSequenceAction<string>(caCommand(o), caName(o), itemKey, name => commandByName(o, name, -1), null, null, prValues);
+        }
+      }
+      removeAction(caAll(cmdOn));
+      removeAction(caAll(cmdOff));
+      if (hasAll && Count > 0) { addSequenceAction(caAll(cmdOn), Item + " All " + CommandOn, onAllOnAction); addSequenceAction(caAll(cmdOff), Item + " All " + CommandOff, onAllOffAction); }
+    }
+    #endregion
+
+    #region Commands and countdowns...
+    //
+    // A relay toggle was switched (by its position in the named list)...
+    //
+    void relayToggled(int b, bool d) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - Toggle({b}, {d}) IsActive={isActive}");
+      if (b < 0 || b >= namedIndices.Count) return;
+      command(namedIndices[b], d ? cmdOn : cmdOff, -1);
+    }
+    void commandByName(string b, string d, long e) { // a per-relay action by relay name, with optional minutes when turning on
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - Command({b}, {d}, {e})");
+      int f = find(d);
+      if (f >= 0) command(f, b, e > 0 ? e : -1);
+    }
+    //
+    // Apply a command (on, off, toggle, cycle) to every named relay...
+    //
+    public void commandAll(string cmd) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - commandAll({cmd}) IsActive={isActive}");
+      foreach (int i in namedIndices.ToList()) command(i, cmd, -1);
+    }
+    //
+    // Apply a command (on, off, toggle, cycle) to one named relay...
+    //
+    public void command(int index, string cmd, long minutes = -1) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - command({index}, {cmd}, {minutes}) IsActive={isActive}");
+      if (!isActive || !isNamed(index)) return;
+      if (hasTimer) {
+        if (cmd == cmdOn || cmd == cmdToggle && !relayStates[index].GetValueOrDefault()) {
+          runMinutes[index] = Math.Min(minutes < 0 ? getMinutes(index) : minutes, TimerMax); // record the scheduled run
+          startRun(index, runMinutes[index]);
+        } else if (cmd != cmdCycle) cancelTimer(index, false, true);
+      }
+      onCommand?.Invoke(index, cmd);
+    }
+    //
+    // Start (or restart) one index's run for a number of minutes (0 = no countdown)...
+    //
+    void startRun(int b, long d) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - startTimed({b}, {d})");
+      cancelTimer(b, false, true);
+      if (d <= 0) return;
+      startCountdown(b, (double)(Math.Min(d, TimerMax) * 60));
+    }
+    string timerStoreKey() => $"{IdStem ?? itemKey}Timer"; // the saved attribute with the running countdowns
+    //
+    // Start (or restart) one index's countdown in seconds and persist it...
+    //
+    void startCountdown(int b, double d) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - startCountdown({b}, {d})");
+      lock (timerLock) {
+        timers[b]?.Dispose();
+        timers[b] = new SOLNOTECTimer(a => turnOffElapsed(b), d, false, false);
+        liveRuns[b] = DateTime.UtcNow.AddSeconds(d).Ticks;
+        if (savedRuns != null) savedRuns.Remove(b);
+        else pendingClears.Add(b);
+      }
+      persistRuns();
+    }
+    // Persist the running countdowns (wall-clock ends, one "index:ticks" pair each)...
+    //
+    void persistRuns() {
+      if (!ensureRestored()) return;
+      string runs;
+      lock (timerLock) runs = string.Join(";", Enumerable.Select(Enumerable.Concat(liveRuns, Enumerable.Where(savedRuns, isNotLive)), a => $"{a.Key}:{a.Value}"));
+      onConsole?.Invoke(Id + ", " + far() + " - persist(" + runs + ")");
+      try { this.storeSaved<string>(timerStoreKey(), runs); } catch (Exception e) { onException?.Invoke(Id + ", " + far() + " - persist timers exception:", e); }
+    }
+    // Restore an index's persisted countdown (or turn it off when it already elapsed)...
+    //
+    void restoreRun(int b) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - Off({b})");
+      try {
+        if (!isNamed(b)) return;
+        if (!this.ensureRestored()) return;
+        double d;
+        long e;
+        lock (timerLock) {
+          if (!savedRuns.TryGetValue(b, out e)) return;
+          savedRuns.Remove(b);
+        }
+        d = (new DateTime(e, DateTimeKind.Utc) - DateTime.UtcNow).TotalSeconds;
+        if (d > 1) startCountdown(b, d); else { persistRuns(); turnOffElapsed(b); }
+      } catch (Exception e) {
+        onException?.Invoke(Id + ", " + far() + " - Off exception:", e);
+      }
+    }
+    // Load the persisted countdowns once the saved attributes are restored (true when loaded)...
+    //
+    bool ensureRestored() {
+      if (savedRuns != null) return true;
+      if (!hasTimer || cfl()) return false;
+      if (cfe()?.nd?.isRestored != true) return false;
+      var d = new Dictionary<int, long>();
+      foreach (var e in (base.getSaved<string>(timerStoreKey(), string.Empty) ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) { // index:ticks pairs
+        var g = e.Split(new[] { ':' });
+        if (g.Length == 2 && int.TryParse(g[0], out int h) && long.TryParse(g[1], out long j) && h >= 0 && h < cff()) d[h] = j;
+      }
+      bool k;
+      lock (timerLock) {
+        if (savedRuns != null) return true;
+        k = liveRuns.Count > 0;
+        foreach (int f in pendingClears) k |= d.Remove(f);
+        pendingClears.Clear();
+        savedRuns = d;
+      }
+      if (k) persistRuns();
+      return true;
+    }
+    // Clear a persisted countdown...
+    //
+    void clearSavedRun(int index) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - clearTimer({index})");
+      if (!hasTimer) return;
+      try {
+        bool e = ensureRestored(), g;
+        lock (timerLock) {
+          g = savedRuns != null && savedRuns.Remove(index);
+          if (savedRuns == null) pendingClears.Add(index);
+        }
+        if (g && e) persistRuns();
+      } catch (Exception e) {
+        onException?.Invoke(Id + ", " + far() + " - clearTimer exception:", e);
+      }
+    }
+    //
+    // True while a persisted countdown exists for the index...
+    //
+    public bool hasSavedRun(int index) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - isRestoreWindow({index})");
+      try {
+        if (!ensureRestored()) return false;
+        lock (timerLock) return savedRuns.ContainsKey(index);
+      } catch (Exception e) { onException?.Invoke(Id + ", " + far() + " - isRestoreWindow exception:", e); return false; }
+    }
+    // Cancel an index's countdown and optionally clear the persisted run...
+    //
+    void cancelTimer(int b, bool d, bool e) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - cancelTimer({b}, {d}, {e})");
+      bool g;
+      lock (timerLock) {
+        timers[b]?.Dispose();
+        timers[b] = null;
+        g = !d && liveRuns.Remove(b);
+        if (!d && e && hasTimer) {
+          if (savedRuns == null) pendingClears.Add(b);
+          else if (savedRuns.Remove(b)) g = true;
+        }
+      }
+      if (g) persistRuns();
+    }
+    //
+    // Turn an index off when its countdown elapses...
+    //
+    void turnOffElapsed(int b) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - elapsed({b}) IsActive={isActive}");
+      try {
+        cancelTimer(b, false, true);
+        if (isNamed(b)) onCommand?.Invoke(b, cmdOff);
+      } catch (Exception e) {
+        onException?.Invoke(Id + ", " + far() + " - elapsed exception:", e);
+      }
+    }
+    #endregion
+
+    #region Events and UI generation...
+    //
+    // The Event caption of a relay...
+    //
+    string eventCaption(int b, string d) {
+      string e = relayNames[b] + " " + d;
+      if (fap() == null || !fap().eventItem) return e;
+      return CPLLCSDKExtensionUIBase.friendlyName(Item, e);
+    }
+    //
+    // The activity events - one per relay per state...
+    //
+    public override void establishEvents() {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - establishEvents({Count})");
+      for (int i = 0; i < cff(); i++) {
+        removeEvent(eventOnKey(i)); removeEvent(eventOffKey(i));
+        if (isNamed(i)) { addEvent(eventOnKey(i), eventCaption(i, EventOn)); addEvent(eventOffKey(i), eventCaption(i, EventOff)); }
+      }
+    }
+    //
+    public override string createUI(int indent = 12) { // UI generation...
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - createUI({indent}), Count={Count}");
+      string s = hasAll && Count > 0 ? CPLLCSDKUIX.uiButtonGroupBegin(indent) + allOnButton.createUI(indent + 3) + allOffButton.createUI(indent + 3) + CPLLCSDKUIX.uiButtonGroupEnd(indent) : string.Empty; // the flat all-relays buttons above the toggles
+      if (Count < 2) return s + (Count == 1 ? relaySwitches[0].createUI(indent) : string.Empty);
+      string i = string.Empty;
+      for (int j = 0; j < Count; j++) i += relaySwitches[j].createUI(indent + 3);
+      return s + CPLLCSDKUIX.uiControlGroupBegin(indent) + i + CPLLCSDKUIX.uiControlGroupEnd(indent);
+    }
+    //
+    // Generate the UI pages (when hasTimer or when there are sub items)...
+    //
+    public string createPages() {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - createPages() Timer={hasTimer} Sub={hasSubItems} Count={Count}");
+      if (!usesPages()) return string.Empty;
+      string s = string.Empty;
+      foreach (int i in namedIndices) {
+        s += CPLLCSDKUIX.uiPageBegin(uiPage(i), "{" + pageTitleProperty(i) + "}", null);
+        if (hasTimer) s += CPLLCSDKUIX.uiControlGroupBegin(12) + timerSwitches[i].createUI(15) + timerSliders[i].createUI(15) + CPLLCSDKUIX.uiControlGroupEnd(12);
+        if (hasSubItems) s += createSubListUI(i, 12);
+        s += CPLLCSDKUIX.uiPageEnd();
+      }
+      return s;
+    }
+    public string createAlerts(int indent = 6) { // UiListRelays has no alerts
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - createAlerts({indent}) [UiListRelays has no alerts]");
+      return string.Empty;
+    }
+    public override void initializeUI() {
+      onConsole?.Invoke(Id + ", " + far() + " - initializeUI()");
+      for (int i = 0; i < namedIndices.Count; i++) { // Every named index...
+        relaySwitches[i].initializeUI(relayNames[namedIndices[i]]);
+        refreshRow(i);
+      }
+      if (usesPages()) { // Page title, optional timer, and optional sub-list per named index...
+        foreach (int i in namedIndices) {
+          if (hasTimer) { timerSwitches[i].initializeUI(relayNames[i]); timerSliders[i].initializeUI(); }
+          if (hasSubItems) refreshSubList(i);
+          this.setProperty<string>(pageTitleProperty(i), relayNames[i]);
+          refreshPage(i);
+        }
+      }
+      if (hasAll) { allOnButton.initializeUI(); allOffButton.initializeUI(); }
+    }
+    #endregion
+
+    #region Public API - state model...
+    //
+    // Push one relay's state (and availability) - raises the Event on a reported transition only...
+    //
+    public void setState(int index, bool on, bool available = true) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - setState({index}, {on}, {available})");
+      if (index < 0 || index >= cff()) return;
+      bool? d = relayStates[index];
+      relayAvailable[index] = available;
+      if (!d.HasValue && !available) { // unavailable before the first state: show it unavailable, store no state
+        int e = namedIndices.IndexOf(index);
+        if (e >= 0) refreshRow(e);
+        if (usesPages() && isNamed(index)) refreshPage(index);
+        return;
+      }
+      relayStates[index] = on;
+      if (!on && d.GetValueOrDefault()) cancelTimer(index, false, true); else if (!on && !d.HasValue) clearSavedRun(index);
+      if (!d.HasValue && on && hasTimer) restoreRun(index);
+      int f = namedIndices.IndexOf(index);
+      if (f >= 0) refreshRow(f);
+      if (usesPages() && isNamed(index)) refreshPage(index);
+      if (d.HasValue && d.Value != on && available && isNamed(index)) raiseEvent(on ? eventOnKey(index) : eventOffKey(index));
+    }
+    void refreshRow(int b) { // a relay toggle by its position in the named list...
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - refreshRow({b})");
+      int fj = namedIndices[b];
+      var a = relaySwitches[b];
+      a.setLabel(relayNames[fj]);
+      a.setValue(relayStates[fj].GetValueOrDefault());
+      if (!relayAvailable[fj]) { a.setSecondary("unavailable"); return; }
+      if (!relayStates[fj].HasValue) a.setSecondary(string.Empty);
+    }
+    // Refresh one index's page (timer toggle and page subtitle)...
+    //
+    void refreshPage(int b) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - UIPageSubTitleRefresh({b})");
+      if (hasTimer) {
+        var a = timerSwitches[b];
+        a.setLabel(relayNames[b]);
+        a.setValue(relayStates[b].GetValueOrDefault());
+        if (!relayAvailable[b]) a.setSecondary("unavailable");
+      }
+      string h = !relayAvailable[b] ? "unavailable" : !relayStates[b].HasValue ? string.Empty : relayStates[b].GetValueOrDefault() ? StateOn : StateOff;
+      if (hasSubItems && relayAvailable[b]) h = subSummary(b) ?? h;
+      this.setProperty<string>(CPLLCSDKUIX.uiPageSubTitle(uiPage(b)), h);
+    }
+    #endregion
+
+    #region Extension-private handlers and predicates...
+    //
+    // Extension-private handlers and predicates...
+    //
+    void onAllOnPressed() => commandAll(cmdOn);
+    void onAllOffPressed() => commandAll(cmdOff);
+    bool isOnAndAvailable(int b) => relayStates[b].GetValueOrDefault() && relayAvailable[b];
+    void onAllOnAction() => commandAll(cmdOn);
+    void onAllOffAction() => commandAll(cmdOff);
+    bool isNotLive(KeyValuePair<int, long> b) => !liveRuns.ContainsKey(b.Key);
+    #endregion
+
+    #region Sub-list model...
+    //
+    // One sub-list per parent item...
+    //
+    private sealed partial class SubList {
+      public CPLLCSDKExtensionUIButton AllOnButton;
+      public CPLLCSDKExtensionUIButton AllOffButton;
+      public readonly List<CPLLCSDKExtensionUIToggleSwitch> Switches = new List<CPLLCSDKExtensionUIToggleSwitch>();
+      public readonly List<string> Names = new List<string>();
+      public readonly List<bool?> States = new List<bool?>();
+      public readonly List<bool> Available = new List<bool>();
+    }
+    #endregion
+  }
+}

@@ -1,0 +1,14 @@
+namespace SOLNOTEC.BaseClass
+{
+    public enum SOLNOTECApplianceStatus
+    {
+        unknown = 0,
+        off,
+        idle,
+        running,
+        paused,
+        delayed,
+        finished,
+        offline
+    }
+}

@@ -1,0 +1,12 @@
+namespace SOLNOTEC.BaseClass
+{
+    public enum SOLNOTECCoverCat
+    {
+        unknown = 0,
+        shade,
+        curtain,
+        garagedoor,
+        door,
+        gate
+    }
+}

@@ -1,0 +1,8 @@
+namespace SOLNOTEC.BaseClass
+{
+    public enum SOLNOTECLightMode
+    {
+        hsv = 0,
+        cct
+    }
+}

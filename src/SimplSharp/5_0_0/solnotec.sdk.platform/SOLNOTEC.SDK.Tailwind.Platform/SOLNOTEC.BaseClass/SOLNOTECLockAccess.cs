@@ -1,0 +1,10 @@
+namespace SOLNOTEC.BaseClass
+{
+    public enum SOLNOTECLockAccess
+    {
+        always = 0,
+        weekly,
+        weeklyWithDuration,
+        temporary
+    }
+}

@@ -1,0 +1,13 @@
+namespace SOLNOTEC.BaseClass
+{
+    public enum SOLNOTECLockError
+    {
+        none = 0,
+        timedOut,
+        invalidPin,
+        duplicatePin,
+        maxUserLimitReached,
+        userNotFound,
+        other
+    }
+}

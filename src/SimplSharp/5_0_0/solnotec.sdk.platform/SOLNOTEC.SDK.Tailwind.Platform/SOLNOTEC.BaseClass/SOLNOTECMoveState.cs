@@ -1,0 +1,12 @@
+namespace SOLNOTEC.BaseClass
+{
+    public enum SOLNOTECMoveState
+    {
+        unknown = 0,
+        closed,
+        opening,
+        opened,
+        closing,
+        stopped
+    }
+}

@@ -1,0 +1,10 @@
+namespace SOLNOTEC.BaseClass
+{
+    public enum SOLNOTECSnowMeltMode
+    {
+        unknown = 0,
+        off,
+        idle,
+        melting
+    }
+}

@@ -1,0 +1,9 @@
+namespace SOLNOTEC.BaseClass
+{
+    public enum SOLNOTECSwitchCat
+    {
+        unknown = 0,
+        switched,
+        outlet
+    }
+}

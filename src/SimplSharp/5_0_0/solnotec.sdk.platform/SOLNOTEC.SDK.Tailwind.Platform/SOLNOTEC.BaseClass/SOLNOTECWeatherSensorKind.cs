@@ -1,0 +1,10 @@
+namespace SOLNOTEC.BaseClass
+{
+    public enum SOLNOTECWeatherSensorKind
+    {
+        temperature = 0,
+        soilMoisture,
+        leak,
+        airQuality
+    }
+}

@@ -1,0 +1,14 @@
+namespace SOLNOTEC.Devices
+{
+	public enum TailwindResult
+	{
+		
+		ok,
+		
+		noAnswer,
+		
+		refused,
+		
+		failed
+	}
+}

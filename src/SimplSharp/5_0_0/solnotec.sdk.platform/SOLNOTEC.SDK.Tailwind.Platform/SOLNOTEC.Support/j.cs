@@ -1,0 +1,8 @@
+internal interface IManagedSocket
+{
+    bool IsSocketOpen();
+    
+    object CreateSyncRoot();
+    
+    void ReleaseSocket();
+}

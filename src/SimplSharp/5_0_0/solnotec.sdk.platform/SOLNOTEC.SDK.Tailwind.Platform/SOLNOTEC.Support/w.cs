@@ -1,0 +1,4 @@
+internal interface IClientSocket
+{
+    void ReleaseSocket();
+}
