@@ -9,6 +9,7 @@ using System.Collections.Generic;
 
 namespace SOLNOTEC.Support {
     public class SOLNOTECUdp : IDisposable {
+        public const string mcastIP = "224.0.0.251"; // mDNS group, RFC 6762
         public Action<String> onConsole = null;
         public Action<IPEndPoint,String> onDataString = null;
         public Action<IPEndPoint,byte[]> onDataBytes = null;

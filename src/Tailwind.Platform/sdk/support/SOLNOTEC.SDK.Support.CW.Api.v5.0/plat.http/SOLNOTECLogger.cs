@@ -46,7 +46,7 @@ namespace SOLNOTEC.Support
                 PCQueue<string> q = new PCQueue<string>("filelog", ThreadPriority.Lowest, 100);
                 q.onDequeued += WriteToFile;
                 _logQueue = q;
-                _fileFlag = new SOLNOTECFileFlag(cEnableFlag, "EnableFilelog");
+                _fileFlag = new SOLNOTECFileFlag("/user", cEnableFlag);
                 _fileFlag.onChanged = OnFlagChanged; // Start a new log file on each transition
                 _fileFlag.Start();
             }
@@ -114,7 +114,7 @@ namespace SOLNOTEC.Support
 
         public static bool setFileLogging(bool on)
         {
-            try { SOLNOTECFile.SetFlag(cEnableFlag, "EnableFilelog", on); return true; }
+            try { SOLNOTECFile.SetFlag("/user", cEnableFlag, on); return true; }
             catch (Exception) { return false; }
         }
 
