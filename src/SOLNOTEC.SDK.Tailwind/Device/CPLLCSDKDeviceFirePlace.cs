@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
-using Crestron.DeviceDrivers.SDK.EntityModel.DelegateDataDrivenConfigurationController;
+using static Crestron.DeviceDrivers.SDK.EntityModel.DelegateDataDrivenConfigurationController;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using SOLNOTEC.SDK.Extension;
 
