@@ -5,6 +5,7 @@ using Crestron.Logos.SplusLibrary;
 using Crestron.Logos.SplusObjects;
 namespace SOLNOTEC.BaseClass
 {
+#if SOLNOTEC_GENERATOR_STATUS_DETAILED
     /// <summary>
     /// Generator operational status states
     /// </summary>
@@ -18,6 +19,7 @@ namespace SOLNOTEC.BaseClass
         cooling,
         faulted
     }
+#endif
 
     /// <summary>
     /// Base class for generator devices.

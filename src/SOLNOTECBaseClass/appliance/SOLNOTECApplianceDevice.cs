@@ -235,6 +235,7 @@ namespace SOLNOTEC.BaseClass
         {
             if (onConsole != null) onConsole(string.Format("### setSettingValue unknown for device {0} with setting id {1} with value {2}", Name, id, value));
         }
+        public void setValue(string name, double value) { setSettingValue(settings.Find(s => s.name == name)?.id ?? name, value); }
 
         public virtual void setProgram(string name)
         {
@@ -307,6 +308,7 @@ namespace SOLNOTEC.BaseClass
             get { return _enabled; }
             set { _enabled = value; }
         }
+        public bool uiPreference { get; set; } = true;
 
         public override string ToString()
         {
@@ -352,6 +354,8 @@ namespace SOLNOTEC.BaseClass
             get { return _isNumber; }
             set { _isNumber = value; }
         }
+        public bool isNumeric { get { return isNumber; } }
+        public bool isBooleanSwitch { get { return !isNumber; } }
 
         public double value
         {

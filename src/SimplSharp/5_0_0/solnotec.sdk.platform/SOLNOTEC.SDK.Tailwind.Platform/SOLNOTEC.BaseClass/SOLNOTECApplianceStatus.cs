@@ -3,6 +3,7 @@ namespace SOLNOTEC.BaseClass
     public enum SOLNOTECApplianceStatus
     {
         unknown = 0,
+        none = unknown,
         off,
         idle,
         running,

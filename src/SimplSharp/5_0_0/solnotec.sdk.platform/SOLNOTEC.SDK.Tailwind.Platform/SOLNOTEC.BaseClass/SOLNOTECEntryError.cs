@@ -3,9 +3,11 @@ namespace SOLNOTEC.BaseClass
     public enum SOLNOTECEntryError
     {
         none = 0,
+        None = none,
         jammed,
         objectInPath,
         manuallyStopped,
+        lockCloseFail,
         unknown
     }
 }

@@ -6,6 +6,7 @@ namespace SOLNOTEC.BaseClass
         closed,
         opening,
         opened,
+        open = opened,
         closing,
         stopped
     }
