@@ -85,6 +85,24 @@ namespace SOLNOTEC.SDK.Extension {
 
         private CPLLCIO _io;
 
+        /// <summary>The configuration values: <see cref="io" />.</summary>
+        public CPLLCIO nd => io;
+
+        /// <summary>The configuration values: <see cref="io" />.</summary>
+        public CPLLCIO fields => io;
+
+        /// <summary>The driver or extension name.</summary>
+        public string Name => _name;
+
+        /// <summary>The host's way to the action named: null when there is none, or it is not created yet.</summary>
+        private CommandHandler GetCommand(string name) {
+            SOLNOTECAction action;
+            if (name == null || !Actions.TryGetValue(name, out action) || action == null || !action.isCreated)
+                return null;
+            commandArrived();
+            return action.Execute;
+        }
+
         /// <summary>
         ///  Provides the incoming arguments for the driver or extension at the time of instantiation. This can be used to access the
         ///  macros and other information from the driver or extension host entity.
