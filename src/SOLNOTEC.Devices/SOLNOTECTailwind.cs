@@ -143,7 +143,7 @@ namespace SOLNOTEC.Devices
                     var unreachable = this.EnrollControllers(hosts, out var invalidToken).Where(a => manual.Contains(a, StringComparer.OrdinalIgnoreCase)).ToList();
                     foreach (var a in unreachable) { this.onError?.Invoke("Login refused for controller " + a); }
                     this.StartListener();
-                    foreach (var g in this.Controllers.Where(x => !x.isOnline)) { this.RegisterNotify(g); }
+                    foreach (var g in this.Controllers.Where(x => !x.isRegistered)) { this.RegisterNotify(g); }
                     var g1 = this.Controllers; this.isLinked = g1.Count > 0; this.isOnline = g1.Any(x => x.isOnline);
                     this.onEnd?.Invoke();
                     if (!this.isDisposing)
@@ -329,7 +329,7 @@ namespace SOLNOTEC.Devices
             {
                 if (this.isDisposing || string.IsNullOrWhiteSpace(message) || !message.TrimStart().StartsWith("{")) return;   // JSON datagrams only
                 var o = JObject.Parse(message);   // throws when malformed/partial; onException logs the datagram
-                var mac = TailwindController.mac(TailwindController.Prop(o, "mac")); if (mac == string.Empty) return;
+                var mac = TailwindController.mac(TailwindController.Prop(o, TailwindHTTP.msgBody)); if (mac == string.Empty) return;
                 TailwindController owner; lock (this.controllers) { owner = this.controllers.FirstOrDefault(g => g.Mac == mac); }
                 if (owner == null) return;   // a gate we don't own
                 var type = TailwindController.Prop(o["event"] as JObject, "type");
@@ -375,7 +375,7 @@ namespace SOLNOTEC.Devices
                                     activeAddresses.Add(s);
 
                             _ = this.EnrollControllers(activeAddresses, out _);
-                            foreach (var g in this.Controllers.Where(x => !x.isOnline)) { this.RegisterNotify(g); }
+                            foreach (var g in this.Controllers.Where(x => !x.isRegistered)) { this.RegisterNotify(g); }
                         }
                     }
 

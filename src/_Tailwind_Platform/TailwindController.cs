@@ -688,6 +688,21 @@ namespace SOLNOTEC.Devices
 			setRegistered(false);
 		}
 
+		// the names SOLNOTECTailwind calls these by
+		internal TailwindResult Refresh(List<TailwindDoor> filter) { return update(filter); }
+		internal void Refresh(JObject answer, List<TailwindDoor> found, List<TailwindDoor> scope) { parse(answer, found, scope); }
+		internal void SetToken(string value) { setKey(value); }
+		internal void SetToken(bool value) { setRegistered(value); }
+		internal void SetRefused(bool value) { setRefused(value); }
+		internal void SetMissed(int value) { setMissed(value); }
+		internal void ClearToken() { markMissed(); }
+		internal void ReHome(string address) { changeAddress(address); }
+		internal bool SetNotifyUrl(string url) { return register(url); }
+		internal Action<SOLNOTECBaseDevice> onDoorAdded { set { onDiscovered = value; } }
+		internal Action<SOLNOTECBaseDevice> onDoorChanged { set { onChanged = value; } }
+		public string Mac { get { return MAC; } }
+		internal static string Prop(JObject answer, string name) { return jsonString(answer, name); }
+
 		// ACTION - MAC EXTRACTION + FORMAT...
 		public static string mac(string devId)
 		{
