@@ -712,7 +712,7 @@ namespace SOLNOTEC.SDK
                 string name = null;
                 if (! value.TryGetValue (ref name) || string.IsNullOrEmpty (name)) return defaultOf (type);
 
-                string match = Enum.GetNames (t).FirstOrDefault (n => string.Equals (n, name, StringComparison.Ordinal));
+                string match = Enum.GetNames (t).FirstOrDefault (n => string.Equals (n, name, StringComparison.OrdinalIgnoreCase));
                 return match != null ? Enum.Parse (t, match) : defaultOf (type);
             }
 

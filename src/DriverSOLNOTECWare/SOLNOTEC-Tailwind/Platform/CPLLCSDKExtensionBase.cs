@@ -453,7 +453,7 @@ namespace SOLNOTEC.SDK.Extension {
                 ConfigurationController =
                     new DelegateDataDrivenConfigurationController(
                         io.Args,
-                        func);
+                        (action, stepId, values) => applyConfigurationGuarded(func, action, stepId, values));
 
             io.ConfigurationController = ConfigurationController;
         }
