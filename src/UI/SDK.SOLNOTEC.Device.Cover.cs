@@ -126,7 +126,7 @@ public class CPLLCSDKDeviceCover : ICPLLCDevice
         /// <param name="state">True to state.</param>
         public void licenseStateChanged(bool state)
         {
-            ((SOLNOTECProperty<bool>)this.owner.Properties["Switch Available"]).Value = state && this.device.isAvailable;
+            ((SOLNOTECProperty<bool>)this.owner.Properties[SOLNOTECProperty.property_available]).Value = state && this.device.isAvailable;
         }
 
         /// <summary>Retrieve the attribute configuration from the UI.</summary>
@@ -168,6 +168,7 @@ public class CPLLCSDKDeviceCover : ICPLLCDevice
         {
             switch (this.device.entryError)
             {
+                case SOLNOTECEntryError.lockCloseFail:
                 case SOLNOTECEntryError.jammed:
                     return EntryError.Jammed;
 
@@ -189,7 +190,7 @@ public class CPLLCSDKDeviceCover : ICPLLCDevice
         {
             this.onConsole?.Invoke($"{nameof(this.establishProperties)} '{this.device.Name}' {this.owner}");
 
-            this.owner.Properties["Switch Available"] = new SOLNOTECProperty<bool>(this.owner, "Switch Available");
+            this.owner.Properties[SOLNOTECProperty.property_available] = new SOLNOTECProperty<bool>(this.owner, SOLNOTECProperty.property_available);
             this.owner.Properties["Switch Enable"] = new SOLNOTECProperty<bool>(this.owner, "Switch Enable") { Value = true };
             this.owner.Properties["Open/Closed State"] = new SOLNOTECProperty<EntryState?>(this.owner, "Open/Closed State");
             this.owner.Properties["Entry Mode Status"] = new SOLNOTECProperty<EntryError?>(this.owner, "Entry Mode Status");
@@ -417,7 +418,7 @@ public class CPLLCSDKDeviceCover : ICPLLCDevice
             try
             {
                 //Safe to update property values
-                ((SOLNOTECProperty<bool>)this.owner.Properties["Switch Available"]).Value = this.device.isAvailable;
+                ((SOLNOTECProperty<bool>)this.owner.Properties[SOLNOTECProperty.property_available]).Value = this.device.isAvailable;
                 if (!this.device.isAvailable)
                 {
                     return;
