@@ -145,12 +145,12 @@ namespace SOLNOTEC.BaseClass
         /// <summary>
         /// Gets or sets the weekly access start in minutes after midnight
         /// </summary>
-        public long startMinutes { get; set; } = 0;
+        public int startMinutes { get; set; } = 0;
 
         /// <summary>
         /// Gets or sets the weekly access stop in minutes after midnight
         /// </summary>
-        public long stopMinutes { get; set; } = 0;
+        public int stopMinutes { get; set; } = 0;
 
         /// <summary>
         /// Gets or sets the start time of a temporary access

@@ -11,6 +11,7 @@ using SOLNOTEC.SDK.Definitions;
 
 namespace SOLNOTEC.SDK.Device
 {
+    using Definitions = Crestron.DeviceDrivers.EntityModel.Behaviors;
     public partial class CPLLCSDKDeviceLock : ICPLLCDevice
     {
         Action<String> ridConsole;
@@ -607,7 +608,7 @@ namespace SOLNOTEC.SDK.Device
             if (schedule == null) return string.Empty;
             return $@"{{""access"": ""{schedule.access}"", ""days"": ""{string.Join(",", schedule.days)}"", ""startMinutes"": {schedule.startMinutes}, ""stopMinutes"": {schedule.stopMinutes}, ""start"": ""{schedule.start}"", ""stop"": ""{schedule.stop}""}}";
         }
-        static EntryUserManagementErrorCode SOLNOTECErrorToSDKError(SOLNOTECLockError error) => (EntryUserManagementErrorCode)Enum.Parse(typeof(EntryUserManagementErrorCode), error.ToString(), true);
+        static EntryUserManagementErrorCode SOLNOTECErrorToSDKError(SOLNOTECLockError error) => error == SOLNOTECLockError.none ? EntryUserManagementErrorCode.Ok : (EntryUserManagementErrorCode)Enum.Parse(typeof(EntryUserManagementErrorCode), error.ToString(), true);
 
         static EntryUserManagementAccessType SOLNOTECAccessToSDKAccess(SOLNOTECLockAccess access) => (EntryUserManagementAccessType)Enum.Parse(typeof(EntryUserManagementAccessType), access.ToString(), true);
 
