@@ -25,11 +25,11 @@ namespace SOLNOTEC.SDK
 
 		public SOLNOTECProperty() { }
 
-		public SOLNOTECProperty(ICPLLCOwner owner, String name,
+		public SOLNOTECProperty(ICPLLCOwner owner, String id,
 			String range = null, String avail = null, string units = null, string typeref = null, bool prog = false, bool ui = true, bool refresh = false,
 			String itemTypeRef = null, String relativeRange = null, String unitsProperty = null, DriverEntityValueRange fixedRange = null, String friendly = null)
 		{
-			Link(owner, name, range, avail, units, typeref, prog, ui, refresh, itemTypeRef, relativeRange, unitsProperty, fixedRange, friendly);
+			Link(owner, id, range, avail, units, typeref, prog, ui, refresh, itemTypeRef, relativeRange, unitsProperty, fixedRange, friendly);
 		}
 
 		public Action<String> onConsole { get { return getOwner()?.isTesting ?? true ? _onConsole : null; } set { _onConsole = value; } }

@@ -119,7 +119,7 @@ namespace SOLNOTEC.SDK.Device
             try
             {
                 // Create license property
-                itsOwner.Properties["License"] = new SOLNOTECProperty<bool>(itsOwner, "License") { };
+                itsOwner.Properties[SOLNOTECProperty.property_available] = new SOLNOTECProperty<bool>(itsOwner, SOLNOTECProperty.property_available) { };
 
                 // Entity Properties
                 itsOwner.Properties["UI"] = new SOLNOTECProperty<bool>(owner: itsOwner, id: "UI") { Value = true };
@@ -159,7 +159,7 @@ namespace SOLNOTEC.SDK.Device
         /// <summary> Sets the internal License property value from the driver license response. </summary>
         public void licenseStateChanged(bool state)
         {
-            ((SOLNOTECProperty<bool>)itsOwner.Properties["License"]).Value = (state && itsDevice.isAvailable);
+            ((SOLNOTECProperty<bool>)itsOwner.Properties[SOLNOTECProperty.property_available]).Value = (state && itsDevice.isAvailable);
         }
 
         /// <summary> NOOP. </summary>
@@ -266,7 +266,7 @@ namespace SOLNOTEC.SDK.Device
 
 
         //Called by Custom UI
-        private bool canExecute => (itsOwner.isLicensed && ((SOLNOTECProperty<bool>)itsOwner.Properties["License"]).Value);
+        private bool canExecute => (itsOwner.isLicensed && ((SOLNOTECProperty<bool>)itsOwner.Properties[SOLNOTECProperty.property_available]).Value);
         private void ExecActionLevel(double value)
         {
             onConsole?.Invoke($"{itsOwner.Name}.{itsDevice.Name}.ActionLevel(): {value}, {itsDevice.position},isLicensed={itsOwner.isLicensed}");
@@ -484,7 +484,7 @@ namespace SOLNOTEC.SDK.Device
         {
             onConsole?.Invoke($"{itsOwner.Name}.{itsDevice.Name}.establishLevelHandler()");
             itsOwner.Properties["PositionDelta"] = new SOLNOTECProperty<DriverEntityValueRelativeRange>(owner: itsOwner, id: "PositionDelta") { Value = new DriverEntityValueRelativeRange(0.01) };
-            itsOwner.Properties["Position"] = new SOLNOTECProperty<double>(owner: itsOwner, id: "Position", linkId: "PositionDelta");
+            itsOwner.Properties["Position"] = new SOLNOTECProperty<double>(owner: itsOwner, id: "Position", relativeRange: "PositionDelta");
             itsOwner.Properties["IsFullyOpened"] = new SOLNOTECProperty<bool>(owner: itsOwner, id: "IsFullyOpened");
             itsOwner.Properties["IsFullyClosed"] = new SOLNOTECProperty<bool>(owner: itsOwner, id: "IsFullyClosed");
             itsOwner.Properties["LastDirection"] = new SOLNOTECProperty<ShadePositionLastMovementDirection>(owner: itsOwner, id: "LastDirection") { Value = mLastDirection };
@@ -507,7 +507,7 @@ namespace SOLNOTEC.SDK.Device
             action_tiltStop.onExecuted += ExecActionTiltStop;
 
             itsOwner.Properties["TiltDelta"] = new SOLNOTECProperty<DriverEntityValueRelativeRange>(owner: itsOwner, id: "TiltDelta") { Value = new DriverEntityValueRelativeRange(0.01) };
-            itsOwner.Properties["Tilt"] = new SOLNOTECProperty<double>(owner: itsOwner, id: "Tilt", linkId: "TiltDelta");
+            itsOwner.Properties["Tilt"] = new SOLNOTECProperty<double>(owner: itsOwner, id: "Tilt", relativeRange: "TiltDelta");
             itsOwner.Properties["IsTiltFullyOpened"] = new SOLNOTECProperty<bool>(owner: itsOwner, id: "IsTiltFullyOpened");
             itsOwner.Properties["IsTiltFullyClosed"] = new SOLNOTECProperty<bool>(owner: itsOwner, id: "IsTiltFullyClosed");
             itsOwner.Actions["ActionTilt"] = new SOLNOTECAction(owner: itsOwner, id: "ActionTilt");
@@ -695,7 +695,7 @@ namespace SOLNOTEC.SDK.Device
                 try
                 {
                     // Device State
-                    ((SOLNOTECProperty<bool>)itsOwner.Properties["License"]).Value = itsDevice.isAvailable;
+                    ((SOLNOTECProperty<bool>)itsOwner.Properties[SOLNOTECProperty.property_available]).Value = itsDevice.isAvailable;
                     if (!itsDevice.isAvailable)
                     {
                         return;
