@@ -146,12 +146,16 @@ namespace SOLNOTEC.SDK
 		#endregion
 
 		#region Parameters
-		/// <summary>The parameter <paramref name="key"/> as T; T's default when it is missing or does not convert.</summary>
+		/// <summary>The parameter <paramref name="key"/> as T (a host type as the host converts it); T's default when it is missing or does not convert.</summary>
 		public static T getType<T>(IDictionary<string, DriverEntityValue> parameters, string key)
 		{
 			DriverEntityValue value;
 			if (parameters == null || key == null || !parameters.TryGetValue(key, out value)) return default(T);
-			try { return SOLNOTECEntityConvert.fromValue<T>(value); }
+			try
+			{
+				T result = SOLNOTECEntityConvert.fromValue<T>(value);
+				return result != null || !value.TryGetValue(out T host) ? result : host;    // the host's own types convert as the host does
+			}
 			catch (Exception) { return default(T); }
 		}
 
