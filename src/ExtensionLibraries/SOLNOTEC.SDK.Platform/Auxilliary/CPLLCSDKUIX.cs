@@ -4,7 +4,7 @@ using System;
 
 namespace SOLNOTEC.SDK.Extension
 {
-    public static class CPLLCSDKUIX
+    public static partial class CPLLCSDKUIX
     {
         public const string cEOL = "\r\n";
 

@@ -119,11 +119,11 @@ namespace SOLNOTEC.SDK.Extension
         /// <summary>
         /// The device
         /// </summary>
-        private SOLNOTEC.BaseClass.SOLNOTECBaseDevice device;
+        private SOLNOTEC.BaseClass.SOLNOTECBaseDevice _device;
         /// <summary>
         /// The settings
         /// </summary>
-        private CPLLCSDKDeviceSettings settings;
+        private CPLLCSDKDeviceSettings _settings;
         /// <summary>
         /// The unique variable within device
         /// </summary>
@@ -186,22 +186,22 @@ namespace SOLNOTEC.SDK.Extension
         /// Returns the device.
         /// </summary>
         /// <returns></returns>
-        internal SOLNOTEC.BaseClass.SOLNOTECBaseDevice getDevice() => this.device;
+        internal SOLNOTEC.BaseClass.SOLNOTECBaseDevice getDevice() => this._device;
         /// <summary>
         /// Sets the device.
         /// </summary>
         /// <param name="device">The device.</param>
-        internal void setDevice(SOLNOTEC.BaseClass.SOLNOTECBaseDevice device) => this.device = device;
+        internal void setDevice(SOLNOTEC.BaseClass.SOLNOTECBaseDevice device) => this._device = device;
         /// <summary>
         /// Returns the settings.
         /// </summary>
         /// <returns></returns>
-        internal CPLLCSDKDeviceSettings getSettings() => this.settings;
+        internal CPLLCSDKDeviceSettings getSettings() => this._settings;
         /// <summary>
         /// Sets the settings.
         /// </summary>
         /// <param name="settings">The settings.</param>
-        internal void setSettings(CPLLCSDKDeviceSettings settings) => this.settings = settings;
+        internal void setSettings(CPLLCSDKDeviceSettings settings) => this._settings = settings;
         /// <summary>
         /// Returns the var.
         /// </summary>
@@ -297,6 +297,53 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         /// <returns><c>true</c> if this instance is in overview; otherwise, <c>false</c>.</returns>
         internal bool isInOverview() => this.getSettings()?.inOverview ?? false;
+        // The accessors as the UI files call them: cfe/far/fap/fao/faq/fas/cff/cfh/cfk/cfl/cen,
+        // establishConfiguration/Owner/id/settings/property/device (GALRODOR) and Assert/Key/... (OCS, ListStatusButton).
+        internal void cfe(ICPLLCOwner b) => this.setOwner(b);
+        internal void cfe(SOLNOTEC.BaseClass.SOLNOTECBaseDevice b) => this.setDevice(b);
+        internal void cfe(CPLLCSDKDeviceSettings b) => this.setSettings(b);
+        internal void cfe(string b) => this.setName(b);
+        internal void cfe(int b) => this.setVar(b);
+        internal void cfe(bool b) => this.setOption1(b);
+        internal ICPLLCOwner cfe() => this.getOwner();
+        internal string far() => this.getName();
+        internal CPLLCSDKDeviceSettings fap() => this.getSettings();
+        internal SOLNOTEC.BaseClass.SOLNOTECBaseDevice fao() => this.getDevice();
+        internal int faq() => this.getVar();
+        internal bool fas() => this.getOption1();
+        internal void cff(int b) => this.setPort(b);
+        internal int cff() => this.getPort();
+        internal void cfh(bool b) => this.setOption2(b);
+        internal bool cfh() => this.getOption2();
+        internal void cfk(bool b) => this.setOption3(b);
+        internal bool cfk() => this.getOption3();
+        internal bool cfl() => this.getIsTesting();
+        internal Action<string> cen => this._onConsole;
+        internal void establishConfiguration(ICPLLCOwner b) => this.setOwner(b);
+        internal void establishConfiguration(SOLNOTEC.BaseClass.SOLNOTECBaseDevice b) => this.setDevice(b);
+        internal void establishConfiguration(CPLLCSDKDeviceSettings b) => this.setSettings(b);
+        internal void establishConfiguration(string b) => this.setName(b);
+        internal void establishConfiguration(int b) => this.setVar(b);
+        internal string Owner => this.getName();
+        internal int id() => this.getVar();
+        internal CPLLCSDKDeviceSettings settings() => this.getSettings();
+        internal string property(string suffix) => this.pr(suffix);
+        internal CPLLCSDKExtensionBase device() => (CPLLCSDKExtensionBase)this.getOwner();
+        internal void Assert(ICPLLCOwner b) => this.setOwner(b);
+        internal void Assert(SOLNOTEC.BaseClass.SOLNOTECBaseDevice b) => this.setDevice(b);
+        internal void Assert(CPLLCSDKDeviceSettings b) => this.setSettings(b);
+        internal void Assert(string b) => this.setName(b);
+        internal void Assert(int b) => this.setVar(b);
+        internal void Assert(bool b) => this.setOption1(b);
+        internal string Key => this.getName();
+        internal bool getIsList() => this.getOption1();
+        internal string getFieldPrefix() => this.Id;
+        internal void setHasEvent(bool b) => this.setOption2(b);
+        internal bool getHasEvent() => this.getOption2();
+        internal void setHasSequence(bool b) => this.setOption4(b);
+        internal bool getHasSequence() => this.getOption4();
+        internal void setMaximum(int b) => this.setPort(b);
+        internal int getMaximum() => this.getPort();
         /// <summary>
         /// Gets or sets the prefix.
         /// </summary>
@@ -476,6 +523,8 @@ namespace SOLNOTEC.SDK.Extension
             this.getOwner().Properties[name] = result;
             return result;
             }
+        /// <summary>Adds a bool property (called without a type argument).</summary>
+        protected SOLNOTECProperty<bool> addProperty(string name, string range, string avail, bool prog, string friendly) => this.addProperty<bool>(name, range, avail, prog, friendly);
         /// <summary>
         /// Sets the property.
         /// </summary>
@@ -895,6 +944,8 @@ namespace SOLNOTEC.SDK.Extension
             this.onConsole?.Invoke($"{this.Id} {this.getName()} createUI {indent}");
             return string.Empty;
             }
+        /// <summary>The UI fragment, indented as a button group member (device models call it uiString).</summary>
+        public string uiString() => this.createUI(18);
         /// <summary>
         /// Updates the user interface.
         /// </summary>
