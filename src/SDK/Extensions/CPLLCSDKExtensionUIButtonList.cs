@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Crestron.DeviceDrivers.EntityModel.Data;
+
+namespace SOLNOTEC.SDK.Extension {
+  public class CPLLCSDKExtensionUIButtonList: CPLLCSDKExtensionUIBase { // a list of named buttons
+    //
+    // A list of named buttons - pressed from the UI, or by name from a sequence; each press raises its button's event.
+    //
+    public const int cMaximum = 10; // default number of buttons in the list
+    public Action<int> onButtonPressed; // client handler called with the index of the pressed button
+    private readonly string itemName;
+    public string Item { get => itemName; }
+    public int Count => names.Count; // the buttons in use
+    protected readonly List<CPLLCSDKExtensionUIButton> buttons = new List<CPLLCSDKExtensionUIButton>(); // the buttons by index
+    protected readonly List<string> names = new List<string>(); // the names in use, by index
+    readonly string itemKey; // the Item without spaces, first letter lower case
+    //
+    // Extension constructor...
+    //
+    public CPLLCSDKExtensionUIButtonList(ICPLLCOwner owner, string type, int id, string item, int number = cMaximum) { // number of available buttons...
+      if (string.IsNullOrWhiteSpace(item)) throw new ArgumentException("UiButtonList: Item invalid or missing", "item");
+      cfe(owner);
+      cfe(owner?.Settings);
+      cfe(type);
+      cfe(id);
+      cff(Math.Max(0, number)); // the number of buttons for this List
+      itemName = item.Trim();
+      var itemId = CPLLCSDKUIX.uiRemoveSpaces(this.Item);
+      itemKey = string.Format("{0}{1}", char.ToLowerInvariant(itemId[0]), itemId.Substring(1));
+      Prefix = "UiButtonList"; // for Console, Database, Debug, etc.
+      hasVisible = false;
+      hasEnable = false;
+      for (var i = 0; i < cff(); i++) buttons.Add(new CPLLCSDKExtensionUIButton(owner, this.Item, id + i, new CPLLCSDKUIXButton { index = i }) { hasSequence = false, triggerOnPress = false, useText = true });
+    }
+    //
+    // Naming helpers...
+    //
+    public string prValues => itemKey + "Values"; // the property with the button names
+    public string caPress => itemKey + "Press"; // the press-by-name action
+    //
+    // Public API...
+    //
+    public int find(string name) { // the index of a named button (-1 when not found)
+      if (string.IsNullOrWhiteSpace(name)) return -1;
+      return names.FindIndex(a => string.Equals(a, name.Trim(), StringComparison.OrdinalIgnoreCase));
+    }
+    public void setNames(IList<string> list) { // the button names, in order (up to the number of buttons)
+      onConsole?.Invoke($"UiButtonList.({Id}, {far()}) - setNames({list?.Count})");
+      names.Clear();
+      names.AddRange(Enumerable.Take(list ?? new List<string>(), cff()).Select(a => a?.Trim() ?? string.Empty));
+      for (int i = 0; i < Count; i++) { buttons[i].Value.text = names[i]; buttons[i].Value.uiText = names[i]; }
+    }
+    public void press(int index) { // press a button as the UI does
+      onConsole?.Invoke($"UiButtonList.({Id}, {far()}) - press({index}) IsActive={isActive}");
+      if (!isActive || index < 0 || index >= Count) return;
+      handlePress(index);
+    }
+    protected virtual void handlePress(int index) {
+      onButtonPressed?.Invoke(index);
+      buttons[index].triggerEvent();
+    }
+    //
+    // Extension lifecycle...
+    //
+    public override void Dispose() {
+      onConsole?.Invoke(Id + ", " + far() + " - Dispose()");
+      foreach (var b in buttons) b.Dispose();
+    }
+    public override void Link(bool isTesting = false) {
+      onConsole?.Invoke($"UiButtonList.({Id}, {far()}) - Link({isTesting})");
+      base.Link(isTesting);
+      for (int i = 0; i < cff(); i++) {
+        int j = i;
+        buttons[i].onConsole = cen; buttons[i].onException = onException;
+        buttons[i].onButtonPressed = () => handlePress(j);
+        buttons[i].Link(isTesting);
+      }
+    }
+    public override void establishProperties() {
+      onConsole?.Invoke($"UiButtonList.({Id}, {far()}) - establishProperties({Count})");
+      foreach (var b in buttons) b.establishProperties();
+      removeProperty(prValues);
+      base.addProperty<IEnumerable<DriverEntityAvailableValue>>(prValues, null, null, false, null).Value = names.Select(a => CPLLCIO.CreateAvailableValue(a, a)).ToList();
+    }
+    public override void establishActions() {
+      onConsole?.Invoke($"UiButtonList.({Id}, {far()}) - establishActions({Count})");
+      for (int i = 0; i < Count; i++) buttons[i].establishActions();
+      removeAction(caPress);
+      if (Count > 0) this.addSequenceAction<string>(caPress, Item + " " + CPLLCSDKExtensionUIButton.pfPressAction, itemKey, name => press(find(name)), null, null, prValues);
+    }
+    public override void establishEvents() {
+      onConsole?.Invoke($"UiButtonList.({Id}, {far()}) - establishEvents({Count})");
+      for (int i = 0; i < cff(); i++) { buttons[i].hasEvent = i < Count; buttons[i].establishEvents(); }
+    }
+    //
+    public override string createUI(int indent = 12) { // UI generation...
+      onConsole?.Invoke($"UiButtonList.({Id}, {far()}) - createUI({indent}), Count={Count}");
+      string s = string.Empty;
+      for (int i = 0; i < Count; i++) s += buttons[i].createUI(indent + 3);
+      return Count == 0 ? string.Empty : CPLLCSDKUIX.uiButtonGroupBegin(indent) + s + CPLLCSDKUIX.uiButtonGroupEnd(indent);
+    }
+    public override void initializeUI() {
+      onConsole?.Invoke(Id + ", " + far() + " - initializeUI()");
+      for (int i = 0; i < Count; i++) buttons[i].initializeUI();
+    }
+    public override void updateUI(bool visible = true, bool enabled = true) {
+      onConsole?.Invoke($"UiButtonList.({Id}, {far()}) - updateUI({visible}, {enabled})");
+      for (int i = 0; i < Count; i++) buttons[i].updateUI(visible, enabled);
+    }
+  }
+}
