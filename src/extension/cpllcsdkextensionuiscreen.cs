@@ -5,6 +5,7 @@ namespace SOLNOTEC.SDK.Extension
 	public class CPLLCSDKExtensionUIScreen : CPLLCSDKExtensionUIBase
 	{
 		public const int totalIDs = 1;
+		public const string mpcPageDefault = "Control";
 
 		public CPLLCSDKExtensionUIScreen(ICPLLCOwner owner, SOLNOTECBaseDevice device, CPLLCSDKDeviceSettings settings, int id)
 		{

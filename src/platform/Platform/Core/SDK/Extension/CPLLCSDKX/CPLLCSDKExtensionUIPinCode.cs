@@ -13,7 +13,7 @@ namespace SOLNOTEC.SDK.Extension
     /// exposes events and actions for integration with associated UI buttons and systems, and supports UI initialization and
     /// updates. Thread safety is not guaranteed; external synchronization may be required if accessed from multiple
     /// threads.</remarks>
-    public class CPLLCSDKExtensionUIPinCode : CPLLCSDKExtensionUIBase
+    public partial class CPLLCSDKExtensionUIPinCode : CPLLCSDKExtensionUIBase
     {
         /// <summary>
         /// Total number of unique IDs needed
