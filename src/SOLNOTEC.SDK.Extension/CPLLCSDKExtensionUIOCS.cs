@@ -813,7 +813,7 @@ namespace SOLNOTEC.SDK.Extension
                         return;
                     }
                     SOLNOTECTimer? timer = default;
-                    timer = new SOLNOTECTimer((e) => this.handleElapsed(timer), duration, false, true);
+                    timer = new SOLNOTECTimer(() => this.handleElapsed(timer), duration, false, true);
                     this.setMovingTimer(timer);
                     this.setClosing(b);
                     this.setMoving(true);

@@ -534,7 +534,7 @@ namespace SOLNOTEC.SDK.Extension {
       onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - startCountdown({b}, {d})");
       lock (timerLock) {
         timers[b]?.Dispose();
-        timers[b] = new SOLNOTECTimer(a => turnOffElapsed(b), d, false, false);
+        timers[b] = new SOLNOTECTimer(() => turnOffElapsed(b), d, false, false);
         liveRuns[b] = DateTime.UtcNow.AddSeconds(d).Ticks;
         if (savedRuns != null) savedRuns.Remove(b);
         else pendingClears.Add(b);
