@@ -14,7 +14,7 @@ namespace SOLNOTEC.SDK
         bool isTesting { get; }
         bool isLicensed { get; }
         bool isEnabled { get; }
-        bool isInitialized { get; }
+        bool isInitialized { get; set; }
         bool initializing { get; }
         string Name { get; }
         Dictionary<string, ICPLLCProperty> Properties { get; }
