@@ -177,9 +177,9 @@ namespace SOLNOTEC.SDK.Platform
                 base.RaiseDefinitionChangedEvent();
                 onEnd();
                 if (getRelayDevice().hasPolling) getRelayDevice().pollingUpdate();
-                if (_protection != null && _attributes.wasReceived("shade"))
+                if (_protection != null && _attributes.wasReceived("AsLight"))
                 {
-                    _protection.setOwnerDevice(_attributes.getBool("shade"));
+                    _protection.setOwnerDevice(_attributes.getBool("AsLight"));
                 }
             }
             return handleApplyConfigurationItemsReturn();

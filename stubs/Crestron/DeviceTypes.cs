@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Crestron.DeviceDrivers.SDK.EntityModel
 {
-    public enum DeviceUxCategory { Other, Light, Shade, Hvac, Lock, Sensor, Outlet, Fan, Fireplace }
+    public enum DeviceUxCategory { Other, Light, Shade, Hvac, Lock, Sensor, Outlet, Fan, Fireplace, Entry }
 
     /// <summary>A device a platform driver manages, as it lists them for the host.</summary>
     public class PlatformManagedDevice

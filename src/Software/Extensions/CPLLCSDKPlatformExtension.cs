@@ -42,6 +42,11 @@ namespace SOLNOTEC.SDK.Platform
         }
 
         /// <summary>
+        /// The configuration values: io.
+        /// </summary>
+        protected CPLLCIO _attributes => io;
+
+        /// <summary>
         /// User Experience category.
         /// Affects assigned icon and driver user interface elements.
         /// </summary>
@@ -68,7 +73,7 @@ namespace SOLNOTEC.SDK.Platform
         /// </summary>
         /// <param name="owner"></param>
         /// <param name="id"></param>
-        protected CPLLCSDKPlatformExtension(CPLLCSDKPlatform owner, string id) : base(owner.getIO(), owner.getResources(), id)
+        protected CPLLCSDKPlatformExtension(CPLLCSDKPlatform owner, string id) : base(owner.args, owner.resources, id)
         {
             try
             {

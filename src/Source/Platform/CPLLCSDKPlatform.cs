@@ -8,7 +8,7 @@ using SOLNOTEC.License;
 using SOLNOTEC.Support;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK;
-using SOLNOTEC.SDK.Attribute;
+using SOLNOTEC.SDK.Attributes;
 using SOLNOTEC.SDK.Platform;
 using SOLNOTEC.SDK.Bootstrap;
 using SOLNOTEC.SDK.Definitions;
