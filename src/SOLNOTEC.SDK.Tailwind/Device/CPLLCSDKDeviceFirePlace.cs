@@ -235,22 +235,22 @@ namespace SOLNOTEC.SDK.Device
         if (this.device.light.isPresent) 
         { 
           if (this.device.light.hasLevel) { uiLight = new CPLLCSDKExtensionUIToggleSlider<long>(controller, "Light", 70, "Light_Level") { hasSequence = true }; } 
-          else { uiLightBinary = new CPLLCSDKExtensionUIToggleSwitch(controller, "Light", 75, "Off", "On") { hasSequence = true }; }
+          else { uiLightBinary = new CPLLCSDKExtensionUIToggleSwitch(controller, "Light", 75, "On", "Off") { hasSequence = true }; }
         }
         if (this.device.upLight.isPresent) 
         { 
           if (this.device.upLight.hasLevel) { uiUpLight = new CPLLCSDKExtensionUIToggleSlider<long>(controller, "Up_Light", 80, "Light_Level") { hasSequence = true }; } 
-          else { uiUpLightBinary = new CPLLCSDKExtensionUIToggleSwitch(controller, "Up_Light", 85, "Off", "On") { hasSequence = true }; }
+          else { uiUpLightBinary = new CPLLCSDKExtensionUIToggleSwitch(controller, "Up_Light", 85, "On", "Off") { hasSequence = true }; }
         }
         if (this.device.downLight.isPresent) 
         {
           if (this.device.downLight.hasLevel) { uiDownLight = new CPLLCSDKExtensionUIToggleSlider<long>(controller, "Down_Light", 90, "Light_Level") { hasSequence = true }; }
-          else { uiDownLightBinary = new CPLLCSDKExtensionUIToggleSwitch(controller, "Down_Light", 95, "Off", "On") { hasSequence = true }; }
+          else { uiDownLightBinary = new CPLLCSDKExtensionUIToggleSwitch(controller, "Down_Light", 95, "On", "Off") { hasSequence = true }; }
         }
-        if (this.device.hasPilot) { uiPilot = new CPLLCSDKExtensionUIToggleSwitch(controller, "Pilot", 50, "Off", "On") { hasSequence = true, hasSave = false }; }
+        if (this.device.hasPilot) { uiPilot = new CPLLCSDKExtensionUIToggleSwitch(controller, "Pilot", 50, "On", "Off") { hasSequence = true, hasSave = false }; }
         if (this.device.hasThermostat) 
         {
-          uiThermostat = new CPLLCSDKExtensionUIToggleSwitch(controller, "Thermostat", 55, "Off", "On") { hasSequence = true, hasSave = false };
+          uiThermostat = new CPLLCSDKExtensionUIToggleSwitch(controller, "Thermostat", 55, "On", "Off") { hasSequence = true, hasSave = false };
           uiSetpoint = new CPLLCSDKExtensionUISlider<long>(controller, "Temp_Control", 56, string.Empty) { useGroup = false, hasSave = false };
           uiSetpoint.Label = "Temp_Control";
           uiSetpoint.Format = "\u00B0" + TemperatureUnits();
@@ -434,9 +434,9 @@ namespace SOLNOTEC.SDK.Device
     private void updateLicenseProperties(bool state)
     {
       onConsole?.Invoke(string.Format("{0}('{1}').updateLicenseProperties(licensed={2},entityAvailable={3})", "CPLLCSDKDeviceFirePlace", device.Name, state, device.isAvailable));
-      if (!controller.Properties.ContainsKey("Portal_Ready")) { return; }
+      if (!controller.Properties.ContainsKey(SOLNOTECProperty.property_available)) { return; }
 
-      SOLNOTECProperty<bool> portalReady = (SOLNOTECProperty<bool>)controller.Properties["Portal_Ready"]; 
+      SOLNOTECProperty<bool> portalReady = (SOLNOTECProperty<bool>)controller.Properties[SOLNOTECProperty.property_available]; 
       bool newValue = (state && device.isAvailable);
 
       portalReady.Value = newValue;
@@ -517,7 +517,7 @@ namespace SOLNOTEC.SDK.Device
         onConsole?.Invoke("CPLLCSDKDeviceFirePlace('" + device.Name + "')#" + " >> " + "#establishProperties - No Exception (SOLNOTEC.SDK.Tailwind)");
         controller.Base.establishPropertiesUI();
         controller.Base.establishPropertiesMain();
-        controller.Properties["Portal_Ready"] = new SOLNOTECProperty<bool>(controller, "Portal_Ready", null, null, null, null, false, true, false, null, null, null, null, null) { Value = true };
+        controller.Properties[SOLNOTECProperty.property_available] = new SOLNOTECProperty<bool>(controller, SOLNOTECProperty.property_available, null, null, null, null, false, true, false, null, null, null, null, null) { Value = true };
         uiDevice?.establishProperties();
         uiPinCode?.establishProperties();
         uiToggle?.establishProperties();
