@@ -152,7 +152,7 @@ namespace SOLNOTEC.SDK.Device
         public void licenseStateChanged(bool state)
         {
             onConsole?.Invoke($"CPLLCSDKDeviceWeather- {device.Name} licenseStateChanged() State- {state}");
-            ((SOLNOTECProperty<bool>)owner.Properties["Extension_Available"]).Value = state & device.isAvailable;
+            ((SOLNOTECProperty<bool>)owner.Properties[SOLNOTECProperty.property_available]).Value = state & device.isAvailable;
         }
 
         public void establishAttributes(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
@@ -206,7 +206,7 @@ namespace SOLNOTEC.SDK.Device
             screenUI?.retrieveAttributes();
             enableDisableControl?.retrieveAttributes();
             enableDisableUI(enableDisableControl?.State ?? true);
-            settings.tempScale = owner.nd.getString("TempScale");
+            settings.tempScale = owner.nd.getString("Use");
             _lightningNear = device.hasLightning ? owner.nd.getLong("Lightning_Distance") : 0;
             _windHigh = device.hasWind ? owner.nd.getLong("Wind_Limit") : 0;
             _tempHigh = device.hasTemperature ? parseDouble(owner.nd.getString("High_Temperature")) : (double?)null;
@@ -295,7 +295,7 @@ namespace SOLNOTEC.SDK.Device
                 onConsole?.Invoke("GetDeviceDriverExtension- " + device.Name + " establishProperties()");
                 owner.Base.establishPropertiesUI();
                 owner.Base.establishPropertiesMain();
-                owner.Properties["Extension_Available"] = (ICPLLCProperty)new SOLNOTECProperty<bool>(owner, "Extension_Available", null, null, null, null, false, true, false, null, null, null, (DriverEntityValueRange)null, null)
+                owner.Properties[SOLNOTECProperty.property_available] = (ICPLLCProperty)new SOLNOTECProperty<bool>(owner, SOLNOTECProperty.property_available, null, null, null, null, false, true, false, null, null, null, (DriverEntityValueRange)null, null)
                 {
                     Value = true
                 };
@@ -424,8 +424,8 @@ namespace SOLNOTEC.SDK.Device
             string hid = state ? string.Empty : "none";
             using (owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                ((SOLNOTECProperty<string>)owner.Properties["Extension_NUI_Path"]).Value = min;
-                ((SOLNOTECProperty<string>)owner.Properties["Extension_NUI_Exclude_Paths"]).Value = hid;
+                ((SOLNOTECProperty<string>)owner.Properties["iosUI"]).Value = min;
+                ((SOLNOTECProperty<string>)owner.Properties["iosUICmd"]).Value = hid;
             }
             set_UI_State(state);
         }
@@ -452,10 +452,10 @@ namespace SOLNOTEC.SDK.Device
             onConsole?.Invoke("GetDeviceDriverExtension- " + device.Name + " set_UI_State() State- " + state_icon);
             using (owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                ((SOLNOTECProperty<string>)owner.Properties["Extension_UI_Open"]).Value = settings.iconOpen;
-                ((SOLNOTECProperty<string>)owner.Properties["Extension_UI_Label"]).Value = settings.uiTitle;
-                ((SOLNOTECProperty<string>)owner.Properties["Extension_UI_Icon_Color"]).Value = state_icon;
-                ((SOLNOTECProperty<string>)owner.Properties["Extension_UI_State"]).Value = state_icon;
+                ((SOLNOTECProperty<string>)owner.Properties["iosUIState"]).Value = settings.iconOpen;
+                ((SOLNOTECProperty<string>)owner.Properties["coverType"]).Value = settings.uiTitle;
+                ((SOLNOTECProperty<string>)owner.Properties["iosUIAState"]).Value = state_icon;
+                ((SOLNOTECProperty<string>)owner.Properties["iosUIAAction"]).Value = state_icon;
             }
         }
 
@@ -552,7 +552,7 @@ namespace SOLNOTEC.SDK.Device
             {
                 using (owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
                 {
-                    ((SOLNOTECProperty<bool>)owner.Properties["Extension_Available"]).Value = device.isAvailable;
+                    ((SOLNOTECProperty<bool>)owner.Properties[SOLNOTECProperty.property_available]).Value = device.isAvailable;
                     updateTextDisplay();
                     textListUI.setLines(buildForecastLines());
                 }
@@ -702,7 +702,7 @@ namespace SOLNOTEC.SDK.Device
             onConsole?.Invoke("GetDeviceDriverExtension- " + device.Name + " updateUIInitialize() Title- " + settings.uiTitle);
             using (owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                ((SOLNOTECProperty<string>)owner.Properties["Extension_UI_Label"]).Value = settings.uiTitle;
+                ((SOLNOTECProperty<string>)owner.Properties["coverType"]).Value = settings.uiTitle;
                 enableDisableControl?.initializeUI();
                 pinCodeUI?.initializeUI();
                 textDisplayUI.initializeUI();
