@@ -105,6 +105,18 @@ namespace SOLNOTEC.SDK
         public string uiAutoSeconds = string.Empty;
         public string uiAutoMinutes = string.Empty;
 
+        // UI: a device's state on its tile and status line (iconClosed while the control is disabled)
+        public string iconReady = "Ready";
+        public string iconRunning = "Running";
+        public string iconExercising = "Exercising";
+        public string iconWarning = "Warning";
+        public string iconStopped = "Stopped";
+        public string iconOffline = "Offline";
+        public string iconUnknown = "Unknown";
+        public string iconUtilityLost = "Utility Lost";
+        public string iconFaultCode = "Fault ";
+        public string iconClosed = "Disabled";
+
         /// <summary>Celsius as the temperature scale setting says (°C or °F), else as the device reports.</summary>
         public bool isCelsius(bool device)
         {

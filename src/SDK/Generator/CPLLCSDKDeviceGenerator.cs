@@ -183,7 +183,7 @@ namespace SOLNOTEC.SDK.Device
 
                 pvOwner.Base.establishPropertiesUI();
                 pvOwner.Base.establishPropertiesMain();
-                pvOwner.Properties[mpcProperty1] = new SOLNOTECProperty<bool>(pvOwner, mpcProperty1, isReadOnly: false, isHidden: true) { Value = true };
+                pvOwner.Properties[mpcProperty1] = new SOLNOTECProperty<bool>(pvOwner, mpcProperty1, prog: false, ui: true) { Value = true };
 
                 pvExtensionEnableDisable?.establishProperties();
                 pvExtensionPinCode?.establishProperties();
