@@ -179,7 +179,7 @@ namespace SOLNOTEC.SDK.Device
         public void licenseStateChanged(bool state)
         {
             this.onConsole?.Invoke($"{nameof(this.licenseStateChanged)} '{this.device.Name}' state:{state}");
-            ((SOLNOTECProperty<bool>)this.owner.Properties["Switch Available"]).Value = state;
+            ((SOLNOTECProperty<bool>)this.owner.Properties[SOLNOTECProperty.property_available]).Value = state;
         }
 
         /// <summary>Get the event key for an index.</summary>
@@ -275,7 +275,7 @@ namespace SOLNOTEC.SDK.Device
                 this.owner.Base.establishPropertiesUI();
                 this.owner.Base.establishPropertiesMain();
 
-                this.owner.Properties["Switch Available"] = new SOLNOTECProperty<bool>(this.owner, "Switch Available") { Value = true };
+                this.owner.Properties[SOLNOTECProperty.property_available] = new SOLNOTECProperty<bool>(this.owner, SOLNOTECProperty.property_available) { Value = true };
 
                 this.enableDisable?.establishProperties();
             }
@@ -422,10 +422,10 @@ namespace SOLNOTEC.SDK.Device
             // UI
             using (this.owner.Base.PropertyChangeTracker.StartBatchedUpdate())
             {
-                ((SOLNOTECProperty<string>)this.owner.Properties["UI Close Icon"]).Value = this.iconClose;
-                ((SOLNOTECProperty<string>)this.owner.Properties["SwitchArray Feedback"]).Value = lastSaved;
-                ((SOLNOTECProperty<string>)this.owner.Properties["Current Event"]).Value = lastSaved;
-                ((SOLNOTECProperty<string>)this.owner.Properties["UI Current Event"]).Value = this.settings.uiTitle;
+                ((SOLNOTECProperty<string>)this.owner.Properties["iosUIState"]).Value = this.iconClose;
+                ((SOLNOTECProperty<string>)this.owner.Properties["iosUIAState"]).Value = lastSaved;
+                ((SOLNOTECProperty<string>)this.owner.Properties["iosUIAAction"]).Value = lastSaved;
+                ((SOLNOTECProperty<string>)this.owner.Properties["coverType"]).Value = this.settings.uiTitle;
             }
         }
 
@@ -441,10 +441,10 @@ namespace SOLNOTEC.SDK.Device
 
             using (this.owner.Base.PropertyChangeTracker.StartBatchedUpdate())
             {
-                ((SOLNOTECProperty<string>)this.owner.Properties["ui_html_main"]).Value = main;
-                ((SOLNOTECProperty<string>)this.owner.Properties["UI Title Style"]).Value = styleDisabled;
-                ((SOLNOTECProperty<string>)this.owner.Properties["SwitchArray Feedback"]).Value = current;
-                ((SOLNOTECProperty<string>)this.owner.Properties["Current Event"]).Value = current;
+                ((SOLNOTECProperty<string>)this.owner.Properties["iosUI"]).Value = main;
+                ((SOLNOTECProperty<string>)this.owner.Properties["iosUICmd"]).Value = styleDisabled;
+                ((SOLNOTECProperty<string>)this.owner.Properties["iosUIAState"]).Value = current;
+                ((SOLNOTECProperty<string>)this.owner.Properties["iosUIAAction"]).Value = current;
             }
 
             if (state)
@@ -488,7 +488,7 @@ namespace SOLNOTEC.SDK.Device
 
             using (this.owner.Base.PropertyChangeTracker.StartBatchedUpdate())
             {
-                ((SOLNOTECProperty<string>)this.owner.Properties["UI Current Event"]).Value = this.settings.uiTitle;
+                ((SOLNOTECProperty<string>)this.owner.Properties["coverType"]).Value = this.settings.uiTitle;
 
                 this.enableDisable?.initializeUI();
             }
