@@ -300,6 +300,7 @@ namespace SOLNOTEC.SDK.Device
 				foreach (var cmd in buttons)
 					button_Link(cmd.UI, () =>
 						onConsole?.Invoke($"DeviceAppliance {SOLNOTECApplianceDevice.Name}:  Command '{cmd.Command.name}' button press."));
+				foreach (var cmd in buttons) cmd.UI.onButtonPressed += () => SOLNOTECApplianceDevice.setCommand(cmd.Command.id);
 
 				foreach (var item in stoggles)
 				{
@@ -348,6 +349,7 @@ namespace SOLNOTEC.SDK.Device
 			toggle.onException += onException;
 			toggle.onValueChanged += b =>
 				onConsole?.Invoke($"DeviceAppliance {SOLNOTECApplianceDevice.Name}:  Switch '{setting.name}' changed to '{b}'.");
+			toggle.onValueChanged += b => SOLNOTECApplianceDevice.setSetting(setting.id, b);
 			toggle.setValue(setting.isOn);
 		}
 
@@ -385,6 +387,7 @@ namespace SOLNOTEC.SDK.Device
 			item.UI.onException = onException;
 			item.UI.onValueChanged = v =>
 				onConsole?.Invoke($"DeviceAppliance {SOLNOTECApplianceDevice.Name}:  mode '{item.Mode.name}' changed -=> '{v}'");
+			item.UI.onValueChanged += v => SOLNOTECApplianceDevice.setMode(item.Mode.id, v);
 			item.UI.setValue(item.Mode.value ?? string.Empty);
 		}
 		#endregion
@@ -741,8 +744,8 @@ namespace SOLNOTEC.SDK.Device
 
 			using (ownerExtension.Base.PropertyChangeTracker.StartBatchedUpdate(false))
 			{
-				((SOLNOTECProperty<string>)ownerExtension.Properties["UiMainScreen"]).Value = uiDevice;
-				((SOLNOTECProperty<string>)ownerExtension.Properties["UiPin"]).Value = uiDevicePin;
+				((SOLNOTECProperty<string>)ownerExtension.Properties["iosUI"]).Value = uiDevice;
+				((SOLNOTECProperty<string>)ownerExtension.Properties["iosUICmd"]).Value = uiDevicePin;
 			}
 
 			updateUIControls(state);
@@ -866,10 +869,10 @@ namespace SOLNOTEC.SDK.Device
 
 			using (ownerExtension.Base.PropertyChangeTracker.StartBatchedUpdate(false))
 			{
-				((SOLNOTECProperty<string>)ownerExtension.Properties["UiStatusLed"]).Value = line1;
-				((SOLNOTECProperty<string>)ownerExtension.Properties["UiTitle"]).Value = settings.uiTitle;
-				((SOLNOTECProperty<string>)ownerExtension.Properties["UiLine2"]).Value = text;
-				((SOLNOTECProperty<string>)ownerExtension.Properties["UiLine3"]).Value = text;
+				((SOLNOTECProperty<string>)ownerExtension.Properties["iosUIState"]).Value = line1;
+				((SOLNOTECProperty<string>)ownerExtension.Properties["coverType"]).Value = settings.uiTitle;
+				((SOLNOTECProperty<string>)ownerExtension.Properties["iosUIAState"]).Value = text;
+				((SOLNOTECProperty<string>)ownerExtension.Properties["iosUIAAction"]).Value = text;
 			}
 		}
 
@@ -1200,7 +1203,7 @@ namespace SOLNOTEC.SDK.Device
 
 			using (ownerExtension.Base.PropertyChangeTracker.StartBatchedUpdate(false))
 			{
-				((SOLNOTECProperty<string>)ownerExtension.Properties["UiTitle"]).Value = settings.uiTitle;
+				((SOLNOTECProperty<string>)ownerExtension.Properties["coverType"]).Value = settings.uiTitle;
 				enableDisableExtension?.initializeUI();
 				pinExtension?.initializeUI();
 
