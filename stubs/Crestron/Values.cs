@@ -58,6 +58,12 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
             return result;
         }
 
+        /// <summary>The value as text; throws when it is none.</summary>
+        public string StringValue => GetValue<string>();
+
+        /// <summary>The value as a double; throws when it is no number.</summary>
+        public double DoubleValue => GetValue<double>();
+
         /// <summary>The items of a list value as T, or null when it is no list of T.</summary>
         public List<T> GetValueAsList<T>()
         {
