@@ -344,6 +344,13 @@ namespace SOLNOTEC.SDK.Extension
         internal bool getHasSequence() => this.getOption4();
         internal void setMaximum(int b) => this.setPort(b);
         internal int getMaximum() => this.getPort();
+        // The Thermostat's names for them.
+        internal void setCoverType(string b) => this.setName(b);
+        internal void setId(int b) => this.setVar(b);
+        internal void setEventsReady(bool b) => this.setOption2(b);
+        internal bool eventsReady() => this.getOption2();
+        internal void initializeUICompleted(bool b) => this.setOption3(b);
+        internal bool isInitializeUICompleted() => this.getOption3();
         /// <summary>
         /// Gets or sets the prefix.
         /// </summary>

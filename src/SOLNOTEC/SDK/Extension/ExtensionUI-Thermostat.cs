@@ -6,7 +6,7 @@ using Crestron.DeviceDrivers.SDK.EntityModel.Definitions;
 
 namespace SOLNOTEC.SDK.Extension
 {
-    public class CPLLCSDKExtensionUIThermostat<T> : CPLLCSDKExtensionUIBase, IThermostat
+    public partial class CPLLCSDKExtensionUIThermostat<T> : CPLLCSDKExtensionUIBase, IThermostat
     {
         //  PROPERTIES
         //  ************************************************************************************************
