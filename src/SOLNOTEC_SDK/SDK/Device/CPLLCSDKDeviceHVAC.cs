@@ -187,7 +187,7 @@ namespace SOLNOTEC.SDK.Device
             {
                 onConsole?.Invoke($"{_device.Name} establishAttributes {_owner.isTesting} {settings.hasUi}");
 
-                _owner.beginExtension();
+                _owner.beginExtension(true);
 
                 uiBatch.establishAttributes();
                 uiPinCode.establishAttributes();
@@ -340,7 +340,7 @@ namespace SOLNOTEC.SDK.Device
                 if (relayTimers.TryGetValue(i, out var ts)) { ts.Dispose(); }
 
                 r.setOn();
-                var nt = new SOLNOTECTimer(_ =>
+                var nt = new SOLNOTECTimer(() =>
                 {
                     r.setOff();
                 }, t, false, false);
@@ -388,11 +388,11 @@ namespace SOLNOTEC.SDK.Device
             string coverType = state ? uiHVAC.getFB() : "HVAC";
             using (_owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                (_owner.Properties["PUI_DeviceUI_1"] as SOLNOTECProperty<string>).Value = device;
+                (_owner.Properties["iosUI"] as SOLNOTECProperty<string>).Value = device;
 
-                (_owner.Properties["PUI_DeviceDisplay_2"] as SOLNOTECProperty<string>).Value = display;
-                (_owner.Properties["PUI_DeviceCoverType_3"] as SOLNOTECProperty<string>).Value = coverType;
-                (_owner.Properties["PUI_WebXPanelLabel_21"] as SOLNOTECProperty<string>).Value = coverType;
+                (_owner.Properties["iosUICmd"] as SOLNOTECProperty<string>).Value = display;
+                (_owner.Properties["iosUIAState"] as SOLNOTECProperty<string>).Value = coverType;
+                (_owner.Properties["iosUIAAction"] as SOLNOTECProperty<string>).Value = coverType;
             }
             onConsole?.Invoke($"enableDisableUI {device}");
         }
@@ -458,7 +458,7 @@ namespace SOLNOTEC.SDK.Device
 
             using (_owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                (_owner.Properties["PUI_DeviceName_9"] as SOLNOTECProperty<string>).Value = settings.coverType;
+                (_owner.Properties["coverType"] as SOLNOTECProperty<string>).Value = settings.coverType;
 
                 uiEnableDisable?.initializeUI();
                 uiPinCode?.initializeUI();
@@ -514,7 +514,7 @@ namespace SOLNOTEC.SDK.Device
         {
             onConsole?.Invoke($"{_device.Name} {nameof(pinUnlockedChange)}.");
 
-            (_owner.Properties["PUI_WebXPanelLabel_21"] as SOLNOTECProperty<string>).Value = uiHVAC.getLabel();
+            (_owner.Properties["iosUIAAction"] as SOLNOTECProperty<string>).Value = uiHVAC.getLabel();
 
             settings.hasPin = uiPinCode.hasPinCode;
         }
@@ -530,10 +530,10 @@ namespace SOLNOTEC.SDK.Device
 
             using (_owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                (_owner.Properties["PUI_DeviceCoverStatus_5"] as SOLNOTECProperty<string>).Value = html;
+                (_owner.Properties["iosUIState"] as SOLNOTECProperty<string>).Value = html;
 
-                (_owner.Properties["PUI_DeviceCoverType_3"] as SOLNOTECProperty<string>).Value = fb;
-                (_owner.Properties["PUI_WebXPanelLabel_21"] as SOLNOTECProperty<string>).Value = fb;
+                (_owner.Properties["iosUIAState"] as SOLNOTECProperty<string>).Value = fb;
+                (_owner.Properties["iosUIAAction"] as SOLNOTECProperty<string>).Value = fb;
             }
         }
     }
