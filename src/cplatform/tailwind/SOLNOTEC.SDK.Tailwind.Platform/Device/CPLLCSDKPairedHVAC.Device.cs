@@ -49,7 +49,7 @@ namespace SOLNOTEC.SDK.Platform {
 			Settings.promptTileOnly = false;
 			Settings.promptPolling = false;
 			Settings.promptIcons = false;
-			Settings.promptListName = owner.hvaclists;
+			Settings.promptListName = owner.isUsingHVACOverview();
 		
 
 			Settings.defClick = false;
@@ -104,7 +104,7 @@ namespace SOLNOTEC.SDK.Platform {
 
             if (eDict.Count == 0) {
                 deviceHVAC.RetrieveAttributes();
-				if (Settings.promptListName) publicListOverview.addDevice(dev, Settings.listName);
+				if (Settings.promptListName) getPlatform().setHVACName(dev, Settings.listName);
 				deviceHVAC.establishActions();
                 deviceHVAC.establishEvents();
                 deviceHVAC.handleInitialization();
