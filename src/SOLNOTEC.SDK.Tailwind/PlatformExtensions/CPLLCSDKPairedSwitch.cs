@@ -10,6 +10,7 @@ using SOLNOTEC.SDK.Tailwind;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK.EntityModel.MetadataProviders;
+using q = SOLNOTEC.SDK.Platform.ProtectionMechanismOfPowered;
 
 namespace SOLNOTEC.SDK.Platform
 {
@@ -50,6 +51,46 @@ namespace SOLNOTEC.SDK.Platform
             plain = b;
         }
         private q relayHelper;
+
+        /// <summary>A switched relay; plain (it may be keyed to pair as a light) when its platform keys relays.</summary>
+        public CPLLCSDKPairedSwitch(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device, bool testing = false) : base(owner, device.ID)
+        {
+            Device = device;
+            setRelayDevice(device);
+            Base = this;
+            Entity = this;
+            disposeWrapper = () => { getSdkRelay()?.Dispose(); relayHelper?.Dispose(); };
+            _module = "PairedSwitch";
+            isTesting = testing;
+            Settings.isTesting = testing;
+            UxCategory = DeviceUxCategory.Outlet;
+            Settings.isDevice = true;
+            Settings.coverType = "Switch";
+            Settings.uiTitle = "Switch";
+            Settings.iconOpen = "LigthButton02_On";
+            Settings.iconClose = "LigthButton02_Off";
+            Settings.textOpen = "On";
+            Settings.textClose = "Off";
+            Settings.hasOpen = true;
+            Settings.hasClose = true;
+            Settings.promptScreen = true;
+            Settings.promptClick = true;
+            Settings.promptFields = true;
+            Settings.promptIcons = true;
+            Settings.defRoom = true;
+            Settings.defTileOnly = true;
+            Settings.hasActions = true;
+            Settings.hasEvents = true;
+            setPlain(owner.hasPoweredProtection());
+            setSdkRelay(new CPLLCSDKDeviceRelay(Base, getRelayDevice()));
+            if (isPlain)
+            {
+                getSdkRelay().addAttributes = () => nd.addAsLight(false);
+                relayHelper = new q(this, device);
+            }
+            getSdkRelay().establishAttributes(ApplyConfigurationItems);
+            getSdkRelay().establishProperties();
+        }
 
         public override void updateDevice(SOLNOTECBaseDevice device)
         {

@@ -33,6 +33,31 @@ namespace SOLNOTEC.SDK.Platform
             _sdkDevice = b;
         }
 
+        public CPLLCSDKPairedAppliance(CPLLCSDKPlatform owner, SOLNOTECApplianceDevice device, bool testing = false) : base(owner, device.ID)
+        {
+            Device = device;
+            applianceDevice(device);
+            Base = this;
+            Entity = this;
+            disposeWrapper = () => sdkDevice()?.Dispose();
+            _module = GetType().Name;
+            isTesting = testing;
+            Settings.isTesting = testing;
+            UxCategory = DeviceUxCategory.Other;
+            typeModel(device.applianceType, out string category, out string subcategory);
+            Settings.coverType = category;
+            Settings.uiTitle = subcategory;
+            Settings.isDevice = true;
+            Settings.promptScreen = true;
+            Settings.promptPin = true;
+            Settings.defRoom = true;
+            Settings.hasActions = true;
+            Settings.hasEvents = true;
+            sdkDevice(new CPLLCSDKDeviceAppliance(Base, device));
+            sdkDevice().establishAttributes(ApplyConfigurationItems);
+            sdkDevice().establishProperties();
+        }
+
         public override string ToString()
         {
             return "appliance: " + applianceDevice().Name;
@@ -96,7 +121,7 @@ namespace SOLNOTEC.SDK.Platform
             IDictionary<string, DriverEntityValue?> values)
         {
             onConsole?.Invoke(string.Format("{0} {1} action {2} step {3}", "--- appliance", applianceDevice().Name, action, stepId));
-            if (stepId == "configuration")
+            if (stepId == "Finish")
             {
                 return null;
             }

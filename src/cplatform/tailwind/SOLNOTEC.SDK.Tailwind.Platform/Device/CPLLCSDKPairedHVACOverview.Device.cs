@@ -17,6 +17,25 @@ namespace SOLNOTEC.SDK.Platform {
 		CPLLCSDKDeviceHVACOverview devHvac;
 		bool isSetupDone;
 
+		public CPLLCSDKPairedHVACOverview(CPLLCSDKPlatform owner, SOLNOTECBaseDevice device, int maximum, bool testing = false) : base(owner, device.ID) {
+			Device = device;
+			dev = device;
+			Base = this;
+			Entity = this;
+			disposeWrapper = () => devHvac?.Dispose();
+			_module = GetType().Name;
+			isTesting = testing;
+			Settings.isTesting = testing;
+			UxCategory = DeviceUxCategory.Hvac;
+			Settings.coverType = device.Name;
+			Settings.isDevice = true;
+			Settings.tempScale = owner.tempScale;
+			Settings.promptScreen = true;
+			Settings.defRoom = true;
+			devHvac = new CPLLCSDKDeviceHVACOverview(Base, dev, maximum);
+			devHvac.establishAttributes(ApplyConfigurationItems);
+			devHvac.establishProperties();
+		}
 
 
 

@@ -23,6 +23,22 @@ namespace SOLNOTEC.SDK.Platform {
 
 		public System.Action<CPLLCSDKPairedLight> onApplied;
 
+		public CPLLCSDKPairedLight(CPLLCSDKPlatform owner, SOLNOTECLightDevice device, bool testing = false, System.Action<CPLLCSDKPairedLight> applied = null) : base(owner, device.ID) {
+			Device = device;
+			dev = device;
+			Base = this;
+			Entity = this;
+			onApplied = applied;
+			disposeWrapper = () => deviceLight?.Dispose();
+			_module = GetType().Name;
+			isTesting = testing;
+			Settings.isTesting = testing;
+			UxCategory = DeviceUxCategory.Light;
+			Settings.isDevice = true;
+			deviceLight = new CPLLCSDKDeviceLight(Base, dev);
+			deviceLight.establishAttributes(ApplyConfigurationItems);
+		}
+
 
         public override string ToString() {
             return "[CPLLCSDKPairedLight] " + dev.Name;

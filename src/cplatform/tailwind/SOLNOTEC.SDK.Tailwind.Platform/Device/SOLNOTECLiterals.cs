@@ -1,4 +1,6 @@
 namespace SOLNOTEC.SDK.UX { }
+namespace SOLNOTEC.SDK.EntityModel { }
+namespace SOLNOTEC.SDK.Interface { }
 
 namespace SOLNOTEC.SDK.Attributes
 {
