@@ -16,7 +16,7 @@ namespace SOLNOTEC.SDK.Platform
       public const string OPTION_TEMP_SCALE = "Use";                                 // CPLLCIO.addTempScale
       public const string OPTION_SWITCH_NATIVE_SHADES_KEY = "Native";                // CPLLCIO.addNativeShades
       public const string OPTION_SWITCH_NATIVE_FANS_KEY = "Fan";                     // CPLLCIO.addNativeFans
-      public const string OPTION_HOME_SWITCH_KEY = "PortalLicensePrompt";           // The licence key prompt, when the driver has one
+      public const string OPTION_HOME_SWITCH_KEY = "Token";                         // The licence key prompt: CPLLCIO.addLM's portal token
       public const string OPTION_SERIAL_CHANNEL_KEY = "Port";                        // CPLLCIO.establishSerial's port
       public const string OPTION_FAILURE = "; ";                                     // Between two messages for one option
       public const string OPTION_SAFE_DEFAULT = "Using the safe default";            // An error that only says a default stands in

@@ -1,6 +1,4 @@
 namespace SOLNOTEC.SDK.UX { }
-namespace SOLNOTEC.SDK.EntityModel { }
-namespace SOLNOTEC.SDK.Interface { }
 
 namespace SOLNOTEC.SDK.Attributes
 {
