@@ -52,8 +52,35 @@ namespace SOLNOTEC.SDK.Platform
 
         public Action<CPLLCSDKPairedListRelays> onApplied = (internalEvent) => { };
 
-        private readonly Dictionary<int, SOLNOTECRelayDevice> _relays = null;
-        private readonly Dictionary<int, string> _names = null;
+        private readonly Dictionary<int, SOLNOTECRelayDevice> _relays = new Dictionary<int, SOLNOTECRelayDevice>();
+        private readonly Dictionary<int, string> _names = new Dictionary<int, string>();
+
+        public CPLLCSDKPairedListRelays(CPLLCSDKPlatform owner, SOLNOTECBaseDevice device, bool testing = false)
+            : base(owner, device.ID)
+        {
+            Device = device;
+            setBaseDevice(device);
+            Base = this;
+            Entity = this;
+            disposeWrapper = () => getSdkListRelays()?.Dispose();
+            remake = debugging =>
+            {
+                CPLLCSDKPairedListRelays fresh = new CPLLCSDKPairedListRelays(owner, getBaseDevice(), debugging);
+                copyTo(fresh);
+                return fresh;
+            };
+            _module = GetType().Name;
+            isTesting = testing;
+            Settings.isTesting = testing;
+            UxCategory = DeviceUxCategory.Outlet;
+            Settings.isDevice = true;
+            Settings.promptScreen = true;
+            Settings.defRoom = true;
+            Settings.hasActions = true;
+            setSdkListRelays(new SOLNOTEC.SDK.Device.CPLLCSDKDeviceListRelays(Base, device));
+            getSdkListRelays().establishAttributes(ApplyConfigurationItems);
+            getSdkListRelays().establishProperties();
+        }
 
         SOLNOTECBaseDevice getBaseDevice() { return _baseDevice; }
         void setBaseDevice(SOLNOTECBaseDevice value)

@@ -229,7 +229,7 @@ namespace SOLNOTEC.SDK.Platform
                 (action, values) =>
                 {
                     onConsole?.Invoke(String.Format("HHCRPPWLHCMT --cspqdMOWCtKCPLLCSDKPairedShade:{0} action {1}", getTriStateDevice().Name, action));
-                    _device.handlePositionUpdate(true);
+                    _device.setFavorite();
                 };
             }
             if (_device.hasSaveFavorite)
@@ -238,7 +238,7 @@ namespace SOLNOTEC.SDK.Platform
                 (action, values) =>
                 {
                     onConsole?.Invoke(String.Format("HHCRPPWLHCMT --cspqdSLhvjjPMLHI {0} action {1}", getTriStateDevice().Name, action));
-                    _device.handlePositionSave(0);
+                    _device.saveFavorite();
                 };
             }
         }
