@@ -68,27 +68,19 @@ namespace SOLNOTEC.Support
             }
         }
 
-        /// <summary>The poll worked: back to the started interval.</summary>
+        /// <summary>The poll worked: the polls after the next come at the started interval again.</summary>
         public void Succeeded()
         {
-            lock (_sync)
-            {
-                if (_interval == _seconds) return;
-                _interval = _seconds;
-                if (_timer != null) arm(_interval);
-            }
+            lock (_sync) { _interval = _seconds; }
         }
 
-        /// <summary>The poll failed: the next one comes later, up to backoffMaximum seconds.</summary>
+        /// <summary>The poll failed: the polls after the next come later, up to backoffMaximum seconds apart.</summary>
         public void Failed()
         {
             lock (_sync)
             {
-                int next = Math.Max(_interval, Math.Min(_interval * 2, backoffMaximum));
-                onConsole?.Invoke("SOLNOTECPolling: Failed, next in " + next);
-                if (next == _interval) return;
-                _interval = next;
-                if (_timer != null) arm(_interval);
+                _interval = Math.Max(_interval, Math.Min(_interval * 2, backoffMaximum));
+                onConsole?.Invoke("SOLNOTECPolling: Failed, then every " + _interval);
             }
         }
 
@@ -127,7 +119,7 @@ namespace SOLNOTEC.Support
             finally { ambient = saved; }
         }
 
-        // One poll at a time: the next is armed when this one is done, unless Failed, Succeeded, PollNow or Stop re-armed it meanwhile.
+        // One poll at a time: the next is armed when this one is done, unless PollNow or Stop re-armed it meanwhile.
         private void tick(int armed)
         {
             lock (_sync) { if (_disposed || _timer == null || armed != _armed) return; }
