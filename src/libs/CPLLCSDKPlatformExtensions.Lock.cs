@@ -119,6 +119,8 @@ namespace SOLNOTEC.SDK.Platform
             getSdkLock().Update();
 //EXCLUDEEND
         }
+        public override void onLicenseExpired() { getSdkLock().licenseStateChanged(false); }
+        public override void onIsLicensed() { getSdkLock().licenseStateChanged(true); }
         public override void Trigger(string user)
         {
 //EXCLUDESTART
