@@ -43,7 +43,7 @@ namespace SOLNOTEC.Tests
                 key.onLicensed = () => fired++;
                 key.applyKey(true, false, string.Empty);
                 Assert.True(key.isLicensed);
-                Assert.True(Wait.Until(() => !key.isLicensed, 5));
+                Assert.True(Wait.Until(() => !key.isLicensed && fired > 0, 5));
                 Assert.Equal(1, fired);
             }
         }
@@ -61,7 +61,7 @@ namespace SOLNOTEC.Tests
                 Thread.Sleep(300);
                 Assert.True(key.isLicensed);        // the force flag counts only on a development system
                 File.WriteAllText(development, string.Empty);
-                Assert.True(Wait.Until(() => !key.isLicensed));
+                Assert.True(Wait.Until(() => !key.isLicensed && fired > 0));
                 Assert.Equal(1, fired);
             }
             File.Delete(development);
