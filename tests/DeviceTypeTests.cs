@@ -12,7 +12,6 @@ using SOLNOTEC.SDK.Device;
 using SOLNOTEC.SDK.Platform;
 using SOLNOTEC.SDK.Platform.Interfaces;
 using Xunit;
-using Xunit.Abstractions;
 using Apply = Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction;
 
 namespace SOLNOTEC.Tests
@@ -99,7 +98,6 @@ namespace SOLNOTEC.Tests
         public override void setI() { calls.Add($"I {I} {TT}"); }
         public override void setHSV() { calls.Add($"HSV {H} {S} {I}"); }
         public override void setT() { calls.Add($"T {T}"); }
-        public override void setTV() { calls.Add($"TV {T} {I}"); }
     }
 
     class TestFan : SOLNOTECFanDevice
@@ -150,7 +148,6 @@ namespace SOLNOTEC.Tests
         public readonly List<string> calls = new List<string>();
         public override void sendModeCommand(string mode) { calls.Add("mode " + mode); }
         public override void setHeatTemp(double temp) { calls.Add("heat " + temp); }
-        public override void setCoolTemp(double temp) { calls.Add("cool " + temp); }
     }
 
     class TestFirePlace : SOLNOTECFirePlaceDevice
@@ -160,6 +157,17 @@ namespace SOLNOTEC.Tests
         public override void setFlame(long value) { calls.Add("flame " + value); }
         public override void setFanOn() { calls.Add("fan on"); }
         public override void setPilot(bool on) { calls.Add("pilot " + on); }
+    }
+
+    class TestAppliance : SOLNOTECApplianceDevice
+    {
+        public readonly List<string> calls = new List<string>();
+        public override void setStart() { calls.Add("start"); }
+        public override void setStop() { calls.Add("stop"); }
+        public override void setProgram(string name) { calls.Add("program " + name); }
+        public override void setMode(string id, string choice) { calls.Add($"mode {id} {choice}"); }
+        public override void setSetting(string id, bool on) { calls.Add($"setting {id} {on}"); }
+        public override void setSettingValue(string id, double value) { calls.Add($"setting {id} {value}"); }
     }
 
     public class DeviceTypeTests
@@ -239,7 +247,7 @@ namespace SOLNOTEC.Tests
                 unlicensed(platform, () => !get<bool>(e, "IsAvailable"));
             }
         }
-    
+
         [Fact]
         public void FanRunsTheNativeFanModelAndTheUIFan()
         {
@@ -280,7 +288,7 @@ namespace SOLNOTEC.Tests
                 unlicensed(platform, () => !get<bool>(e, "IsAvailable") && get<string>(u, "iosUIAState") == "License expired");
             }
         }
-    
+
         [Fact]
         public void ShadeRunsTheNativeShadeAndDrapeRunsTheTriStateUI()
         {
@@ -321,7 +329,7 @@ namespace SOLNOTEC.Tests
                 unlicensed(platform, () => !get<bool>(e, "IsAvailable") && get<string>(u, "iosUIAState") == "License expired");
             }
         }
-    
+
         [Fact]
         public void LockRunsLockingSettingsAndPinUsersAndRaisesDoorbellAndUserEvents()
         {
@@ -361,7 +369,7 @@ namespace SOLNOTEC.Tests
                 unlicensed(platform, () => !get<bool>(e, "IsAvailable"));
             }
         }
-    
+
         [Fact]
         public void HvacRunsModesAndSetpointsInTheChosenScaleAndTheOverviewCollectsTheThermostats()
         {
@@ -396,7 +404,7 @@ namespace SOLNOTEC.Tests
                 unlicensed(platform, () => get<string>(e, "iosUIAState") == "License expired" && get<string>(o, "iosUIAState") == "License expired");
             }
         }
-    
+
         [Fact]
         public void FirePlaceRunsPowerFlameFanAndPilotAndShowsItsErrors()
         {
@@ -423,7 +431,7 @@ namespace SOLNOTEC.Tests
                 unlicensed(platform, () => get<string>(e, "iosUIAState") == "License expired");
             }
         }
-    
+
         [Fact]
         public void SensorShowsReadingsAndOccupancyAndContactKinds()
         {
@@ -457,7 +465,7 @@ namespace SOLNOTEC.Tests
                 unlicensed(platform, () => !get<bool>(e, "IsAvailable") && !get<bool>(c, "IsAvailable"));
             }
         }
-    
+
         [Fact]
         public void WeatherShowsForecastLinesAndRaisesThresholdAndAlertEvents()
         {
@@ -478,6 +486,83 @@ namespace SOLNOTEC.Tests
                 Assert.Equal(new[] { "Event_Temp_Above_High", "Event_Alert_Issued", "Event_Alert_Active", "Event_Alert_TornadoWarning" }, raised);
 
                 unlicensed(platform, () => !get<bool>(e, "IsAvailable"));
+            }
+        }
+
+        [Fact]
+        public void GeneratorShowsStatusLinesAndRaisesEvents()
+        {
+            var gen = new SOLNOTECGeneratorDevice { ID = "G1", Name = "Backup", Manufacturer = "Gen Co", Model = "G100", status = SOLNOTECGeneratorStatus.ready, statusText = "Ready",
+                hasUtility = true, hasBattery = true, batteryVolts = 12.6, hasFuel = true, fuelLevel = 80 };
+            using (TestPlatform platform = new TestPlatform())
+            {
+                platform.Pair((p, d) => new TestPaired(p, gen, d, t => new CPLLCSDKDeviceGenerator(t, gen)), gen, DeviceUxCategory.Sensor);
+                BaseDriverEntity e = added(platform, "G1", "lowBattery", ("lowBattery", "12.0"));
+                Assert.Equal(new[] { "Status  Ready", "Battery  12.6 V", "Fuel  80%", "Gen Co G100" }, lines(e, 100, 4));
+
+                var raised = new List<string>();
+                e.EventRaised += (name, parameters) => raised.Add(name);
+                gen.status = SOLNOTECGeneratorStatus.running;
+                gen.statusText = "Running";
+                gen.isUtilityLost = true;
+                gen.batteryVolts = 11.5;
+                platform.Changed(gen);
+                Assert.Equal(new[] { "Status  Running", "Utility Lost", "Battery  11.5 V", "Fuel  80%", "Gen Co G100" }, lines(e, 100, 5));
+                Assert.Equal(new[] { "ceRunning", "ceNotReady", "ceUtilityLost", "ceBatteryLow" }, raised);
+
+                unlicensed(platform, () => !get<bool>(e, "IsAvailable"));
+            }
+        }
+
+        [Fact]
+        public void ApplianceRunsStartStopProgramsModesAndSettings()
+        {
+            var washer = new TestAppliance { ID = "A1", Name = "Washer", applianceType = "washer", status = SOLNOTECApplianceStatus.idle, hasStart = true, hasStop = true, canStart = true, canStop = true, canControl = true,
+                programs = { "Cotton", "Wool" }, modes = { new SOLNOTECApplianceMode { id = "m1", name = "Spin", choices = { "Low", "High" }, value = "Low", enabled = true } },
+                settings = { new SOLNOTECApplianceSetting { id = "s1", name = "Child Lock", enabled = true }, new SOLNOTECApplianceSetting { id = "s2", name = "Temp", isNumber = true, min = 20, max = 90, step = 10, value = 40, enabled = true } } };
+            using (TestPlatform platform = new TestPlatform())
+            {
+                platform.Pair((p, d) => new CPLLCSDKPairedAppliance(p, washer, d), washer, DeviceUxCategory.Other);
+                BaseDriverEntity e = added(platform, "A1", "Screen10_Room");
+                run(e, "UI/BUTTON40");
+                run(e, "SetUI.DROPDOWN30N", ("value", "Wool"));
+                run(e, "SetUI.DROPDOWN50N", ("value", "High"));
+                run(e, "SetUI.TOGGLE60N", ("value", true));
+                run(e, "SetUI.SLIDER70N", ("value", 60));
+                Assert.Equal(new[] { "start", "program Wool", "mode m1 High", "setting s1 True", "setting s2 60" }, washer.calls);
+
+                washer.status = SOLNOTECApplianceStatus.running;
+                washer.program = "Wool";
+                platform.Changed(washer);
+                Assert.Equal(("<b>Status: </b>Running", "Wool", false, true), (lines(e, 100, 1).Single(), get<string>(e, "UI.DROPDOWN30N"), get<bool>(e, "UI/BUTTON40E"), get<bool>(e, "UI/BUTTON41E")));
+                run(e, "UI/BUTTON41");
+                Assert.Equal("stop", washer.calls.Last());
+
+                unlicensed(platform, () => get<string>(e, "iosUIAState") == "License expired");
+            }
+        }
+
+        [Fact]
+        public void EventListTriggersEventsByNumberAndByList()
+        {
+            var device = new SOLNOTECBaseDevice { ID = "V1", Name = "Events" };
+            var heard = new List<string>();
+            using (TestPlatform platform = new TestPlatform())
+            {
+                TestPaired paired = platform.Pair((p, d) => new TestPaired(p, device, d, t => new CPLLCSDKDeviceEventList(t, device, 3) { onEventRaised = (i, name) => heard.Add(i + " " + name) }), device, DeviceUxCategory.Sensor);
+                BaseDriverEntity e = added(platform, "V1", "event3", ("event1", "Doorbell"), ("event3", "Motion"));
+                var raised = new List<string>();
+                e.EventRaised += (name, parameters) => raised.Add(name);
+                var list = (CPLLCSDKDeviceEventList)paired.Model;
+                Assert.True(list.trigger(1));
+                Assert.False(list.trigger(2));
+                Assert.Equal(2, list.trigger("2-3,1"));
+                Assert.Equal(new[] { "event1", "event3", "event1" }, raised);
+                Assert.Equal(new[] { "1 Doorbell", "3 Motion", "1 Doorbell" }, heard);
+                Assert.Equal("Simpl_SwitchArray_Event_1_Doorbell", get<string>(e, "iosUIAState"));
+
+                unlicensed(platform, () => !get<bool>(e, "IsAvailable"));
+                Assert.False(list.trigger(1));
             }
         }
     }
