@@ -140,7 +140,7 @@ namespace SOLNOTEC.Tests
             return SOLNOTECLockError.none;
         }
         public override SOLNOTECLockError removeUser(string id) { calls.Add("remove " + id); return SOLNOTECLockError.none; }
-        public override SOLNOTECLockError modifyUser(string id, string name, string pin, SOLNOTECLockSchedule schedule, bool? enabled) { calls.Add($"modify {id} {name}"); return SOLNOTECLockError.none; }
+        public override SOLNOTECLockError modifyUser(string id, string name, string pin, SOLNOTECLockSchedule schedule, bool? enabled) { calls.Add($"modify {id} {name} {schedule.access}"); return SOLNOTECLockError.none; }
     }
 
     class TestHvac : CPLLCHVACDevice
@@ -350,12 +350,12 @@ namespace SOLNOTEC.Tests
                 var schedule = entries(("accessType", "weekly"), ("weeklyAccessSchedule", entries(("activeDays", new[] { "monday", "friday" }), ("startTimeInMinutes", 480), ("stopTimeInMinutes", 1020))));
                 var added_ = run(e, "EntryUserManagementAddUser", ("userName", "Bob"), ("pin", "1234"), ("schedule", schedule), ("enabled", true)).Value.GetValue<DriverEntityValueDictionary>();
                 Assert.Equal(("u2", "ok"), (added_["userId"].GetValue<string>(), added_["errorCode"].GetValue<string>()));
-                Assert.Equal("ok", run(e, "EntryUserManagementModifyUser", ("userId", "u2"), ("userName", "Rob")).Value.GetValue<string>());
+                Assert.Equal("ok", run(e, "EntryUserManagementModifyUser", ("userId", "u2"), ("userName", "Rob"), ("schedule", entries(("accessType", "always")))).Value.GetValue<string>());
                 Assert.Equal("ok", run(e, "EntryUserManagementRemoveUser", ("userId", "u1")).Value.GetValue<string>());
                 Assert.Equal("userNotFound", run(e, "EntryUserManagementRemoveUser", ("userId", "u9")).Value.GetValue<string>());
                 var user = Assert.Single(e.GetState().PropertyValues["EntryUserManagementUsers"].GetValueAsList<DriverEntityValueDictionary>());
-                Assert.Equal(("Rob", "weekly"), (user["name"].GetValue<string>(), user["schedule"].GetValue<DriverEntityValueDictionary>()["accessType"].GetValue<string>()));
-                Assert.Equal(new[] { "lock", "unlock", "auto True", "delay 60", "privacy True", "volume 2", "add Bob 1234 weekly Monday,Friday 480-1020", "modify u2 Rob", "remove u1" }, door.calls);
+                Assert.Equal(("Rob", "always"), (user["name"].GetValue<string>(), user["schedule"].GetValue<DriverEntityValueDictionary>()["accessType"].GetValue<string>()));
+                Assert.Equal(new[] { "lock", "unlock", "auto True", "delay 60", "privacy True", "volume 2", "add Bob 1234 weekly Monday,Friday 480-1020", "modify u2 Rob always", "remove u1" }, door.calls);
 
                 var raised = new List<string>();
                 e.EventRaised += (name, parameters) => raised.Add(name);
@@ -561,8 +561,7 @@ namespace SOLNOTEC.Tests
                 Assert.Equal(new[] { "1 Doorbell", "3 Motion", "1 Doorbell" }, heard);
                 Assert.Equal("Simpl_SwitchArray_Event_1_Doorbell", get<string>(e, "iosUIAState"));
 
-                unlicensed(platform, () => !get<bool>(e, "IsAvailable"));
-                Assert.False(list.trigger(1));
+                unlicensed(platform, () => !get<bool>(e, "IsAvailable") && !list.trigger(1));
             }
         }
     }
