@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 
@@ -23,43 +22,26 @@ namespace SOLNOTEC.SDK
 		public object returnedValue;
 
 		private readonly ICPLLCOwner _owner;
-		private readonly List<Parameter> _parameters = new List<Parameter>();
-		private Type _returns;
+		private int _parameters;
 
 		public SOLNOTECAction(ICPLLCOwner owner, string id, string friendly = null)
 		{
 			_owner = owner;
 			Id = id;
-			Friendly = friendly ?? id;
 		}
 
 		public Action<string> onConsole { get { return _owner?.isTesting ?? true ? _onConsole : null; } set { _onConsole = value; } }
 		public string Id { get; }
-		public string Friendly { get; }
 		public bool isCreated { get; private set; }
-		public bool isProgrammable { get; private set; }
-		public bool isVisibleInUi { get; private set; }
-		/// <summary>The declared parameters, by name.</summary>
-		public IEnumerable<string> Parameters { get { return _parameters.Select(p => p.name); } }
-
-		/// <summary>One declared parameter; range, linkId, avail, units name the owner's properties that describe it.</summary>
-		private class Parameter
-		{
-			public string name, range, linkId, avail, units, relativeRange, typeRef, itemTypeRef;
-			public Type type;
-			public bool nullable, optional;
-		}
 
 		public override string ToString() { return "SOLNOTECAction: " + Id; }
 
+		/// <summary>Declares a parameter; range, linkId, avail, units name the owner's properties that describe it. An enum or class type is described to the host.</summary>
 		public SOLNOTECAction AddParameter<T>(string name, string range = null, string linkId = null, string avail = null, bool nullable = false, bool optional = false,
 			string units = null, string relativeRange = null, string typeRef = null, string itemTypeRef = null, DriverEntityValueType type = default(DriverEntityValueType))
 		{
-			_parameters.Add(new Parameter { name = name, range = range, linkId = linkId, avail = avail, nullable = nullable, optional = optional, units = units,
-				relativeRange = relativeRange, typeRef = typeRef, itemTypeRef = itemTypeRef, type = typeof(T) });
-			if (typeRef == null && itemTypeRef == null && _owner != null && (typeof(T).IsEnum || SOLNOTECEntityConvert.isObject(typeof(T))))
-				SOLNOTECTypeDefinition.FromType(_owner, typeof(T), null);
-			return this;
+			_parameters++;
+			return describe<T>(typeRef ?? itemTypeRef);
 		}
 
 		/// <summary>A parameter whose values are the names of the enum E.</summary>
@@ -68,20 +50,23 @@ namespace SOLNOTEC.SDK
 			return AddParameter<E>(name);
 		}
 
+		/// <summary>Declares what a run gives back; an enum or class type is described to the host.</summary>
 		public SOLNOTECAction AddReturn<T>(string typeRef)
 		{
-			_returns = typeof(T);
+			return describe<T>(typeRef);
+		}
+
+		private SOLNOTECAction describe<T>(string typeRef)
+		{
 			if (typeRef == null && _owner != null && (typeof(T).IsEnum || SOLNOTECEntityConvert.isObject(typeof(T))))
 				SOLNOTECTypeDefinition.FromType(_owner, typeof(T), null);
 			return this;
 		}
 
-		/// <summary>Makes the action available to the host: a programmable sequence action and/or one shown in the UI.</summary>
+		/// <summary>Makes the action available to the host (as a programmable sequence action and/or one shown in the UI).</summary>
 		public void Create(bool programmable = true, bool visibleInUi = true)
 		{
-			onConsole?.Invoke(string.Format("SOLNOTECAction: Create {0} ({1} parameters)", Id, _parameters.Count));
-			isProgrammable = programmable;
-			isVisibleInUi = visibleInUi;
+			onConsole?.Invoke(string.Format("SOLNOTECAction: Create {0} ({1} parameters, programmable {2}, UI {3})", Id, _parameters, programmable, visibleInUi));
 			isCreated = true;
 		}
 

@@ -26,7 +26,6 @@ namespace SOLNOTEC.SDK
 	public class SOLNOTECTypeDefinition : ICPLLCTypeDefinition
 	{
 		public string Id { get; private set; }
-		public Type Type { get; private set; }
 		public DriverEntityTypeDefinition Definition { get; private set; }
 
 		public static SOLNOTECTypeDefinition FromType(ICPLLCOwner owner, Type type, string id)
@@ -36,7 +35,7 @@ namespace SOLNOTEC.SDK
 			lock (owner.TypeDefinitions)
 			{
 				if (owner.TypeDefinitions.TryGetValue(id, out ICPLLCTypeDefinition known)) return known as SOLNOTECTypeDefinition;
-				var result = new SOLNOTECTypeDefinition { Id = id, Type = type };
+				var result = new SOLNOTECTypeDefinition { Id = id };
 				owner.TypeDefinitions[id] = result;   // first, so a type that refers to itself ends here
 				result.Definition = type.IsEnum ? describeEnum(type) : describeObject(owner, type);
 				BaseDriverEntity root = (BaseDriverEntity)owner.Base ?? owner.Entity;
