@@ -62,12 +62,13 @@ namespace SOLNOTEC.Tests
             Settings.isDevice = Settings.hasActions = Settings.hasEvents = true;
             model = make(this);
             this.update = () => { if (update != null) update(model); else (model as ICPLLCDeviceExtension).update(); };
-            disposeWrapper = model.Dispose;
+            disposeWrapper = () => { disposed = true; model.Dispose(); };
             model.establishAttributes(ApplyConfigurationItems);
             (model as ICPLLCDeviceExtension)?.establishProperties();
         }
 
         public ICPLLCDevice Model => model;
+        public bool disposed;
         public override void Link() => model.Link();
         public override void Update() => update();
         public override void onLicenseExpired() { model.licenseStateChanged(false); base.onLicenseExpired(); }
@@ -157,6 +158,29 @@ namespace SOLNOTEC.Tests
         public override void setFlame(long value) { calls.Add("flame " + value); }
         public override void setFanOn() { calls.Add("fan on"); }
         public override void setPilot(bool on) { calls.Add("pilot " + on); }
+    }
+
+    class TestRelay : SOLNOTECRelayDevice
+    {
+        public readonly List<string> calls;
+        public TestRelay(string id, List<string> calls) { ID = id; Name = id; this.calls = calls; }
+        public override void setOn() { calls.Add(ID + " on"); }
+        public override void setOff() { calls.Add(ID + " off"); }
+    }
+
+    class TestShower : SOLNOTECShowerDevice
+    {
+        public readonly List<string> calls = new List<string>();
+        public override void setOn() { calls.Add("on"); }
+        public override void setOff() { calls.Add("off"); }
+        public override void setSetpoint(double temp) { calls.Add("setpoint " + temp); }
+    }
+
+    class TestSnowMelt : SOLNOTECSnowMeltDevice
+    {
+        public readonly List<string> calls = new List<string>();
+        public override void setOn() { calls.Add("on"); }
+        public override void setOff() { calls.Add("off"); }
     }
 
     class TestAppliance : SOLNOTECApplianceDevice
@@ -562,6 +586,109 @@ namespace SOLNOTEC.Tests
                 Assert.Equal("Simpl_SwitchArray_Event_1_Doorbell", get<string>(e, "iosUIAState"));
 
                 unlicensed(platform, () => !get<bool>(e, "IsAvailable") && !list.trigger(1));
+            }
+        }
+
+        [Fact]
+        public void RelaysSwitchOnAndOffFollowTheDeviceRunByNameInAListAndPairAsLightsWhenKeyed()
+        {
+            var calls = new List<string>();
+            var relays = new[] { "switch", "outlet", "zone", "person", "input" }.Select(id => new TestRelay(id, calls)).ToArray();
+            var makes = new Func<CPLLCSDKPlatform, SOLNOTECRelayDevice, bool, IPlatformExtension>[] { (p, r, d) => new CPLLCSDKPairedSwitch(p, r, d), (p, r, d) => new CPLLCSDKPairedOutlet(p, r, d),
+                (p, r, d) => new CPLLCSDKPairedZone(p, r, d), (p, r, d) => new CPLLCSDKPairedPerson(p, r, d), (p, r, d) => new CPLLCSDKPairedInputBoolean(p, r, d) };
+            var list = new SOLNOTECBaseDevice { ID = "list", Name = "Relays" };
+            using (TestPlatform platform = new TestPlatform())
+            {
+                for (int i = 0; i < relays.Length; i++)
+                {
+                    platform.Pair((p, d) => makes[i](p, relays[i], d), relays[i], DeviceUxCategory.Outlet);
+                    BaseDriverEntity e = added(platform, relays[i].ID, "Screen10_Room");
+                    run(e, "UI/BUTTON30");
+                    run(e, "UI/BUTTON31");
+                    relays[i].isOn = true;
+                    platform.Changed(relays[i]);
+                    Assert.True(get<bool>(e, "Relay30_State"), relays[i].ID);
+                }
+                Assert.Equal(new[] { "switch on", "switch off", "outlet on", "outlet off", "input on", "input off" }, calls);
+
+                calls.Clear();
+                CPLLCSDKPairedListRelays paired = platform.Pair((p, d) => new CPLLCSDKPairedListRelays(p, list, d), list, DeviceUxCategory.Outlet);
+                paired.setRelay(0, relays[0]);
+                paired.setRelay(1, relays[1]);
+                paired.setDeviceName(0, "Pump");
+                paired.setDeviceName(1, "Fan");
+                BaseDriverEntity l = added(platform, "list", "relay-1");
+                run(l, "relayOff", ("relay", "Pump"));
+                run(l, "relayToggle", ("relay", "Fan"));
+                relays[1].isOn = false;
+                platform.Changed(list);
+                run(l, "relayToggle", ("relay", "Fan"));
+                run(l, "relayOn", ("relay", "Pump"));
+                Assert.Equal(new[] { "switch off", "outlet off", "outlet on", "switch on" }, calls);
+                Assert.True(paired.setDeviceName(1, "Heater"));
+                paired.refreshNames();
+                Assert.Equal(("Pump", "Heater"), (get<string>(l, "UI.TOGGLE100L"), get<string>(l, "UI.TOGGLE101L")));
+            }
+
+            calls.Clear();
+            using (TestPlatform platform = new TestPlatform(io => io.addAsLights()))
+            {
+                platform.Pair((p, d) => new CPLLCSDKPairedSwitch(p, relays[0], d), relays[0], DeviceUxCategory.Outlet);
+                added(platform, "switch", "AsLight", ("AsLight", true));
+                Assert.True(Wait.Until(() => platform.GetSubControllers().Any(c => c.Entity is CPLLCSDKPairedLight) && platform.ManagedDevices["switch"].UxCategory == DeviceUxCategory.Light, 20));
+                BaseDriverEntity light = platform.GetSubControllers().Single().Entity;
+                run(light, "LevelOff");
+                run(light, "LevelOn");
+                Assert.Equal(new[] { "switch off", "switch on" }, calls);
+            }
+        }
+
+        [Fact]
+        public void ShowerAndSnowMeltSwitchSetTheSetpointInTheDeviceScaleAndShowTheirModes()
+        {
+            var shower = new TestShower { ID = "W1", Name = "Shower", setpoint = new SOLNOTECRange { min = 80, max = 120, step = 1, value = 100 }, temperature = 95, mode = SOLNOTECShowerMode.almostReady };
+            var melt = new TestSnowMelt { ID = "M1", Name = "Drive", mode = SOLNOTECSnowMeltMode.idle };
+            using (TestPlatform platform = new TestPlatform(io => io.addTempScale(true)))
+            {
+                Assert.Null(platform.ConfigurationController.ApplyConfiguration(Apply.Added, "Settings", new Dictionary<string, DriverEntityValue?> { { "Use", new DriverEntityValue("°C") } }));
+                platform.Pair((p, d) => new CPLLCSDKPairedShower(p, shower, d), shower, DeviceUxCategory.Other);
+                platform.Pair((p, d) => new CPLLCSDKPairedSnowMelt(p, melt, d), melt, DeviceUxCategory.Other);
+                BaseDriverEntity e = added(platform, "W1", "Relay30_Save");
+                BaseDriverEntity m = added(platform, "M1", "Relay30_Save");
+                Assert.Equal((38L, "Mode: almost ready", "Water: 35°C"), (get<long>(e, "UI.SLIDER40N"), get<string>(e, "Text451"), get<string>(e, "Text452")));
+                Assert.Equal("Mode: idle", get<string>(m, "Text401"));
+                run(e, "UI/BUTTON30");
+                run(e, "SetUI.SLIDER40N", ("value", 40L));
+                run(e, "UI/BUTTON31");
+                run(m, "UI/BUTTON30");
+                run(m, "UI/BUTTON31");
+                Assert.Equal(new[] { "on", "setpoint 104", "off" }, shower.calls);
+                Assert.Equal(new[] { "on", "off" }, melt.calls);
+
+                shower.mode = SOLNOTECShowerMode.ready;
+                shower.temperature = 104;
+                melt.mode = SOLNOTECSnowMeltMode.melting;
+                platform.Changed(shower);
+                platform.Changed(melt);
+                Assert.Equal(("Mode: ready", "Water: 40°C", "Mode: melting"), (get<string>(e, "Text451"), get<string>(e, "Text452"), get<string>(m, "Text401")));
+            }
+        }
+
+        [Fact]
+        public void PlatformRefusesASecondDeviceWithAPairedId()
+        {
+            var calls = new List<string>();
+            TestRelay first = new TestRelay("R1", calls), second = new TestRelay("R1", calls);
+            using (TestPlatform platform = new TestPlatform())
+            {
+                platform.Pair((p, d) => new TestPaired(p, first, d, t => new CPLLCSDKDeviceRelay(t, first)), first, DeviceUxCategory.Outlet);
+                BaseDriverEntity e = added(platform, "R1", null);
+                TestPaired again = platform.Pair((p, d) => new TestPaired(p, second, d, t => new CPLLCSDKDeviceRelay(t, second)), second, DeviceUxCategory.Outlet);
+                Assert.True(again.disposed);
+                Assert.Single(platform.GetSubControllers(), s => s.ControllerId == "R1");
+                run(e, "UI/BUTTON30");
+                Assert.Equal(new[] { "R1 on" }, calls);
+                Assert.Same(first, ((TestPaired)platform.GetSubControllers().Single().Entity).Device);
             }
         }
     }
