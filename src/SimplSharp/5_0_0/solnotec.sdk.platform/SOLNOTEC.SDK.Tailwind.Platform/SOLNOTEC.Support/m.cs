@@ -1,0 +1,13 @@
+using System;
+
+/// <summary>
+/// Millisecond clock of the websocket transports: LastActivity and CPLLCWS's silent detection read it.
+/// </summary>
+internal static class m
+{
+    /// <summary>Milliseconds since the system started (monotonic).</summary>
+    internal static long iq()
+    {
+        return Environment.TickCount64;
+    }
+}
