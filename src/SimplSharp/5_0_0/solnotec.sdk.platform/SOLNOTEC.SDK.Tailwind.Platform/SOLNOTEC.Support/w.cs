@@ -81,7 +81,7 @@ internal sealed class w : IWebSocketTransport, IClientSocket
                 throw new WebSocketException(WebSocketError.NotAWebSocket, "upgrade refused: " + lines[0]);
             }
             string accept = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
-            if (Array.IndexOf(lines, "Sec-WebSocket-Accept: " + accept) < 0)
+            if (!Array.Exists(lines, l => l.StartsWith("Sec-WebSocket-Accept:", StringComparison.OrdinalIgnoreCase) && l.Substring(21).Trim() == accept))
             {
                 throw new WebSocketException(WebSocketError.HeaderError, "upgrade without a valid Sec-WebSocket-Accept");
             }
