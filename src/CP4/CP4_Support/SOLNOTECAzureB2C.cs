@@ -252,7 +252,7 @@ namespace SOLNOTEC.Support {
         string answer = http.postString(tokenEndpoint, form("grant_type", "refresh_token", "client_id", appId, "refresh_token", currentRefresh, "scope", requestedScope), null, cForm);
         if (acceptTokens(answer)) { return true; }
         int status = http.Status;
-        if (SOLNOTECAuth0.fhz(http)) { deferError("Network error: could not reach B2C: " + (http.Answered ? "HTTP " + status : http.NoAnswerReason)); }
+        if (SOLNOTECAuth0.Retryable(http)) { deferError("Network error: could not reach B2C: " + (http.Answered ? "HTTP " + status : http.NoAnswerReason)); }
         else {
           onConsole?.Invoke("TE refresh " + status);
           abandonToken(); //refused: abandon it so the next attempt signs in
@@ -295,7 +295,7 @@ namespace SOLNOTEC.Support {
 
     private bool transient(SOLNOTECHttp http, string what) { //transient network failure / 5xx (true when there WAS one, after recording it)
       onConsole?.Invoke("transient · " + what);
-      if (!SOLNOTECAuth0.fhz(http)) { return false; }
+      if (!SOLNOTECAuth0.Retryable(http)) { return false; }
       deferError(http.Answered ? "HTTP " + http.Status + " · " + what + ": B2C is having difficulty responding"
                         : "Network error: " + what + " (" + http.NoAnswerReason + ")");
       backOff(http);
@@ -419,7 +419,7 @@ namespace SOLNOTEC.Support {
               form("grant_type", "authorization_code", "client_id", appId, "code", Uri.UnescapeDataString(code),
                 "redirect_uri", returnUri, "code_verifier", verifier), null, cForm);
             if (acceptTokens(body)) { return true; }
-            if (!SOLNOTECAuth0.fhz(http)) { break; } //an HTTP response (any status) is conclusive
+            if (!SOLNOTECAuth0.Retryable(http)) { break; } //an HTTP response (any status) is conclusive
           } //attempt
           backOff(http);
           deferError("Sign-in completed, but the code exchange failed " + (http.Answered ? "(HTTP " + http.Status + ")" : http.NoAnswerReason) + ": " + body);

@@ -502,7 +502,7 @@ public class SOLNOTECAuth0 : IDisposable
 
     private SOLNOTECHttp CreateHelper()
     {
-        var http = new SOLNOTECHttp(keepCookies: true, followRedirects: false)
+        var http = new SOLNOTECHttp(useCookies: true, followRedirects: false)
         {
             onConsole = onConsole,
             onException = onException,
@@ -623,7 +623,7 @@ public class SOLNOTECAuth0 : IDisposable
                 foreach(var extra in authorizeExtra)
                     authorize.AddRange(new[] { extra.Key, extra.Value });
 
-                string result = http.getString($"{API.AuthorizeUrl}{form(authorize.ToArray())}", moves: 1);
+                string result = http.getString($"{API.AuthorizeUrl}{form(authorize.ToArray())}", retries: 1);
 
                 Uri            page = http.landed(ref result, 10);
                 if(Transient(http, API.Auth0OpeningLogin))

@@ -12,7 +12,7 @@ namespace SOLNOTEC.Support
 /// Invoke API, signing each request with AWS SigV4 from keys the caller holds. No AWS SDK
 /// is involved.
 /// </summary>
-public class SOLNOTECAws : IDisposable
+public partial class SOLNOTECAws : IDisposable
 {
     public Action<string>                 onConsole;
     public Action<string, Exception>      onException;
@@ -83,15 +83,15 @@ public class SOLNOTECAws : IDisposable
         try
         {
             var               headers   = signHeaders(API.AwsGetMethod, host, path, string.Empty, string.Empty, service, region, keys.AccessKey, keys.SecretKey, keys.SessionToken);
-            using(SOLNOTECHttp               http    = new SOLNOTECHttp(keepCookies: false, followRedirects: true))
+            using(SOLNOTECHttp               http    = new SOLNOTECHttp(useCookies: false, followRedirects: true))
             {
                 http.onConsole      = onConsole;
                 http.onException    = onException;
-                http.Link(API.AwsHostPre + host + EndPoint.pathSeparator, timeout: 0, API.AwsFormUrlEnc);
+                http.Link(API.AwsHostPre + host + EndPoint.pathSeparator, seconds: 0, API.AwsFormUrlEnc);
                 foreach(var item in headers)
                     http.AddDefaultHeader(item.Key, item.Value);
 
-                string        result    = http.getString(path.TrimStart('/'), moves: 1);
+                string        result    = http.getString(path.TrimStart('/'), retries: 1);
                 _answered               = http.Answered;
                 _status                 = http.Status;
                 _succeeded              = http.Succeeded;
@@ -126,7 +126,7 @@ public class SOLNOTECAws : IDisposable
             {
                 if(http == null)
                 {
-                    http = new SOLNOTECHttp(keepCookies: false, followRedirects: true);
+                    http = new SOLNOTECHttp(useCookies: false, followRedirects: true);
                     http.onConsole      = onConsole;
                     http.onException    = onException;
                 }
@@ -134,7 +134,7 @@ public class SOLNOTECAws : IDisposable
                 // the link is kept while the host stays the same
                 if(serviceUrl != host)
                 {
-                    http.Link(API.AwsHostPre + host + EndPoint.pathSeparator, timeout: 0, API.AwsFormUrlEnc);
+                    http.Link(API.AwsHostPre + host + EndPoint.pathSeparator, seconds: 0, API.AwsFormUrlEnc);
                     serviceUrl          = host;
                 }
 
