@@ -84,5 +84,28 @@ namespace SOLNOTEC.Tests
             Assert.Equal(1, tenant.signIns);
             Assert.NotEqual(saved, restarted.token);
         }
+
+        [Fact]
+        public void AzureB2CSignsInRenewsByRefreshTokenReadsClaimsAndRefusesAWrongPassword()
+        {
+            var tenant = new AzureB2CTenant("contoso.onmicrosoft.com", "B2C_1_signin", "driver", "ann@example.com", "s3cret");
+            Serve(tenant.Handle);
+            int invalid = 0;
+            using var b2c = new SOLNOTECAzureB2C("127.0.0.1:" + server.Port, "contoso.onmicrosoft.com", "B2C_1_signin", "driver", Callback, "openid offline_access") { onInvalidLogin = () => invalid++ };
+            b2c.Link("ann@example.com", "s3cret");
+            string first = b2c.access();
+            Assert.NotEqual("", first);
+            Assert.Equal("ann@example.com", b2c.claim("name"));
+            b2c.invalidate();
+            string renewed = b2c.access();
+            Assert.NotEqual("", renewed);
+            Assert.NotEqual(first, renewed);
+            Assert.Equal(1, tenant.signIns);
+
+            b2c.Link("ann@example.com", "wrong");
+            Assert.Equal("", b2c.access());
+            Assert.Equal(1, invalid);
+            Assert.True(b2c.isRefused);
+        }
     }
 }

@@ -378,7 +378,7 @@ namespace SOLNOTEC.Support {
           Dictionary<string, string> headers = new Dictionary<string, string> {
             { "X-CSRF-TOKEN", csrf }, { "X-Requested-With", "XMLHttpRequest" }, { "Accept", "application/json" },
             { "X-TARGET-ORIGIN", "https://" + tenantHost }, { "Referer", authorizeUri } };
-          string body = http.postString("https://" + tenantHost + policy + "SelfAsserted?" + txParam + "&p=" + idp, form("request_type", "RESPONSE", "signInName", userName, "password", userPassword), headers, cForm);
+          string body = http.postString("https://" + tenantHost + policy + "SelfAsserted?tx=" + txParam + "&p=" + idp, form("request_type", "RESPONSE", "signInName", userName, "password", userPassword), headers, cForm);
           if (transient(http, "could not reach B2C")) { return false; }
           int status = http.Status;
           string bodycode = string.Empty;
