@@ -41,6 +41,29 @@ namespace SOLNOTEC.Tests
             return server;
         }
 
+        /// <summary>Signs in, then renews after invalidate(): another token, and still a single password sign-in.</summary>
+        static void SignsInAndRenews(Func<string> access, Action invalidate, Func<int> signIns)
+        {
+            string first = access();
+            Assert.NotEqual("", first);
+            invalidate();
+            string renewed = access();
+            Assert.NotEqual("", renewed);
+            Assert.NotEqual(first, renewed);
+            Assert.Equal(1, signIns());
+        }
+
+        /// <summary>A wrong password: no token, onInvalidLogin once, refused, and the next call sends no password again.</summary>
+        static void RefusesAndTriesNoMore(Func<string> access, Func<int> invalid, Func<bool> refused, Func<int> passwordTries)
+        {
+            Assert.Equal("", access());
+            int tries = passwordTries();
+            Assert.Equal("", access());
+            Assert.Equal(tries, passwordTries());
+            Assert.Equal(1, invalid());
+            Assert.True(refused());
+        }
+
         [Fact]
         public void Auth0SignsInThroughTheLoginPagesRenewsByRefreshTokenAndRefusesAWrongPassword()
         {
@@ -50,21 +73,11 @@ namespace SOLNOTEC.Tests
             int invalid = 0;
             using var auth0 = new SOLNOTECAuth0(server.Root, "driver", Callback, "https://api.example", "openid offline_access") { onToken = t => saved = t, onInvalidLogin = () => invalid++ };
             auth0.Link("ann@example.com", "s3cret");
-            string first = auth0.access();
-            Assert.NotEqual("", first);
+            SignsInAndRenews(auth0.access, auth0.invalidate, () => tenant.signIns);
             Assert.Equal(auth0.token, saved);
-            auth0.invalidate();
-            string renewed = auth0.access();
-            Assert.NotEqual("", renewed);
-            Assert.NotEqual(first, renewed);
-            Assert.Equal(1, tenant.signIns);
 
             auth0.Link("ann@example.com", "wrong");
-            Assert.Equal("", auth0.access());
-            Assert.Equal("", auth0.access());
-            Assert.Equal(1, invalid);
-            Assert.True(auth0.isRefused);
-            Assert.Equal(2, tenant.passwordPosts);
+            RefusesAndTriesNoMore(auth0.access, () => invalid, () => auth0.isRefused, () => tenant.passwordPosts);
         }
 
         [Fact]
@@ -93,19 +106,30 @@ namespace SOLNOTEC.Tests
             int invalid = 0;
             using var b2c = new SOLNOTECAzureB2C("127.0.0.1:" + server.Port, "contoso.onmicrosoft.com", "B2C_1_signin", "driver", Callback, "openid offline_access") { onInvalidLogin = () => invalid++ };
             b2c.Link("ann@example.com", "s3cret");
-            string first = b2c.access();
-            Assert.NotEqual("", first);
+            SignsInAndRenews(b2c.access, b2c.invalidate, () => tenant.signIns);
             Assert.Equal("ann@example.com", b2c.claim("name"));
-            b2c.invalidate();
-            string renewed = b2c.access();
-            Assert.NotEqual("", renewed);
-            Assert.NotEqual(first, renewed);
-            Assert.Equal(1, tenant.signIns);
 
             b2c.Link("ann@example.com", "wrong");
-            Assert.Equal("", b2c.access());
-            Assert.Equal(1, invalid);
-            Assert.True(b2c.isRefused);
+            RefusesAndTriesNoMore(b2c.access, () => invalid, () => b2c.isRefused, () => tenant.passwordPosts);
+        }
+
+        [Fact]
+        public void CognitoSignsInBySrpRenewsByRefreshTokenGivesAwsKeysAndDoesNotRetryAWrongPassword()
+        {
+            var cognito = new CognitoService("eu-west-2", "eu-west-2_Pool1", "driver", "eu-west-2:pool", "ann@example.com", "s3cret");
+            Serve(cognito.Handle, asProxy: true);
+            int invalid = 0;
+            using var client = new SOLNOTECCognito("eu-west-2", "eu-west-2_Pool1", "driver") { onInvalidLogin = () => invalid++ };
+            client.Link("ann@example.com", "s3cret");
+            SignsInAndRenews(client.idToken, client.invalidate, () => cognito.signIns);
+            SOLNOTECAwsKeys keys = client.keys("eu-west-2:pool");
+            Assert.StartsWith("ASIA", keys.AccessKey);
+            Assert.NotEmpty(keys.SecretKey);
+            Assert.NotEmpty(keys.SessionToken);
+            Assert.InRange(keys.Expires, DateTime.UtcNow.AddMinutes(59), DateTime.UtcNow.AddMinutes(61));
+
+            client.Link("ann@example.com", "wrong");
+            RefusesAndTriesNoMore(client.idToken, () => invalid, () => client.refused, () => cognito.srpStarts);
         }
     }
 }

@@ -33,7 +33,7 @@ namespace SOLNOTEC.Support
         private string identityPool = string.Empty;
         private SOLNOTECAwsKeys awsKeys = null;
         private int timeoutSeconds = 20;
-        private const string SrpModulusHex = "";
+        private const string SrpModulusHex = "FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F14374FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7EDEE386BFB5A899FA5AE9F24117C4B1FE649286651ECE45B3DC2007CB8A163BF0598DA48361C55D39A69163FA8FD24CF5F83655D23DCA3AD961C62F356208552BB9ED529077096966D670C354E4ABC9804F1746C08CA18217C32905E462E36CE3BE39E772C180E86039B2783A2EC07A28FB5C55DF06F4C52C9DE2BCBF6955817183995497CEA956AE515D2261898FA051015728E5A8AAAC42DAD33170D04507A33A85521ABDF1CBA64ECFB850458DBEF0A8AEA71575D060C7DB3970F85A6E1E4C7ABF5AE8CDB0933D71E8C94E04A25619DCEE3D2261AD2EE6BF12FFA06D98A0864D87602733EC86A64521F2B18177B200CBBE117577A615D6C770988C0BAD946E208E24FA074E5AB3143DB5BFCE0FD108E4B82D120A93AD2CAFFFFFFFFFFFFFFFF";
         private static readonly BigInteger N = Big(SrpModulusHex);
         private static readonly BigInteger G = new BigInteger(2);
         private static readonly BigInteger K = Big(HashHex(Hex(N) + Hex(G)));
@@ -314,7 +314,7 @@ namespace SOLNOTEC.Support
                 catch (Exception ex) { onException?.Invoke("Cognito::Call(/" + target + "/)", ex); }
                 if (!http.Succeeded)
                 {
-                    string detail = (string)parsed?["message"] ?? string.Format("HTTP {0}", http.Status);
+                    string detail = (string)parsed?["__type"] ?? string.Format("HTTP {0}", http.Status);
                     reason = detail.Substring(detail.LastIndexOf('#') + 1);
                     string challenge = (string)parsed?["ChallengeName"] ?? (string)parsed?["challengeName"];
                     if (!string.IsNullOrEmpty(challenge)) reason += ", ChallengeName=" + challenge;

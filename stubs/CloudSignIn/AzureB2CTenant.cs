@@ -22,8 +22,8 @@ namespace CloudSignIn
         readonly Dictionary<string, Flow> flows = new Dictionary<string, Flow>(), codes = new Dictionary<string, Flow>();
         readonly HashSet<string> refreshTokens = new HashSet<string>();
 
-        /// <summary>right passwords seen</summary>
-        public int signIns;
+        /// <summary>password posts seen; right ones</summary>
+        public int passwordPosts, signIns;
 
         class Flow { public string csrf, state, redirectUri, challenge; public bool signedIn; }
 
@@ -60,6 +60,7 @@ namespace CloudSignIn
                 {
                     if (r.Header("X-CSRF-TOKEN") != current.csrf) return Response.Json(403, new { status = "403", message = "CSRF token mismatch." });
                     var form = r.Form();
+                    passwordPosts++;
                     current.signedIn = form.GetValueOrDefault("signInName") == username && form.GetValueOrDefault("password") == password;
                     if (!current.signedIn) return Response.Json(200, new { status = "400", errorCode = "AADB2C90225", message = "The username or password provided in the request are invalid." });
                     signIns++;
