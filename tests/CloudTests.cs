@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using CloudSignIn;
+using Newtonsoft.Json.Linq;
 using SOLNOTEC.Support;
 using Xunit;
 
@@ -130,6 +131,30 @@ namespace SOLNOTEC.Tests
 
             client.Link("ann@example.com", "wrong");
             RefusesAndTriesNoMore(client.idToken, () => invalid, () => client.refused, () => cognito.srpStarts);
+        }
+
+        [Fact]
+        public void AwsInvokesLambdaAndSignsAGetWithAQueryThatSigV4AcceptsWhileWrongKeysGet403()
+        {
+            var lambda = new LambdaService("eu-west-2");
+            lambda.AddKey("AKIDEXAMPLE", "secret-key");
+            lambda.AddKey("ASIAEXAMPLE", "temporary-secret", "session-token");
+            Serve(lambda.Handle, asProxy: true);
+            using var aws = new SOLNOTECAws();
+            JObject answer = JObject.Parse(aws.invokeLambda("eu-west-2", "door-report", "{\"door\":1,\"state\":\"open\"}", "AKIDEXAMPLE", "secret-key"));
+            Assert.True(aws.Succeeded);
+            Assert.Equal(200, aws.Status);
+            Assert.Equal("door-report", (string)answer["function"]);
+            Assert.Equal("open", (string)answer["event"]["state"]);
+
+            var keys = new SOLNOTECAwsKeys { AccessKey = "ASIAEXAMPLE", SecretKey = "temporary-secret", SessionToken = "session-token" };
+            string configuration = aws.getSigned("lambda.eu-west-2.amazonaws.com", "/2015-03-31/functions/door-report/configuration?Qualifier=7", "lambda", "eu-west-2", keys);
+            Assert.Equal("7", (string)JObject.Parse(configuration)["Version"]);
+
+            Assert.Null(aws.invokeLambda("eu-west-2", "door-report", "{}", "AKIDEXAMPLE", "wrong-secret"));
+            Assert.True(aws.Answered);
+            Assert.Equal(403, aws.Status);
+            Assert.False(aws.Succeeded);
         }
     }
 }

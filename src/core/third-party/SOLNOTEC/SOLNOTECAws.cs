@@ -82,7 +82,8 @@ public partial class SOLNOTECAws : IDisposable
 
         try
         {
-            var               headers   = signHeaders(API.AwsGetMethod, host, path, string.Empty, string.Empty, service, region, keys.AccessKey, keys.SecretKey, keys.SessionToken);
+            int               query     = path.IndexOf('?');
+            var               headers   = signHeaders(API.AwsGetMethod, host, query < 0 ? path : path.Substring(0, query), query < 0 ? string.Empty : path.Substring(query + 1), string.Empty, service, region, keys.AccessKey, keys.SecretKey, keys.SessionToken);
             using(SOLNOTECHttp               http    = new SOLNOTECHttp(useCookies: false, followRedirects: true))
             {
                 http.onConsole      = onConsole;
