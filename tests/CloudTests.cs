@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using CloudSignIn;
 using Newtonsoft.Json.Linq;
 using SOLNOTEC.Support;
@@ -155,6 +156,29 @@ namespace SOLNOTEC.Tests
             Assert.True(aws.Answered);
             Assert.Equal(403, aws.Status);
             Assert.False(aws.Succeeded);
+        }
+
+        [Fact]
+        public void P256SignaturesVerifyWithDotNetAndBackFromPrivateGivesTheSamePublicKeyAndAChangedMessageFails()
+        {
+            byte[] message = Encoding.UTF8.GetBytes("door 1 open"), changed = Encoding.UTF8.GetBytes("door 1 shut");
+            CPLLCP256 key = CPLLCP256.create();
+            byte[] signature = key.sign(message);
+            using (ECDsa dotnet = ECDsa.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = key.x, Y = key.y } }))
+            {
+                Assert.True(dotnet.VerifyData(message, signature, HashAlgorithmName.SHA256));
+                Assert.False(dotnet.VerifyData(changed, signature, HashAlgorithmName.SHA256));
+            }
+            using (ECDsa dotnet = ECDsa.Create(ECCurve.NamedCurves.nistP256))
+            {
+                ECParameters keys = dotnet.ExportParameters(true);
+                CPLLCP256 same = CPLLCP256.fromPrivate(CPLLCP256.base64Url(keys.D));
+                Assert.Equal(keys.Q.X, same.x);
+                Assert.Equal(keys.Q.Y, same.y);
+                signature = dotnet.SignData(message, HashAlgorithmName.SHA256);
+                Assert.True(CPLLCP256.verify(same.x, same.y, message, signature));
+                Assert.False(CPLLCP256.verify(same.x, same.y, changed, signature));
+            }
         }
     }
 }
