@@ -36,11 +36,10 @@ namespace SOLNOTEC.Tests
             certificate.Dispose();
         }
 
-        HttpsStandIn Serve(Func<Request, Response> handler, bool asProxy = false)
+        void Serve(Func<Request, Response> handler, bool asProxy = false)
         {
             server = new HttpsStandIn(certificate, handler);
             if (asProxy) HttpClient.DefaultProxy = server.Proxy;
-            return server;
         }
 
         /// <summary>Signs in, then renews after invalidate(): another token, and still a single password sign-in.</summary>
