@@ -274,6 +274,23 @@ namespace SOLNOTEC
             { 843563085, "Zone_Open" },
             { 843564810, "Opened" },
             { 843565008, "CPLLCSDKPairedZone.updateDevice('" },
+            // platform/SDK/Support/SOLNOTECSsdp.cs
+            { 843539304, "SOLNOTECSsdp.Search st={0} seconds={1}" },
+            { 843539267, "ssdp:all" },
+            { 843539210, "M-SEARCH * HTTP/1.1\r\nHOST: {0}:{1}\r\nMAN: \"ssdp:discover\"\r\nMX: 1\r\nST: {2}\r\n\r\n" },
+            { 843540730, "239.255.255.250" },
+            { 843539186, "SOLNOTECSsdp.Search reply from " },
+            { 843540948, ":\r\n" },
+            { 843539233, "SOLNOTECSsdp.Search onFound" },
+            { 843539431, "SOLNOTECSsdp.Search" },
+            { 843539356, "SOLNOTECSsdp.Search found {0} replies" },
+            { 843539382, "SOLNOTECSsdp.Dispose" },
+            { 843539374, "ST" },
+            { 843538513, "USN" },
+            { 843538523, "LOCATION" },
+            { 843538504, "SERVER" },
+            { 843579038, "^" },
+            { 843538559, ":(.*)$" },
             };
 
         /// <summary>

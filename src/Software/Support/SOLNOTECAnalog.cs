@@ -1,8 +1,12 @@
 using System;
 using System.Threading;
+using SOLNOTEC.SDK.Platform;
 
 namespace SOLNOTEC.Support
 {
+    /// <summary>Reports the new analog value.</summary>
+    public delegate void SOLNOTECAnalogChanged(ushort analog);
+
     public class SOLNOTECAnalog : IDisposable
     {
         #region Events    

@@ -65,6 +65,7 @@ namespace SOLNOTEC.SDK.Platform
         public const string CONTROLLER_ON_ADD = "onAdd";
         public const string CONTROLLER_ON_UPDATE = "onDeviceUpdate";
         public const string DISPOSE = "Dispose";
+        public const string ON_CHANGED = "onChanged";
         public const string TRY_DISCOVERY = "tryDiscoveryAsync";
     }
 
