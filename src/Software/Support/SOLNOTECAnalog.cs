@@ -241,6 +241,7 @@ namespace SOLNOTEC.Support
                                     break;
                                 }
                             }
+                            onChanged();
                         }
                     };
                     timer.Start();
