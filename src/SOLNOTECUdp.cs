@@ -329,6 +329,9 @@ namespace SOLNOTEC.Support {
                     Thread.Sleep(250); // prevent busy loop on persistent errors
                     continue;
                 }
+                if (!running) {
+                    break; // Stop() closed the socket: on Linux the blocked Receive returns an empty datagram from 0.0.0.0
+                }
 
                 // received
                 if (traceRx) {
