@@ -60,7 +60,7 @@ namespace TailwindHost
                 print("errors: " + errors.Message + " -- " + string.Join("; ", errors.ItemErrors?.Select(e => e.Key + ": " + e.Value) ?? Enumerable.Empty<string>()));
 
             double wait = double.Parse(options.GetValueOrDefault("wait", "30"));
-            for (DateTime end = DateTime.Now.AddSeconds(wait); DateTime.Now < end && count() == 0;) Thread.Sleep(100);
+            for (DateTime end = DateTime.Now.AddSeconds(wait); DateTime.Now < end && (count() == 0 || count() < root.Entity.GetSubControllers().Count);) Thread.Sleep(100);
             print(count() + " door(s) paired");
 
             string line;
@@ -116,8 +116,7 @@ namespace TailwindHost
                 lock (doors)
                 {
                     if (doors.Any(d => d.ControllerId == door.ControllerId)) continue;
-                    doors.Add(door);
-                    n = doors.Count;
+                    n = doors.Count + 1;
                 }
                 ConfigurationItemErrors errors = door.ConfigurationController?.ApplyConfiguration(Apply.Added, door.ConfigurationController.Args.Definition.FirstStep, new Dictionary<string, DriverEntityValue?>());
                 if (errors != null && errors.ItemErrors?.Count > 0) print($"door {n} errors: " + string.Join("; ", errors.ItemErrors.Select(e => e.Key + ": " + e.Value)));
@@ -125,6 +124,7 @@ namespace TailwindHost
                 print($"door {n} added: id={door.ControllerId} name={device.GetValueOrDefault("name")} manufacturer={device.GetValueOrDefault("manufacturer")} model={device.GetValueOrDefault("model")}");
                 foreach (KeyValuePair<string, DriverEntityValue> p in door.Entity.GetState().PropertyValues) print($"door {n}   {p.Key} = {p.Value}");
                 door.Entity.PropertyChanged += change => print($"door {n} {change.Name} = " + (change.Value?.ToString() ?? "update " + change.Update?.Kind));
+                lock (doors) doors.Add(door);
             }
         }
     }
