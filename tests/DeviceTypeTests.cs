@@ -621,7 +621,6 @@ namespace SOLNOTEC.Tests
                 run(l, "relayOff", ("relay", "Pump"));
                 run(l, "relayToggle", ("relay", "Fan"));
                 relays[1].isOn = false;
-                platform.Changed(list);
                 run(l, "relayToggle", ("relay", "Fan"));
                 run(l, "relayOn", ("relay", "Pump"));
                 Assert.Equal(new[] { "switch off", "outlet off", "outlet on", "switch on" }, calls);
