@@ -99,6 +99,9 @@ namespace SOLNOTEC.Tests
                 broadcast.Send("hello everyone");
                 Assert.True(Wait.Until(() => { lock (received) return received.Count == 2; }));
                 Assert.Equal(new[] { "hello everyone", "from InterNetwork hello everyone" }, received);
+                for (int i = 0; i < 10; i++) { listener.Stop(); listener.Start(); }
+                listener.Stop();
+                lock (received) Assert.Equal(2, received.Count);
             }
         }
 

@@ -114,6 +114,7 @@ namespace SOLNOTEC.Support {
             Thread.Sleep(250);
             continue;
           } //catch
+          if (!running) { break; } //Stop() closed the socket: on Linux the blocked Receive returns an empty datagram from 0.0.0.0
 
           try {
             string data = Encoding.ASCII.GetString(receiveBytes);
