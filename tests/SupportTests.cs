@@ -185,6 +185,14 @@ namespace SOLNOTEC.Tests
                 Thread.Sleep(600);
                 Assert.Equal(lowered, analog.uShortValue);
                 lock (reported) Assert.Equal(lowered, reported.Last());
+
+                analog.Max = 20;
+                analog.updateAnalog(5);
+                lock (reported) reported.Clear();
+                analog.Ramp(50);
+                Assert.True(Wait.Until(() => analog.uShortValue == 20));
+                Thread.Sleep(600);
+                lock (reported) Assert.Equal(new ushort[] { 9, 13, 17, 20 }, reported);
             }
             Assert.Equal(65535, SOLNOTECAnalog.ToCrestron(100));
             Assert.Equal(50, SOLNOTECAnalog.FromCrestron(SOLNOTECAnalog.ToCrestron(50)));

@@ -235,7 +235,7 @@ namespace SOLNOTEC.Support
                                     :
                                     value > Min ? (ushort) (value - 1) : Min;
                                 onTimer( increase);
-                                if (increase == target)
+                                if (increase == target || increase == (scale ? Max : Min))
                                 {
                                     onTimer();
                                     break;
