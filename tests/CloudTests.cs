@@ -128,6 +128,9 @@ namespace SOLNOTEC.Tests
             Assert.NotEmpty(keys.SecretKey);
             Assert.NotEmpty(keys.SessionToken);
             Assert.InRange(keys.Expires, DateTime.UtcNow.AddMinutes(59), DateTime.UtcNow.AddMinutes(61));
+            Assert.Null(client.keys("eu-west-2:other"));
+            Assert.Null(client.keys("eu-west-2:other"));
+            Assert.StartsWith("ASIA", client.keys("eu-west-2:pool").AccessKey);
 
             client.Link("ann@example.com", "wrong");
             RefusesAndTriesNoMore(client.idToken, () => invalid, () => client.refused, () => cognito.srpStarts);

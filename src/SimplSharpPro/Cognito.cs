@@ -129,6 +129,7 @@ namespace SOLNOTEC.Support
                     Dictionary<string, string> logins = new Dictionary<string, string> { { "cognito-idp." + region + ".amazonaws.com/" + pool, id } };
                     if (identityPool != identityPoolId || string.IsNullOrEmpty(identityId))
                     {
+                        awsKeys = null;
                         JObject got = Call("cognito-identity", "AWSCognitoIdentityService.GetId", new Dictionary<string, object> { { "IdentityPoolId", identityPoolId }, { "Logins", logins } });
                         identityId = (string)got?["IdentityId"] ?? string.Empty;
                         identityPool = identityPoolId;
