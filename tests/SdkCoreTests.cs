@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -181,6 +182,20 @@ namespace SOLNOTEC.Tests
                 change.Update(true);
                 Assert.Equal(new[] { "pressed Press", "Ring", "Opened", "Closed" }, heard);
             }
+        }
+
+        [Fact]
+        public void ActionParametersReadBackAsTheCollectionTypesAsked()
+        {
+            var parameters = new Dictionary<string, DriverEntityValue>
+            {
+                { "days", SOLNOTECEntityConvert.toValue(new List<long> { 1, 2 }) },
+                { "names", SOLNOTECEntityConvert.toValue(new Dictionary<int, string> { { 3, "c" } }) },
+                { "pairs", SOLNOTECEntityConvert.toValue(new List<Tuple<int, string>> { Tuple.Create(4, "d") }) }
+            };
+            Assert.Equal(new HashSet<long> { 1, 2 }, SOLNOTECAction.getType<HashSet<long>>(parameters, "days"));
+            Assert.Equal("c", SOLNOTECAction.getType<Dictionary<int, string>>(parameters, "names")[3]);
+            Assert.Equal(4L, parameters["pairs"].GetValueAsList<DriverEntityValueDictionary>()[0]["item1"].GetValue<long>());
         }
     }
 }

@@ -177,7 +177,8 @@ namespace SOLNOTEC.SDK
                 .Where (i => i.IsGenericType
                     && (i.GetGenericTypeDefinition () == typeof (IDictionary<,>) || i.GetGenericTypeDefinition () == typeof (IEnumerable<>)))
                 .Select (i => i.GetGenericTypeDefinition () == typeof (IEnumerable<>) ? i.GetGenericArguments ()[0] : i)
-                .FirstOrDefault (i => i.IsGenericType && i.GetGenericArguments ().Length == 2);
+                .FirstOrDefault (i => i.IsGenericType
+                    && (i.GetGenericTypeDefinition () == typeof (IDictionary<,>) || i.GetGenericTypeDefinition () == typeof (KeyValuePair<,>)));
 
             return match?.GetGenericArguments ()[1];
         }
@@ -379,7 +380,7 @@ namespace SOLNOTEC.SDK
             {
                 if (memberCache.TryGetValue (type, out var cached)) return cached;
 
-                List<MemberInfo> fields = type.GetProperties (BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Cast<MemberInfo>()
+                List<MemberInfo> fields = type.GetProperties (BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Where (p => p.GetIndexParameters ().Length == 0).Cast<MemberInfo>()
                     .Concat (type.GetFields (BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                     .Where (member => member.DeclaringType == type).ToList();
 
@@ -761,7 +762,16 @@ namespace SOLNOTEC.SDK
                 var items = (IList) Activator.CreateInstance (typeof (List<>).MakeGenericType (item));
                 foreach (DriverEntityValue element in list) items.Add (fromValue (element, item, lookup));
 
-                if (! t.IsArray) return items;
+                if (! t.IsArray)
+                {
+                    Type collectionType = typeof (ICollection<>).MakeGenericType (item);
+                    if (t.IsAssignableFrom (items.GetType ()) || t.IsInterface || t.IsAbstract || ! collectionType.IsAssignableFrom (t)) return items;
+
+                    object collection = create (t);
+                    MethodInfo add = collectionType.GetMethod ("Add");
+                    foreach (object element in items) add.Invoke (collection, new[] { element });
+                    return collection;
+                }
 
                 var array = Array.CreateInstance (item, items.Count);
                 items.CopyTo (array, 0);
@@ -802,13 +812,20 @@ namespace SOLNOTEC.SDK
             if (! value.TryGetValue (ref dictionary) || dictionary == null) return null;
 
             Type valueType = keyValueType (type) ?? typeof (object);
-            Type concrete = type.IsInterface || type.IsAbstract ? typeof (Dictionary<,>).MakeGenericType (typeof (string), valueType) : type;
+            Type keyType = new[] { type }.Concat (type.GetInterfaces ())
+                .FirstOrDefault (i => i.IsGenericType
+                    && (i.GetGenericTypeDefinition () == typeof (IDictionary<,>) || i.GetGenericTypeDefinition () == typeof (IReadOnlyDictionary<,>)))
+                ?.GetGenericArguments ()[0] ?? typeof (string);
+            Type concrete = type.IsInterface || type.IsAbstract ? typeof (Dictionary<,>).MakeGenericType (keyType, valueType) : type;
 
             IDictionary instance = (IDictionary) Activator.CreateInstance (concrete);
 
             foreach (KeyValuePair<string, DriverEntityValue> entry in dictionary)
             {
-                instance[entry.Key] = fromValue (entry.Value, valueType, lookup);
+                object key = keyType == typeof (string) || keyType == typeof (object) ? entry.Key
+                    : keyType.IsEnum ? Enum.Parse (keyType, entry.Key)
+                    : Convert.ChangeType (entry.Key, keyType, CultureInfo.InvariantCulture);
+                instance[key] = fromValue (entry.Value, valueType, lookup);
             }
 
             return instance;
