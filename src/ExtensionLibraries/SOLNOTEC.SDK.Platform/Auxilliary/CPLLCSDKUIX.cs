@@ -59,12 +59,11 @@ namespace SOLNOTEC.SDK.Extension
         public static string uiHeader(bool home = false, bool room = true)
         {
             string hs = fixedBool(home);
-            string rs = fixedBool(room);
             return "<component id=\"$discover!navpanel!attributes\">"
                 + $"<attribute name=\"kIsEmpty\" value=\"zf\"{cEOL}/>"
                 + $"<attribute name=\"kIsEditing\" value=\"zf\"{cEOL}/>"
                 + $"<attribute name=\"kConfigurationMode\" value=\"zf\"{cEOL}/>"
-                + $"<attribute name=\"kShowTile\" value=\"{hs}\"{rs}/>"
+                + $"<attribute name=\"kShowTile\" value=\"{hs}\"{cEOL}/>"
                 + $"<attribute name=\"isGlobalPanelDismiss\" value=\"zt\"{cEOL}/>"
                 + $"</component>";
         }
@@ -74,7 +73,6 @@ namespace SOLNOTEC.SDK.Extension
             click = home || pin ? false : click;
             tile = click == false ? false : tile;
             string hs = fixedBool(home);
-            string rs = fixedBool(room);
             string cl = tile == false ? ">" : string.Empty;
             if (tile == false && click == false) cl = ">";
             string hc = click == false ? string.Empty : " hitSelected=\"#Username 1\"";
@@ -85,8 +83,8 @@ namespace SOLNOTEC.SDK.Extension
                 + $"<attribute name=\"kShowTile\" value=\"{hs}\"{cEOL}/>"
                 + $"<attribute name=\"kColor\" value=\"tx#rgba(0, 0, 0, 0.8)\"{cEOL}{cl}"
                 + $"<attribute name=\"ToolTip\" value=\"zf\"{hc}{cEOL}/>"
-                + $"<attribute name=\"isGlobalPanelDismiss\" value=\"{hs}\"{rs}/>"
-                + $"<attribute name=\"kShowOccupancy\" value=\"{hs}\"{rs}/>"
+                + $"<attribute name=\"isGlobalPanelDismiss\" value=\"{hs}\"{cEOL}/>"
+                + $"<attribute name=\"kShowOccupancy\" value=\"{hs}\"{cEOL}/>"
                 + $"</component>";
         }
 
@@ -184,7 +182,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public static string uiBeginOfLine(string element, int indent)
         {
-            return new string(' ', indent) + "<" + element + ">" + cEOL;
+            return new string(' ', indent) + "<" + element + cEOL;
         }
 
         public static string uiBeginOfLine(int indent)
