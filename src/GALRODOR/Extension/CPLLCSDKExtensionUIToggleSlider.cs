@@ -42,6 +42,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             onConsole?.Invoke(string.Format("CPLLCSDKExtensionUIToggleSlider.handleToggle({0})({1}): called with on:{2} level:{3}", Id, Owner, on, tLevel));
 
+            if (!on && isOn) tLevel = Value;
             double level = Convert.ToDouble(tLevel);
             handleValue(fromDouble(!on ? minimum : level > minimum ? level : maximum));
         }
