@@ -278,7 +278,7 @@ namespace SOLNOTEC.SDK
             if (input == null)
                 return Enumerable.Empty<T>();
 
-            if (input is IEnumerable enumerable)
+            if (input is IEnumerable enumerable && enumerable.Cast<object>().All(e => e == null ? default(T) == null : e is T))
                 return enumerable.Cast<T>();
 
             return Enumerable.Repeat(input, 1);
