@@ -168,8 +168,8 @@ namespace SOLNOTEC.SDK.Extension {
         timerSwitches.Add(new CPLLCSDKExtensionUIToggleSwitch(owner, this.Item, id + cLimit + i, StateOn, StateOff) { hasSequence = false, hasSave = false });
         timerSliders.Add(new CPLLCSDKExtensionUISlider<long>(owner, ioLabel(i), id + i, "Minutes") { hasSequence = false, useGroup = false });
       }
-      allOnButton = new CPLLCSDKExtensionUIButton(owner, this.Item, id + 100, new CPLLCSDKUIXButton { icon = "flip-switch:off", text = "All Off", uiText = "All Off" }) { hasSequence=false, hasEvent=false};
-      allOffButton = new CPLLCSDKExtensionUIButton(owner, this.Item, id + 100 + 1, new CPLLCSDKUIXButton { icon = "flip-switch:on", text = "All On", uiText = "All On" }) { hasSequence=false, hasEvent=false};
+      allOnButton = new CPLLCSDKExtensionUIButton(owner, this.Item, id + 100, new CPLLCSDKUIXButton { icon = "flip-switch:on", text = "All On", uiText = "All On" }) { hasSequence=false, hasEvent=false};
+      allOffButton = new CPLLCSDKExtensionUIButton(owner, this.Item, id + 100 + 1, new CPLLCSDKUIXButton { icon = "flip-switch:off", text = "All Off", uiText = "All Off" }) { hasSequence=false, hasEvent=false};
     }
     #endregion
 
