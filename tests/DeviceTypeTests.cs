@@ -498,7 +498,7 @@ namespace SOLNOTEC.Tests
             using (TestPlatform platform = new TestPlatform())
             {
                 platform.Pair((p, d) => new TestPaired(p, sky, d, t => new CPLLCSDKDeviceWeather(t, sky)), sky, DeviceUxCategory.Sensor);
-                BaseDriverEntity e = added(platform, "W1", "High_Temperature", ("High_Temperature", "30"), ("Use", "°C"));
+                BaseDriverEntity e = added(platform, "W1", "High_Temperature", ("High_Temperature", "30"), ("Use", "°C"), ("Alert_Severity", "Severe"));
                 Assert.Equal(new[] { "20 °C, 50% humidity", "Today, Sunny: 25 °C/12 °C, 10% precip" }, lines(e, 100, 2));
 
                 var raised = new List<string>();
@@ -508,6 +508,9 @@ namespace SOLNOTEC.Tests
                 platform.Changed(sky);
                 Assert.Equal(new[] { "31 °C, 50% humidity", "Alert: Tornado Warning", "Today, Sunny: 25 °C/12 °C, 10% precip" }, lines(e, 100, 3));
                 Assert.Equal(new[] { "Event_Temp_Above_High", "Event_Alert_Issued", "Event_Alert_Active", "Event_Alert_TornadoWarning" }, raised);
+                sky.alerts.Add(new SOLNOTECWeatherAlert { id = "a2", eventName = "Frost", severity = "Minor" });
+                platform.Changed(sky);
+                Assert.Equal(4, raised.Count);      // below the alert level: no event
 
                 unlicensed(platform, () => !get<bool>(e, "IsAvailable"));
             }

@@ -678,7 +678,7 @@ namespace SOLNOTEC.SDK.Device
             foreach (SOLNOTECWeatherAlert alert in alerts)
                 if (_alertIdsSeen.Add(alert.id ?? string.Empty) && !baseline) eventAlertIssued?.Trigger();
             eventAlertActive?.Update(alerts.Count > 0);
-            var activeEventNames = new HashSet<string>(device.alerts.Select(a => canonicalAlertEventName(a.eventName)), StringComparer.OrdinalIgnoreCase);
+            var activeEventNames = new HashSet<string>(alerts.Select(a => canonicalAlertEventName(a.eventName)), StringComparer.OrdinalIgnoreCase);
             foreach (var entry in _alertEvents) entry.Value.Update(activeEventNames.Contains(entry.Key));
         }
 
