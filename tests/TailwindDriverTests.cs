@@ -101,6 +101,21 @@ namespace SOLNOTEC.Tests
             }
         }
         [Fact]
+        public void AddressesTypedOnePerLineAreEachLinked()
+        {
+            int port = HttpTests.FreePort();
+            using (TailwindDeviceProcess device = new TailwindDeviceProcess("--port " + port))
+            {
+                int other = HttpTests.FreePort();    // the first stand-in holds its own port now
+                using (TailwindDeviceProcess second = new TailwindDeviceProcess("--port " + other + " --doors 1 --mac 30:ae:a4:80:18:81"))
+                {
+                    Assert.Null(Link("123456", "127.0.0.1:" + port + "\r\n127.0.0.1:" + other));
+                    Doors(3);
+                }
+            }
+        }
+
+        [Fact]
         public void ChangesOnTheControllerReachTheHostByPushOrPollAndASilentControllerMakesItsDoorsUnavailable()
         {
             int port = HttpTests.FreePort();

@@ -131,7 +131,7 @@ namespace SOLNOTEC.Devices
                     this.poller.onException = this.onException;   // (re)wire it across an unlink/link boundary
                     myKey = (key ?? string.Empty).Trim();
 
-                    var manual = (addresses ?? string.Empty).Split(new[] { ',', ';', ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                    var manual = (addresses ?? string.Empty).Split(new[] { ',', ';', ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                     this.toScan = manual;
                     var hosts = manual.ToList();   // manual/IP entries
                     lock (this.pending) { this.pending.Clear(); }

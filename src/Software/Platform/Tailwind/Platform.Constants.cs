@@ -16,7 +16,7 @@ namespace SOLNOTEC.SDK.Tailwind.Platform
         private bool? onLutronLink(string key, string addresses)
         {
             bool? linked = null;
-            foreach (string address in (addresses ?? string.Empty).Split(new[] { ',', ';', ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).Distinct(StringComparer.OrdinalIgnoreCase))
+            foreach (string address in (addresses ?? string.Empty).Split(new[] { ',', ';', ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 bool? login = handler.checkLogin(address, key);
                 if (login == false)
