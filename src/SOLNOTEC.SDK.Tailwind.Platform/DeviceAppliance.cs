@@ -130,6 +130,7 @@ namespace SOLNOTEC.SDK.Device
 			catch (Exception ex)
 			{
 				onException?.Invoke($"DeviceAppliance {SOLNOTECApplianceDevice?.Name}:  Exception trapped in constructor.  Check your configuration data.", ex);
+				throw;
 			}
 		}
 
