@@ -25,15 +25,34 @@ namespace SOLNOTEC.Tests
 
         public CloudTests()
         {
+            var names = new SubjectAlternativeNameBuilder();
+            names.AddIpAddress(IPAddress.Loopback);
+            names.AddDnsName("*.eu-west-2.amazonaws.com");
             using (ECDsa key = ECDsa.Create(ECCurve.NamedCurves.nistP256))
-                certificate = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+            {
+                var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256);
+                request.CertificateExtensions.Add(names.Build());
+                certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+            }
+            // SOLNOTECHttp accepts only certificates that validate: this one is trusted while the test runs
+            Trusted(store => store.Add(certificate));
         }
 
         public void Dispose()
         {
             HttpClient.DefaultProxy = proxyWas;
             server?.Dispose();
+            Trusted(store => store.Remove(certificate));
             certificate.Dispose();
+        }
+
+        static void Trusted(Action<X509Store> change)
+        {
+            using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                change(store);
+            }
         }
 
         void Serve(Func<Request, Response> handler, bool asProxy = false)

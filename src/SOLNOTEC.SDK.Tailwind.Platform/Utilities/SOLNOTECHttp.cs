@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Security;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -287,7 +288,7 @@ namespace SOLNOTEC.Support
 
         /// <summary>
         /// Creates a client with automatic decompression that accepts
-        /// any server certificate.
+        /// only server certificates that pass validation.
         /// </summary>
         public static HttpClient establishClient()
         {
@@ -295,13 +296,13 @@ namespace SOLNOTEC.Support
             {
                 AutomaticDecompression = DecompressionMethods.GZip,
                 ServerCertificateCustomValidationCallback =
-                                (message, cert, chain, errors) => true
+                                (message, cert, chain, errors) => errors == SslPolicyErrors.None
             });
         }
        
         /// <summary>
         /// Builds the default client this object manages: cookies, compression,
-        /// the lenient certificate policy and the redirect decision.
+        /// the certificate policy and the redirect decision.
         /// Disposes any client it had handed back to it.
         /// </summary>
         void establishClientInternal()
@@ -312,9 +313,9 @@ namespace SOLNOTEC.Support
                 AllowAutoRedirect = FollowRedirects
             };
 
-            //lenient by default; a caller that needs strict validation can supply their own client.
+            //standard validation by default; a caller that needs a different policy can supply their own client.
             handler.ServerCertificateCustomValidationCallback =
-                (message, cert, chain, errors) => true;
+                (message, cert, chain, errors) => errors == SslPolicyErrors.None;
 
             if (_useCookies)
             {
@@ -429,7 +430,7 @@ namespace SOLNOTEC.Support
                     | SecurityProtocolType.Tls12;
 
                 ServicePointManager.ServerCertificateValidationCallback =
-                    (sender, cert, chain, errors) => true;
+                    (sender, cert, chain, errors) => errors == SslPolicyErrors.None;
 
                 return true;
             }
@@ -573,8 +574,8 @@ namespace SOLNOTEC.Support
                     return landed;
 
                 // Cross-host and cross-scheme targets are not followed. This
-                // client takes tokens and accepts any certificate, so an open
-                // redirect here would carry credentials to an attacker's host.
+                // client takes tokens, so an open redirect here would carry
+                // credentials to another host.
                 if (!location.Host.Equals(landed.Host, StringComparison.OrdinalIgnoreCase))
                 {
                     return location;
