@@ -450,7 +450,10 @@ namespace SOLNOTEC.Tests
                 fire.errors.Add("No Flame");
                 platform.Changed(fire);
                 Assert.Equal((true, 4L, "No Flame"), (get<bool>(e, "Relay30_State"), get<long>(e, "UI.SLIDER35N"), get<string>(e, "Text651")));
-                Assert.Equal(new[] { "PFB_NoFlame" }, raised);
+                Assert.Equal(new[] { "PFB_NoFlame", "ceError" }, raised);
+                fire.errors.Clear();
+                platform.Changed(fire);
+                Assert.Equal(new[] { "PFB_NoFlame", "ceError", "ceErrorsCleared" }, raised);
 
                 unlicensed(platform, () => get<string>(e, "iosUIAState") == "License expired");
             }

@@ -623,6 +623,9 @@ namespace SOLNOTEC.SDK.Device
 
           controller.Events[ceError] = new SOLNOTECEvent(controller, ceError, "On_Error", true);
           eventsCreated.Add(ceError);
+
+          controller.Events[ceCleared] = new SOLNOTECEvent(controller, ceCleared, "On_Errors_Cleared", true);
+          eventsCreated.Add(ceCleared);
         }
       }
       catch (Exception x) { onException?.Invoke("CPLLCSDKDeviceFirePlace('" + device.Name + "')#" + " >> " + "#Internal Error No EstablishEvents - No Exception (SOLNOTEC.SDK.Tailwind)!", x); }
@@ -805,9 +808,14 @@ namespace SOLNOTEC.SDK.Device
         if (controller.Events.ContainsKey(sanitized)) controller.Events[sanitized].Trigger();
       }
 
-      if (previous.Count > 0 && snapshot.Count == 0 && controller.Events.ContainsKey(ceError))
+      if (previous.Count == 0 && snapshot.Count > 0 && controller.Events.ContainsKey(ceError))
       {
         controller.Events[ceError].Trigger();
+      }
+
+      if (previous.Count > 0 && snapshot.Count == 0 && controller.Events.ContainsKey(ceCleared))
+      {
+        controller.Events[ceCleared].Trigger();
       }
     }
 
