@@ -499,7 +499,7 @@ namespace SOLNOTEC.SDK.Extension
 
                 this.heat(makeGeneric(this.scaledAccess()?.toShownSetpoint(importedHeatDevice, this.scaledThermostatDevice().heat) ?? importedHeatDevice));
                 this.cool(makeGeneric(this.scaledAccess()?.toShownSetpoint(importedCoolDevice, this.scaledThermostatDevice().cool) ?? importedCoolDevice));
-                this.auto(makeGeneric(this.scaledAccess()?.toShownSetpoint(importedAutoDevice, this.scaledThermostatDevice().heat) ?? importedAutoDevice));
+                this.auto(makeGeneric(this.scaledAccess()?.toShownSetpoint(importedAutoDevice, this.scaledThermostatDevice().auto) ?? importedAutoDevice));
 
                 this.scaledThermostatDevice().heat.value = importedHeatDevice;
                 this.scaledThermostatDevice().cool.value = importedCoolDevice;
