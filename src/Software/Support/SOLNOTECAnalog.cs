@@ -221,9 +221,12 @@ namespace SOLNOTEC.Support
                     var pending = analogStamp;
                     timer = new System.Timers.Timer( millis) { AutoReset = true };
                     timer.Elapsed += (s, e) => { 
+                        bool ticked = false;
+                        lock (lockObject)
+                        {
                         if (pending != analogStamp) // kill requested or the device changed
                         {
-                            onTimer();                            
+                            ((System.Timers.Timer)s).Dispose();
                         }
                         else 
                         {
@@ -241,6 +244,11 @@ namespace SOLNOTEC.Support
                                     break;
                                 }
                             }
+                            ticked = true;
+                        }
+                        }
+                        if (ticked)
+                        {
                             onChanged();
                         }
                     };
