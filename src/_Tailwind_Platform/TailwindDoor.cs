@@ -89,7 +89,7 @@ namespace SOLNOTEC.Devices
 			isOn = decipher == SOLNOTECMoveState.closed;
 			entryError = translate;
 			setLockedOut(locked);
-			setDisabled(lockOut);
+			setDisabled(!enabled || lockOut);
 			isAvailable = available;
 
 			isInitialized = true;
