@@ -99,6 +99,10 @@ namespace SOLNOTEC.SDK.Extension
                 if (fap().promptClick)
                     cfe().nd.addBoolean(clickId(), far() + " " + CPLLCSDKUIX.txEnableClick, CPLLCSDKUIX.tdEnableClick, fap().defClick, true, false);
 
+                // tile only
+                if (fap().promptTileOnly)
+                    cfe().nd.addBoolean(tileOnlyId(), far() + " " + CPLLCSDKUIX.txHasTileOnly, CPLLCSDKUIX.tdHasTileOnly, fap().defTileOnly, true, false);
+
                 // auto
                 if (fap().promptAuto)
                     cfe().nd.addBoolean(autoId(), far() + " " + CPLLCSDKUIX.txEnableTClick, CPLLCSDKUIX.tdEnableTClick, false, true, false);
