@@ -594,7 +594,7 @@ namespace SOLNOTEC.SDK.Device
         private void updateUserProperties()
         {
             Func<SOLNOTECLockUser, object> byName;
-            byName = _ => _.name;
+            byName = _ => $"{_.id}|{_.name}|{_.enabled}|{SOLNOTECCalendarToString(_.schedule)}";
             var lastKnownUserString_ =  string.Join(",", _device.users.Select(byName));
             onConsole?.Invoke($@"{@namespace}{_device.Name}.updateUserProperties(users: {_device.users.Count}, changed: {lastKnownUserString_ != lastKnownUserString})");
             if (lastKnownUserString_ == lastKnownUserString) return;
