@@ -350,7 +350,7 @@ namespace SOLNOTEC.SDK.Device
                         return;
                     }
 
-                    if (isTransitioning)
+                    if (isTransitioning || itsDevice.isMoving)
                     {
                         itsDevice.setStop();
                     }
