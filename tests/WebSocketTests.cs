@@ -14,8 +14,8 @@ namespace SOLNOTEC.Tests
     public class WebSocketTests
     {
         [Theory]
-        [InlineData(false)] // j: ClientWebSocket
-        [InlineData(true)]  // w: its own RFC 6455 client
+        [InlineData(false)] // ManagedSocketTransport: ClientWebSocket
+        [InlineData(true)]  // ClientSocketTransport: its own RFC 6455 client
         public void TextAndBytesGoBothWaysTheServersCloseIsReportedAndCloseEndsIt(bool useOwnClient)
         {
             int port = HttpTests.FreePort();

@@ -139,8 +139,8 @@ namespace SOLNOTEC.Support
 					attempt++;
 					onConsole?.Invoke($"connect attempt {attempt}: {_url}, useOwn={UseOwnClient}");
 					IWebSocketTransport transport = !UseOwnClient
-						?    (IWebSocketTransport)new j(onConsole)
-						: new w(onConsole); 
+						?    (IWebSocketTransport)new ManagedSocketTransport(onConsole)
+						: new ClientSocketTransport(onConsole); 
 					Dictionary<string, string> headers;
 					lock (_sync)
 					{
@@ -277,7 +277,7 @@ namespace SOLNOTEC.Support
 				{
 					return;
 				}
-				var silent = (m.iq() - transport.LastActivity()) / 1000;
+				var silent = (TransportClock.Milliseconds() - transport.LastActivity()) / 1000;
 				if (silent >= silentSeconds)
 				{
 					onConsole?.Invoke("silent detection timeout, connection is dead, non-graceful disconnect " + silent + "s");

@@ -16,7 +16,7 @@ internal interface IClientSocket
 /// <summary>
 /// CPLLCWS's own RFC 6455 client over a TCP stream, TLS for wss (UseOwnClient true).
 /// </summary>
-internal sealed class w : IWebSocketTransport, IClientSocket
+internal sealed class ClientSocketTransport : IWebSocketTransport, IClientSocket
 {
     private readonly Action<string> onConsole;
     private readonly object writeLock = new object();
@@ -25,9 +25,9 @@ internal sealed class w : IWebSocketTransport, IClientSocket
     private Stream stream;
     private Thread receiver;
     private volatile WebSocketState state = WebSocketState.None;
-    private long lastActivity = m.iq();
+    private long lastActivity = TransportClock.Milliseconds();
 
-    public w(Action<string> onConsole)
+    public ClientSocketTransport(Action<string> onConsole)
     {
         this.onConsole = onConsole;
     }
@@ -87,7 +87,7 @@ internal sealed class w : IWebSocketTransport, IClientSocket
             }
         }
         state = WebSocketState.Open;
-        lastActivity = m.iq();
+        lastActivity = TransportClock.Milliseconds();
         onConsole?.Invoke("w: connected " + uri.Host + ":" + uri.Port);
     }
 
@@ -123,7 +123,7 @@ internal sealed class w : IWebSocketTransport, IClientSocket
                 byte[] mask = (head[1] & 0x80) != 0 ? Read(4, token) : null;
                 byte[] payload = Read((int)length, token);
                 for (int n = 0; mask != null && n < payload.Length; n++) payload[n] ^= mask[n % 4];
-                lastActivity = m.iq();
+                lastActivity = TransportClock.Milliseconds();
 
                 switch (head[0] & 0x0F)
                 {

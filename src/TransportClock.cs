@@ -3,10 +3,10 @@ using System;
 /// <summary>
 /// Millisecond clock of the websocket transports: LastActivity and CPLLCWS's silent detection read it.
 /// </summary>
-internal static class m
+internal static class TransportClock
 {
     /// <summary>Milliseconds since the system started (monotonic).</summary>
-    internal static long iq()
+    internal static long Milliseconds()
     {
         return Environment.TickCount64;
     }

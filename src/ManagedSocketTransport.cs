@@ -16,14 +16,14 @@ internal interface IManagedSocket
 /// <summary>
 /// CPLLCWS's transport on System.Net.WebSockets.ClientWebSocket (UseOwnClient false).
 /// </summary>
-internal sealed class j : IWebSocketTransport, IManagedSocket
+internal sealed class ManagedSocketTransport : IWebSocketTransport, IManagedSocket
 {
     private readonly Action<string> onConsole;
     private readonly object sync;
     private ClientWebSocket socket;
-    private long lastActivity = m.iq();
+    private long lastActivity = TransportClock.Milliseconds();
 
-    public j(Action<string> onConsole)
+    public ManagedSocketTransport(Action<string> onConsole)
     {
         this.onConsole = onConsole;
         sync = CreateSyncRoot();
@@ -52,7 +52,7 @@ internal sealed class j : IWebSocketTransport, IManagedSocket
             cts.CancelAfter(TimeSpan.FromSeconds(timeoutSeconds));
             ws.ConnectAsync(uri, cts.Token).GetAwaiter().GetResult();
         }
-        lastActivity = m.iq();
+        lastActivity = TransportClock.Milliseconds();
         onConsole?.Invoke("j: connected " + uri.Host + ":" + uri.Port + ", subprotocol " + ws.SubProtocol);
     }
 
@@ -82,7 +82,7 @@ internal sealed class j : IWebSocketTransport, IManagedSocket
         while (true)
         {
             WebSocketReceiveResult result = socket.ReceiveAsync(new ArraySegment<byte>(buffer), token).GetAwaiter().GetResult();
-            lastActivity = m.iq();
+            lastActivity = TransportClock.Milliseconds();
             if (result.MessageType == WebSocketMessageType.Close)
             {
                 error = "closed by peer: " + (int?)result.CloseStatus + " " + result.CloseStatusDescription;
@@ -102,7 +102,7 @@ internal sealed class j : IWebSocketTransport, IManagedSocket
     {
         if (IsOpen())
         {
-            lastActivity = m.iq();
+            lastActivity = TransportClock.Milliseconds();
         }
     }
 
