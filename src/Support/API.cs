@@ -27,24 +27,24 @@ internal static class API
     public const string Auth0UniversalLoginOauthSuffix = "/oauth";
     public const string AuthorizeUrl                = "/authorize?";
     public const string Auth0TokenPath              = "/token";
-    public const string Auth0IndexPage              = "/u/login/identifier";
+    public const string Auth0UsernamePage           = "/u/login/identifier";
     public const string Auth0PasswordPage           = "/u/login/password";
     public const string Auth0ContinuePage           = "/u/continue";
     public const string Auth0MfaCodePage            = "/u/mfa";
-    public const string Auth0CallbackPath           = "/authorize";
+    public const string Auth0AuthorizePath          = "/authorize";
 
     // the login forms
     public const string Auth0Username               = "username";
     public const string Auth0Password               = "password";
     public const string Auth0Action                 = "action";
     public const string Auth0ActionDefault          = "default";
-    public const string Auth0StartCall              = "js-available";
-    public const string Auth0StartReturn            = "true";
-    public const string Auth0Passkey                = "webauthn-available";
-    public const string Auth0PasskeyAvailable       = "webauthn-platform-available";
-    public const string Auth0PasswordCap            = "false";
-    public const string Auth0BrowserField           = "is-brave";
-    public const string Auth0InvalidFormula         = "Wrong username or password";
+    public const string Auth0JsAvailable            = "js-available";
+    public const string Auth0True                   = "true";
+    public const string Auth0WebAuthnAvailable      = "webauthn-available";
+    public const string Auth0WebAuthnPlatformAvailable = "webauthn-platform-available";
+    public const string Auth0False                  = "false";
+    public const string Auth0IsBrave                = "is-brave";
+    public const string Auth0WrongCredentialsText   = "Wrong username or password";
 
     // FormValue: a name's value in a query string, then in an input of a page; group 1 is the value
     public const string Auth0FormQueryStart         = "[?&]";
@@ -57,7 +57,7 @@ internal static class API
     public const string Auth0Form                   = "application/x-www-form-urlencoded";
     public const string Auth0Json                   = "application/json";
     public const string Auth0UserAgent              = "User-Agent";
-    public const string Auth0RefererHeader          = "Origin";
+    public const string Auth0OriginHeader           = "Origin";
     public const string Auth0RefererPage            = "Referer";
     public const string Auth0SchemeSeparator        = "://";
     public const string Auth0PostMethod             = "POST";
@@ -71,8 +71,8 @@ internal static class API
     public const string Auth0JwkClose               = "\"}";
     public const string Auth0ProofHeader            = "{\"typ\":\"dpop+jwt\",\"alg\":\"ES256\",\"jwk\":";
     public const string Auth0ProofPayload           = "{{\"jti\":\"{0}\",\"htm\":\"{1}\",\"htu\":\"{2}\",\"iat\":{3}";
-    public const string Auth0ProofTokenKey          = ",\"nonce\":\"";
-    public const string Auth0ProofTokenAlg          = "\"";
+    public const string Auth0ProofNonceKey          = ",\"nonce\":\"";
+    public const string Auth0ProofNonceClose        = "\"";
     public const string Auth0ProofClose             = "}";
     public const string Auth0SignatureSplit         = ".";
     public const string Auth0SavedKeySeparator      = "|";
@@ -88,7 +88,7 @@ internal static class API
     public const string Auth0ReleaseAction          = "[Auth0] Release";
     public const string Auth0InvalidateConsole      = "[Auth0] Invalidating the access token";
     public const string Auth0ClearInvalidConsole    = "[Auth0] Dropping the refused tokens";
-    public const string Auth0DiedConsole            = "[Auth0] Reading the token answer";
+    public const string Auth0TokenAnswerConsole     = "[Auth0] Reading the token answer";
     public const string Auth0RefreshConsole         = "[Auth0] Refreshing the access token";
     public const string Auth0RequestConsole         = "[Auth0] Token request ~";
     public const string Auth0ProofConsole           = "[Auth0] DPoP proof for ";
@@ -96,20 +96,20 @@ internal static class API
     public const string Auth0FailConsole            = "[Auth0] Login refused -- ";
     public const string Auth0OpeningLogin           = "opening the login page";
     public const string Auth0AfterUsername          = "after the username";
-    public const string Auth0SignedIn               = "after the password";
-    public const string Auth0BrowserFinish          = ".";
+    public const string Auth0AfterPassword          = "after the password";
+    public const string Auth0FullStop               = ".";
     public const string Auth0NotFormFirst           = "The login did not open on the username page but on ";
-    public const string Auth0Homepage               = "no page";
+    public const string Auth0NoPageText             = "no page";
     public const string Auth0NoPage                 = "The username page led to no page.";
     public const string Auth0UsernameRefused        = "Auth0 refused the username.";
-    public const string Auth0OpenBefore             = "After the username the login opened ";
-    public const string Auth0StillBack              = "[Auth0] Continuing past ";
-    public const string Auth0AuthorizeNoAnswer      = "The password page led to no page.";
-    public const string Auth0NoDoneClient           = "Auth0 did not hand the login back to the client: check its allowed callback URL.";
+    public const string Auth0OpenedAfterUsername    = "After the username the login opened ";
+    public const string Auth0ContinueConsole        = "[Auth0] Continuing past ";
+    public const string Auth0PasswordNoPage         = "The password page led to no page.";
+    public const string Auth0CallbackNotAllowed     = "Auth0 did not hand the login back to the client: check its allowed callback URL.";
     public const string Auth0CredentialsRefused     = "Auth0 refused the username or password.";
     public const string Auth0LoginRefused           = "Auth0 refused the login.";
-    public const string Auth0OpenedCode             = "Auth0 asks for a second factor on ";
-    public const string Auth0FormSuffix             = ", which can't be answered here.";
+    public const string Auth0MfaRequired            = "Auth0 asks for a second factor on ";
+    public const string Auth0MfaSuffix              = ", which can't be answered here.";
     public const string Auth0NoAuthCode             = "The login gave no code on ";
     public const string Auth0ExchangeRefused        = "Auth0 refused the code exchange -- ";
     public const string FailDash                    = " -- ";
@@ -142,8 +142,8 @@ internal static class API
     public const string AwsDateHeader               = "X-Amz-Date";
     public const string AwsHeaderAuth               = "Authorization";
     public const string AwsSessionTokenHeader       = "X-Amz-Security-Token";
-    public const string AwsLambdaSha256Formatter    = "x2";
-    public const string AwsRefreshGetServicePlease  = "[SOLNOTECAws] - signed get";
+    public const string AwsHexFormat                = "x2";
+    public const string AwsGetRequestFailed         = "[SOLNOTECAws] - signed get";
     public const string AwsPostRequestFailed        = "[SOLNOTECAws] - signed post";
 }
 }

@@ -267,11 +267,11 @@ namespace SOLNOTEC.Support
             return be;
         }
 
-        private static byte[] Slice32(byte[] b, int d)
+        private static byte[] Slice32(byte[] source, int offset)
         {
-            byte[] r = new byte[32];
-            Buffer.BlockCopy(b, d, r, 0, 32);
-            return r;
+            byte[] slice = new byte[32];
+            Buffer.BlockCopy(source, offset, slice, 0, 32);
+            return slice;
         }
 
         /// <summary>

@@ -343,10 +343,10 @@ namespace SOLNOTEC.Support
 					    ? session.Transport
 					    : null;
 			}
-			var connected = transport == null
-				                ? "none"
-				                : transport.State().ToString();
-			onConsole?.Invoke($"send attempt (connected {connected}), size {data.Length}, binary {binary}");
+			var state = transport == null
+				            ? "none"
+				            : transport.State().ToString();
+			onConsole?.Invoke($"send attempt (connected {state}), size {data.Length}, binary {binary}");
 			if (transport == null || !transport.IsOpen())
 			{
 				onConsole?.Invoke("send dropped: not connected");
@@ -444,12 +444,12 @@ namespace SOLNOTEC.Support
 							transport.Close(); 
 							break;
 						}
-						var binary = onBytesReceived;
-						if (binary != null)
+						var bytesHandler = onBytesReceived;
+						if (bytesHandler != null)
 						{
 							try
 							{
-								binary(memoryStream.ToArray());
+								bytesHandler(memoryStream.ToArray());
 							}
 							catch (Exception ex)
 							{

@@ -27,9 +27,9 @@ namespace SOLNOTEC.Support
 			var path = string.Empty;
 			try
 			{
-				var op = sender.GetName().Name;
-				var pp = string.IsNullOrEmpty(paired) ? string.Empty : "." + paired;
-				path = AppDomain.CurrentDomain.BaseDirectory + op + pp + ".json";
+				var assemblyName = sender.GetName().Name;
+				var pairedSuffix = string.IsNullOrEmpty(paired) ? string.Empty : "." + paired;
+				path = AppDomain.CurrentDomain.BaseDirectory + assemblyName + pairedSuffix + ".json";
 				if (!File.Exists(path))
 				{
 					return;
@@ -39,9 +39,9 @@ namespace SOLNOTEC.Support
 				{
 					return;
 				}
-				foreach (var e in entries)
+				foreach (var entry in entries)
 				{
-					string key = e?.key?.Trim();
+					string key = entry?.key?.Trim();
 					if (string.IsNullOrEmpty(key))
 					{
 						continue;
@@ -51,7 +51,7 @@ namespace SOLNOTEC.Support
 						ErrorLog.Warn(path + " contains duplicate key: " + key + " , last value wins");
 					}
 
-					_parameters[key] = e.value?.Trim();
+					_parameters[key] = entry.value?.Trim();
 				}
 			}
 			catch (Exception ex)

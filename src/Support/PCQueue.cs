@@ -101,8 +101,8 @@ namespace SOLNOTEC.Support
 		{
 			try
 			{
-				T localT;
-				while (GetQueue().TryTake(out localT)) 
+				T discarded;
+				while (GetQueue().TryTake(out discarded)) 
 				{
 				}
 			}
@@ -155,11 +155,11 @@ namespace SOLNOTEC.Support
 			SOLNOTECPolling.ambient = _ambient;
 			try
 			{
-				foreach (var v in GetQueue().GetConsumingEnumerable()) 
+				foreach (var item in GetQueue().GetConsumingEnumerable()) 
 				{
 					try
 					{
-						onDequeued?.Invoke(v); 
+						onDequeued?.Invoke(item); 
 					}
 					catch (Exception ex)
 					{

@@ -135,7 +135,7 @@ namespace SOLNOTEC.Support
         {
             if (press)
             {
-                onTimer(true);
+                stepAndRepeat(true);
             }
             else
             {
@@ -151,7 +151,7 @@ namespace SOLNOTEC.Support
         {
             if (press)
             {
-                onTimer(false);
+                stepAndRepeat(false);
             }
             else
             {
@@ -167,7 +167,7 @@ namespace SOLNOTEC.Support
         {
             lock (lockObject)
             {
-                onTimer(analog);
+                setValue(analog);
             }
             onChanged();
         }
@@ -176,7 +176,7 @@ namespace SOLNOTEC.Support
         {
             lock (lockObject)
             {
-                onTimer();
+                cancelTimer();
             }
 
         }
@@ -197,12 +197,12 @@ namespace SOLNOTEC.Support
             bool changed = false;
             lock (lockObject)
             {
-                onTimer();
+                cancelTimer();
 
                 var current = _uShortValue;
                 if (target == current)
                 {
-                    onTimer(target);
+                    setValue(target);
                     changed = true;
                 }
                 else
@@ -217,14 +217,14 @@ namespace SOLNOTEC.Support
                         millis = 150;
                     }
 
-                    var scale = target > current;
-                    var pending = analogStamp;
+                    var rising = target > current;
+                    var stamp = analogStamp;
                     timer = new System.Timers.Timer( millis) { AutoReset = true };
                     timer.Elapsed += (s, e) => { 
                         bool ticked = false;
                         lock (lockObject)
                         {
-                        if (pending != analogStamp) // kill requested or the device changed
+                        if (stamp != analogStamp) // kill requested or the device changed
                         {
                             ((System.Timers.Timer)s).Dispose();
                         }
@@ -233,14 +233,14 @@ namespace SOLNOTEC.Support
                             for (var i = 0; i < increment; i++) 
                             {
                                 var value = _uShortValue;
-                                var increase = scale ? 
+                                var next = rising ? 
                                     value < Max ? (ushort) (value + 1) : Max
                                     :
                                     value > Min ? (ushort) (value - 1) : Min;
-                                onTimer( increase);
-                                if (increase == target || increase == (scale ? Max : Min))
+                                setValue( next);
+                                if (next == target || next == (rising ? Max : Min))
                                 {
-                                    onTimer();
+                                    cancelTimer();
                                     break;
                                 }
                             }
@@ -338,19 +338,19 @@ namespace SOLNOTEC.Support
             return percentage;
         }
 
-        private void onTimer(bool polarity)
+        private void stepAndRepeat(bool polarity)
         {
             lock (lockObject)
             {
-                onTimer();
-                var pending = analogStamp;
+                cancelTimer();
+                var stamp = analogStamp;
                 if (increment( polarity))
                 {
                     timer = new System.Timers.Timer(Math.Max(startTimer, (ushort)1)) { AutoReset = false };
                     timer.Elapsed += (s, e) => {
-                        if (pending == analogStamp)
+                        if (stamp == analogStamp)
                         {
-                            onTimer(polarity);
+                            stepAndRepeat(polarity);
                         }
                     };
                     timer.Start();
@@ -366,17 +366,17 @@ namespace SOLNOTEC.Support
                 current < Max ? (ushort) (current+1) : Max 
                 : 
                 current > Min ? (ushort) (current-1) : Min;
-            onTimer( adjusted);
+            setValue( adjusted);
             return polarity ? adjusted < Max : adjusted > Min;
         }
 
-        private void onTimer(ushort analog)
+        private void setValue(ushort analog)
         {            
             _uShortValue = analog;
             changeStamp++;
         }
 
-        private void onTimer()
+        private void cancelTimer()
         {
             analogStamp++;
             if (timer != null)

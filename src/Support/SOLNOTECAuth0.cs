@@ -133,7 +133,7 @@ public class SOLNOTECAuth0 : IDisposable
 
     private double                  refusedUntil    = 0;
     /// <summary>when a refused login was last announced</summary>
-    private double                  mediumUntil     = 0;
+    private double                  refusalAnnouncedAt = 0;
     private double                  holdUntil       = 0;
 
     private int                     backoffSeconds  = 0;
@@ -237,7 +237,7 @@ public class SOLNOTECAuth0 : IDisposable
     {
         onConsole?.Invoke("[Auth0] Clearing the refusal");
         refusedUntil    = 0;
-        mediumUntil     = 0;
+        refusalAnnouncedAt = 0;
         holdUntil       = 0;
         backoffSeconds  = 0;
 
@@ -360,7 +360,7 @@ public class SOLNOTECAuth0 : IDisposable
     /// </summary>
     private bool TakeToken(string body)
     {
-        onConsole?.Invoke(API.Auth0DiedConsole);
+        onConsole?.Invoke(API.Auth0TokenAnswerConsole);
         SOLNOTECAuth0Token result = null;
         try { result = JsonConvert.DeserializeObject<SOLNOTECAuth0Token>(body ?? string.Empty); }
         catch { }
@@ -416,21 +416,21 @@ public class SOLNOTECAuth0 : IDisposable
         onConsole?.Invoke(API.Auth0RequestConsole + form[API.Auth0GrantType]);
         string   url    = authUrl + API.Auth0TokenPath;
         string   json   = JsonConvert.SerializeObject(form);
-        string   dpop   = string.Empty;
+        string   nonce  = string.Empty;
         string   body   = string.Empty;
         for(int attempt = 0; attempt < 2; attempt++)
         {
             var headers = new Dictionary<string,string>();
             headers["Content-Type"] = API.Auth0Json;
             if(tokenAgent.Length > 0)  headers[API.Auth0UserAgent] = tokenAgent;
-            if(useDPoP)                headers[API.Auth0DPoP]      = ProofFor(API.Auth0PostMethod, url, dpop);
+            if(useDPoP)                headers[API.Auth0DPoP]      = ProofFor(API.Auth0PostMethod, url, nonce);
 
             body            = http.postString(url, json, headers, API.Auth0Json);
             if(!useDPoP || http.Status != 400 || !body.Contains(API.Auth0DpopNonce))
                 break;
 
-            dpop            = Header(http, API.Auth0DpopNonceHeader);
-            if(dpop.Length == 0)
+            nonce           = Header(http, API.Auth0DpopNonceHeader);
+            if(nonce.Length == 0)
                 break;
         }
         return body;
@@ -466,7 +466,7 @@ public class SOLNOTECAuth0 : IDisposable
         long      seconds = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
         string    headerJson = API.Auth0ProofHeader + Jwk() + API.Auth0ProofClose;
         string    payloadJson = string.Format(API.Auth0ProofPayload, Guid.NewGuid(), method, url, seconds)
-        + (nonce.Length > 0 ? API.Auth0ProofTokenKey + nonce + API.Auth0ProofTokenAlg : string.Empty)
+        + (nonce.Length > 0 ? API.Auth0ProofNonceKey + nonce + API.Auth0ProofNonceClose : string.Empty)
         + API.Auth0ProofClose;
         string    signingInput = CPLLCP256.base64Url(Encoding.UTF8.GetBytes(headerJson)) + API.Auth0SignatureSplit + CPLLCP256.base64Url(Encoding.UTF8.GetBytes(payloadJson));
         byte[]    signature = dpopKey.sign(Encoding.ASCII.GetBytes(signingInput));
@@ -518,8 +518,8 @@ public class SOLNOTECAuth0 : IDisposable
     /// </summary>
     private string SignIn(SOLNOTECHttp http, Uri page, string body)
     {
-        var referer     = new Dictionary<string,string> { { API.Auth0RefererHeader,   page.Scheme + API.Auth0SchemeSeparator + page.Host }, { API.Auth0RefererPage, page.AbsoluteUri } };
-        return http.postString(page.AbsoluteUri, body, referer, API.Auth0Form);
+        var headers     = new Dictionary<string,string> { { API.Auth0OriginHeader,   page.Scheme + API.Auth0SchemeSeparator + page.Host }, { API.Auth0RefererPage, page.AbsoluteUri } };
+        return http.postString(page.AbsoluteUri, body, headers, API.Auth0Form);
     }
 
     /// <summary>true, once reported and held off, when the request failed in a way that may pass</summary>
@@ -529,7 +529,7 @@ public class SOLNOTECAuth0 : IDisposable
         if(!Retryable(http))
             return false;
 
-        Report(http.Answered ? string.Format("Auth0 refused -- status {0} {1}", http.Status, where) : "Could not reach Auth0 " + where + " because of " + http.NoAnswerReason + API.Auth0BrowserFinish);
+        Report(http.Answered ? string.Format("Auth0 refused -- status {0} {1}", http.Status, where) : "Could not reach Auth0 " + where + " because of " + http.NoAnswerReason + API.Auth0FullStop);
         BackOff(http);
         return true;
     }
@@ -542,7 +542,7 @@ public class SOLNOTECAuth0 : IDisposable
     {
         onConsole?.Invoke(API.Auth0FailConsole + text);
         refusedUntil    = Now() + refusedMinutes * 60.0;
-        mediumUntil     = Now();
+        refusalAnnouncedAt = Now();
         holdUntil       = 0;
         backoffSeconds  = 0;
         failureHandled  = true;
@@ -561,9 +561,9 @@ public class SOLNOTECAuth0 : IDisposable
         if(now < refusedUntil)
         {
             onConsole?.Invoke($"[Auth0] Still refused -- ~{refusedUntil - now:0.0}s left");
-            if(now - mediumUntil >= 60)
+            if(now - refusalAnnouncedAt >= 60)
             {
-                mediumUntil = now;
+                refusalAnnouncedAt = now;
 
                 if(onInvalidLogin != null)
                     actions.Add(onInvalidLogin);
@@ -629,14 +629,14 @@ public class SOLNOTECAuth0 : IDisposable
                 if(Transient(http, API.Auth0OpeningLogin))
                     return false;
 
-                if(page == null || !page.AbsolutePath.Contains(API.Auth0IndexPage))
+                if(page == null || !page.AbsolutePath.Contains(API.Auth0UsernamePage))
                 {
-                    Report($"{API.Auth0NotFormFirst}{page?.AbsolutePath ?? API.Auth0Homepage}{API.Auth0BrowserFinish}");
+                    Report($"{API.Auth0NotFormFirst}{page?.AbsolutePath ?? API.Auth0NoPageText}{API.Auth0FullStop}");
                     return false;
                 }
 
                 // the login asks for the username on a page of its own first
-                result          = SignIn(http, page, form(API.CsrfToken, FormValue(page, result, API.CsrfToken), API.Auth0Username, username, API.Auth0StartCall, API.Auth0StartReturn, API.Auth0Passkey, API.Auth0StartReturn, API.Auth0PasskeyAvailable, API.Auth0PasswordCap, API.Auth0BrowserField, API.Auth0StartReturn, API.Auth0Action, API.Auth0ActionDefault));
+                result          = SignIn(http, page, form(API.CsrfToken, FormValue(page, result, API.CsrfToken), API.Auth0Username, username, API.Auth0JsAvailable, API.Auth0True, API.Auth0WebAuthnAvailable, API.Auth0True, API.Auth0WebAuthnPlatformAvailable, API.Auth0False, API.Auth0IsBrave, API.Auth0True, API.Auth0Action, API.Auth0ActionDefault));
 
                 page            = http.landed(ref result, 10);
                 if(Transient(http, API.Auth0AfterUsername))
@@ -650,10 +650,10 @@ public class SOLNOTECAuth0 : IDisposable
 
                 if(!page.AbsolutePath.Contains(API.Auth0PasswordPage))
                 {
-                    if(page.AbsolutePath.Contains(API.Auth0IndexPage))
+                    if(page.AbsolutePath.Contains(API.Auth0UsernamePage))
                         return Fail(API.Auth0UsernameRefused);
 
-                    Report($"{API.Auth0OpenBefore}{page.AbsolutePath}{API.Auth0BrowserFinish}");
+                    Report($"{API.Auth0OpenedAfterUsername}{page.AbsolutePath}{API.Auth0FullStop}");
                     return false;
                 }
 
@@ -663,35 +663,35 @@ public class SOLNOTECAuth0 : IDisposable
                 int hop         = 0;
                 while(hop < 3 && !Retryable(http) && (page?.AbsolutePath ?? string.Empty).Contains(API.Auth0ContinuePage))
                 {
-                    onConsole?.Invoke($"{API.Auth0StillBack}{page.AbsolutePath}{API.Auth0BrowserFinish}");
+                    onConsole?.Invoke($"{API.Auth0ContinueConsole}{page.AbsolutePath}{API.Auth0FullStop}");
                     result      = SignIn(http, page, form(API.CsrfToken, FormValue(page, result, API.CsrfToken), API.Auth0Action, API.Auth0ActionDefault));
                     page        = http.landed(ref result, 10);
                     hop++;
                 }
 
-                if(Transient(http, API.Auth0SignedIn))
+                if(Transient(http, API.Auth0AfterPassword))
                     return false;
 
                 if(page == null)
                 {
-                    Report(API.Auth0AuthorizeNoAnswer);
+                    Report(API.Auth0PasswordNoPage);
                     return false;
                 }
 
                 string      landed  = page?.AbsolutePath ?? string.Empty;
                 string      code    = FormValue(page, null, API.Auth0Code);
-                if(landed.Contains(API.Auth0CallbackPath))
-                    return Fail(API.Auth0NoDoneClient);
+                if(landed.Contains(API.Auth0AuthorizePath))
+                    return Fail(API.Auth0CallbackNotAllowed);
 
                 if(landed.Contains(API.Auth0PasswordPage))
-                    return Fail(http.Status != 400 || (result ?? String.Empty).Contains(API.Auth0InvalidFormula) ? API.Auth0CredentialsRefused : API.Auth0LoginRefused);
+                    return Fail(http.Status != 400 || (result ?? String.Empty).Contains(API.Auth0WrongCredentialsText) ? API.Auth0CredentialsRefused : API.Auth0LoginRefused);
 
                 if(landed.Contains(API.Auth0MfaCodePage))
-                    return Fail($"{API.Auth0OpenedCode}{landed}{API.Auth0FormSuffix}");
+                    return Fail($"{API.Auth0MfaRequired}{landed}{API.Auth0MfaSuffix}");
 
                 if(code.Length == 0)
                 {
-                    Report($"{API.Auth0NoAuthCode}{landed}{API.Auth0BrowserFinish}");
+                    Report($"{API.Auth0NoAuthCode}{landed}{API.Auth0FullStop}");
                     return false;
                 }
 

@@ -48,7 +48,7 @@ public partial class SOLNOTECAws : IDisposable
     private string                          _noAnswerReason     = string.Empty;
 
     private SOLNOTECHttp                       http                = null;
-    private string                          serviceUrl          = string.Empty;
+    private string                          linkedHost          = string.Empty;
 
     /// <summary>Invokes a Lambda function and returns its answer, or null when the call did
     /// not succeed; the outcome can be read back from Answered, Status, Succeeded and
@@ -82,8 +82,8 @@ public partial class SOLNOTECAws : IDisposable
 
         try
         {
-            int               query     = path.IndexOf('?');
-            var               headers   = signHeaders(API.AwsGetMethod, host, query < 0 ? path : path.Substring(0, query), query < 0 ? string.Empty : path.Substring(query + 1), string.Empty, service, region, keys.AccessKey, keys.SecretKey, keys.SessionToken);
+            int               queryStart = path.IndexOf('?');
+            var               headers   = signHeaders(API.AwsGetMethod, host, queryStart < 0 ? path : path.Substring(0, queryStart), queryStart < 0 ? string.Empty : path.Substring(queryStart + 1), string.Empty, service, region, keys.AccessKey, keys.SecretKey, keys.SessionToken);
             using(SOLNOTECHttp               http    = new SOLNOTECHttp(useCookies: false, followRedirects: true))
             {
                 http.onConsole      = onConsole;
@@ -104,7 +104,7 @@ public partial class SOLNOTECAws : IDisposable
 
         catch(Exception ex)
         {
-            onException?.Invoke(API.AwsRefreshGetServicePlease, ex);
+            onException?.Invoke(API.AwsGetRequestFailed, ex);
         }
         return null;
     }
@@ -133,10 +133,10 @@ public partial class SOLNOTECAws : IDisposable
                 }
 
                 // the link is kept while the host stays the same
-                if(serviceUrl != host)
+                if(linkedHost != host)
                 {
                     http.Link(API.AwsHostPre + host + EndPoint.pathSeparator, seconds: 0, API.AwsFormUrlEnc);
-                    serviceUrl          = host;
+                    linkedHost          = host;
                 }
 
                 string        result    = http.postString(path.TrimStart('/'), payload ?? string.Empty, headers, API.AwsFormUrlEnc);
@@ -223,7 +223,7 @@ public partial class SOLNOTECAws : IDisposable
     {
         var sb = new StringBuilder(bytes.Length * 2);
         foreach(byte b in bytes)
-            sb.Append(b.ToString(API.AwsLambdaSha256Formatter));
+            sb.Append(b.ToString(API.AwsHexFormat));
         return sb.ToString();
     }
 

@@ -342,7 +342,7 @@ namespace SOLNOTEC.Support {
       } //back-off
       failureRecorded = false;
       bool ok = signInLocked();
-      if (!ok && !failureRecorded) { backOff((SOLNOTECHttp) null); } //a failure nothing else recorded still backs off
+      if (!ok && !failureRecorded) { backOff(null); } //a failure nothing else recorded still backs off
       return ok;
     } //signIn
 

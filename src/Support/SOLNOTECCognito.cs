@@ -194,9 +194,9 @@ namespace SOLNOTEC.Support
                 if (!string.IsNullOrEmpty(clientSecret)) auth["SECRET_HASH"] = SecretHash(user);
                 JObject init = Call("cognito-idp", "AWSCognitoIdentityProviderService.InitiateAuth", new Dictionary<string, object> { { "AuthFlow", "USER_SRP_AUTH" }, { "ClientId", clientId }, { "AuthParameters", auth } }, out string reason);
                 if (FatalAuth(reason, actions)) return;
-                string code = (string)init?["ChallengeName"] ?? string.Empty;
+                string challengeName = (string)init?["ChallengeName"] ?? string.Empty;
                 JToken param = init?["ChallengeParameters"];
-                if (code != "PASSWORD_VERIFIER" || param == null) { Report("Login challenge: " + (string.IsNullOrEmpty(reason) ? ("ChallengeName=" + code) : reason), actions); return; }
+                if (challengeName != "PASSWORD_VERIFIER" || param == null) { Report("Login challenge: " + (string.IsNullOrEmpty(reason) ? ("ChallengeName=" + challengeName) : reason), actions); return; }
                 string id = (string)param["USER_ID_FOR_SRP"] ?? user;
                 BigInteger B = Big((string)param["SRP_B"] ?? string.Empty);
                 BigInteger salt = Big((string)param["SALT"] ?? string.Empty);
@@ -278,12 +278,12 @@ namespace SOLNOTEC.Support
 
         private static byte[] Digest(byte[] message, byte[] salt)
         {
-            using (var okm = new HMACSHA256(salt)) { byte[] prk = okm.ComputeHash(message); List<byte> data = new List<byte>(Encoding.UTF8.GetBytes("Caldera Derived Key")) { 1 }; using (var out1 = new HMACSHA256(prk)) { byte[] full = out1.ComputeHash(data.ToArray()); byte[] result = new byte[16]; Array.Copy(full, result, 16); return result; } }
+            using (var extractMac = new HMACSHA256(salt)) { byte[] prk = extractMac.ComputeHash(message); List<byte> data = new List<byte>(Encoding.UTF8.GetBytes("Caldera Derived Key")) { 1 }; using (var expandMac = new HMACSHA256(prk)) { byte[] full = expandMac.ComputeHash(data.ToArray()); byte[] okm = new byte[16]; Array.Copy(full, okm, 16); return okm; } }
         }
 
         private static BigInteger Big(string hex) { return string.IsNullOrEmpty(hex) ? BigInteger.Zero : BigInteger.Parse("0" + hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture); }
-        private static string Pad(BigInteger n) { string hex = n.ToString("X", CultureInfo.InvariantCulture).TrimStart('0'); return hex.Length == 0 ? "0" : hex; }
-        private static string Hex(BigInteger n) { string hex = Pad(n); return hex.Length % 2 == 1 ? ("0" + hex) : (("89ABCDEFabcdef").IndexOf(hex[0]) >= 0 ? ("00" + hex) : hex); }
+        private static string TrimmedHex(BigInteger n) { string hex = n.ToString("X", CultureInfo.InvariantCulture).TrimStart('0'); return hex.Length == 0 ? "0" : hex; }
+        private static string Hex(BigInteger n) { string hex = TrimmedHex(n); return hex.Length % 2 == 1 ? ("0" + hex) : (("89ABCDEFabcdef").IndexOf(hex[0]) >= 0 ? ("00" + hex) : hex); }
         private static string HashHex(string hex) { return Hex(Sha256(Bytes(hex))); }
         private static byte[] Bytes(string s) { byte[] b = new byte[s.Length / 2]; for (int i = 0; i < b.Length; i++) b[i] = Convert.ToByte(s.Substring(i * 2, 2), 16); return b; }
         private static byte[] Sha256(byte[] b) { using (var sha = SHA256.Create()) return sha.ComputeHash(b); }

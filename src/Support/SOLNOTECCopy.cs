@@ -38,7 +38,7 @@ namespace SOLNOTEC.Support
             {
                 if (input[i] == '\\' && i + 3 < input.Length && input[i + 1] == 'x')
                 {
-                    int hi = major(input[i + 2]), lo = major(input[i + 3]);
+                    int hi = hexValue(input[i + 2]), lo = hexValue(input[i + 3]);
                     if (hi >= 0 && lo >= 0)
                     {
                         output.Append((char)((hi << 4) | lo));
@@ -51,7 +51,7 @@ namespace SOLNOTEC.Support
             return output.ToString();
         }
 
-        private static int major(char code)
+        private static int hexValue(char code)
         {
             if (code >= '0' && code <= '9') return code - '0';
             if (code >= 'a' && code <= 'f') return code - 'a' + 10;

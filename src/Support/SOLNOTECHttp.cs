@@ -998,12 +998,12 @@ namespace SOLNOTEC.Support
             //try the raw Set-Cookie response headers first.
             if (Response != null && Response.Headers.TryGetValues("Set-Cookie", out var setCookies) && setCookies != null)
             {
-                foreach (var sc in setCookies)
+                foreach (var setCookie in setCookies)
                 {
                     //split up name and value pair
-                    if (sc.StartsWith(name + "=", StringComparison.OrdinalIgnoreCase))
+                    if (setCookie.StartsWith(name + "=", StringComparison.OrdinalIgnoreCase))
                     {
-                        var pair = SplitCookie(sc);
+                        var pair = SplitCookie(setCookie);
                         onConsole?.Invoke($"Cookie found: {pair.Key}->{pair.Value}.");
                         return pair;
                     }
@@ -1167,15 +1167,15 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke($"GET attempts={retries} url={url}");
             fresh();
 
-            int y = retries;
+            int attemptsLeft = retries;
             bool keepTrying = true;
 
-            while (y > 0 & keepTrying)
+            while (attemptsLeft > 0 & keepTrying)
             {
                 try
                 {
                     var response = submit(HttpMethod.Get, url, null, null);
-                    onConsole?.Invoke($"Attempt count {y} GET URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
+                    onConsole?.Invoke($"Attempt count {attemptsLeft} GET URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
                     Response = response;
 
                     //nothing done with the body.
@@ -1188,7 +1188,7 @@ namespace SOLNOTEC.Support
                 }
                 catch (Exception err)
                 {
-                    keepTrying = errorRecover($"> getNoResponse({url})", err, y--, true);
+                    keepTrying = errorRecover($"> getNoResponse({url})", err, attemptsLeft--, true);
                 }
             }
         }
@@ -1204,15 +1204,15 @@ namespace SOLNOTEC.Support
             fresh();
 
             string body = string.Empty;
-            int y = retries;
+            int attemptsLeft = retries;
             bool keepTrying = true;
 
-            while (y > 0 & keepTrying)
+            while (attemptsLeft > 0 & keepTrying)
             {
                 try
                 {
                     var response = submit(HttpMethod.Get, url, null, null);
-                    onConsole?.Invoke($"Attempt count {y} GET URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
+                    onConsole?.Invoke($"Attempt count {attemptsLeft} GET URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
                     Response = response;
 
                     string raw = decode(response.Content).TrimEnd(_crlf);
@@ -1226,7 +1226,7 @@ namespace SOLNOTEC.Support
                 }
                 catch (Exception err)
                 {
-                    keepTrying = errorRecover($"GET({url})", err, y--, true);
+                    keepTrying = errorRecover($"GET({url})", err, attemptsLeft--, true);
                 }
             }
 
@@ -1244,9 +1244,9 @@ namespace SOLNOTEC.Support
         {
             onConsole?.Invoke($"SOLNOTEC->HttpErrorRecover: retry for attempts left: {attemptsLeft}.");
 
-            bool stopRetries = canRetry && !(attemptsLeft == 1);
+            bool retryAgain = canRetry && !(attemptsLeft == 1);
 
-            string en_c = $"Connection timed out after {(TimeOut > 0 ? TimeOut : 30)}s";
+            string timeoutReason = $"Connection timed out after {(TimeOut > 0 ? TimeOut : 30)}s";
 
             Exception err_base = err.GetBaseException();
 
@@ -1255,18 +1255,18 @@ namespace SOLNOTEC.Support
             {
                 onTimeout?.Invoke();
 
-                begin(HttpStatusCode.RequestTimeout, en_c);
-                return stopRetries;
+                recordNoAnswer(HttpStatusCode.RequestTimeout, timeoutReason);
+                return retryAgain;
             }
 
             if (err_base is OperationCanceledException)
             {
                 //can only retry if by choice.
-                if (stopRetries) return true;
+                if (retryAgain) return true;
 
                 onException?.Invoke($"Request ran out of time for {requestType}", err);
 
-                begin(HttpStatusCode.RequestTimeout, en_c);
+                recordNoAnswer(HttpStatusCode.RequestTimeout, timeoutReason);
                 return false;
             }
 
@@ -1274,11 +1274,11 @@ namespace SOLNOTEC.Support
             if (isTransportFailure(err))
             {
                 //can only retry if by choice.
-                if (stopRetries) return true;
+                if (retryAgain) return true;
 
                 onException?.Invoke($"Invalid connection for {requestType}", err);
 
-                begin(HttpStatusCode.BadGateway, describe(err));
+                recordNoAnswer(HttpStatusCode.BadGateway, describe(err));
                 onInvalidConnection?.Invoke();
 
                 return false;
@@ -1406,28 +1406,28 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke($"GET JSON attempts={retries} url={url}");
             fresh();
 
-            int y = retries;
+            int attemptsLeft = retries;
             bool keepTrying = true;
-            string responder;
+            string responseBody;
             HttpResponseMessage response;
             T body = default(T);
 
-            while (y > 0 & keepTrying)
+            while (attemptsLeft > 0 & keepTrying)
             {
                 try
                 {
                     response = submit(HttpMethod.Get, url, null, null);
-                    onConsole?.Invoke($"Attempt count {y} GET URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
+                    onConsole?.Invoke($"Attempt count {attemptsLeft} GET URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
                     Response = response;
 
-                    responder = decode(response.Content).TrimEnd(_crlf);
-                    string final = RemoveCRLF ? responder.Replace("\n", string.Empty).Replace("\r", string.Empty) : responder;        //remove cr and lf as well when sending out due to crestron weirdness.
+                    responseBody = decode(response.Content).TrimEnd(_crlf);
+                    string final = RemoveCRLF ? responseBody.Replace("\n", string.Empty).Replace("\r", string.Empty) : responseBody;        //remove cr and lf as well when sending out due to crestron weirdness.
                     onConsole?.Invoke($"Response body from get JSON after continuing to remove CRLF is HTTP:{Response.StatusCode} Response:{final}");
 
                     if (IsSuccessStatusCode((int)Response.StatusCode) 
-                        && !string.IsNullOrWhiteSpace(responder))
+                        && !string.IsNullOrWhiteSpace(responseBody))
                     {
-                        body = JsonConvert.DeserializeObject<T>(responder, _jsonParsingParameters);
+                        body = JsonConvert.DeserializeObject<T>(responseBody, _jsonParsingParameters);
                     }
 
                     //good enough.
@@ -1435,7 +1435,7 @@ namespace SOLNOTEC.Support
                 }
                 catch (Exception err)
                 {
-                    keepTrying = errorRecover($"GET JSON({url})", err, y--, true);
+                    keepTrying = errorRecover($"GET JSON({url})", err, attemptsLeft--, true);
                 }
             }
 
@@ -1452,15 +1452,15 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke($"DELETE attempts={retries} url={url}");
             fresh();
 
-            int y = retries;
+            int attemptsLeft = retries;
             bool keepTrying = true;
 
-            while (y > 0 & keepTrying)
+            while (attemptsLeft > 0 & keepTrying)
             {
                 try
                 {
                     var response = submit(HttpMethod.Delete, url, null, null);
-                    onConsole?.Invoke($"Attempt count {y} GET URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
+                    onConsole?.Invoke($"Attempt count {attemptsLeft} GET URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
                     Response = response;
 
                     //print status code
@@ -1471,7 +1471,7 @@ namespace SOLNOTEC.Support
                 }
                 catch (Exception err)
                 {
-                    keepTrying = errorRecover($"> deleteNoResponse({url})", err, y--, true);
+                    keepTrying = errorRecover($"> deleteNoResponse({url})", err, attemptsLeft--, true);
                 }
             }
         }
@@ -1492,15 +1492,15 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke($"PUT attempts={retries} url={url}");
             fresh();
 
-            int y = retries;
+            int attemptsLeft = retries;
             bool keepTrying = true;
 
-            while (y > 0 & keepTrying)
+            while (attemptsLeft > 0 & keepTrying)
             {
                 try
                 {
                     var response = submit(HttpMethod.Put, url, null, null);
-                    onConsole?.Invoke($"Attempt count {y} PUT URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
+                    onConsole?.Invoke($"Attempt count {attemptsLeft} PUT URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
                     Response = response;
 
                     //print status code
@@ -1511,7 +1511,7 @@ namespace SOLNOTEC.Support
                 }
                 catch (Exception err)
                 {
-                    keepTrying = errorRecover($"> putNoResponse({url})", err, y--, true);
+                    keepTrying = errorRecover($"> putNoResponse({url})", err, attemptsLeft--, true);
                 }
 
             }
@@ -1530,10 +1530,10 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke($"PUT attempts={retries} url={url} body={content}");
             fresh();
 
-            int y = retries;
+            int attemptsLeft = retries;
             bool keepTrying = true;
 
-            while (y > 0 & keepTrying)
+            while (attemptsLeft > 0 & keepTrying)
             {
                 StringContent contents = null;
 
@@ -1542,7 +1542,7 @@ namespace SOLNOTEC.Support
                     contents = new StringContent(content, Encoding.UTF8, "application/json");
 
                     var response = submit(HttpMethod.Put, url, contents, null);
-                    onConsole?.Invoke($"Attempt count {y} PUT URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
+                    onConsole?.Invoke($"Attempt count {attemptsLeft} PUT URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
                     Response = response;
 
                     //print status code
@@ -1553,7 +1553,7 @@ namespace SOLNOTEC.Support
                 }
                 catch (Exception err)
                 {
-                    keepTrying = errorRecover($"putNoResponseContent({url})", err, y--, true);
+                    keepTrying = errorRecover($"putNoResponseContent({url})", err, attemptsLeft--, true);
                 }
                 finally
                 {
@@ -1577,10 +1577,10 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke($"PUT JSON attempts={retries} url={url}");
             fresh();
 
-            int y = retries;
+            int attemptsLeft = retries;
             bool keepTrying = true;
 
-            while (y > 0 & keepTrying)
+            while (attemptsLeft > 0 & keepTrying)
             {
                 StringContent content = null;
 
@@ -1592,7 +1592,7 @@ namespace SOLNOTEC.Support
                     onConsole?.Invoke($"JSON body: {MaskBody(serialized)}");
 
                     var response = submit(HttpMethod.Put, url, content, null);
-                    onConsole?.Invoke($"Attempt count {y} PUT URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
+                    onConsole?.Invoke($"Attempt count {attemptsLeft} PUT URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
                     Response = response;
 
                     //print status code
@@ -1603,7 +1603,7 @@ namespace SOLNOTEC.Support
                 }
                 catch (Exception err)
                 {
-                    keepTrying = errorRecover($"putJSON({url})", err, y--, true);
+                    keepTrying = errorRecover($"putJSON({url})", err, attemptsLeft--, true);
                 }
                 finally
                 {
@@ -1627,14 +1627,14 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke($"PUT JSON attempts={retries} url={url}");
             fresh();
 
-            int y = retries;
+            int attemptsLeft = retries;
             bool keepTrying = true;
             StringContent content;
-            string reason;
+            string responseBody;
             HttpResponseMessage response;
             T parsed = default(T);
 
-            while (y > 0 & keepTrying)
+            while (attemptsLeft > 0 & keepTrying)
             {
                 content = null;
 
@@ -1646,16 +1646,16 @@ namespace SOLNOTEC.Support
                     onConsole?.Invoke($"JSON body: {MaskBody(serialized)}");
 
                     response = submit(HttpMethod.Put, url, content, null);
-                    onConsole?.Invoke($"Attempt count {y} PUT URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
+                    onConsole?.Invoke($"Attempt count {attemptsLeft} PUT URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
                     Response = response;
 
-                    reason = decode(Response.Content).TrimEnd(_crlf);
-                    string final = RemoveCRLF ? reason.Replace("\n", string.Empty).Replace("\r", string.Empty) : reason;        //remove cr and lf as well when sending out due to crestron weirdness.
+                    responseBody = decode(Response.Content).TrimEnd(_crlf);
+                    string final = RemoveCRLF ? responseBody.Replace("\n", string.Empty).Replace("\r", string.Empty) : responseBody;        //remove cr and lf as well when sending out due to crestron weirdness.
                     onConsole?.Invoke($"Request body from put JSON after continuing to remove CRLF is HTTP:{Response.StatusCode} Response:{final}");
 
-                    if (IsSuccessStatusCode((int)Response.StatusCode) && !string.IsNullOrWhiteSpace(reason))
+                    if (IsSuccessStatusCode((int)Response.StatusCode) && !string.IsNullOrWhiteSpace(responseBody))
                     {
-                        parsed = JsonConvert.DeserializeObject<T>(reason, _jsonParsingParameters);
+                        parsed = JsonConvert.DeserializeObject<T>(responseBody, _jsonParsingParameters);
                     }
 
                     //good enough.
@@ -1663,7 +1663,7 @@ namespace SOLNOTEC.Support
                 }
                 catch (Exception err)
                 {
-                    keepTrying = errorRecover($"putJSON<T>({url})", err, y--, true);
+                    keepTrying = errorRecover($"putJSON<T>({url})", err, attemptsLeft--, true);
                 }
                 finally
                 {
@@ -1686,14 +1686,14 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke($"PATCH JSON attempts={retries} url={url}");
             fresh();
 
-            int y = retries;
+            int attemptsLeft = retries;
             bool keepTrying = true;
             StringContent content;
-            string responder;
+            string responseBody;
             HttpResponseMessage response;
             T parsed = default(T);
 
-            while (y > 0 & keepTrying)
+            while (attemptsLeft > 0 & keepTrying)
             {
                 content = null;
 
@@ -1705,17 +1705,17 @@ namespace SOLNOTEC.Support
                     onConsole?.Invoke($"JSON body: {MaskBody(serialized)}");
 
                     response = submit(new HttpMethod("PATCH"), url, content, null);
-                    onConsole?.Invoke($"Attempt count {y} URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
+                    onConsole?.Invoke($"Attempt count {attemptsLeft} URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
                     Response = response;
 
-                    responder = decode(response.Content).TrimEnd(_crlf);
-                    string final = RemoveCRLF ? responder.Replace("\n", string.Empty).Replace("\r", string.Empty) : responder;        //remove cr and lf as well when sending out due to crestron weirdness.
+                    responseBody = decode(response.Content).TrimEnd(_crlf);
+                    string final = RemoveCRLF ? responseBody.Replace("\n", string.Empty).Replace("\r", string.Empty) : responseBody;        //remove cr and lf as well when sending out due to crestron weirdness.
                     onConsole?.Invoke($"Response body from patch JSON after continuing to remove CRLF is HTTP:{Response.StatusCode} Response:{final}");
 
                     if (IsSuccessStatusCode((int)Response.StatusCode)
-                        && !string.IsNullOrWhiteSpace(responder))
+                        && !string.IsNullOrWhiteSpace(responseBody))
                     {
-                        parsed = JsonConvert.DeserializeObject<T>(responder, _jsonParsingParameters);
+                        parsed = JsonConvert.DeserializeObject<T>(responseBody, _jsonParsingParameters);
                     }
 
                     //good enough.
@@ -1723,7 +1723,7 @@ namespace SOLNOTEC.Support
                 }
                 catch (Exception err)
                 {
-                    keepTrying = errorRecover($"patchJSON<T>({url})", err, y--, false);
+                    keepTrying = errorRecover($"patchJSON<T>({url})", err, attemptsLeft--, false);
                 }
                 finally
                 {
@@ -1747,15 +1747,15 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke($"POST attempts={retries} url={url}");
             fresh();
 
-            int y = retries;
+            int attemptsLeft = retries;
             bool keepTrying = true;
 
-            while (y > 0 & keepTrying)
+            while (attemptsLeft > 0 & keepTrying)
             {
                 try
                 {
                     var response = submit(HttpMethod.Post, url, null, null);
-                    onConsole?.Invoke($"Attempt count {y} POST URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
+                    onConsole?.Invoke($"Attempt count {attemptsLeft} POST URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
                     Response = response;
 
                     string body = decode(response.Content).TrimEnd(_crlf);
@@ -1767,7 +1767,7 @@ namespace SOLNOTEC.Support
                 }
                 catch (Exception err)
                 {
-                    keepTrying = errorRecover($">postNoResponse({url})", err, y--, false);
+                    keepTrying = errorRecover($">postNoResponse({url})", err, attemptsLeft--, false);
                 }
             }
         }
@@ -1787,10 +1787,10 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke($"POST attempts={retries} url={url}");
             fresh();
 
-            int y = retries;
+            int attemptsLeft = retries;
             bool keepTrying = true;
 
-            while (y > 0 & keepTrying)
+            while (attemptsLeft > 0 & keepTrying)
             {
                 HttpContent content = null;
 
@@ -1810,19 +1810,19 @@ namespace SOLNOTEC.Support
                     }
 
                     var response = submit(HttpMethod.Post, url, content, null);
-                    onConsole?.Invoke($"Attempt count {y} POST URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
+                    onConsole?.Invoke($"Attempt count {attemptsLeft} POST URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
                     Response = response;
 
-                    string scrap = decode(response.Content).TrimEnd(_crlf);
+                    string responseBody = decode(response.Content).TrimEnd(_crlf);
 
-                    onConsole?.Invoke($"Response body from post is HTTP:{Response.StatusCode} Response:{scrap}");
+                    onConsole?.Invoke($"Response body from post is HTTP:{Response.StatusCode} Response:{responseBody}");
 
                     //good enough.
                     keepTrying = false;
                 }
                 catch (Exception err)
                 {
-                    keepTrying = errorRecover($"postNoResponseContent({url})", err, y--, false);
+                    keepTrying = errorRecover($"postNoResponseContent({url})", err, attemptsLeft--, false);
                 }
                 finally
                 {
@@ -1844,16 +1844,16 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke($"POST JSON attempts={retries} url={url}");
             fresh();
 
-            int y = retries;
+            int attemptsLeft = retries;
             bool keepTrying = true;
             HttpContent content;
             HttpResponseMessage response;
-            string responder;
+            string responseBody;
             Dictionary<string, string> form;
             string serialized;
             T parsed = default(T);
 
-            while (y > 0 & keepTrying)
+            while (attemptsLeft > 0 & keepTrying)
             {
                 content = null;
 
@@ -1886,16 +1886,16 @@ namespace SOLNOTEC.Support
 
 
                     response = submit(HttpMethod.Post, url, content, null);
-                    onConsole?.Invoke($"Attempt count {y} POST URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
+                    onConsole?.Invoke($"Attempt count {attemptsLeft} POST URIs=[requested:{url}, responded;{response.RequestMessage.RequestUri.AbsoluteUri}]");
                     Response = response;
 
-                    responder = decode(response.Content).TrimEnd(_crlf);
-                    string final = RemoveCRLF ? responder.Replace("\n", string.Empty).Replace("\r", string.Empty) : responder;        //remove cr and lf as well when sending out due to crestron weirdness.
+                    responseBody = decode(response.Content).TrimEnd(_crlf);
+                    string final = RemoveCRLF ? responseBody.Replace("\n", string.Empty).Replace("\r", string.Empty) : responseBody;        //remove cr and lf as well when sending out due to crestron weirdness.
                     onConsole?.Invoke($"Response body from post JSON after continuing to remove CRLF is HTTP:{Response.StatusCode} Response:{final}");
 
-                    if (IsSuccessStatusCode((int)Response.StatusCode) && !string.IsNullOrWhiteSpace(responder))
+                    if (IsSuccessStatusCode((int)Response.StatusCode) && !string.IsNullOrWhiteSpace(responseBody))
                     {
-                        parsed = JsonConvert.DeserializeObject<T>(responder, _jsonParsingParameters);
+                        parsed = JsonConvert.DeserializeObject<T>(responseBody, _jsonParsingParameters);
                     }
 
                     //good enough.
@@ -1903,7 +1903,7 @@ namespace SOLNOTEC.Support
                 }
                 catch (Exception err)
                 {
-                    keepTrying = errorRecover($"postJSON<T>({url})", err, y--, false);
+                    keepTrying = errorRecover($"postJSON<T>({url})", err, attemptsLeft--, false);
                 }
                 finally
                 {
@@ -2138,7 +2138,7 @@ namespace SOLNOTEC.Support
         /// so that after a failure Response and Status agree with each other and
         /// with Answered.
         /// </summary>
-        void begin(HttpStatusCode placeholder, string reason)
+        void recordNoAnswer(HttpStatusCode placeholder, string reason)
         {
             Response?.Dispose();
             Response = new HttpResponseMessage(placeholder);

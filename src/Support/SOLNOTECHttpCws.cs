@@ -40,8 +40,8 @@ namespace SOLNOTEC.Support
         {
             get
             {
-                HttpListener ls = _listener;
-                try { return ls != null && ls.IsListening; }
+                HttpListener listener = _listener;
+                try { return listener != null && listener.IsListening; }
                 catch { return false; }
             }
         }
@@ -59,21 +59,21 @@ namespace SOLNOTEC.Support
 		{
             onConsole?.Invoke("CLI - link [" + url + "]");
             UnLink(); // Ensure any prior instance is down.
-            HttpListener ls = null;
+            HttpListener listener = null;
             PCQueue<string> queue = null;
             try
             {
-                ls = new HttpListener();
-                ls.Prefixes.Add(url);
-                ls.Start();								// can throw if URL already bound or access denied
+                listener = new HttpListener();
+                listener.Prefixes.Add(url);
+                listener.Start();								// can throw if URL already bound or access denied
                 onConsole?.Invoke("CLI - Listening on " + url);
                 queue = new PCQueue<string>("HttpCws", ThreadPriority.Normal, 100);
                 queue.onDequeued  += HandleBody;
                 queue.onException += (item, ex) => onException?.Invoke("HttpCws queue handler: " + item, ex);
-                Thread thread = new Thread(() => Worker(ls, queue)) { IsBackground = true, Name = "HttpCws " + url };
+                Thread thread = new Thread(() => Worker(listener, queue)) { IsBackground = true, Name = "HttpCws " + url };
                 lock (_sync)
                 {
-                    _listener = ls;
+                    _listener = listener;
                     _queue    = queue;
                     _thread   = thread;
                 }
@@ -82,7 +82,7 @@ namespace SOLNOTEC.Support
             }
             catch (HttpListenerException ex)
             {
-                Abandon(ls, queue);
+                Abandon(listener, queue);
                 if (IsDuplicateBind(ex))
                 {
                     onConsole?.Invoke($"CwsHttpDotNet: {url} already bound ({ex.ErrorCode} {ex.Message})");
@@ -95,7 +95,7 @@ namespace SOLNOTEC.Support
             }
             catch (Exception ex)
             {
-                Abandon(ls, queue);
+                Abandon(listener, queue);
                 onException?.Invoke("CwsHttpDotNet bind", ex);
             }
             return false;
@@ -112,10 +112,10 @@ namespace SOLNOTEC.Support
                    msg.IndexOf("ERROR_ALREADY_EXISTS", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
-        private static void Abandon(HttpListener ls, PCQueue<string> queue)
+        private static void Abandon(HttpListener listener, PCQueue<string> queue)
         {
-            try { if (ls != null && ls.IsListening) ls.Stop(); } catch { }
-            try { ls?.Close(); } catch { }
+            try { if (listener != null && listener.IsListening) listener.Stop(); } catch { }
+            try { listener?.Close(); } catch { }
             try { queue?.Dispose(); } catch { }
         }
         public void Dispose() { UnLink(); }
@@ -126,19 +126,19 @@ namespace SOLNOTEC.Support
         /// </summary>
         public void UnLink()
         {
-            HttpListener ls;
+            HttpListener listener;
             PCQueue<string> queue;
             Thread thread;
             lock (_sync)
             {
-                ls     = _listener;
-                queue  = _queue;
-                thread = _thread;
+                listener = _listener;
+                queue    = _queue;
+                thread   = _thread;
                 _listener = null;
                 _queue    = null;
                 _thread   = null;
             }
-            if (ls == null && queue == null && thread == null)
+            if (listener == null && queue == null && thread == null)
             {
                 return; // Not linked; stay quiet.
             }
@@ -147,8 +147,8 @@ namespace SOLNOTEC.Support
                 onConsole?.Invoke("CwsHttpDotNet: unlinking");
                 // Stopping the listener makes any pending GetContext() throw, which the
                 // worker loop treats as the signal to exit.
-                try { if (ls != null && ls.IsListening) ls.Stop(); } catch { }
-                try { ls?.Close(); } catch { }
+                try { if (listener != null && listener.IsListening) listener.Stop(); } catch { }
+                try { listener?.Close(); } catch { }
                 if (thread != null && thread != Thread.CurrentThread)
                 {
                     if (!thread.Join(TimeSpan.FromSeconds(3)))
@@ -178,22 +178,22 @@ namespace SOLNOTEC.Support
 
         // Background thread: blocks in GetContext(); each request's path goes to onUrl,
         // its body is read and handed to the internal queue, and it is answered with 200.
-        private void Worker(HttpListener ls, PCQueue<string> queue)
+        private void Worker(HttpListener listener, PCQueue<string> queue)
         {
 			onConsole?.Invoke("CLI - HTTP server worker started");
-            while (ls.IsListening)
+            while (listener.IsListening)
             {
                 HttpListenerContext ctx = null;
                 try
                 {
-                    ctx = ls.GetContext();
+                    ctx = listener.GetContext();
                     string path = ctx.Request.RawUrl ?? "/";
                     if (path != "/")
                     {
-                        string bodyCall = path.StartsWith("/") ? path.Substring(1) : path;
+                        string urlPath = path.StartsWith("/") ? path.Substring(1) : path;
                         try
                         {
-                            onUrl?.Invoke(bodyCall);
+                            onUrl?.Invoke(urlPath);
                         }
                         catch (Exception e)
                         {
@@ -206,15 +206,15 @@ namespace SOLNOTEC.Support
                         // Read the body asynchronously with a hard cap: ReadToEnd() can block
                         // forever when the client declares more bytes than it sends.
                         var reader = new System.IO.StreamReader(ctx.Request.InputStream, ctx.Request.ContentEncoding ?? Encoding.UTF8);
-                        var chunks = reader.ReadToEndAsync();
-                        if (!chunks.Wait(TimeSpan.FromSeconds(timeout)))
+                        var readTask = reader.ReadToEndAsync();
+                        if (!readTask.Wait(TimeSpan.FromSeconds(timeout)))
                         {
                             onConsole?.Invoke($"CwsHttpDotNet: body read timed out after {timeout}s; dropping request");
-                            chunks.ContinueWith(t => { var ignored = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted);
+                            readTask.ContinueWith(t => { var ignored = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted);
                             try { ctx.Response.Abort(); } catch { }
                             continue;
                         }
-                        string body = chunks.GetAwaiter().GetResult();
+                        string body = readTask.GetAwaiter().GetResult();
                         reader.Dispose();
 
                         if (RemoveCRLF)
@@ -231,15 +231,15 @@ namespace SOLNOTEC.Support
                     ctx.Response.StatusCode = 200;
                     ctx.Response.StatusDescription = "OK";
                 }
-                catch (HttpListenerException) when (!ls.IsListening)
+                catch (HttpListenerException) when (!listener.IsListening)
                 {
                     break;   // Normal shutdown.
                 }
-                catch (InvalidOperationException) when (!ls.IsListening)
+                catch (InvalidOperationException) when (!listener.IsListening)
                 {
                     break;
                 }
-                catch (ObjectDisposedException) when (!ls.IsListening)
+                catch (ObjectDisposedException) when (!listener.IsListening)
                 {
                     break;
                 }

@@ -32,7 +32,7 @@ namespace SOLNOTEC.Support
         }
 
         /// <summary>
-        /// Starts the file-logging queue and watches the EnableFilelog flag file.
+        /// Starts the file-logging queue and watches the EnableLogging.flag file.
         /// Safe to call multiple times.
         /// </summary>
         public void Start()

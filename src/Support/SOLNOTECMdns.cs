@@ -69,8 +69,8 @@ namespace SOLNOTEC.Support
                 }
                 // Unicast queries (QU bit, RFC 6762 5.4) go out from each local interface;
                 // a multicast query goes out through the shared sender.
-                byte[] pq = DnsPtrQuery(_service, true);  // unicast
-                byte[] pm = DnsPtrQuery(_service, false); // multicast
+                byte[] unicastQuery = DnsPtrQuery(_service, true);    // unicast
+                byte[] multicastQuery = DnsPtrQuery(_service, false); // multicast
                 var target = new IPEndPoint(IPAddress.Parse(SOLNOTECUdp.mcastIP), 5353);
                 var handlers = new List<RxHandler>();
                 var sender = new SOLNOTECUdp(SOLNOTECUdp.mcastIP, 5353, true, false, true, true);
@@ -96,8 +96,8 @@ namespace SOLNOTEC.Support
                     int step = Math.Min(1100, total / 3);
                     while (true)
                     {
-                        foreach (RxHandler h in handlers) h.Send(pq, target);
-                        if (sender.IsRunning) sender.Send(pm, target);
+                        foreach (RxHandler h in handlers) h.Send(unicastQuery, target);
+                        if (sender.IsRunning) sender.Send(multicastQuery, target);
                         int remaining = (int)(total - sw.ElapsedMilliseconds);
                         if (remaining <= 0) break;
                         Thread.Sleep(Math.Min(step, remaining));
@@ -175,44 +175,44 @@ namespace SOLNOTEC.Support
         }
 
         // Minimal mDNS response decoder: PTR/SRV/TXT/A records with name compression.
-        private void DnsParseResponse(IPEndPoint ipFrom, byte[] d)
+        private void DnsParseResponse(IPEndPoint ipFrom, byte[] packet)
         {
-            if (d.Length < 12) return;
-            bool isResponse = (d[2] & 0x80) != 0;
+            if (packet.Length < 12) return;
+            bool isResponse = (packet[2] & 0x80) != 0;
             if (!isResponse) return;
-            int qdCount = (d[4] << 8) | d[5];
-            int rrCount = ((d[6] << 8) | d[7]) + ((d[8] << 8) | d[9]) + ((d[10] << 8) | d[11]);
-            int p = 12;
+            int qdCount = (packet[4] << 8) | packet[5];
+            int rrCount = ((packet[6] << 8) | packet[7]) + ((packet[8] << 8) | packet[9]) + ((packet[10] << 8) | packet[11]);
+            int offset = 12;
 
             // Skip the question section.
             for (int i = 0; i < qdCount; i++)
             {
-                DnsReadName(d, ref p);
-                p += 4;
+                DnsReadName(packet, ref offset);
+                offset += 4;
             }
 
             lock (_sync)
             {
                 if (_service == null) return;
 
-                for (int i = 0; i < rrCount && p + 10 <= d.Length; i++)
+                for (int i = 0; i < rrCount && offset + 10 <= packet.Length; i++)
                 {
-                    string name = DnsReadName(d, ref p);
-                    if (p + 10 > d.Length) break;
-                    ushort type = (ushort)((d[p] << 8) | d[p + 1]);
-                    int rdLength = (d[p + 8] << 8) | d[p + 9];
-                    p += 10;
-                    int rd = p; // RDATA start
+                    string name = DnsReadName(packet, ref offset);
+                    if (offset + 10 > packet.Length) break;
+                    ushort type = (ushort)((packet[offset] << 8) | packet[offset + 1]);
+                    int rdLength = (packet[offset + 8] << 8) | packet[offset + 9];
+                    offset += 10;
+                    int rd = offset; // RDATA start
 
-                    if (rd + rdLength > d.Length) return;
+                    if (rd + rdLength > packet.Length) return;
 
                     switch (type)
                     {
                         case 12: // PTR
                             if (name.Equals(_service, StringComparison.OrdinalIgnoreCase))
                             {
-                                int tmp = rd;
-                                string instance = DnsReadName(d, ref tmp);
+                                int nameOffset = rd;
+                                string instance = DnsReadName(packet, ref nameOffset);
                                 _pending.Add(instance);
                                 _aByInstance[instance] = ipFrom.Address.ToString(); // Fallback address
                             }
@@ -220,23 +220,23 @@ namespace SOLNOTEC.Support
                         case 33: // SRV: priority(2) weight(2) port(2) target
                             if (rdLength >= 6)
                             {
-                                int tmp = rd + 6;
-                                _srvPort[name] = (d[rd + 4] << 8) | d[rd + 5];
-                                _srvTarget[name] = DnsReadName(d, ref tmp);
+                                int nameOffset = rd + 6;
+                                _srvPort[name] = (packet[rd + 4] << 8) | packet[rd + 5];
+                                _srvTarget[name] = DnsReadName(packet, ref nameOffset);
                             }
                             break;
                         case 16: // TXT
                         {
                             var dict = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                            int rp = rd;
-                            while (rp < rd + rdLength)
+                            int cursor = rd;
+                            while (cursor < rd + rdLength)
                             {
-                                byte len = d[rp++];
-                                string entry = Encoding.UTF8.GetString(d, rp, Math.Min(len, rd + rdLength - rp));
-                                int eq = entry.IndexOf('=');
-                                rp += len;
+                                byte len = packet[cursor++];
+                                string entry = Encoding.UTF8.GetString(packet, cursor, Math.Min(len, rd + rdLength - cursor));
+                                int separator = entry.IndexOf('=');
+                                cursor += len;
                                 if (entry.Length == 0) continue;
-                                dict[eq < 0 ? entry : entry.Substring(0, eq)] = eq < 0 ? string.Empty : entry.Substring(eq + 1);
+                                dict[separator < 0 ? entry : entry.Substring(0, separator)] = separator < 0 ? string.Empty : entry.Substring(separator + 1);
                             }
                             _txtByName[name] = dict;
                             break;
@@ -244,12 +244,12 @@ namespace SOLNOTEC.Support
                         case 1: // A
                             if (rdLength == 4)
                             {
-                                _aByHost[name] = new IPAddress(new byte[] { d[rd], d[rd + 1], d[rd + 2], d[rd + 3] }).ToString();
+                                _aByHost[name] = new IPAddress(new byte[] { packet[rd], packet[rd + 1], packet[rd + 2], packet[rd + 3] }).ToString();
                             }
                             break;
                     }
 
-                    p = rd + rdLength;
+                    offset = rd + rdLength;
                 }
 
                 // Emit instances as they complete: unlisted instance + SRV host + its address.
@@ -286,32 +286,32 @@ namespace SOLNOTEC.Support
             catch (Exception e) { onException?.Invoke("CLI - Mdns found handler", e); }
         }
 
-        // Reads a (possibly compressed) DNS name starting at d[p]. Advances p past the
+        // Reads a (possibly compressed) DNS name starting at packet[offset]. Advances offset past the
         // name in the stream - past the first compression pointer only, per RFC 1035 4.1.4.
-        private static string DnsReadName(byte[] d, ref int p)
+        private static string DnsReadName(byte[] packet, ref int offset)
         {
             var labels = new List<string>();
-            int name = p;
+            int cursor = offset;
             bool jumped = false;
-            for (int guard = 0; guard < 64 && name < d.Length; guard++)
+            for (int guard = 0; guard < 64 && cursor < packet.Length; guard++)
             {
-                byte len = d[name];
-                if (len == 0) { name++; break; }
+                byte len = packet[cursor];
+                if (len == 0) { cursor++; break; }
                 if ((len & 0xC0) == 0xC0) // Pointer
                 {
-                    if (name + 1 >= d.Length) break;
-                    if (!jumped) p = name + 2;
+                    if (cursor + 1 >= packet.Length) break;
+                    if (!jumped) offset = cursor + 2;
                     jumped = true;
-                    name = ((len & 0x3F) << 8) | d[name + 1];
+                    cursor = ((len & 0x3F) << 8) | packet[cursor + 1];
                 }
                 else
                 {
-                    if (name + 1 + len > d.Length) break;
-                    labels.Add(Encoding.UTF8.GetString(d, name + 1, len));
-                    name += len + 1;
+                    if (cursor + 1 + len > packet.Length) break;
+                    labels.Add(Encoding.UTF8.GetString(packet, cursor + 1, len));
+                    cursor += len + 1;
                 }
             }
-            if (!jumped) p = name;
+            if (!jumped) offset = cursor;
             return string.Join(".", labels);
         }
 

@@ -120,7 +120,7 @@ namespace SOLNOTEC.Support
                 ws.onOpened = () => SendConnect(session);
                 ws.onBytesReceived = (b) => ReceiveBytes(session, b);
                 ws.onClosed = () => Closure(session, null);
-                ws.onError = (e) => SocketError(session, e);
+                ws.onError = (error) => SocketError(session, error);
 
                 ws.Link(url);                               // async: fires onOpened on success
                 _session = session;
@@ -212,17 +212,17 @@ namespace SOLNOTEC.Support
         {
             onConsole?.Invoke("SOLNOTECMqtt: transportOpened");
             MqttSession session;
-            SOLNOTECTimer pausedKeepAlive;
+            SOLNOTECTimer pingTimer;
             lock (_lock)
             {
                 if (_sendFrame == null || _closing) return;
-                pausedKeepAlive = _pingTimer;
+                pingTimer = _pingTimer;
                 _pingTimer = null;
                 _ready = _closeNotified = _transportStarted = false;
                 session = new MqttSession { sendFrame = _sendFrame, dropTransport = _dropTransport };
                 _session = session;
             }
-            pausedKeepAlive?.Dispose();
+            pingTimer?.Dispose();
             SendConnect(session);
         }
 
@@ -286,12 +286,12 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke("SOLNOTECMqtt: Close");
 
             MqttSession session;
-            SOLNOTECTimer pausedKeepAlive;
+            SOLNOTECTimer pingTimer;
             bool wasReady;
             lock (_lock)
             {
                 session = _session;
-                pausedKeepAlive = _pingTimer;
+                pingTimer = _pingTimer;
                 wasReady = _ready;
                 _session = null;
                 _pingTimer = null;
@@ -299,7 +299,7 @@ namespace SOLNOTEC.Support
                 _closeNotified = true; // a Close() teardown fires no onClosed
                 _closing = true;       // and ignores a late transportOpened
             }
-            pausedKeepAlive?.Dispose();
+            pingTimer?.Dispose();
 
             if (session == null) return;
             session.Detach();
@@ -406,17 +406,17 @@ namespace SOLNOTEC.Support
         public static bool topicMatches(string filter, string topic)
         {
             if (String.IsNullOrEmpty(filter) || String.IsNullOrEmpty(topic)) return false;
-            string[] f = filter.Split('/');
-            string[] t = topic.Split('/');
+            string[] filterLevels = filter.Split('/');
+            string[] topicLevels = topic.Split('/');
             bool dollar = topic[0] == '$';
-            for (int n = 0; n < f.Length; n++)
+            for (int n = 0; n < filterLevels.Length; n++)
             {
-                if (f[n] == "#") return n == f.Length - 1 && !(n == 0 && dollar);
-                if (n >= t.Length) return false;
-                if (f[n] == "+") { if (n == 0 && dollar) return false; }
-                else if (f[n] != t[n]) return false;
+                if (filterLevels[n] == "#") return n == filterLevels.Length - 1 && !(n == 0 && dollar);
+                if (n >= topicLevels.Length) return false;
+                if (filterLevels[n] == "+") { if (n == 0 && dollar) return false; }
+                else if (filterLevels[n] != topicLevels[n]) return false;
             }
-            return f.Length == t.Length;
+            return filterLevels.Length == topicLevels.Length;
         }
 
         // ======================== internals ========================
@@ -576,8 +576,8 @@ namespace SOLNOTEC.Support
                     session.rx.Write(buffer, offset, buffer.Length - offset); // keep partial tail for next read
                 }
 
-                foreach (System.Collections.Generic.KeyValuePair<byte, byte[]> p in framed)
-                    DispatchPacket(session, p.Key, p.Value);
+                foreach (System.Collections.Generic.KeyValuePair<byte, byte[]> frame in framed)
+                    DispatchPacket(session, frame.Key, frame.Value);
             }
             catch (Exception e)
             {

@@ -248,9 +248,9 @@ namespace SOLNOTEC.Support
             {
                 ws.Dispose();
             }
-            catch (Exception xc)
+            catch (Exception ex)
             {
-                onException?.Invoke(ab.ka(843541706), xc);
+                onException?.Invoke(ab.ka(843541706), ex);
             }
         }
 
@@ -279,19 +279,19 @@ namespace SOLNOTEC.Support
 
             try
             {
-                CPLLCWS                 cws = null;
+                CPLLCWS                 ws = null;
 
                 lock (linkLock)
                 {
-                    cws = ready ? webSocket : null;                 // No-op when not linked or not ready
+                    ws = ready ? webSocket : null;                  // No-op when not linked or not ready
                 }
 
-                if (cws == null)
+                if (ws == null)
                 {
                     return false;
                 }
 
-                JArray                  jar = new JArray
+                JArray                  eventArray = new JArray
                 {
                     name
                 };
@@ -300,18 +300,18 @@ namespace SOLNOTEC.Support
                 {
                     foreach (object arg in args)
                     {
-                        jar.Add(arg == null ? new JValue((object) null) : JToken.FromObject(arg));
+                        eventArray.Add(arg == null ? new JValue((object) null) : JToken.FromObject(arg));
                     }
                 }
 
-                cws.Send(ab.ka(843541685) + jar.ToString(Formatting.None));
+                ws.Send(ab.ka(843541685) + eventArray.ToString(Formatting.None));
 
                 return true;
             }
 
-            catch (Exception xc)
+            catch (Exception ex)
             {
-                onException?.Invoke(ab.ka(843541692), xc);
+                onException?.Invoke(ab.ka(843541692), ex);
             }
 
             return false;
@@ -330,9 +330,9 @@ namespace SOLNOTEC.Support
             {
                 socket?.Send(message);
             }
-            catch (Exception xc)
+            catch (Exception ex)
             {
-                onException?.Invoke(ab.ka(843541672), xc);
+                onException?.Invoke(ab.ka(843541672), ex);
             }
         }
 
@@ -342,25 +342,25 @@ namespace SOLNOTEC.Support
         private void ArmLivenessTimer(CPLLCWS socket)
         {
             LivenessCheck check = new LivenessCheck { owner = this, socket = socket };
-            SOLNOTECTimer hit = new SOLNOTECTimer(new SOLNOTECTimer.onElapsed(check.Elapsed), livenessInterval, false, false);     // sec
-            SOLNOTECTimer olt = null;
+            SOLNOTECTimer newTimer = new SOLNOTECTimer(new SOLNOTECTimer.onElapsed(check.Elapsed), livenessInterval, false, false);     // sec
+            SOLNOTECTimer oldTimer = null;
 
-            hit.onException = onException;
+            newTimer.onException = onException;
 
             lock (linkLock)
             {
                 if (!object.ReferenceEquals(check.socket, webSocket) || tornDown)
                 {
-                    olt = hit;
+                    oldTimer = newTimer;
                 }
                 else
                 {
-                    olt = livenessTimer;
-                    livenessTimer = hit;
+                    oldTimer = livenessTimer;
+                    livenessTimer = newTimer;
                 }
             }
 
-            olt?.Dispose();
+            oldTimer?.Dispose();
         }
 
         //
@@ -441,9 +441,9 @@ namespace SOLNOTEC.Support
             {
                 socket.Dispose();
             }
-            catch (Exception xc)
+            catch (Exception ex)
             {
-                onException?.Invoke(ab.ka(843541964), xc);
+                onException?.Invoke(ab.ka(843541964), ex);
             }
         }
 
@@ -476,9 +476,9 @@ namespace SOLNOTEC.Support
             {
                 onClosed?.Invoke(reason);
             }
-            catch (Exception xc)
+            catch (Exception ex)
             {
-                onException?.Invoke(ab.ka(843541905), xc);
+                onException?.Invoke(ab.ka(843541905), ex);
             }
         }
 
@@ -516,17 +516,17 @@ namespace SOLNOTEC.Support
                 //
                 case '0':       // Server presents connection parameters
                 {
-                    JObject                         jit = JObject.Parse(message.Substring(1));                                      // Parse params 
-                    long                            lor = ((long?) jit[ab.ka(843541897)]) ?? 25000;        // Default 25s heartbeat
-                    long                            loi = ((long?) jit[ab.ka(843541946)]) ?? 20000;        // Default 20s timeout
-                    livenessInterval = (lor + loi) / (double) 1000;                 // Liveness poll = heartbeat + timeout 
+                    JObject                         handshake = JObject.Parse(message.Substring(1));                                // Parse params 
+                    long                            pingInterval = ((long?) handshake[ab.ka(843541897)]) ?? 25000;        // Default 25s heartbeat
+                    long                            pingTimeout = ((long?) handshake[ab.ka(843541946)]) ?? 20000;         // Default 20s timeout
+                    livenessInterval = (pingInterval + pingTimeout) / (double) 1000;                 // Liveness poll = heartbeat + timeout 
 
                     onConsole?.Invoke(string.Format(ab.ka(843539028), livenessInterval));
 
-                    string                          str                                                     // Present token if given
+                    string                          authPayload                                             // Present token if given
                         = linkToken.Length > 0 ? new JObject { [ab.ka(843493198)] = linkToken }.ToString(Formatting.None) : string.Empty;
 
-                    SendSafely(socket, ab.ka(843539071) + str);                     // Reply, rearm liveness timer
+                    SendSafely(socket, ab.ka(843539071) + authPayload);             // Reply, rearm liveness timer
                     ArmLivenessTimer(socket);
 
                     break;
@@ -562,9 +562,9 @@ namespace SOLNOTEC.Support
                 }
                 }
             }
-            catch (Exception xc)
+            catch (Exception ex)
             {
-                onException?.Invoke(ab.ka(843539046), xc);
+                onException?.Invoke(ab.ka(843539046), ex);
             }
         }
 
@@ -575,7 +575,7 @@ namespace SOLNOTEC.Support
         {
             if (packet.Length == 0) { return; }
 
-            string itt = packet.Substring(1);               // id+data
+            string body = packet.Substring(1);              // id+data
 
             switch (packet[0])
             {
@@ -600,9 +600,9 @@ namespace SOLNOTEC.Support
                 {
                     onReady?.Invoke();
                 }
-                catch (Exception xc)
+                catch (Exception ex)
                 {
-                    onException?.Invoke(ab.ka(843538997), xc);
+                    onException?.Invoke(ab.ka(843538997), ex);
                 }
 
                 break;
@@ -623,25 +623,25 @@ namespace SOLNOTEC.Support
             //
             case '2':       // Server transmits event
             {
-                int                             lim     = itt.IndexOf('[');                     // Operative data from point of array envelope on
+                int                             arrayStart = body.IndexOf('[');                 // Operative data from point of array envelope on
 
-                if (lim < 0) { return; }
+                if (arrayStart < 0) { return; }
 
-                JArray                          jay     = JArray.Parse(itt.Substring(lim));
+                JArray                          args       = JArray.Parse(body.Substring(arrayStart));
                                                                                                 // [ "event", arg... ]
 
-                if (jay.Count == 0) { return; }
+                if (args.Count == 0) { return; }
 
-                string                          str     =  (string) jay[0] ?? string.Empty;     // Event name
-                jay.RemoveAt(0);
+                string                          eventName  =  (string) args[0] ?? string.Empty; // Event name
+                args.RemoveAt(0);
 
                 try
                 {
-                    onEvent?.Invoke(str, jay);
+                    onEvent?.Invoke(eventName, args);
                 }
-                catch (Exception xc)
+                catch (Exception ex)
                 {
-                    onException?.Invoke(ab.ka(843539149) + str, xc);
+                    onException?.Invoke(ab.ka(843539149) + eventName, ex);
                 }
 
                 break;
@@ -652,10 +652,10 @@ namespace SOLNOTEC.Support
             //
             case '4':       // Server refuses
             {
-                string                          str     =  itt;
+                string                          reason     =  body;
                 try
                 {
-                    str = (string) JObject.Parse(itt)[ab.ka(843548788)] ?? itt;
+                    reason = (string) JObject.Parse(body)[ab.ka(843548788)] ?? body;
                 }
                 catch
                 {
@@ -664,18 +664,18 @@ namespace SOLNOTEC.Support
                     //
                 }
 
-                onConsole?.Invoke(ab.ka(843539173) + str);
+                onConsole?.Invoke(ab.ka(843539173) + reason);
 
                 try
                 {
-                    onRefused?.Invoke(str);
+                    onRefused?.Invoke(reason);
                 }
-                catch (Exception xc)
+                catch (Exception ex)
                 {
-                    onException?.Invoke(ab.ka(843539100), xc);
+                    onException?.Invoke(ab.ka(843539100), ex);
                 }
 
-                HandleClosed(socket, ab.ka(843551629) + str);
+                HandleClosed(socket, ab.ka(843551629) + reason);
 
                 break;
             }

@@ -81,91 +81,91 @@ namespace SOLNOTEC.Support
         {
             onConsole?.Invoke(string.Format(ab.ka(843539304), st, seconds));
 
-            List<SOLNOTECSsdpDevice>   retn = new List<SOLNOTECSsdpDevice>();
+            List<SOLNOTECSsdpDevice>   devices = new List<SOLNOTECSsdpDevice>();
 
             try
             {
                 if (string.IsNullOrEmpty(st)) { st = ab.ka(843539267); }
 
-                int                 lpsp = new Random().Next(49152, 65000);                         // Ephemeral port for reply collection
+                int                 replyPort = new Random().Next(49152, 65000);                    // Ephemeral port for reply collection
 
                 //
                 // M-SEARCH request.
                 //
-                string              fpak
+                string              searchRequest
                                         = string.Format(ab.ka(843539210), ab.ka(843540730), port, st);
 
                 //
                 // Targets = always multicast to the SSDP group, plus unicast to
                 // each supplied address.
                 //
-                List<IPEndPoint>    fpit
+                List<IPEndPoint>    targets
                                         = new List<IPEndPoint> { new IPEndPoint(IPAddress.Parse(ab.ka(843540730)), port) };
 
-                foreach (string tok in addresses ?? new string[]{})
+                foreach (string entry in addresses ?? new string[]{})
                 {
-                    IPAddress       refa;
+                    IPAddress       address;
 
-                    if (IPAddress.TryParse(tok == null ? string.Empty : tok.Trim(), out refa))
+                    if (IPAddress.TryParse(entry == null ? string.Empty : entry.Trim(), out address))
                     {
-                        fpit.Add(new IPEndPoint(refa, port));
+                        targets.Add(new IPEndPoint(address, port));
                     }
                 }
 
-                SOLNOTECUdp            thru
-                                        = new SOLNOTECUdp(ab.ka(843540730), lpsp, false, false, true, true);
+                SOLNOTECUdp            udp
+                                        = new SOLNOTECUdp(ab.ka(843540730), replyPort, false, false, true, true);
 
                 try
                 {
-                    thru.traceRx     = false;
-                    thru.onConsole   = (message) => onConsole?.Invoke(message);
-                    thru.onException = (message, xc) => onException?.Invoke(message, xc);
+                    udp.traceRx     = false;
+                    udp.onConsole   = (message) => onConsole?.Invoke(message);
+                    udp.onException = (message, ex) => onException?.Invoke(message, ex);
 
-                    thru.onDataString =  (sender, data) =>
+                    udp.onDataString =  (sender, data) =>
                     {
                         onConsole?.Invoke(ab.ka(843539186) + sender + ab.ka(843540948) + data);
 
                         SOLNOTECSsdpDevice
-                                        sdd = new SOLNOTECSsdpDevice(sender.Address.ToString(), data);
+                                        device = new SOLNOTECSsdpDevice(sender.Address.ToString(), data);
 
-                        lock (retn) { retn.Add(sdd); }
+                        lock (devices) { devices.Add(device); }
 
                         try                                                                         // Isolate consumer failure
                         {
-                            onFound?.Invoke(sdd);
+                            onFound?.Invoke(device);
                         }
-                        catch (Exception xc)
+                        catch (Exception ex)
                         {
-                            onException?.Invoke(ab.ka(843539233), xc);
+                            onException?.Invoke(ab.ka(843539233), ex);
                         }
                     };
 
-                    thru.Start();
+                    udp.Start();
 
                     //
                     // UDP is best-effort; the query is sent twice to allow for a dropped datagram.
                     //
-                    foreach (IPEndPoint ivk in fpit) thru.Send(fpak, ivk);
+                    foreach (IPEndPoint target in targets) udp.Send(searchRequest, target);
                     Thread.Sleep(500);
-                    foreach (IPEndPoint ivk in fpit) thru.Send(fpak, ivk);
+                    foreach (IPEndPoint target in targets) udp.Send(searchRequest, target);
 
                     Thread.Sleep(Math.Max(1, seconds) * 1000);                  // listen
                 }
                 finally
                 {
-                    ((IDisposable) thru).Dispose();
+                    udp.Dispose();
                 }
             }
-            catch (Exception xc)
+            catch (Exception ex)
             {
-                onException?.Invoke(ab.ka(843539431), xc);
+                onException?.Invoke(ab.ka(843539431), ex);
             }
 
-            onConsole?.Invoke(string.Format(ab.ka(843539356), retn.Count));
+            onConsole?.Invoke(string.Format(ab.ka(843539356), devices.Count));
 
-            lock (retn)
+            lock (devices)
             {
-                return new List<SOLNOTECSsdpDevice>(retn);                     // Snapshot
+                return new List<SOLNOTECSsdpDevice>(devices);                  // Snapshot
             }
         }
 
@@ -301,17 +301,17 @@ namespace SOLNOTEC.Support
         /// 
         public string Header(string name)
         {
-            Match           hyt
+            Match           match
                                 = Regex.Match(Reply, ab.ka(843579038) + Regex.Escape(name) + ab.ka(843538559),
                                     RegexOptions.IgnoreCase | RegexOptions.Multiline);
 
-            if (!hyt.Success)
+            if (!match.Success)
             {
                 return string.Empty;
             }
             else
             {
-                return hyt.Groups[1].Value.Trim();
+                return match.Groups[1].Value.Trim();
             }
         }
 

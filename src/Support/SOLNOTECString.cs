@@ -21,11 +21,11 @@ namespace SOLNOTEC.Support
         {
             if (string.IsNullOrWhiteSpace(input)) { return null; }
 
-            TimeSpan                tsp;
+            TimeSpan                span;
 
-            if (!TimeSpan.TryParse(input.Trim(), CultureInfo.InvariantCulture, out tsp)) { return null; }
+            if (!TimeSpan.TryParse(input.Trim(), CultureInfo.InvariantCulture, out span)) { return null; }
 
-            return tsp;
+            return span;
         }
 
         ///
@@ -38,7 +38,7 @@ namespace SOLNOTEC.Support
         {
             if (input == null) { return null; }
 
-            StringBuilder           toct                                = new StringBuilder(input.Length);
+            StringBuilder           output                              = new StringBuilder(input.Length);
 
             for (int cursor = 0; cursor < input.Length; cursor++)
             {
@@ -49,21 +49,21 @@ namespace SOLNOTEC.Support
                     //
                     if (cursor + 3 >= input.Length) { return null; }
 
-                    int             oct = HexDigit(input[cursor + 2]);
-                    int             lgo = HexDigit(input[cursor + 3]);
+                    int             high = HexDigit(input[cursor + 2]);
+                    int             low = HexDigit(input[cursor + 3]);
 
-                    if (oct < 0 || lgo < 0) { return null; }
+                    if (high < 0 || low < 0) { return null; }
 
-                    toct.Append((char) (oct << 4 | lgo));
+                    output.Append((char) (high << 4 | low));
                     cursor += 3;
                 }
                 else
                 {
-                    toct.Append(input[cursor]);
+                    output.Append(input[cursor]);
                 }
             }
 
-            return toct.ToString();
+            return output.ToString();
         }
 
         private static int HexDigit(char input)
@@ -88,34 +88,34 @@ namespace SOLNOTEC.Support
         {
             if (input == null) { return null; }
 
-            List<int>               rlit                = new List<int>();
+            List<int>               events              = new List<int>();
 
-            foreach (string ptk in input.TrimStart('?').Split(','))
+            foreach (string token in input.TrimStart('?').Split(','))
             {
-                if (string.IsNullOrWhiteSpace(ptk)) { continue; }
+                if (string.IsNullOrWhiteSpace(token)) { continue; }
 
                 //
                 // A token is a single number or a range such as '13-15'.
                 //
-                string[]            sit = ptk.Split('-');
+                string[]            bounds = token.Split('-');
 
-                if (sit.Length > 2 || !short.TryParse(sit[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out short rsh)) { continue; }
+                if (bounds.Length > 2 || !short.TryParse(bounds[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out short first)) { continue; }
 
-                short               stc;
+                short               last;
 
-                if (sit.Length == 1)
+                if (bounds.Length == 1)
                 {
-                    stc = rsh;                      // Singleness
+                    last = first;                   // Singleness
                 }
-                else if (!short.TryParse(sit[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out stc))
+                else if (!short.TryParse(bounds[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out last))
                 {
                     continue;
                 }
 
-                for (int ctr = rsh; ctr <= stc; ctr++) rlit.Add(ctr);                   // Enumeration sequence
+                for (int number = first; number <= last; number++) events.Add(number);  // Enumeration sequence
             }
 
-            return rlit;
+            return events;
         }
 
         ///
@@ -135,27 +135,27 @@ namespace SOLNOTEC.Support
         {
             if (input == null) { return null; }
 
-            List<int>               rlit                = new List<int>();
-            HashSet<int>            rhit                = new HashSet<int>();                       // Collision control
+            List<int>               events              = new List<int>();
+            HashSet<int>            seen                = new HashSet<int>();                       // Collision control
 
-            foreach (string ptk in input.TrimStart('?').Split(','))
+            foreach (string token in input.TrimStart('?').Split(','))
             {
-                if (string.IsNullOrWhiteSpace(ptk)) { continue; }
+                if (string.IsNullOrWhiteSpace(token)) { continue; }
 
                 //
                 // A token is a single number or a range such as '13-15'.
                 //
-                string[]            sit = ptk.Split('-');
+                string[]            bounds = token.Split('-');
 
-                if (sit.Length > 2 || !int.TryParse(sit[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int rsh)) { continue; }
+                if (bounds.Length > 2 || !int.TryParse(bounds[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int first)) { continue; }
 
-                int                 stc;
+                int                 last;
 
-                if (sit.Length == 1)                        // Singleness
+                if (bounds.Length == 1)                     // Singleness
                 {
-                    stc = rsh;
+                    last = first;
                 }
-                else if (!int.TryParse(sit[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out stc))
+                else if (!int.TryParse(bounds[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out last))
                 {
                     continue;
                 }
@@ -163,16 +163,16 @@ namespace SOLNOTEC.Support
                 //
                 // Presence clipped to the domain and to the maximum count.
                 //
-                for (long ctr = Math.Max(rsh, min); ctr <= Math.Min(stc, max) && rlit.Count < most; ctr++)
+                for (long number = Math.Max(first, min); number <= Math.Min(last, max) && events.Count < most; number++)
                 {
-                    if (rhit.Add((int) ctr))
+                    if (seen.Add((int) number))
                     {
-                        rlit.Add((int) ctr);
+                        events.Add((int) number);
                     }
                 }
             }
 
-            return rlit;
+            return events;
         }
     }
 }

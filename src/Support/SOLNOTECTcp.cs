@@ -243,14 +243,14 @@ namespace SOLNOTEC.Support
                 candidateSocket.NoDelay = true;
                 SetKeepAlive(candidateSocket);
 
-                var tx = candidateSocket.GetStream();
-                Stream activeStream = tx;
-                tx.WriteTimeout = writeTimeout * 1000;
+                var networkStream = candidateSocket.GetStream();
+                Stream activeStream = networkStream;
+                networkStream.WriteTimeout = writeTimeout * 1000;
 
                 if (useTls)
                 {
-                    tx.ReadTimeout = connectTimeout * 1000;
-                    var secureStream = new SslStream(tx, false);
+                    networkStream.ReadTimeout = connectTimeout * 1000;
+                    var secureStream = new SslStream(networkStream, false);
 
                     secureStream.AuthenticateAsClient(
                         string.IsNullOrWhiteSpace(tlsHost) ? ip : tlsHost,
@@ -264,7 +264,7 @@ namespace SOLNOTEC.Support
                     activeStream = secureStream;
                 }
 
-                tx.ReadTimeout = Timeout.Infinite;
+                networkStream.ReadTimeout = Timeout.Infinite;
 
                 lock (gate)
                 {
@@ -424,15 +424,15 @@ namespace SOLNOTEC.Support
                 SetKeepAlive(socket, 1);
         }
 
-        private void SetKeepAlive(TcpClient tx)
+        private void SetKeepAlive(TcpClient client)
         {
             try
             {
-                if (tx == null || tx.Client == null)
+                if (client == null || client.Client == null)
                     return;
 
-                tx.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
-                SetKeepAlive(tx, 1);
+                client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
+                SetKeepAlive(client, 1);
             }
             catch (Exception ex)
             {
@@ -440,11 +440,11 @@ namespace SOLNOTEC.Support
             }
         }
 
-        private void SetKeepAlive(TcpClient tx, int value)
+        private void SetKeepAlive(TcpClient client, int value)
         {
             try
             {
-                if (tx == null || tx.Client == null)
+                if (client == null || client.Client == null)
                     return;
 
                 onConsole?.Invoke(string.Format(
@@ -460,7 +460,7 @@ namespace SOLNOTEC.Support
                 Buffer.BlockCopy(BitConverter.GetBytes((uint)(keepAliveStart * 1000)), 0, data, size, size);
                 Buffer.BlockCopy(BitConverter.GetBytes((uint)(keepAliveRepeat * 1000)), 0, data, size * 2, size);
 
-                tx.Client.IOControl(IOControlCode.KeepAliveValues, data, null);
+                client.Client.IOControl(IOControlCode.KeepAliveValues, data, null);
             }
             catch (Exception ex)
             {
@@ -876,9 +876,7 @@ namespace SOLNOTEC.Support
                         break;
                     }
 
-                    var clientCopy = incoming;
-
-                    var clientThread = new Thread(() => HandleClient(clientCopy))
+                    var clientThread = new Thread(() => HandleClient(incoming))
                     {
                         IsBackground = true
                     };
@@ -900,7 +898,7 @@ namespace SOLNOTEC.Support
             }
         }
 
-        private void HandleClient(TcpClient tx)
+        private void HandleClient(TcpClient accepted)
         {
             onConsole?.Invoke("SOLNOTECTcpListener: HandleClient starting");
 
@@ -911,17 +909,17 @@ namespace SOLNOTEC.Support
             {
                 lock (gate)
                 {
-                    if (client != tx)
+                    if (client != accepted)
                         return;
                 }
 
-                ip = tx.Client?.RemoteEndPoint as IPEndPoint;
+                ip = accepted.Client?.RemoteEndPoint as IPEndPoint;
 
                 onConsole?.Invoke(string.Format("SOLNOTECTcpListener: client connected {0}", ip));
                 clientAnnounced = true;
                 SafeCallback(onClientConnected, ip, "SOLNOTECTcpListener.onClientConnected");
 
-                var stream = tx.GetStream();
+                var stream = accepted.GetStream();
                 var buffer = new byte[10000];
                 var charBuffer = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
                 var decoder = Encoding.UTF8.GetDecoder();
@@ -973,11 +971,11 @@ namespace SOLNOTEC.Support
             {
                 lock (gate)
                 {
-                    if (client == tx)
+                    if (client == accepted)
                         client = null;
                 }
 
-                try { tx.Close(); } catch { }
+                try { accepted.Close(); } catch { }
 
                 if (clientAnnounced)
                 {

@@ -23,7 +23,7 @@ namespace SOLNOTEC.Support {
         private bool broadcast;
         private bool reuseAddress;
         private UdpClient client;
-        private IPEndPoint tx;
+        private IPEndPoint destination;
         private Encoding _enc = Encoding.UTF8;
         private Thread thread;
         private volatile bool running = false;
@@ -38,8 +38,8 @@ namespace SOLNOTEC.Support {
             this.loopback = loopback;
             this.broadcast = broadcast;
             this.reuseAddress = reuseAddress;
-            IPAddress ipa;
-            this.tx = IPAddress.TryParse(this.ip ?? string.Empty, out ipa) ? new IPEndPoint(ipa, this.port) : null;
+            IPAddress address;
+            this.destination = IPAddress.TryParse(this.ip ?? string.Empty, out address) ? new IPEndPoint(address, this.port) : null;
         }
 
         public bool IsRunning { get { return running; } }
@@ -76,7 +76,7 @@ namespace SOLNOTEC.Support {
                 onConsole?.Invoke(string.Format("Start({0}, {1}, local={2}, mcast={3}, lb={4}, bc={5}, reuse={6})", this.ip, this.port, localBindPort, this.multicast, this.loopback, this.broadcast, this.reuseAddress));
 
                 // validate
-                if(tx == null) {
+                if(destination == null) {
                     onException?.Invoke("Start()", new ArgumentException("Invalid ip \"" + this.ip + "\""));
                 }
 
@@ -119,11 +119,11 @@ namespace SOLNOTEC.Support {
                 // set multicast
                 if (this.multicast) {
                     try {
-                        if (tx == null) {
+                        if (destination == null) {
                             throw new ArgumentException("Invalid ip \"" + this.ip + "\"");
                         }
-                        onConsole?.Invoke(String.Format("JoinMulticastGroup(\"{0}\")", tx.Address));
-                        client.JoinMulticastGroup(tx.Address);
+                        onConsole?.Invoke(String.Format("JoinMulticastGroup(\"{0}\")", destination.Address));
+                        client.JoinMulticastGroup(destination.Address);
                     } catch (Exception ex) {
                         onException?.Invoke("Start(JoinMulticast)", ex);
                     }
@@ -136,7 +136,7 @@ namespace SOLNOTEC.Support {
 
                 // status
                 running = true;
-                thread = new Thread(() => deviceThread(client));
+                thread = new Thread(() => receiveLoop(client));
                 thread.IsBackground = true;
                 thread.Name = string.Format("UdpAsync:{0}", port);
                 thread.Start();
@@ -211,12 +211,12 @@ namespace SOLNOTEC.Support {
                     byte[] ip = u.Address.GetAddressBytes();
                     byte[] mask = u.IPv4Mask.GetAddressBytes();
 
-                    byte[] sbcast = new byte[4];
+                    byte[] broadcastBytes = new byte[4];
                     for (int i = 0; i < 4; i++) {
-                        sbcast[i] = (byte)(ip[i] | ~mask[i]); // broadcast = IP | ~mask
+                        broadcastBytes[i] = (byte)(ip[i] | ~mask[i]); // broadcast = IP | ~mask
                     }
 
-                    IPAddress b = new IPAddress(sbcast);
+                    IPAddress b = new IPAddress(broadcastBytes);
                     if(console != null) {
                         console(string.Format("broadcastTargets(Address={0}, Mask={1}, Broadcast={2})", u.Address, u.IPv4Mask, b));
                     }
@@ -238,48 +238,48 @@ namespace SOLNOTEC.Support {
                 console(string.Format("localAddresses(multicast={0})", multicast));
             }
             List<UnicastIPAddressInformation> list = new List<UnicastIPAddressInformation>();
-            List<UnicastIPAddressInformation> slist = new List<UnicastIPAddressInformation>(); // secondary list
+            List<UnicastIPAddressInformation> secondary = new List<UnicastIPAddressInformation>(); // secondary list
             try {
-                foreach(NetworkInterface nif in NetworkInterface.GetAllNetworkInterfaces()) {
+                foreach(NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces()) {
                     // skip loopback and non-OK state as early as possible
-                    if (nif.NetworkInterfaceType == NetworkInterfaceType.Loopback) {
+                    if (adapter.NetworkInterfaceType == NetworkInterfaceType.Loopback) {
                         continue;
                     }
-                    if (nif.OperationalStatus != OperationalStatus.Up && nif.OperationalStatus != OperationalStatus.Unknown) {
+                    if (adapter.OperationalStatus != OperationalStatus.Up && adapter.OperationalStatus != OperationalStatus.Unknown) {
                         continue;
                     }
 
                     // if strict multicast filtering is requested, skip NICs that don't support multicast
                     if (multicast) {
                         try {
-                            if (!nif.SupportsMulticast) {
+                            if (!adapter.SupportsMulticast) {
                                 continue;
                             }
                         }
                         catch { /* some platforms may throw; just proceed */ }
                     }
 
-                    foreach(UnicastIPAddressInformation ipai in nif.GetIPProperties().UnicastAddresses) {
-                        if(ipai.Address.AddressFamily != AddressFamily.InterNetwork || IPAddress.IsLoopback(ipai.Address)) { // not IPv4 or loopback
+                    foreach(UnicastIPAddressInformation unicast in adapter.GetIPProperties().UnicastAddresses) {
+                        if(unicast.Address.AddressFamily != AddressFamily.InterNetwork || IPAddress.IsLoopback(unicast.Address)) { // not IPv4 or loopback
                             continue;
                         }
-                        if(list.Exists(e => IPAddress.Equals(e.Address, ipai.Address))) { // already in list
+                        if(list.Exists(e => IPAddress.Equals(e.Address, unicast.Address))) { // already in list
                             continue;
                         }
-                        if(slist.Exists(e => IPAddress.Equals(e.Address, ipai.Address))) { // already in list
+                        if(secondary.Exists(e => IPAddress.Equals(e.Address, unicast.Address))) { // already in list
                             continue;
                         }
 
                         // log
                         if(console != null) {
-                            console(string.Format("localAddresses(Name={0}, State={1}, IP={2})", nif.Name, nif.OperationalStatus, ipai.Address));
+                            console(string.Format("localAddresses(Name={0}, State={1}, IP={2})", adapter.Name, adapter.OperationalStatus, unicast.Address));
                         }
 
-                        if(nif.OperationalStatus == OperationalStatus.Up) {
-                            list.Add(ipai); // primary list
+                        if(adapter.OperationalStatus == OperationalStatus.Up) {
+                            list.Add(unicast); // primary list
                         }
                         else {
-                            slist.Add(ipai); // secondary list
+                            secondary.Add(unicast); // secondary list
                         }
                     }
                 }
@@ -291,12 +291,12 @@ namespace SOLNOTEC.Support {
             }
 
             // preferred addresses are first in the list
-            list.AddRange(slist);
+            list.AddRange(secondary);
 
             return list;
         }
         // receive handler
-        private void deviceThread(UdpClient client) {
+        private void receiveLoop(UdpClient client) {
             onConsole?.Invoke("Begin listening");
             while(running) {
                 byte[] data;
@@ -357,7 +357,7 @@ namespace SOLNOTEC.Support {
             onConsole?.Invoke("End listening");
         }
         public void Send(String data) {
-            Send(data, tx);
+            Send(data, destination);
         }
         public void Send(String data, IPEndPoint ep) {
             try {
@@ -378,7 +378,7 @@ namespace SOLNOTEC.Support {
             }
         }
         public void Send(byte[] data) { 
-            Send(data, tx);
+            Send(data, destination);
         }
         public void Send(byte[] data, IPEndPoint ep) {
             try {
@@ -394,12 +394,12 @@ namespace SOLNOTEC.Support {
                 onConsole?.Invoke(string.Format("Send({0} bytes, dest={1})", data.Length, ep));
 
                 // send bytes
-                UdpClient vClient;
+                UdpClient current;
                 lock (_sync) {
-                    vClient = client;
+                    current = client;
                 }
-                if (vClient != null) {
-                    vClient.Send(data, data.Length, ep);
+                if (current != null) {
+                    current.Send(data, data.Length, ep);
                     return;
                 }
 
@@ -416,7 +416,7 @@ namespace SOLNOTEC.Support {
             return;
         }
         public void SendAsync(String data) {
-            TrySendStringAsync(data, tx);
+            TrySendStringAsync(data, destination);
         }
         public void SendAsync(String data, IPEndPoint ep) {
             TrySendStringAsync(data, ep);
@@ -441,7 +441,7 @@ namespace SOLNOTEC.Support {
         }
 
         public void SendAsync(byte[] data) {
-            TrySendBytesAsync(data, tx);
+            TrySendBytesAsync(data, destination);
         }
         public void SendAsync(byte[] data, IPEndPoint ep) {
             TrySendBytesAsync(data, ep);
@@ -460,12 +460,12 @@ namespace SOLNOTEC.Support {
                 onConsole?.Invoke(string.Format("SendAsync({0} bytes, dest={1})", data.Length, ep));
 
                 // send
-                UdpClient vClient;
+                UdpClient current;
                 lock (_sync) {
-                    vClient = client;
+                    current = client;
                 }
-                if (vClient != null) {
-                    await vClient.SendAsync(data, data.Length, ep).ConfigureAwait(false);
+                if (current != null) {
+                    await current.SendAsync(data, data.Length, ep).ConfigureAwait(false);
                     return;
                 }
                 await Task.Run(() => {

@@ -96,7 +96,7 @@ namespace SOLNOTEC.Support {
         public void Stop() {
             try {
                 listening = false;    // tell loop to stop
-                closet();             // close socket to receive() the abort
+                closeClient();             // close socket to receive() the abort
                 Thread t = listenThread;
                 listenThread = null;
                 if(t != null && !object.ReferenceEquals(t, Thread.CurrentThread) && t.IsAlive) {
@@ -109,7 +109,7 @@ namespace SOLNOTEC.Support {
                 onException?.Invoke("Stop()", ex);
             }
         }
-        private void closet() {
+        private void closeClient() {
             UdpClient c;
             lock (_sync) {
                 c = udpClient;
