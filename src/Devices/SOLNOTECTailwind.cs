@@ -74,9 +74,9 @@ namespace SOLNOTEC.Devices
                 var b = this.udpListener;
                 this.udpListener = null;
                 if (b != null) { b.onDataString = null; b.Stop(); b.Dispose(); }   // onDataString nulled first so the in-flight block can't call back an already-disposed controller
-                List<TailwindController> ga;
-                lock (this.controllers) { ga = this.controllers.ToList(); this.controllers.Clear(); }   // snapshot+clear under the lock so a concurrent poll can't double-Dispose
-                foreach (var g in ga) { g.Dispose(); }
+                List<TailwindController> snapshot;
+                lock (this.controllers) { snapshot = this.controllers.ToList(); this.controllers.Clear(); }   // snapshot+clear under the lock so a concurrent poll can't double-Dispose
+                foreach (var g in snapshot) { g.Dispose(); }
                 this.isLinked = false;
                 this.isOnline = false;
             }
@@ -144,7 +144,7 @@ namespace SOLNOTEC.Devices
                     foreach (var a in unreachable) { this.onError?.Invoke("Login refused for controller " + a); }
                     this.StartListener();
                     foreach (var g in this.Controllers.Where(x => !x.isRegistered)) { this.RegisterNotify(g); }
-                    var g1 = this.Controllers; this.isLinked = g1.Count > 0; this.isOnline = g1.Any(x => x.isOnline);
+                    var linked = this.Controllers; this.isLinked = linked.Count > 0; this.isOnline = linked.Any(x => x.isOnline);
                     this.onEnd?.Invoke();
                     if (!this.isDisposing)
                         this.poller.Start(this.pollingSeconds);
@@ -159,12 +159,12 @@ namespace SOLNOTEC.Devices
                         this.onInvalidIP?.Invoke();
                     var anyPending = false;
                     lock (this.pending) { anyPending = this.pending.Count > 0; }
-                    if (g1.Count == 0 && !invalidToken && unreachable.Count == 0 && !anyPending)
+                    if (linked.Count == 0 && !invalidToken && unreachable.Count == 0 && !anyPending)
                     {
                         this.onError?.Invoke("No Tailwind controller was found.");
                         this.onInvalidConnection?.Invoke();
                     }
-                    return g1.Count > 0;
+                    return linked.Count > 0;
                 }
             }
             catch (Exception e) { this.onException?.Invoke("Link", e); }
@@ -362,19 +362,19 @@ namespace SOLNOTEC.Devices
                     var snapshot = this.Controllers;
                     foreach (var g in snapshot) { this.QueryController(g); }
 
-                    var activeAddresses = this.toScan.Where(s => !snapshot.Exists(g => string.Equals(g.Address, s, StringComparison.OrdinalIgnoreCase))).ToList();
-                    var pending = false; lock (this.pending) { pending = this.pending.Count > 0; }
+                    var toEnroll = this.toScan.Where(s => !snapshot.Exists(g => string.Equals(g.Address, s, StringComparison.OrdinalIgnoreCase))).ToList();
+                    var anyPending = false; lock (this.pending) { anyPending = this.pending.Count > 0; }
                     if (!this.isDisposing && !this.isUnlinking)
                     {
-                        if ((snapshot.Count == 0 || activeAddresses.Count > 0 || pending) || snapshot.Any(g => !g.isOnline))
+                        if ((snapshot.Count == 0 || toEnroll.Count > 0 || anyPending) || snapshot.Any(g => !g.isOnline))
                         {
                             var found = this.discover(3);
                             lock (this.pending) { this.pending.RemoveWhere(s => !found.Contains(s, StringComparer.OrdinalIgnoreCase)); }   // pending hosts no longer advertised are dropped
                             foreach (var s in found)
-                                if (!activeAddresses.Contains(s, StringComparer.OrdinalIgnoreCase))
-                                    activeAddresses.Add(s);
+                                if (!toEnroll.Contains(s, StringComparer.OrdinalIgnoreCase))
+                                    toEnroll.Add(s);
 
-                            _ = this.EnrollControllers(activeAddresses, out _);
+                            _ = this.EnrollControllers(toEnroll, out _);
                             foreach (var g in this.Controllers.Where(x => !x.isRegistered)) { this.RegisterNotify(g); }
                         }
                     }
@@ -392,8 +392,7 @@ namespace SOLNOTEC.Devices
         private void QueryController(TailwindController gateway)
         {
             this.onConsole?.Invoke(string.Format("{0}: {1}", "QueryController", gateway));
-            var r = gateway.Refresh(null);
-            switch (r)
+            switch (gateway.Refresh(null))
             {
                 case TailwindResult.ok:
                     gateway.SetRefused(false);   // the credential is current again
@@ -404,8 +403,7 @@ namespace SOLNOTEC.Devices
                     if (!gateway.isRefused) { gateway.SetRefused(true); this.onError?.Invoke("Refusing the supplied login credentials for controller " + gateway.Address + " - please retry."); this.onInvalidToken?.Invoke(); }
                     break;
                 default:
-                    var n = gateway.missed + 1;
-                    gateway.SetMissed(n);
+                    gateway.SetMissed(gateway.missed + 1);
                     if (gateway.missed >= SOLNOTECTailwind.cMissedPolls) gateway.ClearToken();   // unreachable, not a wrong key: release the reconnect token
                     break;
             }

@@ -383,19 +383,18 @@ namespace SOLNOTEC.Devices
 		}
 
 		/// build: top-level envelope for info, register and action commands
-		private static JObject envelope(string cmd, string id, JObject fields, bool result)
+		private static JObject envelope(string cmd, string id, JObject fields, bool withProduct)
 		{
-			JObject c = new JObject();
-			c.Add(TailwindHTTP.cmd, cmd);
-			c.Add(TailwindHTTP.id, id);
-			JObject arguments = c;
+			JObject arguments = new JObject();
+			arguments.Add(TailwindHTTP.cmd, cmd);
+			arguments.Add(TailwindHTTP.id, id);
 			if (fields != null)
 			{ 
 				arguments.Add(TailwindHTTP.dev, fields);
 			}
 			
 			JObject root = new JObject();
-			if (result) 
+			if (withProduct) 
 			{ 
 				root.Add(TailwindHTTP.product, TailwindHTTP.result_true);
 			}
@@ -406,7 +405,7 @@ namespace SOLNOTEC.Devices
 		}
 
 		/// ACTION - load model/firmware and door states
-		internal TailwindResult update(List<TailwindDoor> filter)
+		internal TailwindResult update(List<TailwindDoor> found)
 		{
 			onConsole?.Invoke("TAILWIND CONTROLLER, " + Address + ", Update");
 
@@ -419,7 +418,7 @@ namespace SOLNOTEC.Devices
 
 			if (result == TailwindResult.ok)
 			{
-				parse(answerObj, filter, null);
+				parse(answerObj, found, null);
 			}
 
 			return result;
@@ -431,8 +430,8 @@ namespace SOLNOTEC.Devices
 			onConsole?.Invoke("TAILWIND CONTROLLER, " + Address + ", BODY");
 			try
 			{
-				List<TailwindDoor> patch = new List<TailwindDoor>();
-				List<TailwindDoor> inner = new List<TailwindDoor>();
+				List<TailwindDoor> changedDoors = new List<TailwindDoor>();
+				List<TailwindDoor> addedDoors = new List<TailwindDoor>();
 				lock (doorLock)
 				{ 
 					if (disposed)
@@ -488,7 +487,7 @@ namespace SOLNOTEC.Devices
 								}
 								else
 								{
-                                    inner.Add(door);
+                                    addedDoors.Add(door);
 								}
 							}	
 						}
@@ -500,23 +499,23 @@ namespace SOLNOTEC.Devices
 									   , jsonNumber(fields, TailwindHTTP.msgBodyLockOut) != 0
 									   , true))
 							{
-								patch.Add(door);
+								changedDoors.Add(door);
 							}
 						}
 					}
 				}
 				//
-				setLastChanged(patch.Count);
+				setLastChanged(changedDoors.Count);
 				if (scope != null)
 				{
-					patch.AddRange(scope.Where(dev => !patch.Contains(dev)));
+					changedDoors.AddRange(scope.Where(dev => !changedDoors.Contains(dev)));
 				}
 				//
-				foreach (TailwindDoor discovered in inner)
+				foreach (TailwindDoor discovered in addedDoors)
 				{
 					onDiscovered?.Invoke(discovered);
 				}
-				foreach (TailwindDoor changed in patch)
+				foreach (TailwindDoor changed in changedDoors)
 				{
 					onChanged?.Invoke(changed);
 				}
@@ -546,16 +545,16 @@ namespace SOLNOTEC.Devices
 			}
 		}
 
-		/// register the user code with the controller
-		internal bool register(string user_code)
+		/// register the notify URL with the controller
+		internal bool register(string notifyUrl)
 		{
-			onConsole?.Invoke("TAILWIND CONTROLLER, " + Address + ", 'USER_CODE': " + (string.IsNullOrEmpty(user_code) ? "(none)" : "****"));
-			if (string.IsNullOrEmpty(user_code))
+			onConsole?.Invoke("TAILWIND CONTROLLER, " + Address + ", 'USER_CODE': " + (string.IsNullOrEmpty(notifyUrl) ? "(none)" : "****"));
+			if (string.IsNullOrEmpty(notifyUrl))
 			{
 				return false;
 			}
 			JObject fields = new JObject();
-			fields.Add(TailwindHTTP.msgTokenFields, user_code);
+			fields.Add(TailwindHTTP.msgTokenFields, notifyUrl);
 			fields.Add(TailwindHTTP.msgTokenRole, TailwindHTTP.msgTokenMaster);
 			fields.Add(TailwindHTTP.msgTokenName, 1);
 			JObject ignore;
@@ -605,7 +604,7 @@ namespace SOLNOTEC.Devices
 					return true;
 				}
 				//command failed: fetch this door's status
-				Command(new List<TailwindDoor> { door });
+				scopedFetch(new List<TailwindDoor> { door });
 			}
 			catch (Exception e)
 			{
@@ -637,17 +636,17 @@ namespace SOLNOTEC.Devices
 		private void settled()
 		{
 			onConsole?.Invoke("TAILWIND CONTROLLER, " + Address + ", SCOPED FETCH");
-			List<TailwindDoor> filter;
+			List<TailwindDoor> scope;
 			lock (doorLock)
 			{
-				filter = pending.ToList();
+				scope = pending.ToList();
 				pending.Clear();
 			}
-			Command(filter);
+			scopedFetch(scope);
 		}
 
 		/// SCOPED FETCH
-		private void Command(List<TailwindDoor> scope)
+		private void scopedFetch(List<TailwindDoor> scope)
 		{
 			onConsole?.Invoke(string.Format("TAILWIND CONTROLLER, {0}, Command, ({1} doors)", Address, scope.Count));
 			if (disposed)
@@ -689,7 +688,7 @@ namespace SOLNOTEC.Devices
 		}
 
 		// the names SOLNOTECTailwind calls these by
-		internal TailwindResult Refresh(List<TailwindDoor> filter) { return update(filter); }
+		internal TailwindResult Refresh(List<TailwindDoor> found) { return update(found); }
 		internal void Refresh(JObject answer, List<TailwindDoor> found, List<TailwindDoor> scope) { parse(answer, found, scope); }
 		internal void SetToken(string value) { setKey(value); }
 		internal void SetToken(bool value) { setRegistered(value); }
@@ -706,7 +705,7 @@ namespace SOLNOTEC.Devices
 		// ACTION - MAC EXTRACTION + FORMAT...
 		public static string mac(string devId)
 		{
-			return string.Concat((devId ?? string.Empty).Split(new[] { '_', ':', '-' }, StringSplitOptions.RemoveEmptyEntries).Select(mac => mac.ToLowerInvariant()));
+			return string.Concat((devId ?? string.Empty).Split(new[] { '_', ':', '-' }, StringSplitOptions.RemoveEmptyEntries).Select(part => part.ToLowerInvariant()));
 		}
 
 		/// ACTION - JSON, default blank

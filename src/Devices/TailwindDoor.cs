@@ -64,30 +64,30 @@ namespace SOLNOTEC.Devices
 		internal bool applyStatus(string door_state, bool locked, bool lockOut, bool enabled)
 		{
 			onConsole?.Invoke(string.Format("TAILWIND DOOR, {0}, STATE: {1}, LOCKED: {2}, LOCKOUT: {3}, ENABLED: {4}", Name, door_state, locked, lockOut, enabled));
-			SOLNOTECMoveState decipher = state; 
-			SOLNOTECEntryError translate;
+			SOLNOTECMoveState newState = state; 
+			SOLNOTECEntryError newEntryError;
 			bool available;
 
             switch ((door_state ?? string.Empty).ToLowerInvariant())
 			{
 				case TailwindHTTP.door_open:
-					decipher = SOLNOTECMoveState.opened;
+					newState = SOLNOTECMoveState.opened;
 					break;
 				case TailwindHTTP.door_closed:
-					decipher = SOLNOTECMoveState.closed;
+					newState = SOLNOTECMoveState.closed;
 					break;
 				//blank and ANY unknown string -> LEAVE FINAL ANSWER THE SAME
 			}
 
-			translate = locked ? SOLNOTECEntryError.lockCloseFail : SOLNOTECEntryError.None;
+			newEntryError = locked ? SOLNOTECEntryError.lockCloseFail : SOLNOTECEntryError.None;
 			available = enabled && !lockOut;  //locked out door is not available
 
-			bool changed = !isInitialized || decipher != state || translate != entryError || available != isAvailable;
+			bool changed = !isInitialized || newState != state || newEntryError != entryError || available != isAvailable;
 
-			state = decipher;
-			position = decipher == SOLNOTECMoveState.closed ? 0 : 1;
-			isOn = decipher == SOLNOTECMoveState.closed;
-			entryError = translate;
+			state = newState;
+			position = newState == SOLNOTECMoveState.closed ? 0 : 1;
+			isOn = newState == SOLNOTECMoveState.closed;
+			entryError = newEntryError;
 			setLockedOut(locked);
 			setDisabled(!enabled || lockOut);
 			isAvailable = available;

@@ -96,11 +96,11 @@ namespace SOLNOTEC.License
 			}
 			moduleFlag = new SOLNOTECFileFlag("debug", assemblyName);
 			globalFlag = new SOLNOTECFileFlag("debug", "global");
-			foreach (SOLNOTECFileFlag cplSw in new SOLNOTECFileFlag[] { moduleFlag, globalFlag })
+			foreach (SOLNOTECFileFlag flag in new SOLNOTECFileFlag[] { moduleFlag, globalFlag })
 			{
-				cplSw.onException = flag_anexe;
-				cplSw.onChanged = flag_changed;
-				cplSw.Start();
+				flag.onException = flag_exception;
+				flag.onChanged = flag_changed;
+				flag.Start();
 			}
 		}
 
@@ -114,18 +114,18 @@ namespace SOLNOTEC.License
 		private void flag_change()
 		{
 			onConsole?.Invoke("SOLNOTEC DEBUG SWITCH, Flag Change");
-			bool flag_rw = atStart || (moduleFlag?.isSet ?? false) || (globalFlag?.isSet ?? false);  
-			if (flag_rw == isOn)
+			bool debugOn = atStart || (moduleFlag?.isSet ?? false) || (globalFlag?.isSet ?? false);  
+			if (debugOn == isOn)
 			{
 				return;
 			}
-			CrestronConsole.PrintLine(module + ", " + driverVersion + " debug sw. turned " + (flag_rw ? "ON" : "OFF")); 
-			setOn(flag_rw);
-			if (flag_rw)
+			CrestronConsole.PrintLine(module + ", " + driverVersion + " debug sw. turned " + (debugOn ? "ON" : "OFF")); 
+			setOn(debugOn);
+			if (debugOn)
 			{
 				flag_start();
 			}
-			onChanged?.Invoke(flag_rw);
+			onChanged?.Invoke(debugOn);
 		}
 
 		/// DEBUG SWITCH ACTION
@@ -140,7 +140,7 @@ namespace SOLNOTEC.License
 		}
 
 		///HANDLE FLAG CHANGE HAS EXCEPTION
-		private void flag_anexe(string message, Exception exception)
+		private void flag_exception(string message, Exception exception)
 		{
 			onException?.Invoke(message, exception);
 		}

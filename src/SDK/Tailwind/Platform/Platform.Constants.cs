@@ -13,7 +13,7 @@ namespace SOLNOTEC.SDK.Tailwind.Platform
         /// Checks the Local API key at each typed address: false when a controller refuses it, true when one accepts
         /// it, null when none was typed or none answered (an address that didn't answer gets an error).
         /// </summary>
-        private bool? onLutronLink(string key, string addresses)
+        private bool? checkLocalKey(string key, string addresses)
         {
             bool? linked = null;
             foreach (string address in (addresses ?? string.Empty).Split(new[] { ',', ';', ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Distinct(StringComparer.OrdinalIgnoreCase))

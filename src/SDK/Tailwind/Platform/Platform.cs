@@ -20,12 +20,12 @@ namespace SOLNOTEC.SDK.Tailwind.Platform
         private static SOLNOTECBaseDevice _baseDevice = new SOLNOTECBaseDevice { Name = BASE_NAMESPACE, URL = BASE_DEFAULT_URL };
 
         // local control
-        private string lastTokenHandlerPair;
-        private volatile string pendingTokenHandlerPair;
+        private string lastSettings;
+        private volatile string pendingSettings;
         private readonly object _deviceLockObject = new object();
         private volatile bool deviceDiscoveryRunning;
         private volatile bool hasInvalidToken;
-        private volatile bool dispose;
+        private volatile bool isDisposed;
         private readonly SOLNOTECTailwind handler = new SOLNOTECTailwind();
 
         public Platform(DriverControllerCreationArgs args, DriverImplementationResources resources) : base(args, resources, _baseDevice, BASE_NAMESPACE, BASE_SUPERTYPE)
@@ -44,7 +44,7 @@ namespace SOLNOTEC.SDK.Tailwind.Platform
         public override void Dispose()
         {
             onConsole?.Invoke(LOG.CONTROLLER_DISPOSED);
-            dispose = true;
+            isDisposed = true;
             handler.Dispose();
 
             base.Dispose();
@@ -75,7 +75,7 @@ namespace SOLNOTEC.SDK.Tailwind.Platform
             getIO().addLM(_baseDevice.URL);
             getIO().addString(SETTINGS_KEY.CLIENT_ID, SETTINGS_HELP.CLIENT_ID, SETTINGS_DEFAULT.CLIENT_ID, string.Empty, true);
             getIO().addString(SETTINGS_KEY.CLIENT_SECRET, SETTINGS_HELP.CLIENT_SECRET, SETTINGS_DEFAULT.CLIENT_SECRET, string.Empty, false);
-            getIO().addPollingSeconds(60, 30, 3600, SETTINGS_HELP.TIMER, null);
+            getIO().addPollingSeconds(SOLNOTECTailwind.cPollingSeconds, 30, 3600, SETTINGS_HELP.TIMER, null);
             getIO().errorsOn(ERRORS.LINK, SETTINGS_KEY.CLIENT_ID);
             getIO().errorsOn(ERRORS.LINK, SETTINGS_KEY.CLIENT_SECRET);
             CPLLCIO.fillIn(getIO().Args.Definition.Items);
@@ -133,17 +133,17 @@ namespace SOLNOTEC.SDK.Tailwind.Platform
                     return handleApplyConfigurationItemsReturn();
                 }
 
-                string clientId = (getIO().getString(SETTINGS_KEY.CLIENT_ID) ?? String.Empty).Trim();
-                string clientSecret = (getIO().getString(SETTINGS_KEY.CLIENT_SECRET) ?? String.Empty).Trim();
+                string localKey = (getIO().getString(SETTINGS_KEY.CLIENT_ID) ?? String.Empty).Trim();
+                string addresses = (getIO().getString(SETTINGS_KEY.CLIENT_SECRET) ?? String.Empty).Trim();
                 int timerSeconds = getIO().getPollingSeconds();
-                string newHandlerPair = string.Format("{0},{1},{2}", clientId, clientSecret, timerSeconds);
+                string newSettings = string.Format("{0},{1},{2}", localKey, addresses, timerSeconds);
 
-                if (newHandlerPair == lastTokenHandlerPair)
+                if (newSettings == lastSettings)
                 {
                     return handleApplyConfigurationItemsReturn();
                 }
 
-                switch (onLutronLink(clientId, clientSecret))
+                switch (checkLocalKey(localKey, addresses))
                 {
                     // invalid token.
                     case false:
@@ -151,12 +151,12 @@ namespace SOLNOTEC.SDK.Tailwind.Platform
                         break;
                     default:
                         {
-                            lastTokenHandlerPair = newHandlerPair;
-                            pendingTokenHandlerPair = newHandlerPair;
+                            lastSettings = newSettings;
+                            pendingSettings = newSettings;
                             linkDone();
 
                             // try not to hang the master platform
-                            ThreadPool.QueueUserWorkItem( (o) => { tryDiscoveryAsync(clientId, clientSecret, newHandlerPair, timerSeconds); });
+                            ThreadPool.QueueUserWorkItem( (o) => { tryDiscovery(localKey, addresses, newSettings, timerSeconds); });
                             break;
                         }
                 }
@@ -169,12 +169,12 @@ namespace SOLNOTEC.SDK.Tailwind.Platform
             return handleApplyConfigurationItemsReturn();
         }
 
-        private void tryDiscoveryAsync(string clientId, string clientSecret, string newHandlerPair, int timerSeconds)
+        private void tryDiscovery(string localKey, string addresses, string newSettings, int timerSeconds)
         {
-            onConsole?.Invoke(LOG.CONTROLLER_DISCOVER_BEGIN + clientId + LOG.WITH);
+            onConsole?.Invoke(LOG.CONTROLLER_DISCOVER_BEGIN + localKey + LOG.WITH);
             try
             {
-                if (dispose)
+                if (isDisposed)
                 {
                     return;
                 }
@@ -189,21 +189,21 @@ namespace SOLNOTEC.SDK.Tailwind.Platform
                 {
                     hasInvalidToken = false;
                     handler.pollingSeconds = timerSeconds;
-                    discovered = handler.Link(clientId, clientSecret, 3);
+                    discovered = handler.Link(localKey, addresses, 3);
                 }
                 finally
                 {
                     lock (_deviceLockObject)
                     {
                         deviceDiscoveryRunning = false;
-                        if (dispose == false)
+                        if (isDisposed == false)
                         {
                             onEnd();
                         }
                     }
                 }
 
-                if (dispose || (newHandlerPair != pendingTokenHandlerPair))
+                if (isDisposed || (newSettings != pendingSettings))
                 {
                     // skip it... a later change of the focus token is being actively processed.
                     return;
@@ -213,7 +213,7 @@ namespace SOLNOTEC.SDK.Tailwind.Platform
                 {
                     case true:
                         // we are successfully authorized and have discovered devices
-                        lastTokenHandlerPair = newHandlerPair;
+                        lastSettings = newSettings;
                         linkDone();
                         break;
                     default:
@@ -221,17 +221,17 @@ namespace SOLNOTEC.SDK.Tailwind.Platform
                         {
                             case true:
                                 // fail out to END - no need to retry, nothing changes w/o user interface intervention
-                                lastTokenHandlerPair = null;
+                                lastSettings = null;
                                 linkDone();
                                 break;
                             default:
                                 // discovery does not provide any indication of why it failed... so retry
-                                lastTokenHandlerPair = null;
+                                lastSettings = null;
 
                                 // still trying
                                 linkAgain(() => {
                                     onConsole?.Invoke(LOG.CONTROLLER_DISCOVER_RESTART_INVALID_TOKEN);
-                                    tryDiscoveryAsync(clientId, clientSecret, newHandlerPair, timerSeconds);
+                                    tryDiscovery(localKey, addresses, newSettings, timerSeconds);
                                 });
                                 break;
                         }
@@ -255,7 +255,7 @@ namespace SOLNOTEC.SDK.Tailwind.Platform
             {
                 lock (_deviceLockObject)
                 {
-                    if (dispose || filterPairedDevice(device))
+                    if (isDisposed || filterPairedDevice(device))
                     {
                         return;
                     }
