@@ -50,22 +50,22 @@ namespace SOLNOTEC.SDK.Device
 				stopButton = BuildSoftButton(41, "Stop", "Button_Stop");
 				textExtension = new CPLLCSDKExtensionUITextList(ownerExtension, "Status", 100, 20, false, false);
 
-				var stoggleIndex = 60;
+				var toggleIndex = 60;
 				foreach (var setting in SOLNOTECApplianceDevice.settings.Where(s => s.isBooleanSwitch).Take(10))
 				{
 					stoggles.Add(new ToggleItem
 					{
 						Setting = setting,
-						UI = new CPLLCSDKExtensionUIToggleSwitch(ownerExtension, setting.name, stoggleIndex++, "On", "Off") { hasSequence = true, hasSave = false }
+						UI = new CPLLCSDKExtensionUIToggleSwitch(ownerExtension, setting.name, toggleIndex++, "On", "Off") { hasSequence = true, hasSave = false }
 					});
 				}
 
-				var ssliderIndex = 70;
+				var sliderIndex = 70;
 				foreach (var setting in SOLNOTECApplianceDevice.settings.Where(s => s.isNumeric).Take(10))
 				{
 					var sliderName = string.IsNullOrEmpty(setting.units) ? setting.name : setting.name + " " + setting.units;
 
-					var slider = new CPLLCSDKExtensionUISlider<double>(ownerExtension, sliderName, ssliderIndex++, string.Empty)
+					var slider = new CPLLCSDKExtensionUISlider<double>(ownerExtension, sliderName, sliderIndex++, string.Empty)
 					{
 						SequenceName = $"Set {sliderName}",
 						hasSave = false,
@@ -570,9 +570,9 @@ namespace SOLNOTEC.SDK.Device
 				//
 				// Remove dynamic events created from hub alerts
 				//
-				foreach (var sbjEventName in hubSubscribedEvents)
+				foreach (var eventName in hubSubscribedEvents)
 				{
-					SOLNOTECEvent.Remove(ownerExtension, sbjEventName);
+					SOLNOTECEvent.Remove(ownerExtension, eventName);
 				}
 
 				hubSubscribedEvents.Clear();
@@ -648,7 +648,7 @@ namespace SOLNOTEC.SDK.Device
 
 				foreach (var alert in SOLNOTECApplianceDevice.alerts.Distinct(StringComparer.OrdinalIgnoreCase))
 				{
-					var evtName = cusEventForAlert(alert);
+					var evtName = alertEventName(alert);
 
 					if (!hubSubscribedEvents.Contains(evtName))
 					{
@@ -678,10 +678,10 @@ namespace SOLNOTEC.SDK.Device
 		// ================================================================
 		// Per-setting event name: setting prefix + alphanumeric setting name + suffix
 		// ================================================================
-		private static string settingEventName(SOLNOTECApplianceSetting s, string suffix)
+		private static string settingEventName(SOLNOTECApplianceSetting setting, string suffix)
 		{
 			var sb = new StringBuilder(ceSetting);
-			foreach (var c in s.name ?? string.Empty)
+			foreach (var c in setting.name ?? string.Empty)
 				if (char.IsLetterOrDigit(c)) sb.Append(c);
 			return sb.Append(suffix).ToString();
 		}
@@ -690,7 +690,7 @@ namespace SOLNOTEC.SDK.Device
 		// Derive an event name from an alert name: alert prefix + the
 		// alphanumeric characters of the alert name.
 		// ================================================================
-		private static string cusEventForAlert(string alert)
+		private static string alertEventName(string alert)
 		{
 			var sb = new StringBuilder(ceAlert);
 			foreach (var c in alert ?? string.Empty)
@@ -708,7 +708,7 @@ namespace SOLNOTEC.SDK.Device
 					ownerExtension.isEnabled &&
 					(enableDisableExtension?.State ?? true))
 				{
-					var evtName = cusEventForAlert(name);
+					var evtName = alertEventName(name);
 
 					if (ownerExtension.Events.ContainsKey(evtName))
 					{
@@ -740,13 +740,13 @@ namespace SOLNOTEC.SDK.Device
 		{
 			onConsole?.Invoke($"DeviceAppliance.enableDisableUI: {SOLNOTECApplianceDevice.Name} state={state}");
 
-			var uiDevice = state ? UI_MainFromSettings() : UI_Disabled;
-			var uiDevicePin = state ? string.Empty : "<p class=\"text-helper-text\">Cannot disable device - main device is disabled</p>";
+			var ui = state ? UI_MainFromSettings() : UI_Disabled;
+			var uiCmd = state ? string.Empty : "<p class=\"text-helper-text\">Cannot disable device - main device is disabled</p>";
 
 			using (ownerExtension.Base.PropertyChangeTracker.StartBatchedUpdate(false))
 			{
-				((SOLNOTECProperty<string>)ownerExtension.Properties["iosUI"]).Value = uiDevice;
-				((SOLNOTECProperty<string>)ownerExtension.Properties["iosUICmd"]).Value = uiDevicePin;
+				((SOLNOTECProperty<string>)ownerExtension.Properties["iosUI"]).Value = ui;
+				((SOLNOTECProperty<string>)ownerExtension.Properties["iosUICmd"]).Value = uiCmd;
 			}
 
 			updateUIControls(state);
@@ -849,12 +849,10 @@ namespace SOLNOTEC.SDK.Device
 			{
 				onConsole?.Invoke($"DeviceAppliance {SOLNOTECApplianceDevice.Name}: UI_Disabled building UI");
 
-				var result = CPLLCSDKUIX.uiHeader(settings.hasHome, settings.hasRoom)
+				return CPLLCSDKUIX.uiHeader(settings.hasHome, settings.hasRoom)
 							 + CPLLCSDKUIX.uiPageBegin("screenMain", true)
 							 + CPLLCSDKUIX.uiPageEnd()
 							 + CPLLCSDKUIX.uiFooter(string.Empty);
-
-				return result;
 			}
 		}
 
@@ -864,13 +862,13 @@ namespace SOLNOTEC.SDK.Device
 		private void updateUIControls(bool state)
 		{
 			var text = state ? UI_DeviceButton : "Disabled";
-			var line1 = SOLNOTECApplianceDevice.isRunning && !string.IsNullOrEmpty(settings.iconClose) ? settings.iconClose : settings.iconOpen;
+			var icon = SOLNOTECApplianceDevice.isRunning && !string.IsNullOrEmpty(settings.iconClose) ? settings.iconClose : settings.iconOpen;
 
-			onConsole?.Invoke($"DeviceAppliance {SOLNOTECApplianceDevice.Name}: updateUIControls text={text} line1={line1}");
+			onConsole?.Invoke($"DeviceAppliance {SOLNOTECApplianceDevice.Name}: updateUIControls text={text} line1={icon}");
 
 			using (ownerExtension.Base.PropertyChangeTracker.StartBatchedUpdate(false))
 			{
-				((SOLNOTECProperty<string>)ownerExtension.Properties["iosUIState"]).Value = line1;
+				((SOLNOTECProperty<string>)ownerExtension.Properties["iosUIState"]).Value = icon;
 				((SOLNOTECProperty<string>)ownerExtension.Properties["coverType"]).Value = settings.uiTitle;
 				((SOLNOTECProperty<string>)ownerExtension.Properties["iosUIAState"]).Value = text;
 				((SOLNOTECProperty<string>)ownerExtension.Properties["iosUIAAction"]).Value = text;
@@ -1051,7 +1049,7 @@ namespace SOLNOTEC.SDK.Device
 			}
 
 			if (needRedefine)
-				((BaseDriverEntity)ownerExtension.Entity).RaiseDefinitionChangedEvent();
+				ownerExtension.Entity.RaiseDefinitionChangedEvent();
 		}
 
 		/*
@@ -1059,18 +1057,18 @@ namespace SOLNOTEC.SDK.Device
 		 */
 		private void setDeviceUIStatus()
 		{
-			bool on = !deviceOffline();
+			bool online = !deviceOffline();
 			bool running = SOLNOTECApplianceDevice.isRunning ||
 						   SOLNOTECApplianceDevice.status == SOLNOTECApplianceStatus.paused ||
 						   SOLNOTECApplianceDevice.status == SOLNOTECApplianceStatus.delayed;
 
-			bool commandsOn = on && SOLNOTECApplianceDevice.canControl;
+			bool commandsOn = online && SOLNOTECApplianceDevice.canControl;
 
 			if (SOLNOTECApplianceDevice.hasStart)
-				startButton.updateUI(startButton.Value.text, startButton.Value.icon, true, on && SOLNOTECApplianceDevice.canStart && !SOLNOTECApplianceDevice.isRunning);
+				startButton.updateUI(startButton.Value.text, startButton.Value.icon, true, online && SOLNOTECApplianceDevice.canStart && !SOLNOTECApplianceDevice.isRunning);
 
 			if (SOLNOTECApplianceDevice.hasStop)
-				stopButton.updateUI(stopButton.Value.text, stopButton.Value.icon, true, on && SOLNOTECApplianceDevice.canStop && running);
+				stopButton.updateUI(stopButton.Value.text, stopButton.Value.icon, true, online && SOLNOTECApplianceDevice.canStop && running);
 
 			/* enable/disable custom command buttons by device.enabled */
 			foreach (var cmd in buttons)
@@ -1080,7 +1078,7 @@ namespace SOLNOTEC.SDK.Device
 								commandsOn && cmd.Command.enabled);
 
 			/* enable/disable program dropdown */
-			ddProgram?.updateUI(true, on && SOLNOTECApplianceDevice.canStart && !running);
+			ddProgram?.updateUI(true, online && SOLNOTECApplianceDevice.canStart && !running);
 
 			/* enable/disable mode dropdowns by device.enabled */
 			foreach (var mode in modes)
@@ -1112,34 +1110,34 @@ namespace SOLNOTEC.SDK.Device
 		{
 			var lines = new List<string>();
 
-			var parent = SOLNOTECApplianceDevice;
+			var device = SOLNOTECApplianceDevice;
 
 			// ---------------------------------------------------------------
 			// Core data rows
 			// ---------------------------------------------------------------
 			lines.Add("<b>Status: </b>" + (deviceOffline() ? "Offline" : StateString));
 
-			if (parent.hasCycle && !string.IsNullOrEmpty(parent.cycle))
-				lines.Add("<b>Cycle: </b>" + parent.cycle);
+			if (device.hasCycle && !string.IsNullOrEmpty(device.cycle))
+				lines.Add("<b>Cycle: </b>" + device.cycle);
 
-			if (parent.hasStage && !string.IsNullOrEmpty(parent.stage))
-				lines.Add("<b>Stage: </b>" + parent.stage);
+			if (device.hasStage && !string.IsNullOrEmpty(device.stage))
+				lines.Add("<b>Stage: </b>" + device.stage);
 
-			if (parent.hasTemperature)
-				lines.Add($"<b>Temperature:</b> {parent.temperature} °{(parent.isCelsius ? "C" : "F")}");
+			if (device.hasTemperature)
+				lines.Add($"<b>Temperature:</b> {device.temperature} °{(device.isCelsius ? "C" : "F")}");
 
 			// countdown row
 			string eta = TimerString;
 			if (eta.Length > 0)
 				lines.Add("<b>Remaining Time: </b>" + eta);
 
-			if (parent.hasDoor)
-				lines.Add("<b>Loading Door: </b>" + (parent.isDoorOpen ? "Open" : "Closed"));
+			if (device.hasDoor)
+				lines.Add("<b>Loading Door: </b>" + (device.isDoorOpen ? "Open" : "Closed"));
 
 			/* ---------------------------------------------------------------
 			 * Device-specific detail lines
 			 * ------------------------------------------------------------ */
-			foreach (var detail in parent.details.Where(s => !string.IsNullOrEmpty(s)))
+			foreach (var detail in device.details.Where(s => !string.IsNullOrEmpty(s)))
 			{
 				lines.Add(detail);
 			}
@@ -1147,24 +1145,24 @@ namespace SOLNOTEC.SDK.Device
 			/* ---------------------------------------------------------------
 			 * Last alert (show time if known)
 			 * ------------------------------------------------------------ */
-			if (!string.IsNullOrEmpty(parent.lastAlert))
+			if (!string.IsNullOrEmpty(device.lastAlert))
 			{
-				lines.Add(parent.lastAlertTime != DateTime.MinValue
-								? "<b>Last Alert:</b> " + parent.lastAlert + " (" + formatTimeString(parent.lastAlertTime) + ")"
-								: "<b>Last Alert:</b> " + parent.lastAlert);
+				lines.Add(device.lastAlertTime != DateTime.MinValue
+								? "<b>Last Alert:</b> " + device.lastAlert + " (" + formatTimeString(device.lastAlertTime) + ")"
+								: "<b>Last Alert:</b> " + device.lastAlert);
 			}
 
-			var manufacturer = (parent.Manufacturer + " " + parent.applianceType + " " + parent.Model).Trim();
+			var manufacturer = (device.Manufacturer + " " + device.applianceType + " " + device.Model).Trim();
 
-			if (!string.IsNullOrEmpty(parent.SerialNumber))
-				manufacturer = (manufacturer + " SN: " + parent.SerialNumber).Trim(',', ' ');
+			if (!string.IsNullOrEmpty(device.SerialNumber))
+				manufacturer = (manufacturer + " SN: " + device.SerialNumber).Trim(',', ' ');
 
 			// without 'length' PWA will not show remaining text
 			if (manufacturer.Length > 0)
 				lines.Add(manufacturer);
 
-			if (parent.lastSeen != DateTime.MinValue)
-				lines.Add("Last seen: " + formatTimeString(parent.lastSeen));
+			if (device.lastSeen != DateTime.MinValue)
+				lines.Add("Last seen: " + formatTimeString(device.lastSeen));
 
 			return lines;
 		}
@@ -1272,10 +1270,10 @@ namespace SOLNOTEC.SDK.Device
 		/*
 		 *	'Device' UI Handling
 		 */
-		private void enableDisable(bool b)
+		private void enableDisable(bool state)
 		{
-			onConsole?.Invoke($"DeviceAppliance.enableDisable: {SOLNOTECApplianceDevice.Name} state={b}");
-			enableDisableUI(b);
+			onConsole?.Invoke($"DeviceAppliance.enableDisable: {SOLNOTECApplianceDevice.Name} state={state}");
+			enableDisableUI(state);
 		}
 
 		// triggered when pin is changed
@@ -1303,14 +1301,14 @@ namespace SOLNOTEC.SDK.Device
 			SOLNOTECApplianceDevice.setStart();
 		}
 
-		void ProgramChanged(string v)
+		void ProgramChanged(string program)
 		{
-			onConsole?.Invoke($"DeviceAppliance.ProgramChanged: {SOLNOTECApplianceDevice.Name}:  Program changed to {v} isDevice={settings.isDevice}");
+			onConsole?.Invoke($"DeviceAppliance.ProgramChanged: {SOLNOTECApplianceDevice.Name}:  Program changed to {program} isDevice={settings.isDevice}");
 
 			pinExtension?.timerExtend();
 
 			if (settings.isDevice)
-				SOLNOTECApplianceDevice.setProgram(v);
+				SOLNOTECApplianceDevice.setProgram(program);
 		}
 		#endregion
 

@@ -236,11 +236,11 @@ public class CPLLCSDKDeviceCover : ICPLLCDevice
 
         /// <summary>Move the cover.</summary>
         ///
-        /// <param name="value">   True to close.</param>
+        /// <param name="close">   True to close.</param>
         /// <param name="holdOpen">True to hold open.</param>
-        private void moveDoor(bool value, bool holdOpen)
+        private void moveDoor(bool close, bool holdOpen)
         {
-            this.onConsole?.Invoke($"{nameof(this.moveDoor)} '{this.device.Name}' -- device.isOn:{this.device.isOn} device.isMoving:{this.device.isMoving} -- value:{value} holdOpen:{holdOpen} -- owner.isLicensed:{this.owner.isLicensed}");
+            this.onConsole?.Invoke($"{nameof(this.moveDoor)} '{this.device.Name}' -- device.isOn:{this.device.isOn} device.isMoving:{this.device.isMoving} -- value:{close} holdOpen:{holdOpen} -- owner.isLicensed:{this.owner.isLicensed}");
             if (!((SOLNOTECProperty<bool>)this.owner.Properties["Switch Enable"]).Value || !this.owner.isLicensed)
             {
                 return;
@@ -248,7 +248,7 @@ public class CPLLCSDKDeviceCover : ICPLLCDevice
 
             if (this.settings.isDevice)
             {
-                if(value)
+                if(close)
                     this.device.setClose();
                 else if (holdOpen)
                     this.device.setHoldOpen();
@@ -263,8 +263,8 @@ public class CPLLCSDKDeviceCover : ICPLLCDevice
             }
 
             // Delayed feedback for motor
-            this.device.isOn = value;
-            this.showInitialState(value);
+            this.device.isOn = close;
+            this.showInitialState(close);
 
             this.Update();
         }

@@ -187,7 +187,7 @@ namespace SOLNOTEC.SDK.Device
         /// <param name="index">The index.</param>
         ///
         /// <returns>The event key.</returns>
-        private static string Guid(int index)
+        private static string eventKey(int index)
         {
             return string.Format("event{0}", index);
         }
@@ -207,11 +207,11 @@ namespace SOLNOTEC.SDK.Device
                 {
                     if (this.hasParameters())
                     {
-                        this.owner.nd.addParameters(Guid(i), string.Format("Event{0}", i), this.Parameters, this.Example, string.Empty, false);
+                        this.owner.nd.addParameters(eventKey(i), string.Format("Event{0}", i), this.Parameters, this.Example, string.Empty, false);
                     }
                     else
                     {
-                        this.owner.nd.addString(Guid(i), string.Format("Event{0}", i), string.Format("EVENT{0}", i, i) + " name", string.Empty, false, false);
+                        this.owner.nd.addString(eventKey(i), string.Format("Event{0}", i), string.Format("EVENT{0}", i, i) + " name", string.Empty, false, false);
                     }
                 }
 
@@ -244,9 +244,9 @@ namespace SOLNOTEC.SDK.Device
             for (int i = 1; i <= this.Number; i++)
             {
                 this.values[i - 1] = this.hasParameters()
-                    ? this.owner.nd.getParameters(Guid(i),
+                    ? this.owner.nd.getParameters(eventKey(i),
                     this.Parameters.Length)
-                    : new string[] { (this.owner.nd.getString(Guid(i)) ??
+                    : new string[] { (this.owner.nd.getString(eventKey(i)) ??
                     string.Empty).Trim() };
                 this.events[i - 1] = this.values[i - 1][0];
             }
@@ -304,12 +304,12 @@ namespace SOLNOTEC.SDK.Device
 
                 for (int i = 1; i <= this.Number; i++)
                 {
-                    string index = Guid(i);
-                    SOLNOTECEvent.Remove(this.owner, index);
+                    string key = eventKey(i);
+                    SOLNOTECEvent.Remove(this.owner, key);
 
                     if (!string.IsNullOrEmpty(this.events[i - 1]))
                     {
-                        this.owner.Events[index] = new SOLNOTECEvent(this.owner, index, this.eventDescription(i), true);
+                        this.owner.Events[key] = new SOLNOTECEvent(this.owner, key, this.eventDescription(i), true);
                     }
                 }
             }
@@ -355,7 +355,7 @@ namespace SOLNOTEC.SDK.Device
                     return false;
                 }
 
-                string eventName = Guid(index);
+                string eventName = eventKey(index);
 
                 if (!this.owner.Events.ContainsKey(eventName))
                 {

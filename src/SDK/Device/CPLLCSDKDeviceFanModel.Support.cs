@@ -7,7 +7,7 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>
         /// Whether a preset is the plain one, where only the speed steps apply: "None".
         /// </summary>
-        private static bool isNumericPreset(string preset)
+        private static bool isPlainPreset(string preset)
             {
             return string.Equals(preset, CPLLCSDKDeviceFanModel.cModeNone, StringComparison.OrdinalIgnoreCase);
             }

@@ -37,13 +37,13 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public const int cApiSpeeds = 5;
 
-        private List<FanSpeed> licensedSpeeds = new List<FanSpeed>();
+        private List<FanSpeed> offeredSpeeds = new List<FanSpeed>();
 
         /// <summary>
         /// Speed mapping: the discrete FanSpeed steps offered for each speed count (1..5). All sets include High; with 3
         /// or 5 speeds, Medium is included.
         /// </summary>
-        private static readonly FanSpeed[][] licenseSpeedSets = new[]
+        private static readonly FanSpeed[][] speedSets = new[]
             {
             new[] { FanSpeed.High },
             new[] { FanSpeed.Low, FanSpeed.High },
@@ -324,9 +324,9 @@ namespace SOLNOTEC.SDK.Device
             {
             double step = device.speed.step > 0 ? device.speed.step : 1;
             long count = speedCount(device);
-            long di = n > 1 ? (long)Math.Round(index * (double)(count - 1) / (n - 1)) : count - 1;
+            long stepIndex = n > 1 ? (long)Math.Round(index * (double)(count - 1) / (n - 1)) : count - 1;
 
-            return (long)Math.Round(device.speed.min + di * step);
+            return (long)Math.Round(device.speed.min + stepIndex * step);
             }
 
         /// <summary>
@@ -336,8 +336,8 @@ namespace SOLNOTEC.SDK.Device
             {
             double step = device.speed.step > 0 ? device.speed.step : 1;
             long count = speedCount(device);
-            long di = Math.Max(0, Math.Min(count - 1, (long)Math.Round((device.speed.value - device.speed.min) / step)));
-            int index = count > 1 ? (int)Math.Round(di * (double)(n - 1) / (count - 1)) : n - 1;
+            long stepIndex = Math.Max(0, Math.Min(count - 1, (long)Math.Round((device.speed.value - device.speed.min) / step)));
+            int index = count > 1 ? (int)Math.Round(stepIndex * (double)(n - 1) / (count - 1)) : n - 1;
 
             return Math.Max(0, Math.Min(n - 1, index));
             }
@@ -358,16 +358,16 @@ namespace SOLNOTEC.SDK.Device
         private void establishSpeed()
             {
             int n = (int)this.fanSpeeds;
-            this.licensedSpeeds = new List<FanSpeed>(licenseSpeedSets[Math.Min(n, licenseSpeedSets.Length) - 1]);
+            this.offeredSpeeds = new List<FanSpeed>(speedSets[Math.Min(n, speedSets.Length) - 1]);
 
             string message;
             message = string.Format(ab.ka(843482691), ab.ka(843481357), this.device.Name, this.device.speed, n, 
-                string.Join(ab.ka(843492994), this.licensedSpeeds));
+                string.Join(ab.ka(843492994), this.offeredSpeeds));
             this.onConsole?.Invoke(message);
 
             List<FanSpeed> speeds;
             speeds = new List<FanSpeed> { FanSpeed.Off };
-            speeds.AddRange(this.licensedSpeeds);
+            speeds.AddRange(this.offeredSpeeds);
             this.owner.Properties[ab.ka(843482641)] = new SOLNOTECProperty<ICollection<FanSpeed>>(this.owner, ab.ka(843482641))
                 {
                 Value = speeds
@@ -395,23 +395,23 @@ namespace SOLNOTEC.SDK.Device
                 return;
                 }
 
-            int i = this.licensedSpeeds.IndexOf(value);
+            int i = this.offeredSpeeds.IndexOf(value);
 
             if (i < 0)
                 {
                 return;
                 }
 
-            long v = this.speedForIndex(i);
+            long rawSpeed = this.speedForIndex(i);
 
             if (this.settings.isDevice)
                 {
-                this.device.setFanSpeed(v);
+                this.device.setFanSpeed(rawSpeed);
                 }
 
             else
                 {
-                this.device.speed.value = v;
+                this.device.speed.value = rawSpeed;
                 this.device.isOn = true;
 
                 this.Update();
@@ -420,17 +420,17 @@ namespace SOLNOTEC.SDK.Device
 
         private long speedForIndex(int index)
             {
-            return toDevice(this.device, index, this.licensedSpeeds.Count);
+            return toDevice(this.device, index, this.offeredSpeeds.Count);
             }
 
         private FanSpeed currentSpeed()
             {
-            if (!this.device.isOn || this.licensedSpeeds.Count == 0)
+            if (!this.device.isOn || this.offeredSpeeds.Count == 0)
                 {
                 return FanSpeed.Off;
                 }
 
-            return this.licensedSpeeds[fromDevice(this.device, this.licensedSpeeds.Count)];
+            return this.offeredSpeeds[fromDevice(this.device, this.offeredSpeeds.Count)];
             }
         #region DIRECTION AND ECO
         /// <summary>
@@ -521,7 +521,7 @@ namespace SOLNOTEC.SDK.Device
             {
             List<string> presets = device.hasPresets ? new List<string>(device.presets) : new List<string>();
 
-            if (!presets.Any(isNumericPreset))
+            if (!presets.Any(isPlainPreset))
                 {
                 presets.Insert(0, CPLLCSDKDeviceFanModel.cModeNone);
                 }
@@ -545,7 +545,7 @@ namespace SOLNOTEC.SDK.Device
 
             SOLNOTECRange range = device.breezeSpeed;
 
-            if (range.step < 1 || range.min < 1 || range.max < range.min || (range.max - range.min) / range.step + 1 > 6)
+            if (range.step < 1 || range.min < 1 || range.max < range.min || (range.max - range.min) / range.step + 1 > cMaxBreezeModes)
                 {
                 return levels;
                 }
@@ -603,14 +603,14 @@ namespace SOLNOTEC.SDK.Device
         /// Joins the present terms of one mode choice onto its preset term. The "None" preset is omitted from a composite term
         /// (e.g. just "Breeze"), but stands alone when neither breeze nor oscillate is present.
         /// </summary>
-        private static string modeWord(string normalized, string breeze, bool oscillate)
+        private static string modeWord(string preset, string breeze, bool oscillate)
             {
             List<string> terms = new List<string>();
 
-            if ((breeze == null && !oscillate) || !string.Equals(normalized, CPLLCSDKDeviceFanModel.cModeNone, StringComparison.
+            if ((breeze == null && !oscillate) || !string.Equals(preset, CPLLCSDKDeviceFanModel.cModeNone, StringComparison.
                 OrdinalIgnoreCase))
                 {
-                terms.Add(normalized);
+                terms.Add(preset);
                 }
 
             if (breeze != null)
@@ -651,9 +651,9 @@ namespace SOLNOTEC.SDK.Device
                 {
                 foreach (string breeze in breezes)
                     {
-                    foreach (string norm in presets)
+                    foreach (string presetChoice in presets)
                         {
-                        word = modeWord(norm, breeze, oscillate);
+                        word = modeWord(presetChoice, breeze, oscillate);
 
                         if (!terms.Contains(word))
                             {
@@ -675,7 +675,7 @@ namespace SOLNOTEC.SDK.Device
             string preset = presets.FirstOrDefault(norm => string.Equals(norm, device.preset, StringComparison.OrdinalIgnoreCase));
             if (preset == null)
                 {
-                preset = presets.First(isNumericPreset);
+                preset = presets.First(isPlainPreset);
                 }
 
 
@@ -722,11 +722,11 @@ namespace SOLNOTEC.SDK.Device
                 {
                 foreach (string breezeChoice in modeBreezes(device))
                     {
-                    foreach (string norm in presets)
+                    foreach (string presetChoice in presets)
                         {
-                        if (modeWord(norm, breezeChoice, osc) == mode)
+                        if (modeWord(presetChoice, breezeChoice, osc) == mode)
                             {
-                            preset = norm;
+                            preset = presetChoice;
                             breeze = breezeChoice != null;
                             oscillate = osc;
 

@@ -22,10 +22,10 @@ namespace SOLNOTEC.SDK.Device
     public Action<string, Exception> onException;
     public Action addAttributes;
 
-    private CPLLCSDKExtensionUIEnableDisable _uiDevice;
+    private CPLLCSDKExtensionUIEnableDisable _uiEnableDisable;
 
-    private CPLLCSDKExtensionUIEnableDisable uiDevice
-    { set { _uiDevice = value; { } } get { return _uiDevice; } }
+    private CPLLCSDKExtensionUIEnableDisable uiEnableDisable
+    { set { _uiEnableDisable = value; { } } get { return _uiEnableDisable; } }
 
     private CPLLCSDKExtensionUIScreen _uiScreen;
 
@@ -204,7 +204,7 @@ namespace SOLNOTEC.SDK.Device
         controller = owner;
         settings = owner.Settings;
 
-        if (settings.hasEnableDisable) { uiDevice = new CPLLCSDKExtensionUIEnableDisable(controller, "Enable_Disable", 0); }
+        if (settings.hasEnableDisable) { uiEnableDisable = new CPLLCSDKExtensionUIEnableDisable(controller, "Enable_Disable", 0); }
 
         uiScreen = new CPLLCSDKExtensionUIScreen(controller, this.device, this.settings, 10);
         uiPinCode = new CPLLCSDKExtensionUIPinCode(controller, this.device, this.settings, 20);
@@ -264,7 +264,7 @@ namespace SOLNOTEC.SDK.Device
     public void Dispose()
     {
       controller.stopPolling();
-      uiDevice?.Dispose();
+      uiEnableDisable?.Dispose();
       uiScreen?.Dispose();
       uiPinCode?.Dispose();
       uiToggle?.Dispose();
@@ -289,11 +289,11 @@ namespace SOLNOTEC.SDK.Device
       {
         onConsole?.Invoke("CPLLCSDKDeviceFirePlace('" + device.Name + "')#(SOLNOTECPortalRemote final code=" + "C)#Link)");
 
-        if (uiDevice != null)
+        if (uiEnableDisable != null)
         {
-          uiDevice.onConsole = _onConsole;
-          uiDevice.onException += onException;
-          uiDevice.onValueChanged += enableDisableUIChanged;
+          uiEnableDisable.onConsole = _onConsole;
+          uiEnableDisable.onException += onException;
+          uiEnableDisable.onValueChanged += enableDisableUIChanged;
         }
         else { enableDisableUI(true); }  //do this so it always gets called on linkup
 
@@ -442,7 +442,7 @@ namespace SOLNOTEC.SDK.Device
       portalReady.Value = newValue;
     }
 
-    #region IDrcProvider methods
+    #region ICPLLCDevice methods
 
     /// <summary>
     /// Builds property attributes
@@ -457,7 +457,7 @@ namespace SOLNOTEC.SDK.Device
         uiScreen?.establishAttributes();
         uiPinCode?.establishAttributes();
         uiToggle?.establishAttributes();
-        uiDevice?.establishAttributes();
+        uiEnableDisable?.establishAttributes();
         uiFlame?.establishAttributes(device.flame.min);
         uiFan?.establishAttributes();
         uiFanSpeed?.establishAttributes(device.fanSpeed.min);
@@ -490,10 +490,10 @@ namespace SOLNOTEC.SDK.Device
       uiFlame?.retrieveAttributes();
       uiFan?.retrieveAttributes();
       uiFanSpeed?.retrieveAttributes();
-      uiDevice?.retrieveAttributes();
-      if (uiDevice != null)
+      uiEnableDisable?.retrieveAttributes();
+      if (uiEnableDisable != null)
       {
-        enableDisableUI(uiDevice.State);
+        enableDisableUI(uiEnableDisable.State);
       }
       uiLight?.retrieveAttributes();
       uiLightBinary?.retrieveAttributes();
@@ -518,7 +518,7 @@ namespace SOLNOTEC.SDK.Device
         controller.Base.establishPropertiesUI();
         controller.Base.establishPropertiesMain();
         controller.Properties[SOLNOTECProperty.property_available] = new SOLNOTECProperty<bool>(controller, SOLNOTECProperty.property_available, null, null, null, null, false, true, false, null, null, null, null, null) { Value = true };
-        uiDevice?.establishProperties();
+        uiEnableDisable?.establishProperties();
         uiPinCode?.establishProperties();
         uiToggle?.establishProperties();
         uiFlame?.setRange(device.flame.min, device.flame.max, device.flame.step);
@@ -556,7 +556,7 @@ namespace SOLNOTEC.SDK.Device
         onConsole?.Invoke("CPLLCSDKDeviceFirePlace('" + device.Name + "')#" + " >> " + "#establishActions - No Exception (SOLNOTEC.SDK.Tailwind)");
         controller.beginActions("");
         {
-          uiDevice?.establishActions();
+          uiEnableDisable?.establishActions();
           uiPinCode?.establishActions();
           uiToggle?.establishActions();
           uiFlame?.establishActions();
@@ -584,7 +584,7 @@ namespace SOLNOTEC.SDK.Device
         onConsole?.Invoke("CPLLCSDKDeviceFirePlace('" + device.Name + "')#" + " >> " + "#establishEvents - No Exception (SOLNOTEC.SDK.Tailwind)");
         controller.beginEvents("");
         {
-          uiDevice?.establishEvents();
+          uiEnableDisable?.establishEvents();
           uiPinCode?.establishEvents();
           uiToggle.establishEvents();
           uiFlame?.establishEvents();
@@ -702,28 +702,28 @@ namespace SOLNOTEC.SDK.Device
         CPLLCSDKUIX.uiFooter();
     }
 
-    private bool uiSetpointTemperature()
+    private bool useCelsius()
     {
       return settings.isCelsius(device.isCelsius);
     }
 
     private string TemperatureUnits()
     {
-      return uiSetpointTemperature() ? "C" : "F";
+      return useCelsius() ? "C" : "F";
     }
 
-    private double convertToDisplay(double v)
+    private double convertToDisplay(double temperature)
     {
-      if (uiSetpointTemperature() == device.isCelsius) return v; // same unit 
-      if (!uiSetpointTemperature()) return (v * 9.0 / 5.0) + 32.0; //C -> F
-      return (v - 32.0) * 5.0 / 9.0; // F -> C
+      if (useCelsius() == device.isCelsius) return temperature; // same unit 
+      if (!useCelsius()) return (temperature * 9.0 / 5.0) + 32.0; //C -> F
+      return (temperature - 32.0) * 5.0 / 9.0; // F -> C
     }
 
-    private double convertFromDisplay(double v)
+    private double convertFromDisplay(double temperature)
     {
-      if (uiSetpointTemperature() == device.isCelsius) return v;
-      if (!uiSetpointTemperature()) return (v - 32.0) * 5.0 / 9.0; // F -> C
-      return (v * 9.0 / 5.0) + 32.0; // C -> F
+      if (useCelsius() == device.isCelsius) return temperature;
+      if (!useCelsius()) return (temperature - 32.0) * 5.0 / 9.0; // F -> C
+      return (temperature * 9.0 / 5.0) + 32.0; // C -> F
     }
 
     private long setpointRangeMin()
@@ -797,7 +797,7 @@ namespace SOLNOTEC.SDK.Device
       List<string> previous = liveErrors;
       liveErrors = snapshot;
 
-      if (previous == null || !controller.isLicensed || !controller.isEnabled || !(uiDevice?.State ?? true))
+      if (previous == null || !controller.isLicensed || !controller.isEnabled || !(uiEnableDisable?.State ?? true))
       {
         return;
       }
@@ -849,7 +849,7 @@ namespace SOLNOTEC.SDK.Device
       using (controller.Base.PropertyChangeTracker.StartBatchedUpdate(false))
       {
         ((SOLNOTECProperty<string>)controller.Properties["coverType"]).Value = settings.coverType;
-        uiDevice?.initializeUI();
+        uiEnableDisable?.initializeUI();
         uiPinCode?.initializeUI();
         uiToggle?.initializeUI();
         uiFlame?.initializeUI("Flame");
@@ -909,10 +909,10 @@ namespace SOLNOTEC.SDK.Device
     #endregion private functions
     #region event handlers
 
-    private void enableDisableUIChanged(bool b)
+    private void enableDisableUIChanged(bool state)
     {
-      onConsole?.Invoke(string.Format("\r\n{0}('{1}').enableDisableUIChanged(settings.isDevice={2})", "CPLLCSDKDeviceFirePlace", device.Name, b));
-      enableDisableUI(b);
+      onConsole?.Invoke(string.Format("\r\n{0}('{1}').enableDisableUIChanged(settings.isDevice={2})", "CPLLCSDKDeviceFirePlace", device.Name, state));
+      enableDisableUI(state);
     }
 
     private void onPinLocked()
@@ -1055,7 +1055,7 @@ namespace SOLNOTEC.SDK.Device
     {
       onConsole?.Invoke(string.Format("{0}('{1}').uiSleepTimerChanged(isDevice={2},value='{3}')", "CPLLCSDKDeviceFirePlace", device.Name, settings.isDevice, value));
       if (!settings.isDevice) { return; }
-      device.setSleepTimer(timerDict.TryGetValue(value ?? string.Empty, out long s) ? s : 0);
+      device.setSleepTimer(timerDict.TryGetValue(value ?? string.Empty, out long seconds) ? seconds : 0);
     }
 
     private bool sleepTimeMax(KeyValuePair<string, long> kvp)

@@ -67,7 +67,7 @@ namespace SOLNOTEC.SDK.Device
                 pvExtensionPinCode = new CPLLCSDKExtensionUIPinCode(pvOwner, pvGenerator, pvCustom, 20);
                 pvExtensionTextList = new CPLLCSDKExtensionUITextList(pvOwner, "_sU_STATUS", 100, 20, false, false);
             }
-            catch (Exception e) { onException?.Invoke($"{pcIn} {pvGenerator?.Name} ConstructorExtension ERROR", e); }
+            catch (Exception e) { onException?.Invoke($"{logPrefix} {pvGenerator?.Name} ConstructorExtension ERROR", e); }
         }
 
         // [CALLBACK]
@@ -91,7 +91,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(Link)} HasTesting{pvCustom.isTesting}");
+                onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(Link)} HasTesting{pvCustom.isTesting}");
                 if (pvExtensionEnableDisable != null)
                 {
                     pvExtensionEnableDisable.onConsole = pvConsole;
@@ -114,35 +114,35 @@ namespace SOLNOTEC.SDK.Device
                 updateUIInitialize();
                 updateUI();
             }
-            catch (Exception e) { onException?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(Link)} ERROR", e); }
+            catch (Exception e) { onException?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(Link)} ERROR", e); }
         }
 
         public void licenseStateChanged(bool state)
         { 
-            onConsole?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(licenseStateChanged)} State={state}");
-            ((SOLNOTECProperty<bool>)pvOwner.Properties[mpcProperty1]).Value = state && pvGenerator.isAvailable;
+            onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(licenseStateChanged)} State={state}");
+            ((SOLNOTECProperty<bool>)pvOwner.Properties[mpcPropAvailable]).Value = state && pvGenerator.isAvailable;
         }
 
         public void establishAttributes(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
         {
             try
             {
-                onConsole?.Invoke($"{pcIn} {pvGenerator.Name} ESTABLISH ATTRIBUTES IsTesting={pvOwner.isTesting}");
+                onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} ESTABLISH ATTRIBUTES IsTesting={pvOwner.isTesting}");
                 pvOwner.beginExtension(true, false);
                 pvExtensionScreen.establishAttributes();
                 pvExtensionPinCode.establishAttributes();
                 pvExtensionEnableDisable?.establishAttributes();
                 if (pvGenerator.hasBattery)
-                    pvOwner.nd.addString(mpcPropSystem, mpcIONoLowBatt, mpcIONoBlankIO, string.Empty, false, false);
+                    pvOwner.nd.addString(mpcPropLowBattery, mpcLowBatteryName, mpcLowBatteryHelp, string.Empty, false, false);
                 addAttributes?.Invoke();
                 pvOwner.endExtension(func);
             }
-            catch (Exception e) { onException?.Invoke($"{pcIn} {pvGenerator.Name} ESTABLISH ATTRIBUTES ERROR", e); }
+            catch (Exception e) { onException?.Invoke($"{logPrefix} {pvGenerator.Name} ESTABLISH ATTRIBUTES ERROR", e); }
         }
 
         public void RetrieveAttributes()
         {
-            onConsole?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(RetrieveAttributes)} ENTER");
+            onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(RetrieveAttributes)} ENTER");
             pvExtensionPinCode?.retrieveAttributes();
             pvCustom.hasPin = pvExtensionPinCode?.hasPinCode == true;
             pvExtensionScreen?.retrieveAttributes();
@@ -150,9 +150,9 @@ namespace SOLNOTEC.SDK.Device
             enableDisableUI(pvExtensionEnableDisable?.State ?? true);
 
             // [THRESHOLD] Cache the configured battery threshold so each poll does not re-execute the string lookup
-            pvBatteryThresholdVolts = pvGenerator.hasBattery ? parseThreshold(pvOwner.nd.getString(mpcPropSystem)) : null;
+            pvBatteryThresholdVolts = pvGenerator.hasBattery ? parseThreshold(pvOwner.nd.getString(mpcPropLowBattery)) : null;
             pvBatteryLow = false;
-            onConsole?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(RetrieveAttributes)} BatteryThreshold Volts={pvBatteryThresholdVolts}");
+            onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(RetrieveAttributes)} BatteryThreshold Volts={pvBatteryThresholdVolts}");
 
             var lcpcEvents = new[]
             {
@@ -179,22 +179,22 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke($"{pcIn} {pvGenerator.Name} ESTABLISH PROPERTIES");
+                onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} ESTABLISH PROPERTIES");
 
                 pvOwner.Base.establishPropertiesUI();
                 pvOwner.Base.establishPropertiesMain();
-                pvOwner.Properties[mpcProperty1] = new SOLNOTECProperty<bool>(pvOwner, mpcProperty1, prog: false, ui: true) { Value = true };
+                pvOwner.Properties[mpcPropAvailable] = new SOLNOTECProperty<bool>(pvOwner, mpcPropAvailable, prog: false, ui: true) { Value = true };
 
                 pvExtensionEnableDisable?.establishProperties();
                 pvExtensionPinCode?.establishProperties();
                 pvExtensionTextList.establishProperties();
             }
-            catch (Exception e) { onException?.Invoke($"{pcIn} {pvGenerator.Name} ESTABLISH PROPERTIES", e); }
+            catch (Exception e) { onException?.Invoke($"{logPrefix} {pvGenerator.Name} ESTABLISH PROPERTIES", e); }
         }
 
         public void establishActions()
         {
-            onConsole?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(establishActions)} EXTENSIONS");
+            onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(establishActions)} EXTENSIONS");
             pvExtensionEnableDisable?.establishActions();
             pvExtensionPinCode?.establishActions();
         }
@@ -203,7 +203,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(establishEvents)}");
+                onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(establishEvents)}");
                 pvExtensionEnableDisable?.establishEvents();
                 pvExtensionPinCode?.establishEvents();
 
@@ -224,7 +224,7 @@ namespace SOLNOTEC.SDK.Device
                 pvEventExerciseStart = eventNew(ceExerciseStarted, CE.ExerciseStarted_Label, ceExerciseEnded, CE.ExerciseStarted_Desc);
                 pvEventReady = eventNew(ceReady, CE.Ready_Label, ceNotReady, CE.Ready_Desc);
                 pvEventAlarm = eventNew(ceAlarm, CE.Alarm_Label, ceAlarmCleared, CE.Alarm_Desc);
-                pvEventOnline = eventNew(ceOffline, CE.Online_Label, ceOnline, CE.Online_Desc);
+                pvEventOnline = eventNew(ceOffline, CE.Offline_Label, ceOnline, CE.Offline_Desc);
 
                 if (pvGenerator.hasUtility)
                     pvEventUtility = eventNew(ceUtilityLost, CE.UtilityLost_Label, ceUtilityRestored, CE.UtilityLost_Desc);
@@ -233,38 +233,38 @@ namespace SOLNOTEC.SDK.Device
                 if (pvGenerator.hasBattery)
                     pvEventBattery = eventNew(ceBatteryLow, CE.BatteryLow_Label, ceBatteryOk, CE.BatteryLow_Desc);
             }
-            catch (Exception e) { onException?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(establishEvents)}", e); }
+            catch (Exception e) { onException?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(establishEvents)}", e); }
         }
 
         // [HELPER] Event factory
-        private SOLNOTECChangeEvent eventNew(string label, string hash, string name, string detail)
+        private SOLNOTECChangeEvent eventNew(string onId, string onName, string offId, string offName)
         {
-            return new SOLNOTECChangeEvent(pvOwner, label, hash, name, detail) { onConsole = pvConsole, onException = onException };
+            return new SOLNOTECChangeEvent(pvOwner, onId, onName, offId, offName) { onConsole = pvConsole, onException = onException };
         }
 
         public void handleInitialization()
         {
-            onConsole?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(handleInitialization)} ENTERING");
+            onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(handleInitialization)} ENTERING");
             update();
         }
 
         public void enableDisableUI(bool state)
         {
-            onConsole?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(enableDisableUI)} State={state}");
+            onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(enableDisableUI)} State={state}");
             string lcpcHdr = state ? uiHdr() : uiHdrDisabled();
             string lcpcBtnOne = state ? string.Empty : CPLLCSDKUIX.uiButtonDisabled(0, 0, 0, 0);
 
             using (pvOwner.Base.PropertyChangeTracker.StartBatchedUpdate())
             {
-                ((SOLNOTECProperty<string>)pvOwner.Properties[mpcProperty2]).Value = lcpcHdr;
-                ((SOLNOTECProperty<string>)pvOwner.Properties[mpcProperty3]).Value = lcpcBtnOne;
+                ((SOLNOTECProperty<string>)pvOwner.Properties[mpcPropUI]).Value = lcpcHdr;
+                ((SOLNOTECProperty<string>)pvOwner.Properties[mpcPropUICmd]).Value = lcpcBtnOne;
             }
             bUpdateIOsScreen(state);
         }
 
         private string uiHdr()
         {
-            onConsole?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(uiHdr)} hasHome={pvCustom.hasHome} hasRoom={pvCustom.hasRoom} hasTileOnly={pvCustom.hasTileOnly} hasPin={pvCustom.hasPin}");
+            onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(uiHdr)} hasHome={pvCustom.hasHome} hasRoom={pvCustom.hasRoom} hasTileOnly={pvCustom.hasTileOnly} hasPin={pvCustom.hasPin}");
             return CPLLCSDKUIX.uiHeader(pvCustom.hasHome, pvCustom.hasRoom, false, pvCustom.hasTileOnly, pvCustom.hasPin) +
                 CPLLCSDKUIX.uiPageBegin(CPLLCSDKExtensionUIScreen.mpcPageDefault, true) +
                 pvExtensionPinCode?.createUI(15) +
@@ -275,7 +275,7 @@ namespace SOLNOTEC.SDK.Device
 
         private string uiHdrDisabled()
         {
-            onConsole?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(uiHdrDisabled)} ENTER");
+            onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(uiHdrDisabled)} ENTER");
             return CPLLCSDKUIX.uiHeader(pvCustom.hasHome, pvCustom.hasRoom) +
                 CPLLCSDKUIX.uiPageBegin(CPLLCSDKExtensionUIScreen.mpcPageDefault, true) +
                 CPLLCSDKUIX.uiPageEnd() +
@@ -285,13 +285,13 @@ namespace SOLNOTEC.SDK.Device
         private void bUpdateIOsScreen(bool enabled)
         {
             string lcpcIcon = enabled ? getDisplayIcon() : pvCustom.iconClosed;
-            onConsole?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(bUpdateIOsScreen)} ENTERING Icon={lcpcIcon}");
+            onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(bUpdateIOsScreen)} ENTERING Icon={lcpcIcon}");
             using (pvOwner.Base.PropertyChangeTracker.StartBatchedUpdate())
             {
-                ((SOLNOTECProperty<string>)pvOwner.Properties[mpcProperty4]).Value = pvCustom.iconOpen;
-                ((SOLNOTECProperty<string>)pvOwner.Properties[mpcProperty5]).Value = pvCustom.uiTitle;
-                ((SOLNOTECProperty<string>)pvOwner.Properties[mpcProperty6]).Value = lcpcIcon;
-                ((SOLNOTECProperty<string>)pvOwner.Properties[mpcProperty7]).Value = lcpcIcon;
+                ((SOLNOTECProperty<string>)pvOwner.Properties[mpcPropUIState]).Value = pvCustom.iconOpen;
+                ((SOLNOTECProperty<string>)pvOwner.Properties[mpcPropCoverType]).Value = pvCustom.uiTitle;
+                ((SOLNOTECProperty<string>)pvOwner.Properties[mpcPropUIAState]).Value = lcpcIcon;
+                ((SOLNOTECProperty<string>)pvOwner.Properties[mpcPropUIAAction]).Value = lcpcIcon;
             }
         }
 
@@ -328,21 +328,21 @@ namespace SOLNOTEC.SDK.Device
 
         public void update()
         {
-            onConsole?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(update)} {pvGenerator}");
+            onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(update)} {pvGenerator}");
             if (pvOwner.Base._hasError || pvOwner.initializing || pvOwner.isLicensed == false) return;
 
             try
             {
                 using (pvOwner.Base.PropertyChangeTracker.StartBatchedUpdate())
                 {
-                    ((SOLNOTECProperty<bool>)pvOwner.Properties[mpcProperty1]).Value = pvGenerator.isAvailable;
+                    ((SOLNOTECProperty<bool>)pvOwner.Properties[mpcPropAvailable]).Value = pvGenerator.isAvailable;
                     pvExtensionTextList.setLines(getDisplayLines());
                 }
 
                 bUpdateIOsScreen(pvExtensionEnableDisable?.State ?? true);
                 updateIOs();
             }
-            catch (Exception e) { onException?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(update)} ERROR", e); }
+            catch (Exception e) { onException?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(update)} ERROR", e); }
         }
 
         // Formats a timestamp for the detail list - marked as today, or day + time otherwise
@@ -354,55 +354,55 @@ namespace SOLNOTEC.SDK.Device
         private System.Collections.Generic.List<string> getDisplayLines()
         {
             var lcpcLines = new System.Collections.Generic.List<string>();
-            var lg = pvGenerator;
+            var generator = pvGenerator;
 
-            lcpcLines.Add($"Status  {(lg.isAvailable ? getDisplayIconState() : pvCustom.iconOffline)}");
+            lcpcLines.Add($"Status  {(generator.isAvailable ? getDisplayIconState() : pvCustom.iconOffline)}");
 
-            if (lg.hasUtility && lg.isUtilityLost)
+            if (generator.hasUtility && generator.isUtilityLost)
                 lcpcLines.Add("Utility Lost");
 
-            if (lg.hasFault && string.IsNullOrEmpty(lg.faultCode) == false)
-                lcpcLines.Add($"Fault  {lg.faultCode} {lg.faultText}".Trim());
+            if (generator.hasFault && string.IsNullOrEmpty(generator.faultCode) == false)
+                lcpcLines.Add($"Fault  {generator.faultCode} {generator.faultText}".Trim());
 
-            if (lg.hasMaintenance && lg.maintenanceDue)
-                lcpcLines.Add(string.IsNullOrEmpty(lg.maintenanceText) ? "Maintenance Due" : $"Maintenance Due: {lg.maintenanceText}");
+            if (generator.hasMaintenance && generator.maintenanceDue)
+                lcpcLines.Add(string.IsNullOrEmpty(generator.maintenanceText) ? "Maintenance Due" : $"Maintenance Due: {generator.maintenanceText}");
 
-            if (lg.hasBattery)
-                lcpcLines.Add($"Battery  {lg.batteryVolts:F1} V");
+            if (generator.hasBattery)
+                lcpcLines.Add($"Battery  {generator.batteryVolts:F1} V");
 
-            if (lg.hasRunHours)
-                lcpcLines.Add($"Run Hours  {lg.runHours:F1} h");
+            if (generator.hasRunHours)
+                lcpcLines.Add($"Run Hours  {generator.runHours:F1} h");
 
-            if (lg.hasHoursProtected)
-                lcpcLines.Add($"Hrs Protected  {lg.hoursProtected:F1} h");
+            if (generator.hasHoursProtected)
+                lcpcLines.Add($"Hrs Protected  {generator.hoursProtected:F1} h");
 
-            if (lg.hasExerciseTime)
-                lcpcLines.Add($"Test  {lg.exerciseMinutes} mins");
+            if (generator.hasExerciseTime)
+                lcpcLines.Add($"Test  {generator.exerciseMinutes} mins");
 
-            if (lg.hasFuel)
-                lcpcLines.Add($"Fuel  {lg.fuelLevel}%");
+            if (generator.hasFuel)
+                lcpcLines.Add($"Fuel  {generator.fuelLevel}%");
 
-            if (lg.hasUtilityVolts)
-                lcpcLines.Add($"Utility In  {lg.utilityVolts:F0} V");
+            if (generator.hasUtilityVolts)
+                lcpcLines.Add($"Utility In  {generator.utilityVolts:F0} V");
 
-            if (lg.hasSignal)
-                lcpcLines.Add($"Signal  {lg.signalStrength}%");
+            if (generator.hasSignal)
+                lcpcLines.Add($"Signal  {generator.signalStrength}%");
 
-            string lcpcDevice = $"{lg.Manufacturer} {lg.Model}".Trim();
-            if (string.IsNullOrEmpty(lg.SerialNumber) == false)
-                lcpcDevice = $"{lcpcDevice}, Serial {lg.SerialNumber}".Trim(new char[] { ',', ' ' });
+            string lcpcDevice = $"{generator.Manufacturer} {generator.Model}".Trim();
+            if (string.IsNullOrEmpty(generator.SerialNumber) == false)
+                lcpcDevice = $"{lcpcDevice}, Serial {generator.SerialNumber}".Trim(new char[] { ',', ' ' });
             if (lcpcDevice.Length > 0)
                 lcpcLines.Add(lcpcDevice);
 
-            if (lg.lastSeen != DateTime.MinValue)
-                lcpcLines.Add($"Last Seen  {dateTime(lg.lastSeen)}");
+            if (generator.lastSeen != DateTime.MinValue)
+                lcpcLines.Add($"Last Seen  {dateTime(generator.lastSeen)}");
 
             return lcpcLines;
         }
 
         private void updateIOs()
         {
-            onConsole?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(updateIOs)} ENTER Available={pvGenerator.isAvailable} Status={pvGenerator.status}");
+            onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(updateIOs)} ENTER Available={pvGenerator.isAvailable} Status={pvGenerator.status}");
 
             if ((pvExtensionEnableDisable?.State ?? true) == false) return;
 
@@ -454,10 +454,10 @@ namespace SOLNOTEC.SDK.Device
         // [BRIDGE : UI Operation]
         public void updateUIInitialize()
         {
-            onConsole?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(updateUIInitialize)} ApplyHeading! UITitle={pvCustom.uiTitle}");
+            onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(updateUIInitialize)} ApplyHeading! UITitle={pvCustom.uiTitle}");
             using (pvOwner.Base.PropertyChangeTracker.StartBatchedUpdate())
             {
-                ((SOLNOTECProperty<string>)pvOwner.Properties[mpcProperty5]).Value = pvCustom.uiTitle;
+                ((SOLNOTECProperty<string>)pvOwner.Properties[mpcPropCoverType]).Value = pvCustom.uiTitle;
                 pvExtensionEnableDisable?.initializeUI();
                 pvExtensionPinCode?.initializeUI();
                 pvExtensionTextList.initializeUI();
@@ -471,7 +471,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke($"{pcIn} {pvGenerator.Name} updateUI HasError={pvOwner.Base._hasError} initializing={pvOwner.initializing} IsLicensedValue={pvOwner.isLicensed} IsEnabledUI={pvOwner.isEnabled} ENTER");
+                onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} updateUI HasError={pvOwner.Base._hasError} initializing={pvOwner.initializing} IsLicensedValue={pvOwner.isLicensed} IsEnabledUI={pvOwner.isEnabled} ENTER");
                 if (pvOwner.Base._hasError || pvOwner.initializing || pvOwner.isLicensed == false) return;
 
                 if (pvOwner.isInitialized == false) updateUIInitialize();
@@ -482,27 +482,27 @@ namespace SOLNOTEC.SDK.Device
                 }
                 update();
             }
-            catch (Exception e) { onException?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(updateUI)} ERROR", e); }
+            catch (Exception e) { onException?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(updateUI)} ERROR", e); }
         }
 
         // [EVENT]
         private void eventEnableDisable(bool value)
         {
-            onConsole?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(eventEnableDisable)} Value={value}");
+            onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(eventEnableDisable)} Value={value}");
             enableDisableUI(value);
         }
 
         // [EVENT]
         private void eventPinCodeLocked()
         {
-            onConsole?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(eventPinCodeLocked)} ENTERING");
+            onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(eventPinCodeLocked)} ENTERING");
             pvCustom.hasPin = pvExtensionPinCode.hasPinCode;
         }
 
         // [EVENT]
         private void eventPinCodeUnLocked()
         {
-            onConsole?.Invoke($"{pcIn} {pvGenerator.Name} {nameof(eventPinCodeUnLocked)} ENTERING");
+            onConsole?.Invoke($"{logPrefix} {pvGenerator.Name} {nameof(eventPinCodeUnLocked)} ENTERING");
             pvCustom.hasPin = pvExtensionPinCode.hasPinCode;
         }
     }

@@ -31,12 +31,12 @@ namespace SOLNOTEC.SDK.Device
 
         #region UI Screens
 
-        private CPLLCSDKExtensionUIScreen uiBatch 
+        private CPLLCSDKExtensionUIScreen uiScreen 
         { 
-            get { return _uiBatch; }
-            set { _uiBatch = value; }
+            get { return _uiScreen; }
+            set { _uiScreen = value; }
         }
-        private CPLLCSDKExtensionUIScreen _uiBatch { get; set; }
+        private CPLLCSDKExtensionUIScreen _uiScreen { get; set; }
 
         private CPLLCSDKExtensionUIPrompts uiPrompts
         {
@@ -85,7 +85,7 @@ namespace SOLNOTEC.SDK.Device
                     this.uiEnableDisable = new CPLLCSDKExtensionUIEnableDisable(_owner, _device.Name);
                 }
 
-                this.uiBatch = new CPLLCSDKExtensionUIScreen(_owner, _device, settings, 10);
+                this.uiScreen = new CPLLCSDKExtensionUIScreen(_owner, _device, settings, 10);
                 this.uiPinCode = new CPLLCSDKExtensionUIPinCode(_owner, _device, settings, 20);
                 this.uiHVAC = new CPLLCSDKExtensionUIHVAC(_owner, _device, settings, 100, false);
             }
@@ -98,7 +98,7 @@ namespace SOLNOTEC.SDK.Device
         public void Dispose()
         {
             uiEnableDisable?.Dispose();
-            uiBatch?.Dispose();
+            uiScreen?.Dispose();
             uiPrompts?.Dispose();
             uiPinCode?.Dispose();
             uiHVAC?.Dispose();
@@ -138,8 +138,8 @@ namespace SOLNOTEC.SDK.Device
                 }
                 else { enableDisableUI(true); }
 
-                uiBatch.onConsole = _onConsole;
-                uiBatch.onException += onException;
+                uiScreen.onConsole = _onConsole;
+                uiScreen.onException += onException;
 
                 uiPinCode.onConsole = _onConsole;
                 uiPinCode.onException += onException;
@@ -189,7 +189,7 @@ namespace SOLNOTEC.SDK.Device
 
                 _owner.beginExtension(true);
 
-                uiBatch.establishAttributes();
+                uiScreen.establishAttributes();
                 uiPinCode.establishAttributes();
                 uiHVAC.establishAttributes();
                 uiEnableDisable?.establishAttributes();
@@ -212,7 +212,7 @@ namespace SOLNOTEC.SDK.Device
 
             uiPinCode?.retrieveAttributes();
             settings.hasPin = uiPinCode?.hasPinCode ?? false;
-            uiBatch?.retrieveAttributes();
+            uiScreen?.retrieveAttributes();
             uiHVAC?.retrieveAttributes();
 
             settings.listName = (settings.promptListName) ? (_owner.nd.getString(Constants.SOLNOTECConstants.STRING_SOLNOTEC_ND_LISTNAME) ?? string.Empty).Trim() : string.Empty;
@@ -289,9 +289,9 @@ namespace SOLNOTEC.SDK.Device
 
             if (relays.Count == 0 || !settings.hasActions) { return; }
 
-            List<DriverEntityAvailableValue> av = new List<DriverEntityAvailableValue>();
-            for (int i = 0; i < relays.Count; i++) { av.Add(CPLLCIO.CreateAvailableValue($"Relay_{i + 1}", relays[i].Name)); }
-            _owner.Properties[Constants.SOLNOTECConstants.STRING_SOLNOTEC_ACTION_LIST] = new SOLNOTECProperty<IEnumerable<DriverEntityAvailableValue>>(_owner, Constants.SOLNOTECConstants.STRING_SOLNOTEC_ACTION_LIST, null, null, null, null, false, true, false, null, null, null, null, null) { Value = av };
+            List<DriverEntityAvailableValue> availableValues = new List<DriverEntityAvailableValue>();
+            for (int i = 0; i < relays.Count; i++) { availableValues.Add(CPLLCIO.CreateAvailableValue($"Relay_{i + 1}", relays[i].Name)); }
+            _owner.Properties[Constants.SOLNOTECConstants.STRING_SOLNOTEC_ACTION_LIST] = new SOLNOTECProperty<IEnumerable<DriverEntityAvailableValue>>(_owner, Constants.SOLNOTECConstants.STRING_SOLNOTEC_ACTION_LIST, null, null, null, null, false, true, false, null, null, null, null, null) { Value = availableValues };
 
             establishRelayAction(Constants.SOLNOTECConstants.STRING_SOLNOTEC_ACTION_ON, Constants.SOLNOTECConstants.STRING_SOLNOTEC_ACTION_ON_DESCRIPTION, false, (r, t) => { r.setOn(); });
             establishRelayAction(Constants.SOLNOTECConstants.STRING_SOLNOTEC_ACTION_OFF, Constants.SOLNOTECConstants.STRING_SOLNOTEC_ACTION_OFF_DESCRIPTION, false, (r, t) => { r.setOff(); });
@@ -303,48 +303,46 @@ namespace SOLNOTEC.SDK.Device
         {
             onConsole?.Invoke($"{_device.Name} establishRelayAction {name}");
 
-            string NAME = name, DESC = desc;
-            var a = new SOLNOTECAction(_owner, NAME, DESC);
-            a.AddParameter<string>(Constants.SOLNOTECConstants.STRING_SOLNOTEC_ACTION_LIST, null, null, Constants.SOLNOTECConstants.STRING_SOLNOTEC_ACTION_LIST);
-            if (hasTimer) { a.AddParameter<double>(Constants.SOLNOTECConstants.STRING_SOLNOTEC_ACTION_TIME, null); }
-            a.Create();
+            var action = new SOLNOTECAction(_owner, name, desc);
+            action.AddParameter<string>(Constants.SOLNOTECConstants.STRING_SOLNOTEC_ACTION_LIST, null, null, Constants.SOLNOTECConstants.STRING_SOLNOTEC_ACTION_LIST);
+            if (hasTimer) { action.AddParameter<double>(Constants.SOLNOTECConstants.STRING_SOLNOTEC_ACTION_TIME, null); }
+            action.Create();
 
-            a.onExecuted += (n, p) =>
+            action.onExecuted += (n, p) =>
             {
                 onConsole?.Invoke($"{_device.Name} establishRelayAction onExecuted ");
 
                 int i = int.Parse(p[Constants.SOLNOTECConstants.STRING_SOLNOTEC_ACTION_LIST].StringValue.Split('_')[1]) - 1;
-                double t = (hasTimer) ? p[Constants.SOLNOTECConstants.STRING_SOLNOTEC_ACTION_TIME].DoubleValue : 0;
-                onConsole?.Invoke($"{_device.Name} establishRelayAction onExecuted {n} / {i} {t}");
+                double seconds = (hasTimer) ? p[Constants.SOLNOTECConstants.STRING_SOLNOTEC_ACTION_TIME].DoubleValue : 0;
+                onConsole?.Invoke($"{_device.Name} establishRelayAction onExecuted {n} / {i} {seconds}");
                 if (i < 0 || i >= relays.Count) { return; }
 
-                actionFunc(relays[i], t);
+                actionFunc(relays[i], seconds);
             };
 
-            _owner.Actions[NAME] = a;
+            _owner.Actions[name] = action;
         }
 
         private List<SOLNOTECRelayDevice> relays { get; set; } = new List<SOLNOTECRelayDevice>();
         private readonly Dictionary<int, SOLNOTECTimer> relayTimers = new Dictionary<int, SOLNOTECTimer>();
 
-        private void establishRelayTimerHandler(SOLNOTECRelayDevice r, double t)
+        private void establishRelayTimerHandler(SOLNOTECRelayDevice relay, double seconds)
         {
-            onConsole?.Invoke($"{_device.Name} establishRelayTimerHandler {r.Name} / {t}");
+            onConsole?.Invoke($"{_device.Name} establishRelayTimerHandler {relay.Name} / {seconds}");
 
-            if (t <= 0) { return; }
+            if (seconds <= 0) { return; }
 
-            int i = relays.IndexOf(r);
+            int i = relays.IndexOf(relay);
 
             lock (relayTimers)
             {
-                if (relayTimers.TryGetValue(i, out var ts)) { ts.Dispose(); }
+                if (relayTimers.TryGetValue(i, out var oldTimer)) { oldTimer.Dispose(); }
 
-                r.setOn();
-                var nt = new SOLNOTECTimer(() =>
+                relay.setOn();
+                relayTimers[i] = new SOLNOTECTimer(() =>
                 {
-                    r.setOff();
-                }, t, false, false);
-                relayTimers[i] = nt;
+                    relay.setOff();
+                }, seconds, false, false);
             }
         }
 
@@ -383,18 +381,18 @@ namespace SOLNOTEC.SDK.Device
         {
             onConsole?.Invoke($"{_device.Name} enableDisableUI");
 
-            string device = state ? deviceUI() : disabledUI();
+            string ui = state ? deviceUI() : disabledUI();
             string display = state ? "" : "{BOX}Device Disabled{/BOX}";
-            string coverType = state ? uiHVAC.getFB() : "HVAC";
+            string status = state ? uiHVAC.getFB() : "HVAC";
             using (_owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                (_owner.Properties["iosUI"] as SOLNOTECProperty<string>).Value = device;
+                (_owner.Properties["iosUI"] as SOLNOTECProperty<string>).Value = ui;
 
                 (_owner.Properties["iosUICmd"] as SOLNOTECProperty<string>).Value = display;
-                (_owner.Properties["iosUIAState"] as SOLNOTECProperty<string>).Value = coverType;
-                (_owner.Properties["iosUIAAction"] as SOLNOTECProperty<string>).Value = coverType;
+                (_owner.Properties["iosUIAState"] as SOLNOTECProperty<string>).Value = status;
+                (_owner.Properties["iosUIAAction"] as SOLNOTECProperty<string>).Value = status;
             }
-            onConsole?.Invoke($"enableDisableUI {device}");
+            onConsole?.Invoke($"enableDisableUI {ui}");
         }
 
         /// <summary>
@@ -497,10 +495,10 @@ namespace SOLNOTEC.SDK.Device
             catch (Exception ex) { onException?.Invoke($"{_device.Name} updateUI.", ex); }
         }
 
-        private void onEnableDisableUIChange(bool b)
+        private void onEnableDisableUIChange(bool state)
         {
-            onConsole?.Invoke($"{_device.Name} onEnableDisableUIChange {b}");
-            enableDisableUI(b);
+            onConsole?.Invoke($"{_device.Name} onEnableDisableUIChange {state}");
+            enableDisableUI(state);
         }
 
         private void pinLockedChange()
@@ -524,13 +522,13 @@ namespace SOLNOTEC.SDK.Device
             this.uiPinCode?.timerExtend();
         }
 
-        private void uiHVACStateChange(string html, string fb)
+        private void uiHVACStateChange(string icon, string fb)
         {
             onConsole?.Invoke($"{_device.Name} {nameof(uiHVACStateChange)} {settings.isDevice}");
 
             using (_owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                (_owner.Properties["iosUIState"] as SOLNOTECProperty<string>).Value = html;
+                (_owner.Properties["iosUIState"] as SOLNOTECProperty<string>).Value = icon;
 
                 (_owner.Properties["iosUIAState"] as SOLNOTECProperty<string>).Value = fb;
                 (_owner.Properties["iosUIAAction"] as SOLNOTECProperty<string>).Value = fb;

@@ -14,12 +14,12 @@ namespace SOLNOTEC.SDK.Device
         private const string intensityFormat = "0.####";
 
         /// <summary>Relative range properties of hue and saturation.</summary>
-        private const string hsParameterStyle_color = "HueDelta";
-        private const string s2ParameterStyle_display = "SaturationDelta";
+        private const string hueDelta = "HueDelta";
+        private const string saturationDelta = "SaturationDelta";
 
         /// <summary>Units of colour temperatures and of transition times.</summary>
-        private const string cctParameterStyle_level = "K";
-        private const string timeParameterStyle_level = "ms";
+        private const string temperatureUnits = "K";
+        private const string timeUnits = "ms";
 
         private SOLNOTECTimer jogCounted;
         private int jogTicks;
@@ -31,9 +31,9 @@ namespace SOLNOTEC.SDK.Device
             public const string PNAME_levelBinary = "IsOn";
             public const string PNAME_level = "Level";
             public const string PNAME_continuousLevel = "LevelDelta";
-            public const string PNAME_p1 = "LevelTransition";
-            public const string PNAME_p2 = "HueTransition";
-            public const string PNAME_p3 = "SaturationTransition";
+            public const string PNAME_levelTransition = "LevelTransition";
+            public const string PNAME_hueTransition = "HueTransition";
+            public const string PNAME_saturationTransition = "SaturationTransition";
             public const string PNAME_colorHue = "Hue";
             public const string PNAME_colorSaturation = "Saturation";
             public const string PNAME_colorTemperature = "ColorTemperature";
@@ -49,8 +49,8 @@ namespace SOLNOTEC.SDK.Device
             public const string NAME_setContinuousLevel = "SetContinuousLevel";
             public const string NAME_levelUp = "LevelUp";
             public const string NAME_levelDown = "LevelDown";
-            public const string NAME_doC2 = "SetHue";
-            public const string NAME_doC3 = "SetSaturation";
+            public const string NAME_setHue = "SetHue";
+            public const string NAME_setSaturation = "SetSaturation";
             public const string NAME_setTuningMode = "SetTuningMode";
             public const string NAME_setColorTemperature = "SetColorTemperature";
             public const string NAME_setTemperature = "SetTemperature";

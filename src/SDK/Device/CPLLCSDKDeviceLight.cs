@@ -60,7 +60,7 @@ namespace SOLNOTEC.SDK.Device
         private double animationStopI = 0.0;
         private DateTime animationStart = DateTime.MinValue;
         private long animationTime = 0;
-        private string animationCaller = null;
+        private string activeAnimationKey = null;
 
         private double currentLevel;
 
@@ -75,12 +75,12 @@ namespace SOLNOTEC.SDK.Device
 
         private DriverEntityValueRange cctRange = null;
         private long temperature = 0;
-        private string actionTemperature = null;
-        private string actionTemperatureString = null;
+        private string temperatureRangeProperty = null;
+        private string temperatureProperty = null;
         private string actionTemperatureSet = null;
         private string actionTemperatureUp = null;
         private string actionTemperatureDown = null;
-        private string actionTemperatureTransition = null;
+        private string temperatureTransitionProperty = null;
         private string actionTemperatureParameter = null;
 
         public void Link()
@@ -126,7 +126,7 @@ namespace SOLNOTEC.SDK.Device
 
                     parent.Base.onResent = resent;
                 }
-                ((BaseDriverEntity)parent.Entity).RaiseDefinitionChangedEvent();
+                parent.Entity.RaiseDefinitionChangedEvent();
                 Update();
                 parent.startPolling();
             }
@@ -165,10 +165,10 @@ namespace SOLNOTEC.SDK.Device
                 if (split.Length != 2)
                     return;
 
-                if (!double.TryParse(split[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double i))
+                if (!double.TryParse(split[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double intensity))
                     return;
 
-                lastCommandedIntensity = Math.Max(0, Math.Min(1, i));
+                lastCommandedIntensity = Math.Max(0, Math.Min(1, intensity));
 
                 lightD.I = lastCommandedIntensity;
                 lightD.isOn = split[0] == restoreStringOn;
@@ -271,55 +271,55 @@ namespace SOLNOTEC.SDK.Device
             }
         }
 
-        private void handleAction_trigger(string caller, double value, long? time, double? def)
+        private void handleAction_trigger(string transitionProperty, double value, long? time, double? startValue)
         {
-            onConsole?.Invoke(string.Format("{0} CPLLCSDKDeviceLight::handleAction_trigger: {1} caller: {2} value: {3} time: {4}", Globals.consoleHeading, lightD.Name, caller, value, SOLNOTECAction.getLongDisplay(time)));
+            onConsole?.Invoke(string.Format("{0} CPLLCSDKDeviceLight::handleAction_trigger: {1} caller: {2} value: {3} time: {4}", Globals.consoleHeading, lightD.Name, transitionProperty, value, SOLNOTECAction.getLongDisplay(time)));
 
-            if (!parent.Properties.ContainsKey(caller))
+            if (!parent.Properties.ContainsKey(transitionProperty))
                 return;
 
-            if(caller == API.PNAME_p1)
-                doP1(value, time);
+            if(transitionProperty == API.PNAME_levelTransition)
+                animateLevel(value, time);
 
-            cancelAnimate(caller, null);
+            cancelAnimate(transitionProperty, null);
 
             if (!time.HasValue || time <= 0)
                 return;
 
-            (parent.Properties[caller] as SOLNOTECProperty<LevelTransition>).Value = new LevelTransition(value, (long)time, def);
+            (parent.Properties[transitionProperty] as SOLNOTECProperty<LevelTransition>).Value = new LevelTransition(value, (long)time, startValue);
 
             SOLNOTECTimer timer = null;
             lock (animationTimers)
             {
-                timer = new SOLNOTECTimer(() => cancelAnimate(caller, timer), (double)time.Value, false, true);
-                animationTimers[caller] = timer;
+                timer = new SOLNOTECTimer(() => cancelAnimate(transitionProperty, timer), (double)time.Value, false, true);
+                animationTimers[transitionProperty] = timer;
             }
         }
 
-        private void cancelAnimate(string caller, SOLNOTECTimer timer)
+        private void cancelAnimate(string transitionProperty, SOLNOTECTimer timer)
         {
-            onConsole?.Invoke(Globals.consoleHeading + lightD.Name + " CPLLCSDKDeviceLight::cancelAnimate: " + caller);
+            onConsole?.Invoke(Globals.consoleHeading + lightD.Name + " CPLLCSDKDeviceLight::cancelAnimate: " + transitionProperty);
 
             lock (animationTimers)
             {
-                if (animationTimers.TryGetValue(caller, out SOLNOTECTimer current))
+                if (animationTimers.TryGetValue(transitionProperty, out SOLNOTECTimer current))
                 {
                     if (timer != null && current != timer)
                         return;
                     current.Dispose();
-                    animationTimers.Remove(caller);
+                    animationTimers.Remove(transitionProperty);
                 }
             }
 
-            SOLNOTECProperty<LevelTransition> property = parent.Properties[caller] as SOLNOTECProperty<LevelTransition>;
+            SOLNOTECProperty<LevelTransition> property = parent.Properties[transitionProperty] as SOLNOTECProperty<LevelTransition>;
             if (property.Value != null)
                 property.Value = null;
         }
 
 
-        private void doP1(double duration, long? time)
+        private void animateLevel(double level, long? time)
         {
-            onConsole?.Invoke(string.Format("{0} CPLLCSDKDeviceLight::doP1: {1} fadeTime: {2} fadeTimeLong: {3}", Globals.consoleHeading, lightD.Name, duration, SOLNOTECAction.getLongDisplay(time)));
+            onConsole?.Invoke(string.Format("{0} CPLLCSDKDeviceLight::doP1: {1} fadeTime: {2} fadeTimeLong: {3}", Globals.consoleHeading, lightD.Name, level, SOLNOTECAction.getLongDisplay(time)));
 
             animationDone(null, false);
 
@@ -334,41 +334,41 @@ namespace SOLNOTEC.SDK.Device
                     return;
 
                 animationStartI = startLevel;
-                animationStopI = duration;
+                animationStopI = level;
                 animationTime = time.Value;
                 animationStart = DateTime.UtcNow;
 
                 SOLNOTECTimer timer = new SOLNOTECTimer(1000, true, true);
                 timer.onException = onException;
-                timer.onTimedout = () => onP1Timer(timer);
+                timer.onTimedout = () => onLevelAnimationTick(timer);
                 animationTimer = timer;
             }
         }
 
-        private bool stillAnimating(string caller) {
+        private bool stillAnimating(string key) {
             lock (animationLock)
             {
-                return animationTimer != null && animationCaller == caller;
+                return animationTimer != null && activeAnimationKey == key;
             }
         }
-        private void beginAnimating(string caller)
+        private void beginAnimating(string key)
         {
             lock (animationLock)
             {
                 if (animationTimer != null)
-                    animationCaller = caller;
+                    activeAnimationKey = key;
             }
         }
 
-        private void onP1Timer(SOLNOTECTimer timerTest)
+        private void onLevelAnimationTick(SOLNOTECTimer timer)
         {
             bool done = false;
 
             lock (animationLock)
             {
-                if (animationTimer != timerTest)
+                if (animationTimer != timer)
                 {
-                    timerTest.Dispose();
+                    timer.Dispose();
                     return;
                 }
 
@@ -384,7 +384,7 @@ namespace SOLNOTEC.SDK.Device
                 }
             }
             if (done)
-                animationDone(timerTest, true);
+                animationDone(timer, true);
         }
 
         private void animationDone(SOLNOTECTimer timer, bool ramp = false)
@@ -397,7 +397,7 @@ namespace SOLNOTEC.SDK.Device
                 if (timer != null && animationTimer != timer) return;
                 animationTimer.Dispose();
                 animationTimer = null;
-                animationCaller = null;
+                activeAnimationKey = null;
                 intensity = animationStopI;
             }
             onConsole?.Invoke(string.Format("{0} CPLLCSDKDeviceLight::animationDone: {1} ramp: {2} intensity: {3}", Globals.consoleHeading, lightD.Name, ramp, intensity));
@@ -413,9 +413,9 @@ namespace SOLNOTEC.SDK.Device
             updateIntensity();
         }
 
-        private static DriverEntityValueRelativeRange convertScale(SOLNOTECScale s)
+        private static DriverEntityValueRelativeRange convertScale(SOLNOTECScale scale)
         {
-            double range = s.deviceMax - s.deviceMin;
+            double range = scale.deviceMax - scale.deviceMin;
 
             return new DriverEntityValueRelativeRange(range > 0 ? 1.0 / range : 0.01);
         }
@@ -489,7 +489,7 @@ namespace SOLNOTEC.SDK.Device
 
             try
             {
-                using (((BaseDriverEntity)parent.Entity).PropertyChangeTracker.StartBatchedUpdate(false))
+                using (parent.Entity.PropertyChangeTracker.StartBatchedUpdate(false))
                 {
                     (parent.Properties[SOLNOTECProperty.property_available] as SOLNOTECProperty<bool>).Value = lightD.isAvailable;
 
@@ -554,16 +554,16 @@ namespace SOLNOTEC.SDK.Device
 
             if (lightD.isColor)
             {
-                parent.Actions[API.NAME_setLevel].AddParameter<double>(SCRIPT_API.SAPIC.hueParameter, null, hsParameterStyle_color, null, true, true);
-                parent.Actions[API.NAME_setLevel].AddParameter<double>(SCRIPT_API.SAPIC.saturationParameter, null, s2ParameterStyle_display, null, true, true);
+                parent.Actions[API.NAME_setLevel].AddParameter<double>(SCRIPT_API.SAPIC.hueParameter, null, hueDelta, null, true, true);
+                parent.Actions[API.NAME_setLevel].AddParameter<double>(SCRIPT_API.SAPIC.saturationParameter, null, saturationDelta, null, true, true);
             }
 
             parent.Actions[API.NAME_setLevel].AddParameter<double>(SCRIPT_API.SAPIC.deviceLevelParameter, null, API.PNAME_continuousLevel, null, true, true);
 
             if (lightD.isCCT)
-                parent.Actions[API.NAME_setLevel].AddParameter<long>(actionTemperatureParameter, actionTemperature, null, null, true, true, cctParameterStyle_level);
+                parent.Actions[API.NAME_setLevel].AddParameter<long>(actionTemperatureParameter, temperatureRangeProperty, null, null, true, true, temperatureUnits);
 
-            parent.Actions[API.NAME_setLevel].AddParameter<long>(SCRIPT_API.SAPIC.onTimeParameter, null, null, null, true, true, timeParameterStyle_level);
+            parent.Actions[API.NAME_setLevel].AddParameter<long>(SCRIPT_API.SAPIC.onTimeParameter, null, null, null, true, true, timeUnits);
 
 
             if (lightD.hasWarmDim)
@@ -585,14 +585,14 @@ namespace SOLNOTEC.SDK.Device
             SOLNOTECAction.UI(parent, SCRIPT_API.SAPIC.warmDimUIOff).onExecuted += handleAction_warmDimUIOff;
         }
 
-        private void setWarmDim(bool b)
+        private void setWarmDim(bool on)
         {
-            onConsole?.Invoke(string.Format("{0} CPLLCSDKDeviceLight::handleAction_warmDimUIOn: {1} caller: {2} isLicensed: {3}", Globals.consoleHeading, lightD.Name, b, parent.isLicensed));
+            onConsole?.Invoke(string.Format("{0} CPLLCSDKDeviceLight::handleAction_warmDimUIOn: {1} caller: {2} isLicensed: {3}", Globals.consoleHeading, lightD.Name, on, parent.isLicensed));
             if (!parent.isLicensed || !(parent.Properties[SOLNOTECProperty.property_available] as SOLNOTECProperty<bool>).Value)
                 return;
 
-            lightD.warmDim = b;
-            lightD.setWarmDim(b);
+            lightD.warmDim = on;
+            lightD.setWarmDim(on);
             (parent.Properties[API.PNAME_warmDim] as SOLNOTECProperty<bool>).Value = lightD.warmDim;
         }
 
@@ -602,26 +602,26 @@ namespace SOLNOTEC.SDK.Device
         {
             onConsole?.Invoke(Globals.consoleHeading + lightD.Name + " CPLLCSDKDeviceLight::configureProperty_continuousLevel_color.");
 
-            parent.Properties[hsParameterStyle_color] = new SOLNOTECProperty<DriverEntityValueRelativeRange>(parent, hsParameterStyle_color) { Value = convertScale(lightD.HScale) };
-            parent.Properties[s2ParameterStyle_display] = new SOLNOTECProperty<DriverEntityValueRelativeRange>(parent, s2ParameterStyle_display) { Value = convertScale(lightD.SScale) };
-            parent.Properties[API.PNAME_colorSaturation] = new SOLNOTECProperty<double>(parent, API.PNAME_colorSaturation, null, null, null, null, false, true, false, null, s2ParameterStyle_display);
-            parent.Properties[API.PNAME_colorHue] = new SOLNOTECProperty<double>(parent, API.PNAME_colorHue, null, null, null, null, false, true, false, null, hsParameterStyle_color);
+            parent.Properties[hueDelta] = new SOLNOTECProperty<DriverEntityValueRelativeRange>(parent, hueDelta) { Value = convertScale(lightD.HScale) };
+            parent.Properties[saturationDelta] = new SOLNOTECProperty<DriverEntityValueRelativeRange>(parent, saturationDelta) { Value = convertScale(lightD.SScale) };
+            parent.Properties[API.PNAME_colorSaturation] = new SOLNOTECProperty<double>(parent, API.PNAME_colorSaturation, null, null, null, null, false, true, false, null, saturationDelta);
+            parent.Properties[API.PNAME_colorHue] = new SOLNOTECProperty<double>(parent, API.PNAME_colorHue, null, null, null, null, false, true, false, null, hueDelta);
 
 
-            parent.Properties[API.PNAME_p2] = new SOLNOTECProperty<LevelTransition>(parent, API.PNAME_p2);
-            parent.Properties[API.PNAME_p3] = new SOLNOTECProperty<LevelTransition>(parent, API.PNAME_p3);
+            parent.Properties[API.PNAME_hueTransition] = new SOLNOTECProperty<LevelTransition>(parent, API.PNAME_hueTransition);
+            parent.Properties[API.PNAME_saturationTransition] = new SOLNOTECProperty<LevelTransition>(parent, API.PNAME_saturationTransition);
 
-            parent.Actions[API.NAME_doC3] = new SOLNOTECAction(parent, API.NAME_doC3);
-            parent.Actions[API.NAME_doC3].AddParameter<double>(SCRIPT_API.SAPIC.actionLevelParameter, null, s2ParameterStyle_display, null, false, false);
-            parent.Actions[API.NAME_doC3].AddParameter<long>(SCRIPT_API.SAPIC.onTimeParameter, null, null, null, true, true, timeParameterStyle_level);
-            parent.Actions[API.NAME_doC3].Create(false, false);
-            parent.Actions[API.NAME_doC3].onExecuted += handleAction_doC3;
+            parent.Actions[API.NAME_setSaturation] = new SOLNOTECAction(parent, API.NAME_setSaturation);
+            parent.Actions[API.NAME_setSaturation].AddParameter<double>(SCRIPT_API.SAPIC.actionLevelParameter, null, saturationDelta, null, false, false);
+            parent.Actions[API.NAME_setSaturation].AddParameter<long>(SCRIPT_API.SAPIC.onTimeParameter, null, null, null, true, true, timeUnits);
+            parent.Actions[API.NAME_setSaturation].Create(false, false);
+            parent.Actions[API.NAME_setSaturation].onExecuted += handleAction_setSaturation;
 
-            parent.Actions[API.NAME_doC2] = new SOLNOTECAction(parent, API.NAME_doC2);
-            parent.Actions[API.NAME_doC2].AddParameter<double>(SCRIPT_API.SAPIC.actionLevelParameter, null, hsParameterStyle_color, null, false, false);
-            parent.Actions[API.NAME_doC2].AddParameter<long>(SCRIPT_API.SAPIC.onTimeParameter, null, null, null, true, true, timeParameterStyle_level);
-            parent.Actions[API.NAME_doC2].Create(false, false);
-            parent.Actions[API.NAME_doC2].onExecuted += handleAction_doC2;
+            parent.Actions[API.NAME_setHue] = new SOLNOTECAction(parent, API.NAME_setHue);
+            parent.Actions[API.NAME_setHue].AddParameter<double>(SCRIPT_API.SAPIC.actionLevelParameter, null, hueDelta, null, false, false);
+            parent.Actions[API.NAME_setHue].AddParameter<long>(SCRIPT_API.SAPIC.onTimeParameter, null, null, null, true, true, timeUnits);
+            parent.Actions[API.NAME_setHue].Create(false, false);
+            parent.Actions[API.NAME_setHue].onExecuted += handleAction_setHue;
         }
 
         private void doColorHSV()
@@ -639,8 +639,8 @@ namespace SOLNOTEC.SDK.Device
 
             if (determineTuningMode() == LightTunableTuningMode.White)
             {
-                if (actionTemperatureString != null && parent.Properties.ContainsKey(actionTemperatureString))
-                    parent.Properties[actionTemperatureString].Resend();
+                if (temperatureProperty != null && parent.Properties.ContainsKey(temperatureProperty))
+                    parent.Properties[temperatureProperty].Resend();
             }
             else
             {
@@ -715,11 +715,11 @@ namespace SOLNOTEC.SDK.Device
 
             parent.Properties[API.PNAME_continuousLevel] = new SOLNOTECProperty<DriverEntityValueRelativeRange>(parent, API.PNAME_continuousLevel) { Value = new DriverEntityValueRelativeRange(levelStepSize()) };
             parent.Properties[API.PNAME_level] = new SOLNOTECProperty<double>(parent, API.PNAME_level, null, null, null, null, false, true, false, null, API.PNAME_continuousLevel);
-            parent.Properties[API.PNAME_p1] = new SOLNOTECProperty<LevelTransition>(parent, API.PNAME_p1);
+            parent.Properties[API.PNAME_levelTransition] = new SOLNOTECProperty<LevelTransition>(parent, API.PNAME_levelTransition);
 
             parent.Actions[API.NAME_setContinuousLevel] = new SOLNOTECAction(parent, API.NAME_setContinuousLevel);
             parent.Actions[API.NAME_setContinuousLevel].AddParameter<double>(SCRIPT_API.SAPIC.actionLevelParameter, null, API.PNAME_continuousLevel, null, false, false);
-            parent.Actions[API.NAME_setContinuousLevel].AddParameter<long>(SCRIPT_API.SAPIC.onTimeParameter, null, null, null, true, true, timeParameterStyle_level);
+            parent.Actions[API.NAME_setContinuousLevel].AddParameter<long>(SCRIPT_API.SAPIC.onTimeParameter, null, null, null, true, true, timeUnits);
             parent.Actions[API.NAME_setContinuousLevel].Create(false, false);
             parent.Actions[API.NAME_setContinuousLevel].onExecuted += handleAction_setContinuousLevel;
 
@@ -902,7 +902,7 @@ namespace SOLNOTEC.SDK.Device
                 if (fadeTimeLong.GetValueOrDefault() > 0 && stillAnimating(animationKey))
                     fadeTimeLong = 0;
 
-                handleAction_trigger(API.PNAME_p1, newIntensity, fadeTimeLong, currentLevel);
+                handleAction_trigger(API.PNAME_levelTransition, newIntensity, fadeTimeLong, currentLevel);
                 beginAnimating(animationKey);
 
                 lightD.I = newIntensity;
@@ -966,24 +966,24 @@ namespace SOLNOTEC.SDK.Device
             onConsole?.Invoke(string.Format("{0} CPLLCSDKDeviceLight::configureProperty_continuousLevel_cct: {1} isColor: {2}", Globals.consoleHeading, lightD.Name, lightD.isColor));
 
             bool isColor = lightD.isColor;
-            actionTemperature = isColor ? API.PNAME_colorTemperatureRange : API.PNAME_temperatureRange;
-            actionTemperatureString = isColor ? API.PNAME_colorTemperature : API.PNAME_temperature;
+            temperatureRangeProperty = isColor ? API.PNAME_colorTemperatureRange : API.PNAME_temperatureRange;
+            temperatureProperty = isColor ? API.PNAME_colorTemperature : API.PNAME_temperature;
             actionTemperatureSet = isColor ? API.NAME_setColorTemperature : API.NAME_setTemperature;
             actionTemperatureUp = isColor ? API.NAME_colorTemperatureUp : API.NAME_temperatureUp;
             actionTemperatureDown = isColor ? API.NAME_colorTemperatureDown : API.NAME_temperatureDown;
-            actionTemperatureTransition = isColor ? API.PNAME_colorTemperatureTransition : API.PNAME_temperatureTransition;
+            temperatureTransitionProperty = isColor ? API.PNAME_colorTemperatureTransition : API.PNAME_temperatureTransition;
             actionTemperatureParameter = isColor ? SCRIPT_API.SAPIC.colorTemperatureParameter : SCRIPT_API.SAPIC.temperatureParameter;
 
             cctRange = new DriverEntityValueRange((long)lightD.cct.min, (long)lightD.cct.max, 100);
 
-            parent.Properties[actionTemperature] = new SOLNOTECProperty<DriverEntityValueRange>(parent, actionTemperature, null, null, cctParameterStyle_level) { Value = cctRange };
-            parent.Properties[actionTemperatureString] = new SOLNOTECProperty<long>(parent, actionTemperatureString, actionTemperature, null, cctParameterStyle_level);
+            parent.Properties[temperatureRangeProperty] = new SOLNOTECProperty<DriverEntityValueRange>(parent, temperatureRangeProperty, null, null, temperatureUnits) { Value = cctRange };
+            parent.Properties[temperatureProperty] = new SOLNOTECProperty<long>(parent, temperatureProperty, temperatureRangeProperty, null, temperatureUnits);
 
-            parent.Properties[actionTemperatureTransition] = new SOLNOTECProperty<LevelTransition>(parent, actionTemperatureTransition);
+            parent.Properties[temperatureTransitionProperty] = new SOLNOTECProperty<LevelTransition>(parent, temperatureTransitionProperty);
 
             parent.Actions[actionTemperatureSet] = new SOLNOTECAction(parent, actionTemperatureSet);
-            parent.Actions[actionTemperatureSet].AddParameter<long>(SCRIPT_API.SAPIC.actionLevelParameter, actionTemperature, null, null, false, false, cctParameterStyle_level);
-            parent.Actions[actionTemperatureSet].AddParameter<long>(SCRIPT_API.SAPIC.onTimeParameter, null, null, null, true, true, timeParameterStyle_level);
+            parent.Actions[actionTemperatureSet].AddParameter<long>(SCRIPT_API.SAPIC.actionLevelParameter, temperatureRangeProperty, null, null, false, false, temperatureUnits);
+            parent.Actions[actionTemperatureSet].AddParameter<long>(SCRIPT_API.SAPIC.onTimeParameter, null, null, null, true, true, timeUnits);
             parent.Actions[actionTemperatureSet].Create(false, false);
             parent.Actions[actionTemperatureSet].onExecuted += handleAction_doCCT;
 
@@ -1053,7 +1053,7 @@ namespace SOLNOTEC.SDK.Device
             onConsole?.Invoke(string.Format("{0} CPLLCSDKDeviceLight::updateTemperature: {1} temperature: {2} newTemperature: {3} isOn: {4} Min: {5} Max: {6} isLicensed: {7} isOn: {8}", Globals.consoleHeading, lightD.Name, temperature, lightD.T, lightD.isOn, cctRange.Minimum, cctRange.Maximum, parent.isLicensed, lightD.isOn));
 
             if (lightD.isOn)
-                (parent.Properties[actionTemperatureString] as SOLNOTECProperty<long>).Value = lightD.T;
+                (parent.Properties[temperatureProperty] as SOLNOTECProperty<long>).Value = lightD.T;
             temperature = lightD.T;
             (parent.Properties[API.PNAME_tuningMode] as SOLNOTECProperty<LightTunableTuningMode>).Value = LightTunableTuningMode.White;
         }
@@ -1062,9 +1062,9 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke(string.Format("{0} CPLLCSDKDeviceLight::handleAction_cctContinuous: {1} key: {2} newTemperature: {3} time: {4} isLicensed: {5}", Globals.consoleHeading, lightD.Name, actionTemperatureString, newTemperature, SOLNOTECAction.getLongDisplay(fadeTimeLong), parent.isLicensed));
+                onConsole?.Invoke(string.Format("{0} CPLLCSDKDeviceLight::handleAction_cctContinuous: {1} key: {2} newTemperature: {3} time: {4} isLicensed: {5}", Globals.consoleHeading, lightD.Name, temperatureProperty, newTemperature, SOLNOTECAction.getLongDisplay(fadeTimeLong), parent.isLicensed));
 
-                handleAction_trigger(actionTemperatureTransition, newTemperature, fadeTimeLong, temperature);
+                handleAction_trigger(temperatureTransitionProperty, newTemperature, fadeTimeLong, temperature);
 
                 lightD.T = (int) newTemperature;
                 lightD.TT = fadeTimeLong.GetValueOrDefault();
@@ -1104,7 +1104,7 @@ namespace SOLNOTEC.SDK.Device
                 if (time == 0 && level == 0 && !lightD.isOn)
                     return;
 
-                using (((BaseDriverEntity)parent.Entity).PropertyChangeTracker.StartBatchedUpdate(false))
+                using (parent.Entity.PropertyChangeTracker.StartBatchedUpdate(false))
                 {
                     bool? warmDim = lightD.hasWarmDim ? SOLNOTECAction.getBoolNull(argumentValues, SCRIPT_API.SAPIC.warmDimParameter) : null;
                     if (warmDim.HasValue)
@@ -1118,7 +1118,7 @@ namespace SOLNOTEC.SDK.Device
                     lightD.I = level ?? lightD.I;
 
                     if (level.HasValue)
-                        handleAction_trigger(API.PNAME_p1, lightD.I, time, currentLevel);
+                        handleAction_trigger(API.PNAME_levelTransition, lightD.I, time, currentLevel);
 
                     if (level.HasValue)
                         beginAnimating(animationKey);
@@ -1126,9 +1126,9 @@ namespace SOLNOTEC.SDK.Device
                     if ((hue.HasValue || saturation.HasValue) && !colorTemperature.HasValue)
                     {
                         if (hue.HasValue)
-                            handleAction_trigger(API.PNAME_p2, hue.Value, time, lightD.H);
+                            handleAction_trigger(API.PNAME_hueTransition, hue.Value, time, lightD.H);
                         if (saturation.HasValue)
-                            handleAction_trigger(API.PNAME_p3, saturation.Value, time, lightD.S);
+                            handleAction_trigger(API.PNAME_saturationTransition, saturation.Value, time, lightD.S);
 
                         lightD.H = hue ?? lightD.H;
                         lightD.S = saturation ?? lightD.S;
@@ -1139,7 +1139,7 @@ namespace SOLNOTEC.SDK.Device
                     }
                     else if (colorTemperature.HasValue)
                     {
-                        handleAction_trigger(actionTemperatureTransition, colorTemperature.Value, time, temperature);
+                        handleAction_trigger(temperatureTransitionProperty, colorTemperature.Value, time, temperature);
                         lightD.T = (int)colorTemperature.Value;
                         lightD.setTV();
                         updateIntensity();
@@ -1170,7 +1170,7 @@ namespace SOLNOTEC.SDK.Device
             setWarmDim(false);
         }
 
-        private void handleAction_doC3(string key, IDictionary<string, DriverEntityValue> argumentValues)
+        private void handleAction_setSaturation(string key, IDictionary<string, DriverEntityValue> argumentValues)
         {
             try
             {
@@ -1180,9 +1180,9 @@ namespace SOLNOTEC.SDK.Device
                 double saturation = SOLNOTECAction.getDouble(argumentValues, SCRIPT_API.SAPIC.actionLevelParameter);
                 long? colorTime = SOLNOTECAction.getLongNull(argumentValues, SCRIPT_API.SAPIC.onTimeParameter);
 
-                onConsole?.Invoke(string.Format("{0} CPLLCSDKDeviceLight::handleAction: {1} key: {2} value: {3} time: {4} isLicensed: {5}", Globals.consoleHeading, lightD.Name, API.NAME_doC3, SOLNOTECAction.getDoubleDisplay(saturation), SOLNOTECAction.getLongDisplay(colorTime), parent.isLicensed));
+                onConsole?.Invoke(string.Format("{0} CPLLCSDKDeviceLight::handleAction: {1} key: {2} value: {3} time: {4} isLicensed: {5}", Globals.consoleHeading, lightD.Name, API.NAME_setSaturation, SOLNOTECAction.getDoubleDisplay(saturation), SOLNOTECAction.getLongDisplay(colorTime), parent.isLicensed));
 
-                handleAction_trigger(API.PNAME_p3, saturation, colorTime, lightD.S);
+                handleAction_trigger(API.PNAME_saturationTransition, saturation, colorTime, lightD.S);
 
                 lightD.S = saturation;
                 lightD.TT = colorTime.GetValueOrDefault();
@@ -1196,7 +1196,7 @@ namespace SOLNOTEC.SDK.Device
             }
         }
 
-        private void handleAction_doC2(string key, IDictionary<string, DriverEntityValue> argumentValues)
+        private void handleAction_setHue(string key, IDictionary<string, DriverEntityValue> argumentValues)
         {
             try
             {
@@ -1206,9 +1206,9 @@ namespace SOLNOTEC.SDK.Device
                 double hue = SOLNOTECAction.getDouble(argumentValues, SCRIPT_API.SAPIC.actionLevelParameter);
                 long? colorTime = SOLNOTECAction.getLongNull(argumentValues, SCRIPT_API.SAPIC.onTimeParameter);
 
-                onConsole?.Invoke(string.Format("CPLLCSDKDeviceLight::handleAction_setColorHSLevel: {0} key: {1} hue: {2} colorTime: {3} isLicensed: {4}", lightD.Name, API.NAME_doC2, SOLNOTECAction.getDoubleDisplay(hue), SOLNOTECAction.getLongDisplay(colorTime), parent.isLicensed));
+                onConsole?.Invoke(string.Format("CPLLCSDKDeviceLight::handleAction_setColorHSLevel: {0} key: {1} hue: {2} colorTime: {3} isLicensed: {4}", lightD.Name, API.NAME_setHue, SOLNOTECAction.getDoubleDisplay(hue), SOLNOTECAction.getLongDisplay(colorTime), parent.isLicensed));
 
-                handleAction_trigger(API.PNAME_p2, hue, colorTime, lightD.H);
+                handleAction_trigger(API.PNAME_hueTransition, hue, colorTime, lightD.H);
 
                 lightD.H = hue;
                 lightD.TT = colorTime.GetValueOrDefault();

@@ -7,7 +7,7 @@ namespace SOLNOTEC.SDK.Device
 {
     public class CPLLCSDKDeviceListInterlock : CPLLCSDKDeviceButtonList
     {
-        public CPLLCSDKDeviceListInterlock(ICPLLCOwner owner, SOLNOTECListButtonsDevice device, string item, int number = 10) : base(owner, device, item, number)
+        public CPLLCSDKDeviceListInterlock(ICPLLCOwner owner, SOLNOTECListButtonsDevice device, string item, int number = CPLLCSDKExtensionUIButtonList.cMaximum) : base(owner, device, item, number)
         {
         }
 

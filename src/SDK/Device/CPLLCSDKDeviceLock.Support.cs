@@ -5,6 +5,6 @@ namespace SOLNOTEC.SDK.Device
     public partial class CPLLCSDKDeviceLock
     {
         /// <summary>Prefix of the lock's log lines.</summary>
-        const String @namespace = nameof(CPLLCSDKDeviceLock) + ": ";
+        const String logPrefix = nameof(CPLLCSDKDeviceLock) + ": ";
     }
 }

@@ -11,20 +11,20 @@ using SOLNOTEC.SDK.Definitions;
 
 namespace SOLNOTEC.SDK.Device
 {
-    using Definitions = Crestron.DeviceDrivers.EntityModel.Behaviors;
+    using Behaviors = Crestron.DeviceDrivers.EntityModel.Behaviors;
     public partial class CPLLCSDKDeviceLock : ICPLLCDevice
     {
-        Action<String> ridConsole;
+        Action<String> consoleHandler;
         public Action<string> onConsole
         {
             get
             {
                 if (!(ownerReference?.isTesting ?? true)) return null;
-                return ridConsole;
+                return consoleHandler;
             }
             set
             {
-                ridConsole = value;
+                consoleHandler = value;
             }
         }
         public Action<String, Exception> onException;
@@ -54,7 +54,7 @@ namespace SOLNOTEC.SDK.Device
 
         void startMoving(Boolean state)
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.startMoving(isOn: {state}, movingTimeoutMs: {250})");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.startMoving(isOn: {state}, movingTimeoutMs: {250})");
             lock (actingLock)
             {
                 if (_disposing) return;
@@ -71,12 +71,12 @@ namespace SOLNOTEC.SDK.Device
             }
         }
 
-        void stopMoving(SOLNOTECTimer dispose, string comment)
+        void stopMoving(SOLNOTECTimer timer, string comment)
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.stopMoving(comment: {comment}, isActing: {_isActing}, actedState: {_actedState})");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.stopMoving(comment: {comment}, isActing: {_isActing}, actedState: {_actedState})");
             lock (actingLock)
             {
-                if (dispose != null && dispose != _actedTimer) return;
+                if (timer != null && timer != _actedTimer) return;
                 _isActing = false;
                 _actedState = null;
                 _actedTimer?.Dispose();
@@ -86,7 +86,7 @@ namespace SOLNOTEC.SDK.Device
 
         void stateReached(Boolean state)
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.stateReached(state: {state}, movingState: {_actedMovingState}, isActing: {_isActing})");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.stateReached(state: {state}, movingState: {_actedMovingState}, isActing: {_isActing})");
             Boolean acting;
             lock (actingLock)
             {
@@ -127,7 +127,7 @@ namespace SOLNOTEC.SDK.Device
 
         void Configuration()
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.Configuration(autoLockEnabled: {_device.autoLockEnabled}, autoLockDelay: {_device.autoLockDelay.value}, privacyModeEnabled: {_device.privacyModeEnabled}, wrongPinCodeLimit: {_device.wrongPinCodeLimit.value}, volume: {_device.volume.value})");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.Configuration(autoLockEnabled: {_device.autoLockEnabled}, autoLockDelay: {_device.autoLockDelay.value}, privacyModeEnabled: {_device.privacyModeEnabled}, wrongPinCodeLimit: {_device.wrongPinCodeLimit.value}, volume: {_device.volume.value})");
             if (_device.hasAutoLock)
             {
                 ((SOLNOTECProperty<Boolean>)ownerReference.Properties[CPLLCSDKDefinitions.Properties.autoLockEnabled]).Value = _device.autoLockEnabled;
@@ -151,17 +151,17 @@ namespace SOLNOTEC.SDK.Device
 
         public void Link()
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.Link(isTesting: {settings.isTesting})");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.Link(isTesting: {settings.isTesting})");
             try
             {
                 establishActions();
                 establishEvents();
-                ((BaseDriverEntity)ownerReference.Entity).RaiseDefinitionChangedEvent();
+                ownerReference.Entity.RaiseDefinitionChangedEvent();
                 Update();
             }
             catch (Exception ex)
             {
-                onException?.Invoke($@"{@namespace}{_device.Name} initialization failed", ex);
+                onException?.Invoke($@"{logPrefix}{_device.Name} initialization failed", ex);
             }
         }
 
@@ -172,7 +172,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void Dispose()
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name} in disposing mode");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name} in disposing mode");
             ownerReference.stopPolling();
             lock (actingLock)
             {
@@ -190,7 +190,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke($@"{@namespace}{_device.Name}.establishAttributes(isTesting: {ownerReference.isTesting}, Model: {_device.Model}, ID: {_device.ID}, ownerReference: {ownerReference})");
+                onConsole?.Invoke($@"{logPrefix}{_device.Name}.establishAttributes(isTesting: {ownerReference.isTesting}, Model: {_device.Model}, ID: {_device.ID}, ownerReference: {ownerReference})");
 
                 ownerReference.beginExtension(false, false);
                 ownerReference.nd.addStep("loading attributes");
@@ -200,7 +200,7 @@ namespace SOLNOTEC.SDK.Device
             }
             catch (Exception ex)
             {
-                onException?.Invoke($@"{@namespace}{_device.Name} attributes setup failed", ex);
+                onException?.Invoke($@"{logPrefix}{_device.Name} attributes setup failed", ex);
             }
         }
 
@@ -210,7 +210,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void establishProperties()
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.establishProperties(ownerReference: {ownerReference})");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.establishProperties(ownerReference: {ownerReference})");
 
             ownerReference.Properties[CPLLCSDKDefinitions.Properties.deviceLicensed] = new SOLNOTECProperty<Boolean>(ownerReference, CPLLCSDKDefinitions.Properties.deviceLicensed, null) { Value = true };
             ownerReference.Properties[CPLLCSDKDefinitions.Properties.deviceOnline] = new SOLNOTECProperty<Boolean>(ownerReference, CPLLCSDKDefinitions.Properties.deviceOnline, null) { Value = true };
@@ -266,17 +266,17 @@ namespace SOLNOTEC.SDK.Device
 
         public void establishActions()
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.establishActions(ownerReference: {ownerReference})");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.establishActions(ownerReference: {ownerReference})");
             if (ownerReference.Actions.ContainsKey(CPLLCSDKDefinitions.Actions.setLock)) return;
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.setLock] = new SOLNOTECAction(ownerReference, CPLLCSDKDefinitions.Actions.setLock, null);
-            ownerReference.Actions[CPLLCSDKDefinitions.Actions.setLock].onConsole += ridConsole;
+            ownerReference.Actions[CPLLCSDKDefinitions.Actions.setLock].onConsole += consoleHandler;
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.setLock].onException += onException;
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.setLock].AddReturn<LockErrorCode>(null);
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.setLock].Create(false, false);
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.setLock].onExecuted += actionExecuteSetLock;
 
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.setUnlock] = new SOLNOTECAction(ownerReference, CPLLCSDKDefinitions.Actions.setUnlock, null);
-            ownerReference.Actions[CPLLCSDKDefinitions.Actions.setUnlock].onConsole += ridConsole;
+            ownerReference.Actions[CPLLCSDKDefinitions.Actions.setUnlock].onConsole += consoleHandler;
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.setUnlock].onException += onException;
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.setUnlock].AddReturn<LockErrorCode>(null);
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.setUnlock].Create(false, false);
@@ -326,7 +326,7 @@ namespace SOLNOTEC.SDK.Device
 
         void actionExecuteIsOn(Boolean isOn)
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.actionExecuteIsOn(isOn: {_device.isOn}, isMoving: {_device.isMoving}, state: {isOn}, isLicensed: {ownerReference.isLicensed})");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.actionExecuteIsOn(isOn: {_device.isOn}, isMoving: {_device.isMoving}, state: {isOn}, isLicensed: {ownerReference.isLicensed})");
             _device.isOn = isOn;
             ((SOLNOTECProperty<LockState?>)ownerReference.Properties[CPLLCSDKDefinitions.Properties.lockState]).Value = _device.isOn ? LockState.Locked : LockState.Unlocked;
             onConsole?.Invoke($@"Lock isOn: {_device.isOn} state: {((SOLNOTECProperty<LockState?>)ownerReference.Properties[CPLLCSDKDefinitions.Properties.lockState]).Value}");
@@ -334,7 +334,7 @@ namespace SOLNOTEC.SDK.Device
 
         void actionExecuteSetLock(String identifier, IDictionary<String, DriverEntityValue> parameters)
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.actionExecuteSetLock()");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.actionExecuteSetLock()");
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.setLock].returnedValue = isLicensed ? LockErrorCode.LOCK_SUCCEEDED : LockErrorCode.LOCK_OTHER;
             if (!isLicensed) return;
             _device.setLock();
@@ -343,7 +343,7 @@ namespace SOLNOTEC.SDK.Device
 
         void actionExecuteSetUnlock(String identifier, IDictionary<String, DriverEntityValue> parameters)
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.actionExecuteSetUnlock()");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.actionExecuteSetUnlock()");
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.setUnlock].returnedValue = isLicensed ? LockErrorCode.LOCK_SUCCEEDED : LockErrorCode.LOCK_OTHER;
             if (!isLicensed) return;
             _device.setUnlock();
@@ -352,7 +352,7 @@ namespace SOLNOTEC.SDK.Device
 
         void actionExecuteSetAutoLock(String identifier, IDictionary<String, DriverEntityValue> parameters)
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.actionExecuteSetAutoLock()");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.actionExecuteSetAutoLock()");
             var autoLockEnabled = SOLNOTECAction.getBool(parameters, CPLLCSDKDefinitions.Parameters.autoLockEnabledValue);
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.setAutoLock].returnedValue = isLicensed ? LockErrorCode.LOCK_SUCCEEDED : LockErrorCode.LOCK_OTHER;
             if (!isLicensed) return;
@@ -362,7 +362,7 @@ namespace SOLNOTEC.SDK.Device
         }
         void actionExecuteSetAutoLockDelay(String identifier, IDictionary<String, DriverEntityValue> parameters)
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.actionExecuteSetAutoLockDelay()");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.actionExecuteSetAutoLockDelay()");
 
             var autoLockDelayValue = SOLNOTECDriverRangeToValue(SOLNOTECAction.getLong(parameters, CPLLCSDKDefinitions.Parameters.autoLockDelayValue), _device.autoLockDelay);
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.setAutoLockDelay].returnedValue = isLicensed ? LockErrorCode.LOCK_SUCCEEDED : LockErrorCode.LOCK_OTHER;
@@ -374,7 +374,7 @@ namespace SOLNOTEC.SDK.Device
 
         void actionExecuteSetPrivacyMode(String identifier, IDictionary<String, DriverEntityValue> parameters)
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.actionExecuteSetPrivacyMode()");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.actionExecuteSetPrivacyMode()");
             var privacyModeState = SOLNOTECAction.getBool(parameters, CPLLCSDKDefinitions.Parameters.privacyModeOn);
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.setPrivacyMode].returnedValue = isLicensed ? LockErrorCode.LOCK_SUCCEEDED : LockErrorCode.LOCK_OTHER;
             if (!isLicensed) return;
@@ -385,7 +385,7 @@ namespace SOLNOTEC.SDK.Device
 
         void actionExecuteSetWrongPinCodeLimit(String identifier, IDictionary<String, DriverEntityValue> parameters)
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.actionExecuteSetWrongPinCodeLimit()");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.actionExecuteSetWrongPinCodeLimit()");
             var wrongPinCodeLimit = SOLNOTECDriverRangeToValue(SOLNOTECAction.getLong(parameters, CPLLCSDKDefinitions.Parameters.wrongPinCodeLimitValue), _device.wrongPinCodeLimit);
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.setWrongPinCodeLimit].returnedValue = isLicensed ? LockErrorCode.LOCK_SUCCEEDED : LockErrorCode.LOCK_OTHER;
             if (!isLicensed) return;
@@ -396,7 +396,7 @@ namespace SOLNOTEC.SDK.Device
 
         void actionExecuteSetVolume(String identifier, IDictionary<String, DriverEntityValue> parameters)
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.actionExecuteSetVolume()");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.actionExecuteSetVolume()");
             var volume = SOLNOTECDriverRangeToValue(SOLNOTECAction.getLong(parameters, CPLLCSDKDefinitions.Parameters.volumeValue), _device.volume);
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.setVolume].returnedValue = isLicensed ? LockErrorCode.LOCK_SUCCEEDED : LockErrorCode.LOCK_OTHER;
             if (!isLicensed) return;
@@ -434,7 +434,7 @@ namespace SOLNOTEC.SDK.Device
 
         void establishUserProperties()
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.establishUserProperties(users: {_device.users.Count}, maxUsers: {_device.maxUsers})");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.establishUserProperties(users: {_device.users.Count}, maxUsers: {_device.maxUsers})");
 
             ownerReference.Properties[CPLLCSDKDefinitions.Properties.entryUserManagementPincodeLengthRange] = new SOLNOTECProperty<DriverEntityValueRange>(ownerReference, CPLLCSDKDefinitions.Properties.entryUserManagementPincodeLengthRange, null) { Value = SOLNOTECRangeToDriverRange(_device.pinLength) };
             ownerReference.Properties[CPLLCSDKDefinitions.Properties.entryUserManagementMaxUsers] = new SOLNOTECProperty<Int64>(ownerReference, CPLLCSDKDefinitions.Properties.entryUserManagementMaxUsers, null) { Value = _device.maxUsers };
@@ -446,9 +446,9 @@ namespace SOLNOTEC.SDK.Device
 
         void establishUserActions()
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.establishUserActions()");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.establishUserActions()");
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementAddUser] = new SOLNOTECAction(ownerReference, CPLLCSDKDefinitions.Actions.entryUserManagementAddUser, null);
-            ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementAddUser].onConsole = ridConsole;
+            ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementAddUser].onConsole = consoleHandler;
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementAddUser].onException = onException;
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementAddUser].AddParameter<String>(CPLLCSDKDefinitions.Parameters.entryUserManagementAddUserUserName, null, null, null, true, false);
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementAddUser].AddParameter<String>(CPLLCSDKDefinitions.Parameters.entryUserManagementAddUserPin, CPLLCSDKDefinitions.Properties.entryUserManagementPincodeLengthRange);
@@ -460,7 +460,7 @@ namespace SOLNOTEC.SDK.Device
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementAddUser].onExecute = actionAddUser;
 
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementRemoveUser] = new SOLNOTECAction(ownerReference, CPLLCSDKDefinitions.Actions.entryUserManagementRemoveUser, null);
-            ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementRemoveUser].onConsole = ridConsole;
+            ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementRemoveUser].onConsole = consoleHandler;
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementRemoveUser].onException = onException;
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementRemoveUser].AddParameter<String>(CPLLCSDKDefinitions.Parameters.entryUserManagementRemoveUserUserId, null);
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementRemoveUser].AddReturn<EntryUserManagementErrorCode>(null);
@@ -468,7 +468,7 @@ namespace SOLNOTEC.SDK.Device
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementRemoveUser].onExecute = actionRemoveUser;
 
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementModifyUser] = new SOLNOTECAction(ownerReference, CPLLCSDKDefinitions.Actions.entryUserManagementModifyUser, null);
-            ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementModifyUser].onConsole = ridConsole;
+            ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementModifyUser].onConsole = consoleHandler;
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementModifyUser].onException = onException;
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementModifyUser].AddParameter<String>(CPLLCSDKDefinitions.Parameters.entryUserManagementRemoveUserUserId, null);
             ownerReference.Actions[CPLLCSDKDefinitions.Actions.entryUserManagementModifyUser].AddParameter<String>(CPLLCSDKDefinitions.Parameters.entryUserManagementAddUserUserName, null, null, null, true, true);
@@ -483,7 +483,7 @@ namespace SOLNOTEC.SDK.Device
 
         EntryUserManagementErrorCode addUser(SOLNOTECLockUser user, string pin)
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.addUser(name: {user.name}, pinLength: {pin?.Length}, enabled: {user.enabled}, accessType: {user.schedule?.access}, devices.users: {_device.users.Count}, maxUsers: {_device.maxUsers}, isLicensed: {ownerReference.isLicensed})");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.addUser(name: {user.name}, pinLength: {pin?.Length}, enabled: {user.enabled}, accessType: {user.schedule?.access}, devices.users: {_device.users.Count}, maxUsers: {_device.maxUsers}, isLicensed: {ownerReference.isLicensed})");
             try
             {
                 if (!isLicensed) return EntryUserManagementErrorCode.Other;
@@ -506,14 +506,14 @@ namespace SOLNOTEC.SDK.Device
             }
             catch (Exception ex)
             {
-                onException?.Invoke($@"{@namespace}{_device.Name} add user failed", ex);
+                onException?.Invoke($@"{logPrefix}{_device.Name} add user failed", ex);
                 return EntryUserManagementErrorCode.Other;
             }
         }
 
         EntryUserManagementErrorCode removeUser(string userId)
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.removeUser(userId: {userId}, isLicensed: {ownerReference.isLicensed})");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.removeUser(userId: {userId}, isLicensed: {ownerReference.isLicensed})");
             try
             {
                 if (!isLicensed) return EntryUserManagementErrorCode.Other;
@@ -530,14 +530,14 @@ namespace SOLNOTEC.SDK.Device
             }
             catch (Exception ex)
             {
-                onException?.Invoke($@"{@namespace}{_device.Name} remove user failed", ex);
+                onException?.Invoke($@"{logPrefix}{_device.Name} remove user failed", ex);
                 return EntryUserManagementErrorCode.Other;
             }
         }
 
         EntryUserManagementErrorCode modifyUser(string userId, String name, string pin, SOLNOTECLockSchedule schedule, bool? enabled)
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.modifyUser(userId: {userId}, name: {name}, pinLength: {pin?.Length}, schedule: {schedule?.access}, enabled: {enabled}, isLicensed: {ownerReference.isLicensed})");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.modifyUser(userId: {userId}, name: {name}, pinLength: {pin?.Length}, schedule: {schedule?.access}, enabled: {enabled}, isLicensed: {ownerReference.isLicensed})");
             try
             {
                 if (!isLicensed) return EntryUserManagementErrorCode.Other;
@@ -567,7 +567,7 @@ namespace SOLNOTEC.SDK.Device
             }
             catch (Exception ex)
             {
-                onException?.Invoke($@"{@namespace}{_device.Name} modify user failed", ex);
+                onException?.Invoke($@"{logPrefix}{_device.Name} modify user failed", ex);
                 return EntryUserManagementErrorCode.Other;
             }
         }
@@ -593,17 +593,17 @@ namespace SOLNOTEC.SDK.Device
         String lastKnownUserString;
         private void updateUserProperties()
         {
-            Func<SOLNOTECLockUser, object> byName;
-            byName = _ => $"{_.id}|{_.name}|{_.enabled}|{SOLNOTECCalendarToString(_.schedule)}";
-            var lastKnownUserString_ =  string.Join(",", _device.users.Select(byName));
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.updateUserProperties(users: {_device.users.Count}, changed: {lastKnownUserString_ != lastKnownUserString})");
-            if (lastKnownUserString_ == lastKnownUserString) return;
-            lastKnownUserString = lastKnownUserString_;
+            Func<SOLNOTECLockUser, object> formatUser;
+            formatUser = _ => $"{_.id}|{_.name}|{_.enabled}|{SOLNOTECScheduleToString(_.schedule)}";
+            var userString =  string.Join(",", _device.users.Select(formatUser));
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.updateUserProperties(users: {_device.users.Count}, changed: {userString != lastKnownUserString})");
+            if (userString == lastKnownUserString) return;
+            lastKnownUserString = userString;
 
             ((SOLNOTECProperty<ICollection<EntryUserManagementUser>>)ownerReference.Properties[CPLLCSDKDefinitions.Properties.entryUserManagementUsers]).Value = _device.users.Select(SDKUserFromSOLNOTECUser).ToList();
         }
 
-        static String SOLNOTECCalendarToString(SOLNOTECLockSchedule schedule)
+        static String SOLNOTECScheduleToString(SOLNOTECLockSchedule schedule)
         {
             if (schedule == null) return string.Empty;
             return $@"{{""access"": ""{schedule.access}"", ""days"": ""{string.Join(",", schedule.days)}"", ""startMinutes"": {schedule.startMinutes}, ""stopMinutes"": {schedule.stopMinutes}, ""start"": ""{schedule.start}"", ""stop"": ""{schedule.stop}""}}";
@@ -622,7 +622,7 @@ namespace SOLNOTEC.SDK.Device
             if (schedule == null) return null;
             var isWeekly = schedule.access == SOLNOTECLockAccess.weekly || schedule.access == SOLNOTECLockAccess.weeklyWithDuration;
             var isTemporary = schedule.access == SOLNOTECLockAccess.weeklyWithDuration || schedule.access == SOLNOTECLockAccess.temporary;
-            var days = schedule.days.Select(x => (Definitions.DayOfWeek)Enum.Parse(typeof(Definitions.DayOfWeek), x.ToString(), true)).ToList();
+            var days = schedule.days.Select(x => (Behaviors.DayOfWeek)Enum.Parse(typeof(Behaviors.DayOfWeek), x.ToString(), true)).ToList();
             return new EntryUserManagementSchedule(SOLNOTECAccessToSDKAccess(schedule.access),
                 isWeekly ? new EntryUserManagementWeeklyAccessTime(days, schedule.startMinutes, schedule.stopMinutes) : null,
                 isTemporary ? new EntryUserManagementTimeInterval(schedule.start, schedule.stop) : null);
@@ -638,7 +638,7 @@ namespace SOLNOTEC.SDK.Device
 
             if (userSchedule.WeeklyAccessSchedule != null)
             {
-                var activeDays = (userSchedule.WeeklyAccessSchedule.ActiveDays ?? new List<Definitions.DayOfWeek>());
+                var activeDays = (userSchedule.WeeklyAccessSchedule.ActiveDays ?? new List<Behaviors.DayOfWeek>());
                 schedule.days = activeDays.Select(x => (System.DayOfWeek)Enum.Parse(typeof(System.DayOfWeek), x.ToString(), true)).ToList();
                 schedule.startMinutes = userSchedule.WeeklyAccessSchedule.StartTimeInMinutes;
                 schedule.stopMinutes = userSchedule.WeeklyAccessSchedule.StopTimeInMinutes;
@@ -657,7 +657,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void establishEvents()
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.addEvent(ownerReference: {ownerReference}, devices.users: {_device.users.Count})");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.addEvent(ownerReference: {ownerReference}, devices.users: {_device.users.Count})");
             if (_device.hasDoorbell)
             {
                 SOLNOTECEvent.Remove(ownerReference, CPLLCSDKDefinitions.Events.rindingEvent);
@@ -682,12 +682,12 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke($@"{@namespace}{_device.Name} Startup.");
+                onConsole?.Invoke($@"{logPrefix}{_device.Name} Startup.");
                 ownerReference.startPolling();
             }
             catch (Exception ex)
             {
-                onException?.Invoke($@"{@namespace}{_device.Name} Startup.", ex);
+                onException?.Invoke($@"{logPrefix}{_device.Name} Startup.", ex);
             }
         }
         #endregion
@@ -698,17 +698,17 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke($@"{@namespace}{_device.Name}.update(isOn: {_device.isOn})");
+                onConsole?.Invoke($@"{logPrefix}{_device.Name}.update(isOn: {_device.isOn})");
             }
             catch (Exception ex)
             {
-                onException?.Invoke($@"{@namespace}{_device.Name} Update failed", ex);
+                onException?.Invoke($@"{logPrefix}{_device.Name} Update failed", ex);
             }
         }
 
         public void Update()
         {
-            onConsole?.Invoke($@"{@namespace}{_device.Name}.Update(isTesting: {_device.Name}, isLicensed: {ownerReference.isLicensed}, isOn: {_device.isOn}, isMoving: {_device.isMoving}, isAvailable: {_device.isAvailable}, isJammed: {_device.isJammed})");
+            onConsole?.Invoke($@"{logPrefix}{_device.Name}.Update(isTesting: {_device.Name}, isLicensed: {ownerReference.isLicensed}, isOn: {_device.isOn}, isMoving: {_device.isMoving}, isAvailable: {_device.isAvailable}, isJammed: {_device.isJammed})");
             if (!ownerReference.isLicensed)
             {
                 return;
@@ -756,7 +756,7 @@ namespace SOLNOTEC.SDK.Device
             }
             catch (Exception ex)
             {
-                onException?.Invoke($@"{@namespace}{_device.Name} poll monitoring failed", ex);
+                onException?.Invoke($@"{logPrefix}{_device.Name} poll monitoring failed", ex);
             }
         }
         #endregion

@@ -36,17 +36,17 @@ namespace SOLNOTEC.SDK.Device
 
     #region Implementation
 
-    SOLNOTECRelayDevice _ra;
-    internal SOLNOTECRelayDevice RelayDevice() => _ra;
-    internal void RelayDevice(SOLNOTECRelayDevice value) => _ra = value;
+    SOLNOTECRelayDevice _relayDevice;
+    internal SOLNOTECRelayDevice RelayDevice() => _relayDevice;
+    internal void RelayDevice(SOLNOTECRelayDevice value) => _relayDevice = value;
 
-    ICPLLCOwner _ow;
-    internal ICPLLCOwner Owner() => _ow;
-    internal void Owner(ICPLLCOwner value) => _ow = value;
+    ICPLLCOwner _owner;
+    internal ICPLLCOwner Owner() => _owner;
+    internal void Owner(ICPLLCOwner value) => _owner = value;
 
-    CPLLCSDKDeviceSettings _se;
-    internal CPLLCSDKDeviceSettings DeviceSettings() => _se;
-    internal void DeviceSettings(CPLLCSDKDeviceSettings value) => _se = value;
+    CPLLCSDKDeviceSettings _settings;
+    internal CPLLCSDKDeviceSettings DeviceSettings() => _settings;
+    internal void DeviceSettings(CPLLCSDKDeviceSettings value) => _settings = value;
 
     public CPLLCSDKDeviceSensor(ICPLLCOwner owner,
                                 SOLNOTECRelayDevice device,
@@ -90,7 +90,7 @@ namespace SOLNOTEC.SDK.Device
           ensureSetStateActions();
         if (RelayDevice() is SOLNOTECSensorDevice device)
           establishReadings(device);
-        ((BaseDriverEntity) Owner().Entity).RaiseDefinitionChangedEvent();
+        Owner().Entity.RaiseDefinitionChangedEvent();
         Update();
         Owner().startPolling(); // always
       } // end try
@@ -179,44 +179,44 @@ namespace SOLNOTEC.SDK.Device
       {
         Owner().Properties[Strings.SENSORACTIVETIMEOUT] = newProperty<Int64>(Strings.SENSORACTIVETIMEOUT, units: Strings.SECONDS);
       }
-      var aq = device.airQuality;
-      if (aq.hasIndex)
+      var airQuality = device.airQuality;
+      if (airQuality.hasIndex)
       {
         Owner().Properties[Strings.ADDSENSORAIRQUALITYINDEX] = newProperty<Int64>(Strings.ADDSENSORAIRQUALITYINDEX);
       }
-      if (aq.hasVoc)
+      if (airQuality.hasVoc)
       {
         Owner().Properties[Strings.ADDSENSORVOCINDEX] = newProperty<Int64>(Strings.ADDSENSORVOCINDEX, units: Strings.INDEX);
       }
-      if (aq.hasCarbonDioxide)
+      if (airQuality.hasCarbonDioxide)
       {
         Owner().Properties[Strings.ADDSENSORCARBONDIOXIDE] = newProperty<Int64>(Strings.ADDSENSORCARBONDIOXIDE, units: Strings.INDEX);
       }
-      if (aq.hasCarbonMonoxide)
+      if (airQuality.hasCarbonMonoxide)
       {
         Owner().Properties[Strings.ADDSENSORCARBONMONOXIDE] = newProperty<Int64>(Strings.ADDSENSORCARBONMONOXIDE, units: Strings.INDEX);
       }
-      if (aq.hasRadon)
+      if (airQuality.hasRadon)
       {
         Owner().Properties[Strings.ADDSENSORRADON] = newProperty<Int64>(Strings.ADDSENSORRADON, units: Strings.BQ_SLASH_M2);
       }
-      if (aq.hasPm10)
+      if (airQuality.hasPm10)
       {
         Owner().Properties[Strings.ADDSENSORPM10] = newProperty<Int64>(Strings.ADDSENSORPM10, units: Strings.UG_SLASH_M3);
       }
-      if (aq.hasPm2p5)
+      if (airQuality.hasPm2p5)
       {
         Owner().Properties[Strings.ADDSENSORPM2P5] = newProperty<Int64>(Strings.ADDSENSORPM2P5, units: Strings.UG_SLASH_M3);
       }
-      if (aq.supportedWarnings.Count > 0)
+      if (airQuality.supportedWarnings.Count > 0)
       {
-        var works = new List<DriverEntityAvailableValue>();
-        foreach (var warn in aq.supportedWarnings)
+        var availableWarnings = new List<DriverEntityAvailableValue>();
+        foreach (var warn in airQuality.supportedWarnings)
         {
-          works.Add(CPLLCIO.CreateAvailableValue(warn, warn));
+          availableWarnings.Add(CPLLCIO.CreateAvailableValue(warn, warn));
         } // end foreach
         var alerts = newProperty<IEnumerable<DriverEntityAvailableValue>>(Strings.ADDSENSORAIRQUALITYALERTS);
-        alerts.Value = works;
+        alerts.Value = availableWarnings;
         Owner().Properties[Strings.ADDSENSORAIRQUALITYALERTS] = alerts;
         Owner().Properties[Strings.ADDSENSORAIRQUALITYACTIVEALERTS] = newProperty<List<String>>(Strings.ADDSENSORAIRQUALITYACTIVEALERTS, values: Strings.ADDSENSORAIRQUALITYALERTS);
       }
@@ -225,39 +225,39 @@ namespace SOLNOTEC.SDK.Device
 
     void establishPowerMeter(SOLNOTECSensorDevice device)
     {
-      SOLNOTECPowerMeter pm = device.powerMeter;
-      onConsole?.Invoke(String.Format(Strings.ES_331, Strings.SENSOR, RelayDevice().Name, pm.hasVoltage, pm.hasAmperage, pm.hasPower, pm.hasEnergy, pm.hasFrequency, pm.canResetEnergy));
-      if (pm.hasVoltage)
+      SOLNOTECPowerMeter powerMeter = device.powerMeter;
+      onConsole?.Invoke(String.Format(Strings.ES_331, Strings.SENSOR, RelayDevice().Name, powerMeter.hasVoltage, powerMeter.hasAmperage, powerMeter.hasPower, powerMeter.hasEnergy, powerMeter.hasFrequency, powerMeter.canResetEnergy));
+      if (powerMeter.hasVoltage)
       {
         Owner().Properties[Strings.ADDSENSORPMVOLTAGE] = newProperty<Double>(Strings.ADDSENSORPMVOLTAGE, units: Strings.VOLT);
       }
-      if (pm.hasAmperage)
+      if (powerMeter.hasAmperage)
       {
         Owner().Properties[Strings.ADDSENSORPMAMPERAGE] = newProperty<Double>(Strings.ADDSENSORPMAMPERAGE, units: Strings.AMPER);
       }
-      if (pm.hasPower)
+      if (powerMeter.hasPower)
       {
         Owner().Properties[Strings.ADDSENSORPMPOWER] = newProperty<Double>(Strings.ADDSENSORPMPOWER, units: Strings.WATTS);
       }
-      if (pm.hasEnergy)
+      if (powerMeter.hasEnergy)
       {
         Owner().Properties[Strings.ADDSENSORPMENERGY] = newProperty<Double>(Strings.ADDSENSORPMENERGY, units: Strings.AMPER_SECOND);
       }
-      if (pm.hasFrequency)
+      if (powerMeter.hasFrequency)
       {
         Owner().Properties[Strings.ADDSENSORPMFREQUENCY] = newProperty<Double>(Strings.ADDSENSORPMFREQUENCY, units: Strings.HERTZ);
       }
-      if (pm.isPresent && pm.canResetEnergy)
+      if (powerMeter.isPresent && powerMeter.canResetEnergy)
       {
         SOLNOTECAction.UI(Owner(), Strings.RESETENERGY).onExecuted += (name, parms) => ResetPowerMeterEnergy(); // end lambda
       }
     } // end establishPowerMeter()
 
-    static DriverEntityValueRange ScaleRange(SOLNOTECRange val)
+    static DriverEntityValueRange ScaleRange(SOLNOTECRange range)
     {
-      return new DriverEntityValueRange((Int64) val.min, // LOSSY CONVERSION
-                                        (Int64) val.max,
-                                        (Int64) (val.step > 0 ? val.step : 1)); // PRECAUTION
+      return new DriverEntityValueRange((Int64) range.min, // LOSSY CONVERSION
+                                        (Int64) range.max,
+                                        (Int64) (range.step > 0 ? range.step : 1)); // PRECAUTION
     } // end ScaleRange
 
     void updateReadings(SOLNOTECSensorDevice device)
@@ -304,59 +304,59 @@ namespace SOLNOTEC.SDK.Device
       {
         ((SOLNOTECProperty<Int64>)Owner().Properties[Strings.SENSORACTIVETIMEOUT]).Value = device.activeTimeout;
       }
-      var aq = device.airQuality;
-      if (aq.hasIndex)
+      var airQuality = device.airQuality;
+      if (airQuality.hasIndex)
       {
-        ((SOLNOTECProperty<Int64>)Owner().Properties[Strings.ADDSENSORAIRQUALITYINDEX]).Value = aq.index;
+        ((SOLNOTECProperty<Int64>)Owner().Properties[Strings.ADDSENSORAIRQUALITYINDEX]).Value = airQuality.index;
       }
-      if (aq.hasVoc)
+      if (airQuality.hasVoc)
       {
-        ((SOLNOTECProperty<Int64>)Owner().Properties[Strings.ADDSENSORVOCINDEX]).Value = aq.voc;
+        ((SOLNOTECProperty<Int64>)Owner().Properties[Strings.ADDSENSORVOCINDEX]).Value = airQuality.voc;
       }
-      if (aq.hasCarbonDioxide)
+      if (airQuality.hasCarbonDioxide)
       {
-        ((SOLNOTECProperty<Int64>)Owner().Properties[Strings.ADDSENSORCARBONDIOXIDE]).Value = aq.carbonDioxide;
+        ((SOLNOTECProperty<Int64>)Owner().Properties[Strings.ADDSENSORCARBONDIOXIDE]).Value = airQuality.carbonDioxide;
       }
-      if (aq.hasCarbonMonoxide)
+      if (airQuality.hasCarbonMonoxide)
       {
-        ((SOLNOTECProperty<Int64>)Owner().Properties[Strings.ADDSENSORCARBONMONOXIDE]).Value = aq.carbonMonoxide;
+        ((SOLNOTECProperty<Int64>)Owner().Properties[Strings.ADDSENSORCARBONMONOXIDE]).Value = airQuality.carbonMonoxide;
       }
-      if (aq.hasRadon)
+      if (airQuality.hasRadon)
       {
-        ((SOLNOTECProperty<Int64>)Owner().Properties[Strings.ADDSENSORRADON]).Value = aq.radon;
+        ((SOLNOTECProperty<Int64>)Owner().Properties[Strings.ADDSENSORRADON]).Value = airQuality.radon;
       }
-      if (aq.hasPm10)
+      if (airQuality.hasPm10)
       {
-        ((SOLNOTECProperty<Int64>)Owner().Properties[Strings.ADDSENSORPM10]).Value = aq.pm10;
+        ((SOLNOTECProperty<Int64>)Owner().Properties[Strings.ADDSENSORPM10]).Value = airQuality.pm10;
       }
-      if (aq.hasPm2p5)
+      if (airQuality.hasPm2p5)
       {
-        ((SOLNOTECProperty<Int64>)Owner().Properties[Strings.ADDSENSORPM2P5]).Value = aq.pm2p5;
+        ((SOLNOTECProperty<Int64>)Owner().Properties[Strings.ADDSENSORPM2P5]).Value = airQuality.pm2p5;
       }
       if (Owner().Properties.ContainsKey(Strings.ADDSENSORAIRQUALITYACTIVEALERTS))
       {
-        ((SOLNOTECProperty<List<String>>)Owner().Properties[Strings.ADDSENSORAIRQUALITYACTIVEALERTS]).Value = new List<String>(aq.activeWarnings);
+        ((SOLNOTECProperty<List<String>>)Owner().Properties[Strings.ADDSENSORAIRQUALITYACTIVEALERTS]).Value = new List<String>(airQuality.activeWarnings);
       }
-      SOLNOTECPowerMeter pm = device.powerMeter;
-      if (pm.hasVoltage)
+      SOLNOTECPowerMeter powerMeter = device.powerMeter;
+      if (powerMeter.hasVoltage)
       {
-        ((SOLNOTECProperty<Double>)Owner().Properties[Strings.ADDSENSORPMVOLTAGE]).Value = pm.voltage;
+        ((SOLNOTECProperty<Double>)Owner().Properties[Strings.ADDSENSORPMVOLTAGE]).Value = powerMeter.voltage;
       }
-      if (pm.hasAmperage)
+      if (powerMeter.hasAmperage)
       {
-        ((SOLNOTECProperty<Double>)Owner().Properties[Strings.ADDSENSORPMAMPERAGE]).Value = pm.amperage;
+        ((SOLNOTECProperty<Double>)Owner().Properties[Strings.ADDSENSORPMAMPERAGE]).Value = powerMeter.amperage;
       }
-      if (pm.hasPower)
+      if (powerMeter.hasPower)
       {
-        ((SOLNOTECProperty<Double>)Owner().Properties[Strings.ADDSENSORPMPOWER]).Value = pm.power;
+        ((SOLNOTECProperty<Double>)Owner().Properties[Strings.ADDSENSORPMPOWER]).Value = powerMeter.power;
       }
-      if (pm.hasEnergy)
+      if (powerMeter.hasEnergy)
       {
-        ((SOLNOTECProperty<Double>)Owner().Properties[Strings.ADDSENSORPMENERGY]).Value = pm.energy;
+        ((SOLNOTECProperty<Double>)Owner().Properties[Strings.ADDSENSORPMENERGY]).Value = powerMeter.energy;
       }
-      if (pm.hasFrequency)
+      if (powerMeter.hasFrequency)
       {
-        ((SOLNOTECProperty<Double>)Owner().Properties[Strings.ADDSENSORPMFREQUENCY]).Value = pm.frequency;
+        ((SOLNOTECProperty<Double>)Owner().Properties[Strings.ADDSENSORPMFREQUENCY]).Value = powerMeter.frequency;
       }
     } // end updateReadings()
 
@@ -497,7 +497,7 @@ namespace SOLNOTEC.SDK.Device
         return;
       try
       {
-        using (((BaseDriverEntity) Owner().Entity).PropertyChangeTracker.StartBatchedUpdate(false))
+        using (Owner().Entity.PropertyChangeTracker.StartBatchedUpdate(false))
         {
           ((SOLNOTECProperty<Boolean>) Owner().Properties[Strings.NA]).Value = RelayDevice().isAvailable;
           if (!RelayDevice().isAvailable) // guard

@@ -27,10 +27,10 @@ namespace SOLNOTEC.SDK.Device
         public Action<bool> onStateChanged;
         private SOLNOTECTimer itsTransitionTimer;
         private DateTime itsTransitionStart;
-        private double itsTransitionEndValue;
-        private double itsTransitionStartValue;
+        private double itsTransitionFromValue;
+        private double itsTransitionToValue;
         private long itsTransitionDuration;
-        private int itsPollInterval = 0;
+        private int itsLastStateCode = 0;
         private ShadeType itsType;
         private ShadePositionLastMovementDirection itsLastDirection = ShadePositionLastMovementDirection.Open;
         private bool itsTransitionIsMoving = false;
@@ -93,10 +93,10 @@ namespace SOLNOTEC.SDK.Device
         internal CPLLCSDKDeviceSettings mcSettings => itsSettings;
         private SOLNOTECTimer mTransitionTimer { get { return itsTransitionTimer; } set { itsTransitionTimer = value; } }
         private DateTime mTransitionStart { get { return itsTransitionStart; } set { itsTransitionStart = value; } }
-        private double mTransitionEndValue { get { return itsTransitionEndValue; } set { itsTransitionEndValue = value; } }
-        private double mTransitionStartValue { get { return itsTransitionStartValue; } set { itsTransitionStartValue = value; } }
+        private double mTransitionFromValue { get { return itsTransitionFromValue; } set { itsTransitionFromValue = value; } }
+        private double mTransitionToValue { get { return itsTransitionToValue; } set { itsTransitionToValue = value; } }
         private long mTransitionDurationValue { get { return itsTransitionDuration; } set { itsTransitionDuration = value; } }
-        private int mPollInterval { get { return itsPollInterval; } set { itsPollInterval = value; } }
+        private int mLastStateCode { get { return itsLastStateCode; } set { itsLastStateCode = value; } }
         private ShadePositionLastMovementDirection mLastDirection { get { return itsLastDirection; } set { itsLastDirection = value; } }
         private bool mIsMoving { get { return itsTransitionIsMoving; } set { itsTransitionIsMoving = value; } }
         private SOLNOTECMoveState? mLastPositionState { get { return itsLastPositionState; } set { itsLastPositionState = value; } }
@@ -149,7 +149,7 @@ namespace SOLNOTEC.SDK.Device
                     establishSpeedHandler();
                 }
 
-                ((BaseDriverEntity)itsOwner.Entity).RaiseDefinitionChangedEvent();
+                itsOwner.Entity.RaiseDefinitionChangedEvent();
                 Update();
                 itsOwner.startPolling();
             }
@@ -229,14 +229,11 @@ namespace SOLNOTEC.SDK.Device
                 itsOwner.Properties[TagType.Direction.ToString()] = new SOLNOTECProperty<ShadeMovementDirection>(owner: itsOwner, id: TagType.Direction.ToString()) { Value = Direction.Value };
             }
 
-            var action_up = SOLNOTECAction.UI(itsOwner, TagType.Up.ToString());
-            action_up.onExecuted += ExecActionUp;
+            SOLNOTECAction.UI(itsOwner, TagType.Up.ToString()).onExecuted += ExecActionUp;
 
-            var action_down = SOLNOTECAction.UI(itsOwner, TagType.Down.ToString());
-            action_down.onExecuted += ExecActionDown;
+            SOLNOTECAction.UI(itsOwner, TagType.Down.ToString()).onExecuted += ExecActionDown;
 
-            var action_stop = SOLNOTECAction.UI(itsOwner, TagType.Stop.ToString());
-            action_stop.onExecuted += ExecActionStop;
+            SOLNOTECAction.UI(itsOwner, TagType.Stop.ToString()).onExecuted += ExecActionStop;
         }
 
         private ShadeMovementDirection getDirection()
@@ -390,8 +387,8 @@ namespace SOLNOTEC.SDK.Device
             }
 
             mTransitionStart = DateTime.UtcNow;
-            mTransitionEndValue = currentValue;
-            mTransitionStartValue = value;
+            mTransitionFromValue = currentValue;
+            mTransitionToValue = value;
             mTransitionDurationValue = transitionDuration;
             itsDevice.isOn = (value <= 0);
             itsDevice.state = (value > currentValue) ? SOLNOTECMoveState.opening : SOLNOTECMoveState.closing;
@@ -421,7 +418,7 @@ namespace SOLNOTEC.SDK.Device
             if (mIsTransitioning)
             {
                 double percent = Math.Min(1, (DateTime.UtcNow - mTransitionStart).TotalMilliseconds / mTransitionDurationValue);
-                return mTransitionEndValue + (((mTransitionStartValue - mTransitionEndValue) * percent));
+                return mTransitionFromValue + (((mTransitionToValue - mTransitionFromValue) * percent));
             }
             else
             {
@@ -499,12 +496,9 @@ namespace SOLNOTEC.SDK.Device
         {
             onConsole?.Invoke($"{itsOwner.Name}.{itsDevice.Name}.establishTiltHandler(): hasOpenTilt={itsDevice.hasOpenTilt}, hasCloseTilt={itsDevice.hasCloseTilt}");
 
-            var action_tiltOpen = SOLNOTECAction.UI(itsOwner, TagType.TiltOpen.ToString());
-            action_tiltOpen.onExecuted += ExecActionTiltOpen;
-            var action_tiltClose = SOLNOTECAction.UI(itsOwner, TagType.TiltClose.ToString());
-            action_tiltClose.onExecuted += ExecActionTiltClose;
-            var action_tiltStop = SOLNOTECAction.UI(itsOwner, TagType.TiltStop.ToString());
-            action_tiltStop.onExecuted += ExecActionTiltStop;
+            SOLNOTECAction.UI(itsOwner, TagType.TiltOpen.ToString()).onExecuted += ExecActionTiltOpen;
+            SOLNOTECAction.UI(itsOwner, TagType.TiltClose.ToString()).onExecuted += ExecActionTiltClose;
+            SOLNOTECAction.UI(itsOwner, TagType.TiltStop.ToString()).onExecuted += ExecActionTiltStop;
 
             itsOwner.Properties["TiltDelta"] = new SOLNOTECProperty<DriverEntityValueRelativeRange>(owner: itsOwner, id: "TiltDelta") { Value = new DriverEntityValueRelativeRange(0.01) };
             itsOwner.Properties["Tilt"] = new SOLNOTECProperty<double>(owner: itsOwner, id: "Tilt", relativeRange: "TiltDelta");
@@ -602,22 +596,20 @@ namespace SOLNOTEC.SDK.Device
                 return;
             //hasTilt and has (Open|Close) Attribute UPs
 
-            double pos = Math.Max(0, Math.Min(1, itsDevice.hasTilt ? itsDevice.tilt : mTiltValue));
-            onConsole?.Invoke($"{itsOwner.Name}.{itsDevice.Name}.profileTilt(): tilt={pos}");
+            double tilt = Math.Max(0, Math.Min(1, itsDevice.hasTilt ? itsDevice.tilt : mTiltValue));
+            onConsole?.Invoke($"{itsOwner.Name}.{itsDevice.Name}.profileTilt(): tilt={tilt}");
 
-            ((SOLNOTECProperty<double>)itsOwner.Properties["Tilt"]).Value = pos;
-            ((SOLNOTECProperty<bool>)itsOwner.Properties["IsTiltFullyOpened"]).Value = pos >= 1;
-            ((SOLNOTECProperty<bool>)itsOwner.Properties["IsTiltFullyClosed"]).Value = pos <= 0;
+            ((SOLNOTECProperty<double>)itsOwner.Properties["Tilt"]).Value = tilt;
+            ((SOLNOTECProperty<bool>)itsOwner.Properties["IsTiltFullyOpened"]).Value = tilt >= 1;
+            ((SOLNOTECProperty<bool>)itsOwner.Properties["IsTiltFullyClosed"]).Value = tilt <= 0;
         }
 
         private void establishJogHandler()
         {
             onConsole?.Invoke($"{itsOwner.Name}.{itsDevice.Name}.establishJogHandler()");
 
-            var action_JogOpen = SOLNOTECAction.UI(itsOwner, TagType.JogOpen.ToString());
-            action_JogOpen.onExecuted += ExecActionJogUp;
-            var action_JogClose = SOLNOTECAction.UI(itsOwner, TagType.JogClose.ToString());
-            action_JogClose.onExecuted += ExecActionJogDown;
+            SOLNOTECAction.UI(itsOwner, TagType.JogOpen.ToString()).onExecuted += ExecActionJogUp;
+            SOLNOTECAction.UI(itsOwner, TagType.JogClose.ToString()).onExecuted += ExecActionJogDown;
 
         }
 
@@ -662,9 +654,9 @@ namespace SOLNOTEC.SDK.Device
 
         private bool compareStates(int input)
         {
-            onConsole?.Invoke($"{itsOwner.Name}.{itsDevice.Name}.compateState(): input={input}, lastState={itsPollInterval}");
-            bool result = (itsPollInterval != input);
-            itsPollInterval = input;
+            onConsole?.Invoke($"{itsOwner.Name}.{itsDevice.Name}.compateState(): input={input}, lastState={itsLastStateCode}");
+            bool result = (itsLastStateCode != input);
+            itsLastStateCode = input;
 
             return result;
         }
@@ -691,7 +683,7 @@ namespace SOLNOTEC.SDK.Device
                 return;
             try
             {
-                IDisposable disposable = ((BaseDriverEntity)itsOwner.Entity).PropertyChangeTracker.StartBatchedUpdate(false);
+                IDisposable disposable = itsOwner.Entity.PropertyChangeTracker.StartBatchedUpdate(false);
                 try
                 {
                     // Device State
@@ -714,7 +706,7 @@ namespace SOLNOTEC.SDK.Device
                         UpdateLastPosition();
                     }
 
-                    SOLNOTECMoveState state = mIsTransitioning ? (itsTransitionEndValue < itsTransitionStartValue) ? SOLNOTECMoveState.opening : SOLNOTECMoveState.closing : itsDevice.state;
+                    SOLNOTECMoveState state = mIsTransitioning ? (itsTransitionFromValue < itsTransitionToValue) ? SOLNOTECMoveState.opening : SOLNOTECMoveState.closing : itsDevice.state;
 
                     // Move State
                     ShadeMovementState moveState = ShadeMovementState.Idle;
@@ -816,7 +808,7 @@ namespace SOLNOTEC.SDK.Device
             {
                 bool changed = mIsMoving;
                 mIsMoving = false;
-                SetTransitionedPosition(mTransitionStartValue);
+                SetTransitionedPosition(mTransitionToValue);
                 if (changed && itsSettings.isDevice && canExecute)
                 {
                     itsDevice.setStop();

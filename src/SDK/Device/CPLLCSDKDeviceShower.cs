@@ -44,16 +44,16 @@ namespace SOLNOTEC.SDK.Device
 
     private string units() { return celsius() ? "C" : "F"; }
 
-    private double toDisplay(double v)
+    private double toDisplay(double temperature)
     {
-      if (celsius() == device.isCelsius) return v;
-      return celsius() ? (v - 32.0) * 5.0 / 9.0 : v * 9.0 / 5.0 + 32.0;
+      if (celsius() == device.isCelsius) return temperature;
+      return celsius() ? (temperature - 32.0) * 5.0 / 9.0 : temperature * 9.0 / 5.0 + 32.0;
     }
 
-    private double fromDisplay(double v)
+    private double fromDisplay(double temperature)
     {
-      if (celsius() == device.isCelsius) return v;
-      return celsius() ? v * 9.0 / 5.0 + 32.0 : (v - 32.0) * 5.0 / 9.0;
+      if (celsius() == device.isCelsius) return temperature;
+      return celsius() ? temperature * 9.0 / 5.0 + 32.0 : (temperature - 32.0) * 5.0 / 9.0;
     }
 
     private long setpointMin() { return (long)Math.Ceiling(toDisplay(device.setpoint.min)); }

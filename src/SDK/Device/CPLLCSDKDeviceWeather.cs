@@ -209,9 +209,9 @@ namespace SOLNOTEC.SDK.Device
             settings.tempScale = owner.nd.getString("Use");
             _lightningNear = device.hasLightning ? owner.nd.getLong("Lightning_Distance") : 0;
             _windHigh = device.hasWind ? owner.nd.getLong("Wind_Limit") : 0;
-            _tempHigh = device.hasTemperature ? parseDouble(owner.nd.getString("High_Temperature")) : (double?)null;
-            _tempLow = device.hasTemperature ? parseDouble(owner.nd.getString("Low_Temperature")) : (double?)null;
-            var elevation = device.isStationPressure ? parseDouble(owner.nd.getString("Elevation")) : (double?)null;
+            _tempHigh = device.hasTemperature ? parseDouble(owner.nd.getString("High_Temperature")) : null;
+            _tempLow = device.hasTemperature ? parseDouble(owner.nd.getString("Low_Temperature")) : null;
+            var elevation = device.isStationPressure ? parseDouble(owner.nd.getString("Elevation")) : null;
             _stationElevationMeters = elevation.HasValue ? (useCelsius() ? elevation.Value : elevation.Value * 0.3048) : (double?)null;
             onConsole?.Invoke($"CPLLCSDKDeviceWeather- {device.Name} RetrieveAttributes() TempScale- {settings.tempScale} LightningNear-{_lightningNear} WindHigh-{_windHigh} TempHigh-{_tempHigh} TempLow-{_tempLow}");
             _alertRank = device.hasAlerts ? Math.Max(0, Array.IndexOf(AlertSeverityOptions, owner.nd.getString("Alert_Severity") ?? string.Empty)) : 0;
@@ -224,7 +224,7 @@ namespace SOLNOTEC.SDK.Device
             eventAlertActive?.Reset();
             foreach (var s in extraSensorFields())
             {
-                s.thresholdLimit = s.isAvailable() ? parseDouble(owner.nd.getString(s.thresholdId)) : (double?)null;
+                s.thresholdLimit = s.isAvailable() ? parseDouble(owner.nd.getString(s.thresholdId)) : null;
                 s.changeEvent?.Reset();
             }
             eventTempAboveHigh?.Reset();
@@ -295,7 +295,7 @@ namespace SOLNOTEC.SDK.Device
                 onConsole?.Invoke("GetDeviceDriverExtension- " + device.Name + " establishProperties()");
                 owner.Base.establishPropertiesUI();
                 owner.Base.establishPropertiesMain();
-                owner.Properties[SOLNOTECProperty.property_available] = (ICPLLCProperty)new SOLNOTECProperty<bool>(owner, SOLNOTECProperty.property_available, null, null, null, null, false, true, false, null, null, null, (DriverEntityValueRange)null, null)
+                owner.Properties[SOLNOTECProperty.property_available] = new SOLNOTECProperty<bool>(owner, SOLNOTECProperty.property_available, null, null, null, null, false, true, false, null, null, null, null, null)
                 {
                     Value = true
                 };
@@ -375,10 +375,10 @@ namespace SOLNOTEC.SDK.Device
                     eventAlertIssued = new SOLNOTECEvent(owner, "Event_Alert_Issued", "New Weather Alert Issued", true);
                     eventAlertIssued.onConsole = _onConsole;
                     eventAlertIssued.onException = onException;
-                    foreach (string e in AlertEvents.Concat(_customAlertEvents.Where(name => !AlertEvents.Contains(canonicalAlertEventName(name), StringComparer.OrdinalIgnoreCase))))
+                    foreach (string alertEvent in AlertEvents.Concat(_customAlertEvents.Where(name => !AlertEvents.Contains(canonicalAlertEventName(name), StringComparer.OrdinalIgnoreCase))))
                     {
-                        string id = "Event_Alert_" + new string(e.Where(char.IsLetterOrDigit).ToArray());
-                        _alertEvents[e] = makeChangeEvent(id, e + " Alert Active", id + "_Sequence", e + " Alert Ended");
+                        string id = "Event_Alert_" + new string(alertEvent.Where(char.IsLetterOrDigit).ToArray());
+                        _alertEvents[alertEvent] = makeChangeEvent(id, alertEvent + " Alert Active", id + "_Sequence", alertEvent + " Alert Ended");
                         _customEventIds.Add(id);
                         _customEventIds.Add(id + "_Sequence");
                     }
@@ -420,12 +420,12 @@ namespace SOLNOTEC.SDK.Device
         public void enableDisableUI(bool state)
         {
             onConsole?.Invoke($"CPLLCSDKDeviceWeather- {device.Name} enableDisableUI() State- {state}");
-            string min = state ? createMinimumHTML() : createDisabledHTML();
-            string hid = state ? string.Empty : "none";
+            string html = state ? createMinimumHTML() : createDisabledHTML();
+            string uiCmd = state ? string.Empty : "none";
             using (owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                ((SOLNOTECProperty<string>)owner.Properties["iosUI"]).Value = min;
-                ((SOLNOTECProperty<string>)owner.Properties["iosUICmd"]).Value = hid;
+                ((SOLNOTECProperty<string>)owner.Properties["iosUI"]).Value = html;
+                ((SOLNOTECProperty<string>)owner.Properties["iosUICmd"]).Value = uiCmd;
             }
             set_UI_State(state);
         }
@@ -433,17 +433,15 @@ namespace SOLNOTEC.SDK.Device
         private string createMinimumHTML()
         {
             onConsole?.Invoke($"CPLLCSDKDeviceWeather- {device.Name} createMinimumHTML() Home- {settings.hasHome} Room- {settings.hasRoom} Tile-{settings.hasTileOnly} isPin- {settings.hasPin}");
-            string result =
+            return
                 SOLNOTEC.SDK.Extension.CPLLCSDKUIX.uiHeader(settings.hasHome, settings.hasRoom, false, settings.hasTileOnly, settings.hasPin) + SOLNOTEC.SDK.Extension.CPLLCSDKUIX.uiPageBegin("Content", true) + pinCodeUI?.createUI(15) + textListUI.createUI(12) + SOLNOTEC.SDK.Extension.CPLLCSDKUIX.uiPageEnd() + SOLNOTEC.SDK.Extension.CPLLCSDKUIX.uiFooter(string.Empty);
-            return result;
         }
 
         private string createDisabledHTML()
         {
             onConsole?.Invoke("GetDeviceDriverExtension- " + device.Name + " createDisabledHTML()");
-            string result =
+            return
                 SOLNOTEC.SDK.Extension.CPLLCSDKUIX.uiHeader(settings.hasHome, settings.hasRoom) + SOLNOTEC.SDK.Extension.CPLLCSDKUIX.uiPageBegin("Content", true) + SOLNOTEC.SDK.Extension.CPLLCSDKUIX.uiPageEnd() + SOLNOTEC.SDK.Extension.CPLLCSDKUIX.uiFooter(string.Empty);
-            return result;
         }
 
         private void set_UI_State(bool state)
@@ -466,16 +464,16 @@ namespace SOLNOTEC.SDK.Device
 
         private string formatTemperature(double temperature)
         {
-            bool c = useCelsius();
-            if (c != device.isCelsius) temperature = c ? (temperature - 32) * 5 / 9 : temperature * 9 / 5 + 32;
-            return $"{temperature} °{(c ? "C" : "F")}";
+            bool celsius = useCelsius();
+            if (celsius != device.isCelsius) temperature = celsius ? (temperature - 32) * 5 / 9 : temperature * 9 / 5 + 32;
+            return $"{temperature} °{(celsius ? "C" : "F")}";
         }
 
         private double convertTemperature(double temperature)
         {
-            var c = useCelsius();
-            if (c == device.isCelsius) return temperature;
-            return !c ? temperature * 9 / 5 + 32 : (temperature - 32) * 5 / 9;
+            var celsius = useCelsius();
+            if (celsius == device.isCelsius) return temperature;
+            return !celsius ? temperature * 9 / 5 + 32 : (temperature - 32) * 5 / 9;
         }
 
         private double convertWind(double speed)
@@ -609,10 +607,10 @@ namespace SOLNOTEC.SDK.Device
                 }
             if (device.updated != DateTime.MinValue) lines.Add(string.IsNullOrEmpty(device.Manufacturer) ? $"Conditions updated at {device.updated}" : $"Conditions updated at {device.updated} with a {device.Manufacturer} weather station");
             if (device.hasForecast)
-                foreach (SOLNOTECWeatherForecast f in device.forecast)
+                foreach (SOLNOTECWeatherForecast forecast in device.forecast)
                 {
-                    string day = f.date.Date == DateTime.Today ? "Today" : f.date.ToString("dddd");
-                    lines.Add(f.precipChance < 0 ? day + ", " + f.conditions + ": " + formatTemperature(f.high) + "/" + formatTemperature(f.low) : $"{day}, {f.conditions}: {formatTemperature(f.high)}/{formatTemperature(f.low)}, {f.precipChance}% precip");
+                    string day = forecast.date.Date == DateTime.Today ? "Today" : forecast.date.ToString("dddd");
+                    lines.Add(forecast.precipChance < 0 ? day + ", " + forecast.conditions + ": " + formatTemperature(forecast.high) + "/" + formatTemperature(forecast.low) : $"{day}, {forecast.conditions}: {formatTemperature(forecast.high)}/{formatTemperature(forecast.low)}, {forecast.precipChance}% precip");
                 }
             return lines;
         }
@@ -768,7 +766,7 @@ namespace SOLNOTEC.SDK.Device
         private double? _stationElevationMeters;
         private static double? parseDouble(string value)
         {
-            if (string.IsNullOrWhiteSpace(value)) return (double?)null;
+            if (string.IsNullOrWhiteSpace(value)) return null;
             return double.TryParse(value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed) ? parsed : (double?)null;
         }
 
