@@ -60,7 +60,7 @@ namespace SOLNOTEC.SDK
         /// <summary>
         /// Keys that have been received from the configuration controller.
         /// </summary>
-        private readonly HashSet<string> updatedUIText = new HashSet<string>(StringComparer.Ordinal);
+        private readonly HashSet<string> receivedKeys = new HashSet<string>(StringComparer.Ordinal);
 
         /// <summary>
         /// Values waiting to be sent while holding
@@ -79,8 +79,8 @@ namespace SOLNOTEC.SDK
         public const string cErrToken = "token";
         public const string cErrURL = "url";
 
-        private static string[] c2_Options = new string[] { "None", "Odd", "Even" };
-        private static string[] c3_Options = new string[]
+        private static string[] parityOptions = new string[] { "None", "Odd", "Even" };
+        private static string[] baudOptions = new string[]
             {
                 "2400",       // 2400
                 "4800",       // 4800
@@ -98,17 +98,17 @@ namespace SOLNOTEC.SDK
                 "4000000",    // 4000000
                 "5000000",    // 5000000
             };
-        private static string[] c4_Options = new string[] { "7", "8", "9" };
-        private static string[] c5_Options = new string[] { "1", "2" };
-        private static string[] c6_Options = new string[] { "None", "Both", "Rx.Only", "Tx.Only" };
-        private static string[] c7_Options = new string[] { "None", "XOff", "Tx.Only", "XOn/Off" };
-        private static string[] c8_Options = new string[] { "None", "RS232", "RS485" };
-        private static string[] c10_Options = new string[] { };
+        private static string[] dataBitsOptions = new string[] { "7", "8", "9" };
+        private static string[] stopBitsOptions = new string[] { "1", "2" };
+        private static string[] flowControlOptions = new string[] { "None", "Both", "Rx.Only", "Tx.Only" };
+        private static string[] softwareFlowOptions = new string[] { "None", "XOff", "Tx.Only", "XOn/Off" };
+        private static string[] auxiliaryOptions = new string[] { "None", "RS232", "RS485" };
+        private static string[] portOptions = new string[] { };
 
         private static string DEVELOPEDBY = "Developed by Example Integrations";
         private static string DEVELOPEDLINK = "http://www.integrator.example";
 
-        private static List<ConfigurationItemDefinition> useDef = null;
+        private static List<ConfigurationItemDefinition> filledInItems = null;
 
         /// <summary>
         /// New TailWind driver using existing driver setup
@@ -122,7 +122,7 @@ namespace SOLNOTEC.SDK
             // clean-slate variable state
             try
             {
-                //ONLY SO USEDEF CAN BE STORED/EXTRACTED
+                //ONLY SO filledInItems CAN BE STORED/EXTRACTED
                 rawArgs = null;
                 //USE attribute settings again
                 this.configAttributes = attributes;
@@ -184,9 +184,9 @@ namespace SOLNOTEC.SDK
                     {
                         continue;
                     }
-                    lock (this.updatedUIText)
+                    lock (this.receivedKeys)
                     {
-                        this.updatedUIText.Add(value.Key);
+                        this.receivedKeys.Add(value.Key);
                     }
                     switch (this.configAttributes[value.Key].Type)
                     {
@@ -224,16 +224,16 @@ namespace SOLNOTEC.SDK
 
         public bool wasReceived(string key)
         {
-            lock (this.updatedUIText)
+            lock (this.receivedKeys)
             {
-                return this.updatedUIText.Contains(key ?? string.Empty);
+                return this.receivedKeys.Contains(key ?? string.Empty);
             }
         }
 
-        private void convert<T>(string key, DriverEntityValue? destValue)
+        private void convert<T>(string key, DriverEntityValue? received)
         {
             var attr = (SOLNOTECAttribute<T>)this.configAttributes[key];
-            if (destValue == null)
+            if (received == null)
             {
                 if (typeof(T) == typeof(string))
                 {
@@ -243,22 +243,22 @@ namespace SOLNOTEC.SDK
             }
             try
             {
-                if (destValue.Value.TryGetValue(out T value))
+                if (received.Value.TryGetValue(out T value))
                 {
                     attr.Value = value;
                 }
-                else if (destValue.Value.TryGetValue(out string s) && s != null)
+                else if (received.Value.TryGetValue(out string s) && s != null)
                 {
                     attr.Value = (T)Convert.ChangeType(s, typeof(T), CultureInfo.InvariantCulture);
                 }
-                else if (destValue.Value.TryGetValue(out double d))
+                else if (received.Value.TryGetValue(out double d))
                 {
                     attr.Value = (T)Convert.ChangeType(d, typeof(T), CultureInfo.InvariantCulture);
                 }
             }
             catch (Exception)
             {
-                this.onConsole?.Invoke($"[ CPLLCIO.convert({key}, '{destValue.Value}' as {typeof(T).Name}) ]");
+                this.onConsole?.Invoke($"[ CPLLCIO.convert({key}, '{received.Value}' as {typeof(T).Name}) ]");
             }
         }
 
@@ -338,14 +338,14 @@ namespace SOLNOTEC.SDK
         public void establishSerial(long baud = 9600, long databits = 8, long stopbits = 1, string parity = "None")
         {
             this.addStep("Serial");
-            this.addStringEnum("Port", "Serial Port", string.Empty, "COM1", true, false, c10_Options);
-            this.addStringEnum("Auxiliary", "Auxiliary Control", "None", "^[PortConnType]", false, true, c8_Options);
-            this.addLongEnum("Baud", "Connection Speed - Baud Rate", (long)baud, "^[Baud]", false, true, c3_Options);
-            this.addLongEnum("Data", "Data Transferred - Bytes", (long)databits, "^[DataBits]", false, true, c4_Options);
-            this.addLongEnum("Stop", "Number of Stop Bits", (long)stopbits, "^[StopBits]", false, true, c5_Options);
-            this.addStringEnum("Parity", "Parity Control", parity, "^[Parity]", false, true, c2_Options);
-            this.addStringEnum("FlowControl", "Flow Control", "None", "^[Flow]", false, true, c6_Options);
-            this.addStringEnum("Software", "Software Based Flow", "None", "^[SoftFlow]", false, true, c7_Options);
+            this.addStringEnum("Port", "Serial Port", string.Empty, "COM1", true, false, portOptions);
+            this.addStringEnum("Auxiliary", "Auxiliary Control", "None", "^[PortConnType]", false, true, auxiliaryOptions);
+            this.addLongEnum("Baud", "Connection Speed - Baud Rate", baud, "^[Baud]", false, true, baudOptions);
+            this.addLongEnum("Data", "Data Transferred - Bytes", databits, "^[DataBits]", false, true, dataBitsOptions);
+            this.addLongEnum("Stop", "Number of Stop Bits", stopbits, "^[StopBits]", false, true, stopBitsOptions);
+            this.addStringEnum("Parity", "Parity Control", parity, "^[Parity]", false, true, parityOptions);
+            this.addStringEnum("FlowControl", "Flow Control", "None", "^[Flow]", false, true, flowControlOptions);
+            this.addStringEnum("Software", "Software Based Flow", "None", "^[SoftFlow]", false, true, softwareFlowOptions);
         }
 
         /// <summary>
@@ -763,8 +763,8 @@ namespace SOLNOTEC.SDK
         {
             try
             {
-                this.configAttributes.TryGetValue(key, out ICPLLCAttribute hmm);
-                var attr = hmm as SOLNOTECAttribute<T>;
+                this.configAttributes.TryGetValue(key, out ICPLLCAttribute stored);
+                var attr = stored as SOLNOTECAttribute<T>;
                 if ((attr != null) && object.Equals(attr.Value, value))
                 {
                     return;
@@ -787,12 +787,12 @@ namespace SOLNOTEC.SDK
                         return;
                     }
                 }
-                var conv = controller ?? this.ConfigurationController;
-                if (conv == null)
+                var target = controller ?? this.ConfigurationController;
+                if (target == null)
                 {
                     return;
                 }
-                conv.NotifyValuesChanged(new List<KeyValuePair<string, DriverEntityValue?>>{
+                target.NotifyValuesChanged(new List<KeyValuePair<string, DriverEntityValue?>>{
                     new KeyValuePair<string, DriverEntityValue?>(key, SOLNOTECEntityConvert.toValue(value, null))
                 });
             }
@@ -1334,7 +1334,7 @@ namespace SOLNOTEC.SDK
         {
             try
             {
-                useDef = items;
+                filledInItems = items;
                 FillIns suggest = new FillIns(Assembly.GetExecutingAssembly(), string.Empty);
                 foreach (var itemdef in items)
                 {
@@ -1404,8 +1404,7 @@ namespace SOLNOTEC.SDK
         public static DriverEntityAvailableValue CreateAvailableValue(string key, string value)
         {
             DriverEntityLocalizedString name = new DriverEntityLocalizedString(value, value);
-            DriverEntityAvailableValue csv = new DriverEntityAvailableValue(key, name, false);
-            return csv;
+            return new DriverEntityAvailableValue(key, name, false);
         }
 
         /// <summary>

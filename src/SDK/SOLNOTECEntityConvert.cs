@@ -47,8 +47,8 @@ namespace SOLNOTEC.SDK
             var entity = Attribute.GetCustomAttribute (type, typeof (EntityDataTypeAttribute)) as EntityDataTypeAttribute;
             if (!string.IsNullOrEmpty (entity?.Id)) return entity.Id;
 
-            var cpll = Attribute.GetCustomAttribute (type, typeof (SOLNOTECApiAttribute)) as SOLNOTECApiAttribute;
-            if (!string.IsNullOrEmpty (cpll?.Id)) return cpll.Id;
+            var api = Attribute.GetCustomAttribute (type, typeof (SOLNOTECApiAttribute)) as SOLNOTECApiAttribute;
+            if (!string.IsNullOrEmpty (api?.Id)) return api.Id;
 
             return type.Name;
         }
@@ -380,16 +380,16 @@ namespace SOLNOTEC.SDK
             {
                 if (memberCache.TryGetValue (type, out var cached)) return cached;
 
-                List<MemberInfo> fields = type.GetProperties (BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Where (p => p.GetIndexParameters ().Length == 0).Cast<MemberInfo>()
+                List<MemberInfo> serializable = type.GetProperties (BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Where (p => p.GetIndexParameters ().Length == 0).Cast<MemberInfo>()
                     .Concat (type.GetFields (BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                     .Where (member => member.DeclaringType == type).ToList();
 
-                if (fields.Count == 0)
+                if (serializable.Count == 0)
                 {
-                    fields = type.GetProperties (BindingFlags.Instance | BindingFlags.Public).Where (p => p.CanWrite).Cast<MemberInfo>().ToList();
+                    serializable = type.GetProperties (BindingFlags.Instance | BindingFlags.Public).Where (p => p.CanWrite).Cast<MemberInfo>().ToList();
                 }
 
-                cached = fields.Select (m => new KeyValuePair<string, MemberInfo> (memberId (m), m)).ToList();
+                cached = serializable.Select (m => new KeyValuePair<string, MemberInfo> (memberId (m), m)).ToList();
                 memberCache[type] = cached;
 
                 return cached;

@@ -19,35 +19,35 @@ namespace SOLNOTEC.SDK
         /// </summary>
         public static PropertyTypes getPropertyType<T>()
         {
-            Type t  = typeof(T);
-            Type u  = Nullable.GetUnderlyingType(t);
-            Type tu = u ?? t;
+            Type t              = typeof(T);
+            Type underlyingType = Nullable.GetUnderlyingType(t);
+            Type effectiveType  = underlyingType ?? t;
 
-            if (tu == typeof(float) || tu == typeof(decimal))
+            if (effectiveType == typeof(float) || effectiveType == typeof(decimal))
                 return PropertyTypes.Double;
 
-            if (tu == typeof(byte) || tu == typeof(sbyte) || tu == typeof(ushort) || tu == typeof(uint) || tu == typeof(ulong))
+            if (effectiveType == typeof(byte) || effectiveType == typeof(sbyte) || effectiveType == typeof(ushort) || effectiveType == typeof(uint) || effectiveType == typeof(ulong))
                 return PropertyTypes.Int64;
 
-            if (tu == typeof(SOLNOTECRange))
+            if (effectiveType == typeof(SOLNOTECRange))
                 return PropertyTypes.DriverEntityValueRange;
 
-            if (SOLNOTECEntityConvert.isText(tu))
+            if (SOLNOTECEntityConvert.isText(effectiveType))
                 return PropertyTypes.String;
 
-            if (u == typeof(bool))
+            if (underlyingType == typeof(bool))
                 return PropertyTypes.Boolean;
 
-            if (u == typeof(double))
+            if (underlyingType == typeof(double))
                 return PropertyTypes.Double;
 
-            if (u == typeof(short))
+            if (underlyingType == typeof(short))
                 return PropertyTypes.Int16;
 
-            if (u == typeof(int))
+            if (underlyingType == typeof(int))
                 return PropertyTypes.Int32;
 
-            if (u == typeof(long))
+            if (underlyingType == typeof(long))
                 return PropertyTypes.Int64;
 
             try
@@ -93,9 +93,9 @@ namespace SOLNOTEC.SDK
 
             if (t.IsGenericType)
             {
-                Type g = t.GetGenericTypeDefinition();
+                Type definition = t.GetGenericTypeDefinition();
 
-                if (g == typeof(ICollection<>) || g == typeof(IEnumerable<>) || g == typeof(List<>))                
+                if (definition == typeof(ICollection<>) || definition == typeof(IEnumerable<>) || definition == typeof(List<>))                
                     return t.GetGenericArguments()[0]?.Name; 
             }
             return null;

@@ -107,8 +107,8 @@ namespace SOLNOTEC.SDK
 				}
 				if (this.getType() == PropertyTypes.Enum || this.getType() == PropertyTypes.Object || this.getType() == PropertyTypes.Objects)
 				{
-					DriverEntityValueType e; DriverEntityValueType itemValueType; String driverEntityCollectionRef; String driverEntityTypeRef;
-					SOLNOTECEntityConvert.describe(typeof(T), out e, out itemValueType, out driverEntityCollectionRef, out driverEntityTypeRef);
+					DriverEntityValueType valueType; DriverEntityValueType itemValueType; String driverEntityCollectionRef; String driverEntityTypeRef;
+					SOLNOTECEntityConvert.describe(typeof(T), out valueType, out itemValueType, out driverEntityCollectionRef, out driverEntityTypeRef);
 					if (owner != null && tempCollectionRef == null && tempTypeRef == null) SOLNOTECTypeDefinition.FromType(owner, typeof(T), null);
 					if (this.getType() == PropertyTypes.Objects || SOLNOTECEntityConvert.isDictionary(typeof(T)))
 					{
@@ -124,8 +124,7 @@ namespace SOLNOTEC.SDK
 				DriverEntityLocalizedString friendlyName;
 				if(!string.IsNullOrEmpty(friendly)) friendlyName = new DriverEntityLocalizedString(friendly, null);
 				else {
-					var defaultString = default(DriverEntityLocalizedString);
-					friendlyName = defaultString;
+					friendlyName = default(DriverEntityLocalizedString);
 				}
 				#endregion
 				#region Ranges
@@ -133,13 +132,11 @@ namespace SOLNOTEC.SDK
 				{
 					if (!string.IsNullOrEmpty(range) && getEntity().GetState().PropertyValues.ContainsKey(range))
 					{
-						var drive = getEntity().GetState().PropertyValues[range];
-						linkRange = drive.GetValueAs<DriverEntityValueRange>();
+						linkRange = getEntity().GetState().PropertyValues[range].GetValueAs<DriverEntityValueRange>();
 					}
 					if (!string.IsNullOrEmpty(avail) && getEntity().GetState().PropertyValues.ContainsKey(avail))
 					{
-						var drive2 = getEntity().GetState().PropertyValues[avail];
-						availableValues = drive2.GetValueAsList<DriverEntityAvailableValue>();
+						availableValues = getEntity().GetState().PropertyValues[avail].GetValueAsList<DriverEntityAvailableValue>();
 					}
 				}
 				if(linkRange == null)

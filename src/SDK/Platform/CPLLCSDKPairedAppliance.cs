@@ -18,9 +18,9 @@ namespace SOLNOTEC.SDK.Platform
             return _applianceDevice;
         }
 
-        private void applianceDevice(SOLNOTECApplianceDevice b)
+        private void setApplianceDevice(SOLNOTECApplianceDevice value)
         {
-            _applianceDevice = b;
+            _applianceDevice = value;
         }
 
         private CPLLCSDKDeviceAppliance sdkDevice()
@@ -28,15 +28,15 @@ namespace SOLNOTEC.SDK.Platform
             return _sdkDevice;
         }
 
-        private void sdkDevice(CPLLCSDKDeviceAppliance b)
+        private void setSdkDevice(CPLLCSDKDeviceAppliance value)
         {
-            _sdkDevice = b;
+            _sdkDevice = value;
         }
 
         public CPLLCSDKPairedAppliance(CPLLCSDKPlatform owner, SOLNOTECApplianceDevice device, bool testing = false) : base(owner, device.ID)
         {
             Device = device;
-            applianceDevice(device);
+            setApplianceDevice(device);
             Base = this;
             Entity = this;
             disposeWrapper = () => sdkDevice()?.Dispose();
@@ -53,7 +53,7 @@ namespace SOLNOTEC.SDK.Platform
             Settings.defRoom = true;
             Settings.hasActions = true;
             Settings.hasEvents = true;
-            sdkDevice(new CPLLCSDKDeviceAppliance(Base, device));
+            setSdkDevice(new CPLLCSDKDeviceAppliance(Base, device));
             sdkDevice().establishAttributes(ApplyConfigurationItems);
             sdkDevice().establishProperties();
         }
@@ -104,7 +104,7 @@ namespace SOLNOTEC.SDK.Platform
         public override void updateDevice(SOLNOTECBaseDevice device)
         {
             onConsole?.Invoke("--- " + applianceDevice().Name + " done");
-            applianceDevice((SOLNOTECApplianceDevice)device);
+            setApplianceDevice((SOLNOTECApplianceDevice)device);
         }
 
         public override void Link()

@@ -23,7 +23,7 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Schema;
 
 using Crestron.DeviceDrivers.SDK.EntityModel;
-using SDMEventData = Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue;
+using DriverEntityValue = Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue;
 
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.UX;
@@ -180,7 +180,7 @@ namespace SOLNOTEC.SDK.Platform
 //EXCLUDEEND
         }
 //EXCLUDESTART
-        protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, SDMEventData?> values)
+        protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
             onConsole?.Invoke(string.Format("CHRPViCRTEPaC --cPLPSP {0}:{1} vi {2} EL {3}", "CPLLCSDKPairedListRelays", getBaseDevice().Name, action, stepId));
             // do not do anything with FIN requests

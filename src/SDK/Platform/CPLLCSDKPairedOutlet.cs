@@ -24,7 +24,7 @@ using Newtonsoft.Json.Schema;
 
 
 using Crestron.DeviceDrivers.SDK.EntityModel;
-using SDMEventData = Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue;
+using DriverEntityValue = Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue;
 
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.UX;
@@ -156,7 +156,7 @@ namespace SOLNOTEC.SDK.Platform
 //EXCLUDEEND
         }
 //EXCLUDESTART
-        protected override Crestron.DeviceDrivers.SDK.EntityModel.ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, SDMEventData?> values)
+        protected override Crestron.DeviceDrivers.SDK.EntityModel.ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
             onConsole?.Invoke(string.Format("CHRPViCRTEPaC --cOLPSP {0}:{1} vi {2} EL {3}", "CPLLCSDKPairedOutlet", getRelayDevice().Name, action, stepId));
             // do not do anything with FIN requests

@@ -25,7 +25,7 @@ using Newtonsoft.Json.Schema;
 
 
 using Crestron.DeviceDrivers.SDK.EntityModel;
-using SDMEventData = Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue;
+using DriverEntityValue = Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue;
 
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.UX;
@@ -136,10 +136,10 @@ namespace SOLNOTEC.SDK.Platform
         {
             return "--CPLLCSDKDeviceTriState: " + getTriStateDevice().Name;
         }
-        void setupNative(SOLNOTECCoverDevice device, bool useShade)
+        void setupNative(SOLNOTECCoverDevice device, bool hasPosition)
         {
 //EXCLUDESTART
-            onConsole?.Invoke(String.Format("HHCRPViElededidMPjsSKJnNpdj{0}:{1} UMPjdj {2} ifPOVVjdj {3}", "CPLLCSDKPairedShade", device.Name, useShade, device.hasTransition));
+            onConsole?.Invoke(String.Format("HHCRPViElededidMPjsSKJnNpdj{0}:{1} UMPjdj {2} ifPOVVjdj {3}", "CPLLCSDKPairedShade", device.Name, hasPosition, device.hasTransition));
             Settings.isSerial = false;
             Settings.isDevice = true;
             Settings.coverType = "Curtain";
@@ -157,7 +157,7 @@ namespace SOLNOTEC.SDK.Platform
             Settings.promptTransition = device.hasTransition;
             this.removePropertiesUI();
             setSdkShade(new CPLLCSDKDeviceShade(this, device));
-            getSdkShade().hasPosition = useShade;
+            getSdkShade().hasPosition = hasPosition;
             getSdkShade().establishAttributes(ApplyConfigurationItems);
 //EXCLUDEEND
         }
@@ -242,7 +242,7 @@ namespace SOLNOTEC.SDK.Platform
                 };
             }
         }
-        protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, SDMEventData?> values)
+        protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
             onConsole?.Invoke(string.Format("CHRPViCRTEPaC --cSHdPSkLPSPPlieISnfpdj {0}:{1} vi {2} EL {3}", "CPLLCSDKPairedShade", getTriStateDevice().Name, action, stepId));
             // do not do anything with FIN requests

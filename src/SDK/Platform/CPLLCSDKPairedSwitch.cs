@@ -10,7 +10,6 @@ using SOLNOTEC.SDK.Tailwind;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK.EntityModel.MetadataProviders;
-using q = SOLNOTEC.SDK.Platform.ProtectionMechanismOfPowered;
 
 namespace SOLNOTEC.SDK.Platform
 {
@@ -50,7 +49,7 @@ namespace SOLNOTEC.SDK.Platform
         {
             plain = b;
         }
-        private q relayHelper;
+        private ProtectionMechanismOfPowered relayHelper;
 
         /// <summary>A switched relay; plain (it may be keyed to pair as a light) when its platform keys relays.</summary>
         public CPLLCSDKPairedSwitch(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device, bool testing = false) : base(owner, device.ID)
@@ -86,7 +85,7 @@ namespace SOLNOTEC.SDK.Platform
             if (isPlain)
             {
                 getSdkRelay().addAttributes = () => nd.addAsLight(false);
-                relayHelper = new q(this, device);
+                relayHelper = new ProtectionMechanismOfPowered(this, device);
             }
             getSdkRelay().establishAttributes(ApplyConfigurationItems);
             getSdkRelay().establishProperties();
@@ -110,7 +109,7 @@ namespace SOLNOTEC.SDK.Platform
             getSdkRelay().Link();
 
             if (relayHelper != null)
-                relayHelper.ix(toConsole, onException);
+                relayHelper.Link(toConsole, onException);
         }
 
 
@@ -140,7 +139,7 @@ namespace SOLNOTEC.SDK.Platform
 
                 if (relayHelper != null)
                     if (nd.wasReceived(ab.ka(843502095)))
-                        relayHelper.iy(nd.getBool(ab.ka(843502095)));
+                        relayHelper.setOwnerDevice(nd.getBool(ab.ka(843502095)));
             }
 
             return handleApplyConfigurationItemsReturn();
@@ -150,7 +149,7 @@ namespace SOLNOTEC.SDK.Platform
         {
             getSdkRelay().update();
 
-            relayHelper?.ejd();
+            relayHelper?.Update();
         }
 
         public override void onInitialize()

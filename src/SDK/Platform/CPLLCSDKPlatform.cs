@@ -42,7 +42,7 @@ namespace SOLNOTEC.SDK.Platform
       #region Private Fields
 
       internal LicenseKey license { get; set; } = new LicenseKey(System.Reflection.Assembly.GetExecutingAssembly(), 7200);      // License object for checking at build time
-      internal SOLNOTECDebugSwitch License { get; set; }                                                                           // Debug switch and log sink for this module
+      internal SOLNOTECDebugSwitch DebugSwitch { get; set; }                                                                    // Debug switch and log sink for this module
       internal bool isDebugging { get; set; }                                                                                   // Current debugging state
       internal List<ConfigurableDriverEntity> subEntities { get; set; } = new List<ConfigurableDriverEntity>();                 // Collection of paired devices
       internal List<string> removedSubControllers { get; set; } = new List<string>();                                           // Collection of devices removed since the last publish
@@ -50,10 +50,10 @@ namespace SOLNOTEC.SDK.Platform
       Dictionary<string, ConfigurableDriverEntity> knownSubControllers = new Dictionary<string, ConfigurableDriverEntity>();     // Collection of configurable objects that should be cleaned up externally
       Dictionary<string, DeviceUxCategory> knownSubEntities = new Dictionary<string, DeviceUxCategory>();                        // Collection of known device ids and their ux category
       HashSet<string> pairingDevices = new HashSet<string>();                                                                   // Track in progress pairings.  Multiple events may fire at the same time
-      HashSet<string> duplicates = new HashSet<string>();                                                                       // Track not added duplicates so we can allow events again later
+      HashSet<string> blockedIds = new HashSet<string>();                                                                       // Track not added duplicates so we can allow events again later
       Dictionary<string, string> hvacNames = new Dictionary<string, string>();                                                  // Device name overrides sent before the hvac overview existed
       readonly object lockToPair = new object();                                                                                // Mutual exclusion primitive for re-pairing
-      readonly object pairLock = new object();                                                                                  // Mutual exclusion primitive for first time creation of the hvac overview
+      readonly object hvacOverviewLock = new object();                                                                          // Mutual exclusion primitive for first time creation of the hvac overview
       readonly object lockPublish = new object();                                                                               // Mutual exclusion primitive for publishing
       readonly object lockSubEntities = new object();                                                                           // Mutual exclusion primitive for the paired list
       readonly object lockManagedList = new object();                                                                           // Mutual exclusion primitive for sub entities and managed keys collection
@@ -81,11 +81,11 @@ namespace SOLNOTEC.SDK.Platform
       string hvacPairedName = HVAC_OVERVIEW_NAME;                                                                               // name of the hvac overview
       HashSet<string> keyRelayIDs = new HashSet<string>(StringComparer.Ordinal);                                                // ids of keyed relays that should be paired as lights
       bool keyRelayIDsLoaded = false;                                                                                           // keyed relay ids were read from the saved configuration
-      Dictionary<string, Func<bool, IPlatformExtension>> mobileExtension = new Dictionary<string, Func<bool, IPlatformExtension>>();// how to rebuild the original extension of a keyed relay
+      Dictionary<string, Func<bool, IPlatformExtension>> originalRemakes = new Dictionary<string, Func<bool, IPlatformExtension>>();// how to rebuild the original extension of a keyed relay
       CPLLCSDKPairedHVACOverview hvacPaired = null;                                                                             // the paired hvac overview, if any
       IDictionary<string, PlatformManagedDevice> managedDevices = new Dictionary<string, PlatformManagedDevice>();              // automatically updated when extensions are paired or removed
       readonly object lockReset = new object();                                                                                 // Mutual exclusion when resetting polling for an error reason
-      SOLNOTECTimer solnotecMonthTimer = null;                                                                                        // Periodically asks paired extensions to resend their online state
+      SOLNOTECTimer resendOnlineTimer = null;                                                                                   // Periodically asks paired extensions to resend their online state
       SOLNOTECPolling polling = null;                                                                                              // If communication errors out, keep trying to re establish it
       int backoffIndex = 0;
       bool init = true;                                                                                                         // Used once
@@ -98,8 +98,8 @@ namespace SOLNOTEC.SDK.Platform
       bool usedNativeFans = false;                                                                                              // native fan state the paired fans were built with
       int shadeWindowKeyInProgress = 0;                                                                                         // Atomic Interlocked guard that allows only one shade pair/unpair job to run concurrently.
       int fanWindowKeyInProgress = 0;                                                                                           // Atomic Interlocked guard that allows only one fan pair/unpair job to run concurrently.
-      SOLNOTECTimer duplicateTimer = null;                                                                                         // Delays re-applying keyed relay pairings
-      Action<string> crosstalk;                                                                                                 // Console writer
+      SOLNOTECTimer keyedRelayTimer = null;                                                                                     // Delays re-applying keyed relay pairings
+      Action<string> logWriter;                                                                                                 // Console writer
       #endregion
       #region Interactive Initializers
 
@@ -121,9 +121,9 @@ namespace SOLNOTEC.SDK.Platform
         moduleName = module;
         this.licenseID = licenseID;
 
-        License = new SOLNOTECDebugSwitch(System.Reflection.Assembly.GetExecutingAssembly(), module, CPLLCIO.isTesting());
-        crosstalk = new Action<string>(toCrosstalk);
-        isDebugging = License.isOn;
+        DebugSwitch = new SOLNOTECDebugSwitch(System.Reflection.Assembly.GetExecutingAssembly(), module, CPLLCIO.isTesting());
+        logWriter = new Action<string>(writeLog);
+        isDebugging = DebugSwitch.isOn;
         onConsole?.Invoke($"onDebugging {isDebugging}");
 
         establishLicense();
@@ -131,7 +131,7 @@ namespace SOLNOTEC.SDK.Platform
         configurationArgs = DataDrivenConfigurationControllerArgs.FromResources(this.args, this.resources, ControllerId);
 
         Directory = args.DriverDataDirectoryPath;
-        solnotecMonthTimer = new SOLNOTECTimer(onSOLNOTECMonthTimer, 60.0, true, false);
+        resendOnlineTimer = new SOLNOTECTimer(onResendOnlineTimer, 60.0, true, false);
         }
 
       #endregion
@@ -143,12 +143,12 @@ namespace SOLNOTEC.SDK.Platform
 
       internal SOLNOTECLogger Logger
         {
-        get { return License.Logger; }
+        get { return DebugSwitch.Logger; }
         }
 
-      private void toCrosstalk(string message)
+      private void writeLog(string message)
         {
-        License.Log(message);
+        DebugSwitch.Log(message);
         }
 
       /// <remarks>Device</remarks>
@@ -216,13 +216,13 @@ namespace SOLNOTEC.SDK.Platform
       #endregion
       #region Protected Methods
 
-      private void onSOLNOTECMonthTimer()
+      private void onResendOnlineTimer()
         {
         try {
           List<IPlatformExtension> all;
           lock (lockSubEntities) { all = pairedList.Values.ToList(); }
-          foreach (IPlatformExtension solnotec in all)
-            { (solnotec as CPLLCSDKExtensionBase)?.resendOnline(); }
+          foreach (IPlatformExtension extension in all)
+            { (extension as CPLLCSDKExtensionBase)?.resendOnline(); }
           }
         catch (Exception e) { onException("onSOLNOTECMonthTimer", e); }
         }
@@ -233,10 +233,10 @@ namespace SOLNOTEC.SDK.Platform
       protected void establishDebugging()
       {
         onConsole?.Invoke($"useDebugging");
-        License.onException = new Action<string, Exception>(onException);
-        License.onConsole = isDebugging ? toConsole : null;
-        License.onChanged = new Action<bool>(onDebugger);
-        License.Start();
+        DebugSwitch.onException = new Action<string, Exception>(onException);
+        DebugSwitch.onConsole = isDebugging ? toConsole : null;
+        DebugSwitch.onChanged = new Action<bool>(onDebugger);
+        DebugSwitch.Start();
         }
         /// <summary>
         /// Method that updates activities when the debugging setting changes.
@@ -244,10 +244,10 @@ namespace SOLNOTEC.SDK.Platform
         /// <id>CPLLCSDKPlatform-handleDebug</id>
         protected virtual void handleDebug()
         {
-        bool wasDebugging = License.isOn;
+        bool wasDebugging = DebugSwitch.isOn;
         if (wasDebugging == isDebugging) { return; }
         isDebugging = wasDebugging;
-        License.onConsole = wasDebugging ? toConsole : null;
+        DebugSwitch.onConsole = wasDebugging ? toConsole : null;
         onConsole?.Invoke($"handleDebug {wasDebugging}");
         if (config != null)
             { config.onConsole = wasDebugging ? toConsole : null; }
@@ -274,11 +274,11 @@ namespace SOLNOTEC.SDK.Platform
         if (Transport != null)
           { Transport.DataReceived -= new EventHandler<GenericEventArgs<string>>(serialReceived); }
 
-        solnotecMonthTimer?.Dispose();
+        resendOnlineTimer?.Dispose();
         lock (keyRelayIDs)
-          { duplicateTimer?.Dispose(); }
+          { keyedRelayTimer?.Dispose(); }
         license?.Dispose();
-        License?.Dispose();
+        DebugSwitch?.Dispose();
         close(true);
 
         List<IPlatformExtension> pairedSnapshot;
@@ -286,7 +286,7 @@ namespace SOLNOTEC.SDK.Platform
           { pairedSnapshot = pairedList.Values.ToList(); }
 
         foreach (var ext in pairedSnapshot)
-          { onError(ext); }
+          { disposeExtension(ext); }
 
         SOLNOTECPolling.release(this);
         base.Dispose();
@@ -306,7 +306,7 @@ namespace SOLNOTEC.SDK.Platform
             onConsole?.Invoke("linkAgain Bail out as we are already trying to link again");
             return;
             }
-          int gone = backoffIndex;
+          int generation = backoffIndex;
           bool spawn = polling == null;
           if (spawn)
             {
@@ -315,7 +315,7 @@ namespace SOLNOTEC.SDK.Platform
             polling.onException = new Action<string, Exception>(onException);
             polling.backoffMaximum = 900;
             }
-          polling.onTimedout = () => { reset(link, gone); };
+          polling.onTimedout = () => { reset(link, generation); };
           if (spawn) { polling.Start(60); }
           polling.Failed();
           }
@@ -323,14 +323,14 @@ namespace SOLNOTEC.SDK.Platform
       /// <summary>
       /// Call back out of Polling down the pipeline.
       /// </summary>
-      private void reset(Action link, int gone)
+      private void reset(Action link, int generation)
         {
-        onConsole?.Invoke($"reset {gone}");
+        onConsole?.Invoke($"reset {generation}");
         lock (lockReset)
           {
-          if (dead || gone != backoffIndex) { return; }                // Stale request from an earlier link attempt
+          if (dead || generation != backoffIndex) { return; }          // Stale request from an earlier link attempt
           linkThread = Thread.CurrentThread;
-          linkDepth = gone;                                       // Store the state when we called reset
+          linkDepth = generation;                                 // Store the state when we called reset
           }
         try
           {
@@ -353,16 +353,16 @@ namespace SOLNOTEC.SDK.Platform
       private void close(bool removeFromReconnect)
         {
         onConsole?.Invoke($"close {removeFromReconnect}");
-        SOLNOTECPolling d;
+        SOLNOTECPolling oldPolling;
         lock (lockReset)
           {
           if (removeFromReconnect) { dead = true; }
           backoffIndex++;
           if (linkThread == Thread.CurrentThread) { linkDepth = backoffIndex; }
-          d = polling;
+          oldPolling = polling;
           polling = null;
           }
-        d?.Dispose();
+        oldPolling?.Dispose();
         }
       #endregion
       #region SOLNOTEC Options
@@ -431,7 +431,7 @@ namespace SOLNOTEC.SDK.Platform
           {
           onConsole?.Invoke("filterPairedDevice " + device.ID);
           lock (lockSubEntities)
-              { return pairedList.ContainsKey(device.ID) || pairingDevices.Contains(device.ID) || duplicates.Contains(device.ID); }
+              { return pairedList.ContainsKey(device.ID) || pairingDevices.Contains(device.ID) || blockedIds.Contains(device.ID); }
           }
 
       protected IPlatformExtension pairedDevice(SOLNOTECBaseDevice device)
@@ -476,7 +476,7 @@ namespace SOLNOTEC.SDK.Platform
         lock (lockSubEntities)
           {
           duplicate = pairedList.TryGetValue(device.ID, out old);
-          duplicate = duplicate || dead || pairingDevices.Contains(device.ID) || !wasRebuild && duplicates.Contains(device.ID);
+          duplicate = duplicate || dead || pairingDevices.Contains(device.ID) || !wasRebuild && blockedIds.Contains(device.ID);
           if (!duplicate)
               { pairingDevices.Add(device.ID); }
           }
@@ -485,7 +485,7 @@ namespace SOLNOTEC.SDK.Platform
           onConsole?.Invoke($"establishPairedDevice DUPLICATE PAIRING ATTEMPT {device.ID} {device.Name}");
           if (paired != old)
             {
-            onError(paired);
+            disposeExtension(paired);
             }
           return;
           }
@@ -495,19 +495,19 @@ namespace SOLNOTEC.SDK.Platform
         try
         {
           SOLNOTECRelayDevice relay = device as SOLNOTECRelayDevice;
-          if (unikey(paired) && relay != null && contains(relay))
+          if (isKeyableRelay(paired) && relay != null && isKeyedRelay(relay))
             {
-            IPlatformExtension trial = paired;
-            rebuildPair(relay, trial);                                                        // Remember how to rebuild the original extension
+            IPlatformExtension original = paired;
+            rememberOriginal(relay, original);                                                // Remember how to rebuild the original extension
             SOLNOTECRelayAsLight light = new SOLNOTECRelayAsLight(relay);
-            paired = rebuildPair(light);                                                      // Keyed relays are paired as lights
+            paired = pairAsLight(light);                                                      // Keyed relays are paired as lights
             ux = DeviceUxCategory.Light;
-            onError(trial);
+            disposeExtension(original);
             }
           CPLLCHVACDevice hvac = device as CPLLCHVACDevice;
           if (useHVACOverview && hvac != null)
             {
-            lock (pairLock)
+            lock (hvacOverviewLock)
               {
               if (hvacOverview == null && !hvacOverviewAttempted)
                 {
@@ -531,7 +531,7 @@ namespace SOLNOTEC.SDK.Platform
             subEntities.Add(subEntry);
             knownSubControllers[paired_id] = subEntry;
             knownSubEntities[device.ID] = ux;
-            onManaged(paired_id, new PlatformManagedDevice(ux, device.Name, device.Manufacturer, device.Model, device.SerialNumber));
+            setManagedDevice(paired_id, new PlatformManagedDevice(ux, device.Name, device.Manufacturer, device.Model, device.SerialNumber));
             }
           paired.onExtensionConsole += new sendString(onExtensionMessage);
           paired.onExtensionException += new sendException(onException);
@@ -542,7 +542,7 @@ namespace SOLNOTEC.SDK.Platform
             { paired.onLicenseStateChanged(false); }
           CPLLCSDKPairedHVACOverview overview = paired as CPLLCSDKPairedHVACOverview;
           List<CPLLCHVACDevice> hvacPaireds = new List<CPLLCHVACDevice>();
-          Dictionary<string, string> hvacNames = new Dictionary<string, string>();
+          Dictionary<string, string> namesToApply = new Dictionary<string, string>();
           bool closed = false;
           CPLLCSDKPairedHVACOverview current;
           lock (lockSubEntities)
@@ -561,20 +561,20 @@ namespace SOLNOTEC.SDK.Platform
                           { hvacPaireds.Add(extensionDevice); }
                       }
                   foreach (KeyValuePair<string, string> name in this.hvacNames)       // names pushed before the overview existed
-                      { hvacNames[name.Key] = name.Value; }
+                      { namesToApply[name.Key] = name.Value; }
                   }
               current = hvacOverview;
               }
           if (closed)
             {
-            onError(paired);
+            disposeExtension(paired);
             return;
             }
           foreach (CPLLCHVACDevice hvacDevice in hvacPaireds)
               {
               overview.addDevice(hvacDevice);
               string name;
-              if (hvacNames.TryGetValue(hvacDevice.ID, out name))
+              if (namesToApply.TryGetValue(hvacDevice.ID, out name))
                   { overview.setName(hvacDevice, name); }
               }
           if (hvac != null) { current?.addDevice(hvac); }
@@ -602,25 +602,25 @@ namespace SOLNOTEC.SDK.Platform
               if (!subEntities.Remove(subEntry))
                 { removedSubControllers.Add(paired_id); }
               knownSubControllers.Remove(paired_id);
-              onManaged(paired_id, null);
+              setManagedDevice(paired_id, null);
               }
             }
-          onError(paired);
+          disposeExtension(paired);
           throw;
         }
       }
-      private void onManaged(string key, PlatformManagedDevice pmd)
+      private void setManagedDevice(string key, PlatformManagedDevice managedDevice)
         {
-        onConsole?.Invoke($"{key} {pmd != null}");
+        onConsole?.Invoke($"{key} {managedDevice != null}");
         Dictionary<string, PlatformManagedDevice> clone = new Dictionary<string, PlatformManagedDevice>(ManagedDevices);
-        if (pmd == null) { clone.Remove(key); }
-        else { clone[key] = pmd; }
+        if (managedDevice == null) { clone.Remove(key); }
+        else { clone[key] = managedDevice; }
         ManagedDevices = clone;
         }
       /// <summary>
       /// Disposes an extension.
       /// </summary>
-      private void onError(IPlatformExtension ext)
+      private void disposeExtension(IPlatformExtension ext)
           {
           onConsole?.Invoke($"onError {ext}");
           try
@@ -710,7 +710,7 @@ namespace SOLNOTEC.SDK.Platform
         onPairedWindow(false);
         }
 
-      private static bool unikey(IPlatformExtension paired)
+      private static bool isKeyableRelay(IPlatformExtension paired)
         {
         return paired is CPLLCSDKPairedOutlet || paired is CPLLCSDKPairedSwitch switched && switched.isPlain;      // Elemental pairs only, not checking just switches here
         }
@@ -719,15 +719,15 @@ namespace SOLNOTEC.SDK.Platform
       /// </summary>
       /// <param name="relay">Core object from the paired extension</param>
       /// <param name="old">extension holding the core.</param>
-      private void rebuildPair(SOLNOTECRelayDevice relay, IPlatformExtension old)
+      private void rememberOriginal(SOLNOTECRelayDevice relay, IPlatformExtension old)
         {
         onConsole?.Invoke($"rebuildPair {relay.ID} {old}");
         Func<bool, IPlatformExtension> remake = (old as CPLLCSDKPlatformExtension)?.remake;
         if (remake == null)
           { remake = debugging => new CPLLCSDKPairedOutlet(this, relay, debugging); }
-        lock (mobileExtension) { mobileExtension[relay.ID] = remake; }
+        lock (originalRemakes) { originalRemakes[relay.ID] = remake; }
         }
-      private CPLLCSDKPairedLight rebuildPair(SOLNOTECRelayAsLight light)
+      private CPLLCSDKPairedLight pairAsLight(SOLNOTECRelayAsLight light)
         {
         onConsole?.Invoke($"rebuildPair {light.ID}");
         return new CPLLCSDKPairedLight(this, light, isDebugging, localSender => { }) { onApplied = localSender => { } };
@@ -747,17 +747,17 @@ namespace SOLNOTEC.SDK.Platform
           hasKeys = keyRelayIDs.Count > 0;
           }
         if (hasKeys)
-          { ThreadPool.QueueUserWorkItem(onDuplicateAgain); }
+          { ThreadPool.QueueUserWorkItem(applyKeyedRelaysQueued); }
         }
-      private bool contains(SOLNOTECRelayDevice relay)
+      private bool isKeyedRelay(SOLNOTECRelayDevice relay)
         { lock (keyRelayIDs) { return keyRelayIDs.Contains(relay.ID ?? string.Empty); } }
-      internal void addDuplicate(SOLNOTECRelayDevice relay, bool save)
+      internal void setKeyedRelay(SOLNOTECRelayDevice relay, bool asLight)
         {
-        onConsole?.Invoke($"addDuplicate {relay?.ID}::{save}");
+        onConsole?.Invoke($"addDuplicate {relay?.ID}::{asLight}");
         if (relay == null || string.IsNullOrEmpty(relay.ID) || !isKeyedToHome) { return; }
         try { lock (keyRelayIDs)
           {
-            if (!(save ? keyRelayIDs.Add(relay.ID) : keyRelayIDs.Remove(relay.ID)))
+            if (!(asLight ? keyRelayIDs.Add(relay.ID) : keyRelayIDs.Remove(relay.ID)))
               { return; }
             config.storeSaved<string>(OPTION_HOME_IDS, string.Join(OPTION_HOME_IDS_SEPARATOR, keyRelayIDs.OrderBy(id => id)), null);
           }
@@ -765,11 +765,11 @@ namespace SOLNOTEC.SDK.Platform
         lock (keyRelayIDs)
             {
             if (dead) { return; }
-            duplicateTimer?.Dispose();
-            duplicateTimer = new SOLNOTECTimer(onDuplicateReset, 5000.0, false, true);
+            keyedRelayTimer?.Dispose();
+            keyedRelayTimer = new SOLNOTECTimer(applyKeyedRelays, 5000.0, false, true);
             }
         }
-      private void onDuplicateReset()
+      private void applyKeyedRelays()
         {
         onConsole?.Invoke("onDuplicateReset");
         try
@@ -782,34 +782,34 @@ namespace SOLNOTEC.SDK.Platform
               {
               SOLNOTECBaseDevice pairedDevice = (pairing.Value as CPLLCSDKPlatformExtension)?.Device;
               var light = pairedDevice as SOLNOTECRelayAsLight;
-              var relay = unikey(pairing.Value) ? pairedDevice as SOLNOTECRelayDevice : null;
-              if (light != null && !contains(light.Relay))
-                { onDuplicateClose(pairing.Key, light.Relay, false); }
-              else if (relay != null && contains(relay))
-                { onDuplicateClose(pairing.Key, relay, true); }
+              var relay = isKeyableRelay(pairing.Value) ? pairedDevice as SOLNOTECRelayDevice : null;
+              if (light != null && !isKeyedRelay(light.Relay))
+                { repairRelay(pairing.Key, light.Relay, false); }
+              else if (relay != null && isKeyedRelay(relay))
+                { repairRelay(pairing.Key, relay, true); }
               }
             }
           }
         catch (Exception e) { onException("onDuplicateReset", e); }
         }
-      private void onDuplicateAgain(object state)
+      private void applyKeyedRelaysQueued(object state)
         {
-        onDuplicateReset();
+        applyKeyedRelays();
         }
       /// <summary>
       /// Re-pairs a relay as a light when keyed, or back to its original extension when no longer keyed.
       /// </summary>
       /// <param name="id">Id of the paired extension</param>
       /// <param name="relay">Relay of the paired extension</param>
-      /// <param name="wasLightOtherwise">True to pair as a light</param>
-      private void onDuplicateClose(string id, SOLNOTECRelayDevice relay, bool wasLightOtherwise)
+      /// <param name="asLight">True to pair as a light</param>
+      private void repairRelay(string id, SOLNOTECRelayDevice relay, bool asLight)
         {
-        onConsole?.Invoke($"onDuplicateClose {id}::{relay.Name}::{wasLightOtherwise}");
+        onConsole?.Invoke($"onDuplicateClose {id}::{relay.Name}::{asLight}");
         IPlatformExtension pair;
         lock (lockSubEntities) { pairedList.TryGetValue(id, out pair); }
         if (pair == null || dead) { return; }
-        if (wasLightOtherwise) { rebuildPair(relay, pair); }
-        onDuplicate(pair, id);
+        if (asLight) { rememberOriginal(relay, pair); }
+        unpair(pair, id);
         onEnd();                                                                    // Publish the removal before pairing again
         Thread.Sleep(2000);
         try
@@ -818,28 +818,28 @@ namespace SOLNOTEC.SDK.Platform
           IPlatformExtension paired;
           SOLNOTECBaseDevice pairedDevice;
           DeviceUxCategory ux;
-          if (wasLightOtherwise)
+          if (asLight)
             { SOLNOTECRelayAsLight light = new SOLNOTECRelayAsLight(relay);
-            paired = rebuildPair(light);
+            paired = pairAsLight(light);
             pairedDevice = light;
             ux = DeviceUxCategory.Light;
             }
           else
             {
             Func<bool, IPlatformExtension> extension;
-            lock (mobileExtension) { mobileExtension.TryGetValue(id, out extension); }
+            lock (originalRemakes) { originalRemakes.TryGetValue(id, out extension); }
             paired = extension == null ? new CPLLCSDKPairedOutlet(this, relay, isDebugging) : extension(isDebugging);
             pairedDevice = relay;
             ux = DeviceUxCategory.Outlet;
             }
-          onDuplicatePair(pair, paired, pairedDevice);
-          onError(pair);
+          notifyPairedAgain(pair, paired, pairedDevice);
+          disposeExtension(pair);
           establishPairedDevice(paired, pairedDevice, ux, true);
           }
         finally
           {
-          lock (lockSubEntities) { duplicates.Remove(id); }
-          onError(pair);
+          lock (lockSubEntities) { blockedIds.Remove(id); }
+          disposeExtension(pair);
           }
         onEnd();
         }
@@ -884,8 +884,7 @@ namespace SOLNOTEC.SDK.Platform
         UpdateSubControllers(added, removed);
         lock (lockPublish)
           {
-          IDictionary<string, PlatformManagedDevice> managed = ManagedDevices;
-          NotifyPropertyChanged("platform:managedDevices", CreateValueForEntries<PlatformManagedDevice>(managed));
+          NotifyPropertyChanged("platform:managedDevices", CreateValueForEntries<PlatformManagedDevice>(ManagedDevices));
           }
         }
       /// <summary>
@@ -917,7 +916,7 @@ namespace SOLNOTEC.SDK.Platform
         onConsole?.Invoke($"rebuildPairs {pending.Count}");
         if (pending.Count == 0) { return; }
         foreach (pendingPair swap in pending)
-          { onDuplicate(swap.old, swap.id); }
+          { unpair(swap.old, swap.id); }
         onEnd();
         Thread.Sleep(2000);
         foreach (pendingPair swap in pending)
@@ -926,25 +925,25 @@ namespace SOLNOTEC.SDK.Platform
             {
             if (dead)
               {
-              onError(swap.fresh);
+              disposeExtension(swap.fresh);
               continue;
               }
             DeviceUxCategory ux;
             lock (lockManagedList) { knownSubEntities.TryGetValue(swap.id, out ux); }
-            onDuplicatePair(swap.old, swap.fresh, swap.old.Device);
-            onError(swap.old);
+            notifyPairedAgain(swap.old, swap.fresh, swap.old.Device);
+            disposeExtension(swap.old);
             establishPairedDevice(swap.fresh, swap.old.Device, ux, true);
             }
           catch (Exception e) { onException("rebuildPairs " + swap.old.ControllerId, e); }
           finally
             {
-            lock (lockSubEntities) { duplicates.Remove(swap.id); }
-            onError(swap.old);
+            lock (lockSubEntities) { blockedIds.Remove(swap.id); }
+            disposeExtension(swap.old);
             }
           }
         onEnd();
         }
-      private void onDuplicatePair(IPlatformExtension old, IPlatformExtension extension, SOLNOTECBaseDevice device)
+      private void notifyPairedAgain(IPlatformExtension old, IPlatformExtension extension, SOLNOTECBaseDevice device)
         {
         onConsole?.Invoke($"onDuplicatePair {device?.ID}");
         try
@@ -956,7 +955,7 @@ namespace SOLNOTEC.SDK.Platform
       /// </summary>
       /// <param name="old">Extension being removed.</param>
       /// <param name="id">Key of the extension in the paired list.</param>
-      private void onDuplicate(IPlatformExtension old, string id)
+      private void unpair(IPlatformExtension old, string id)
         {
         string old_id = ((ReflectedAttributeDriverEntity)old).ControllerId;
         onConsole?.Invoke($"onDuplicate {old_id}");
@@ -970,11 +969,11 @@ namespace SOLNOTEC.SDK.Platform
           if (!knownSubControllers.TryGetValue(old_id, out paired) || !subEntities.Remove(paired))      // If we didnt remove it, then this paired item came from the host in a previous execution of this driver
             { removedSubControllers.Add(old_id); }
           knownSubControllers.Remove(old_id);
-          onManaged(old_id, null);
+          setManagedDevice(old_id, null);
           }
         lock (lockSubEntities)
           {
-          duplicates.Add(id);
+          blockedIds.Add(id);
           pairedList.Remove(id);
           }
         }
@@ -1151,11 +1150,11 @@ namespace SOLNOTEC.SDK.Platform
       #region Platform Logging
       protected Action<string> toConsole
         {
-        get { return crosstalk; }
+        get { return logWriter; }
         }
       protected Action<string> onConsole
         {
-        get { return isDebugging ? crosstalk : null; }
+        get { return isDebugging ? logWriter : null; }
         }
       /// <summary>
       /// Method to handle a forwarded exception from an implentation.

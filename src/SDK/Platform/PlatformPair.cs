@@ -16,15 +16,15 @@ namespace SOLNOTEC.SDK.Platform
 
         public static object CreatePairedObject(string domain, CPLLCSDKPlatform owner, SOLNOTECBaseDevice device, bool testing = false)
         {
-            string iBASE_NAMESPACE = "SOLNOTEC.SDK.Platform." + domain;
+            string typeName = "SOLNOTEC.SDK.Platform." + domain;
 
             // find the Object type
-            Type type = Type.GetType(iBASE_NAMESPACE);
+            Type type = Type.GetType(typeName);
             if (type != null) return Activator.CreateInstance(type, owner, device, testing);
 
             foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
-                type = assembly.GetType(iBASE_NAMESPACE);
+                type = assembly.GetType(typeName);
                 if (type != null) break;
             }
 

@@ -31,7 +31,7 @@ namespace SOLNOTEC.SDK.Platform
         public void setOwnerDevice(bool asLight)
         {
             onConsole?.Invoke("ProtectionMechanismOfPowered.setOwnerDevice " + relay.Name + " " + asLight);
-            try { paired.getPlatform()?.addDuplicate(relay, asLight); }
+            try { paired.getPlatform()?.setKeyedRelay(relay, asLight); }
             catch (Exception e) { onException?.Invoke("ProtectionMechanismOfPowered.setOwnerDevice", e); }
         }
 
@@ -39,10 +39,5 @@ namespace SOLNOTEC.SDK.Platform
         public void Update() { onConsole?.Invoke("ProtectionMechanismOfPowered.Update " + relay.Name + " " + relay.isOn); }
 
         public void Dispose() { onConsole = null; }
-
-        // the names CPLLCSDKPairedSwitch calls these by
-        internal void ix(Action<string> console, Action<string, Exception> exception) { Link(console, exception); }
-        internal void iy(bool asLight) { setOwnerDevice(asLight); }
-        internal void ejd() { Update(); }
     }
 }

@@ -4,7 +4,7 @@ namespace SOLNOTEC.SDK.Platform
 {
     public class SOLNOTECRelayAsLight : SOLNOTECLightDevice
     {
-        private SOLNOTECRelayDevice dcy;
+        private SOLNOTECRelayDevice _relay;
 
         public SOLNOTECRelayAsLight(SOLNOTECRelayDevice relay)
         {
@@ -29,12 +29,12 @@ namespace SOLNOTEC.SDK.Platform
 
         public SOLNOTECRelayDevice Relay
         {
-            get => dcy;
+            get => _relay;
         }
 
-        private void setRelay(SOLNOTECRelayDevice b)
+        private void setRelay(SOLNOTECRelayDevice value)
         {
-            dcy = b;
+            _relay = value;
         }
 
         public void sync()
