@@ -207,7 +207,7 @@ namespace SOLNOTEC.Tests
             e.ExecuteCommand(command, parameters.ToDictionary(p => p.Item1, p => v(p.Item2)));
 
         /// <summary>The first lines of a text list.</summary>
-        static IEnumerable<string> lines(BaseDriverEntity e, int id, int count) => Enumerable.Range(id, count).Select(i => get<string>(e, "UI/STATUS" + i + "L"));
+        static IEnumerable<string> lines(BaseDriverEntity e, int first, int count) => Enumerable.Range(first, count).Select(i => get<string>(e, "UI/STATUS" + i + "L"));
 
         static T get<T>(BaseDriverEntity e, string property) => e.GetState().PropertyValues[property].GetValue<T>();
 
@@ -372,8 +372,8 @@ namespace SOLNOTEC.Tests
                 Assert.Equal((true, 60L, true, 2L), (get<bool>(e, "AutoLockEnabled"), get<long>(e, "AutoLockDelay"), get<bool>(e, "PrivacyMode"), get<long>(e, "Volume")));
 
                 var schedule = entries(("accessType", "weekly"), ("weeklyAccessSchedule", entries(("activeDays", new[] { "monday", "friday" }), ("startTimeInMinutes", 480), ("stopTimeInMinutes", 1020))));
-                var added_ = run(e, "EntryUserManagementAddUser", ("userName", "Bob"), ("pin", "1234"), ("schedule", schedule), ("enabled", true)).Value.GetValue<DriverEntityValueDictionary>();
-                Assert.Equal(("u2", "ok"), (added_["userId"].GetValue<string>(), added_["errorCode"].GetValue<string>()));
+                var addResult = run(e, "EntryUserManagementAddUser", ("userName", "Bob"), ("pin", "1234"), ("schedule", schedule), ("enabled", true)).Value.GetValue<DriverEntityValueDictionary>();
+                Assert.Equal(("u2", "ok"), (addResult["userId"].GetValue<string>(), addResult["errorCode"].GetValue<string>()));
                 Assert.Equal("ok", run(e, "EntryUserManagementModifyUser", ("userId", "u2"), ("userName", "Rob"), ("schedule", entries(("accessType", "always")))).Value.GetValue<string>());
                 Assert.Equal("ok", run(e, "EntryUserManagementRemoveUser", ("userId", "u1")).Value.GetValue<string>());
                 Assert.Equal("userNotFound", run(e, "EntryUserManagementRemoveUser", ("userId", "u9")).Value.GetValue<string>());

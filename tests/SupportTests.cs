@@ -115,7 +115,7 @@ namespace SOLNOTEC.Tests
             {
                 responder.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 responder.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.PacketInformation, true);
-                responder.Bind(new IPEndPoint(IPAddress.Any, 1900));
+                responder.Bind(new IPEndPoint(IPAddress.Any, SOLNOTECSsdp.port));
                 responder.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(IPAddress.Parse(SOLNOTECSsdp.group)));
                 new Thread(() =>
                 {

@@ -270,9 +270,9 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
             {
                 if (id != null && types.TryGetValue(id, out EntityTypeInstance found)) return found;
             }
-            Type host = typeof(BaseDriverEntity).Assembly.GetExportedTypes()
+            Type hostType = typeof(BaseDriverEntity).Assembly.GetExportedTypes()
                 .FirstOrDefault(t => (t.GetCustomAttribute<EntityDataTypeAttribute>()?.Id ?? t.Name) == id);
-            return host == null ? null : new EntityTypeInstance { Id = id, CorrespondingType = host };
+            return hostType == null ? null : new EntityTypeInstance { Id = id, CorrespondingType = hostType };
         }
 
         /// <summary>Host side: the properties with their definitions.</summary>

@@ -136,17 +136,17 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
         private static bool toList(DriverEntityValueList list, Type t, out object result)
         {
             result = null;
-            Type item = t.IsArray ? t.GetElementType() : t.IsGenericType && t.GetGenericArguments().Length == 1 ? t.GetGenericArguments()[0] : null;
-            Type listType = item == null ? null : typeof(List<>).MakeGenericType(item);
-            if (item == null || !t.IsArray && !t.IsAssignableFrom(listType)) return false;
+            Type itemType = t.IsArray ? t.GetElementType() : t.IsGenericType && t.GetGenericArguments().Length == 1 ? t.GetGenericArguments()[0] : null;
+            Type listType = itemType == null ? null : typeof(List<>).MakeGenericType(itemType);
+            if (itemType == null || !t.IsArray && !t.IsAssignableFrom(listType)) return false;
             var items = (IList) Activator.CreateInstance(listType);
             foreach (DriverEntityValue element in list)
             {
-                if (!element.convert(item, out object o)) return false;
+                if (!element.convert(itemType, out object o)) return false;
                 items.Add(o);
             }
             if (!t.IsArray) { result = items; return true; }
-            Array array = Array.CreateInstance(item, items.Count);
+            Array array = Array.CreateInstance(itemType, items.Count);
             items.CopyTo(array, 0);
             result = array;
             return true;
