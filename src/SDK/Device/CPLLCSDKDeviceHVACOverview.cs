@@ -56,7 +56,7 @@ namespace SOLNOTEC.SDK.Device
 
         private CPLLCSDKExtensionUIHVAC find(SOLNOTECBaseDevice device)
         {
-            return all().FirstOrDefault(t => t.fao().ID == device?.ID);
+            return all().FirstOrDefault(t => t.getDevice().ID == device?.ID);
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace SOLNOTEC.SDK.Device
             CPLLCSDKExtensionUIHVAC ui;
             lock (thermostats)
             {
-                if (device == null || thermostats.Count >= maximum || thermostats.Any(t => t.fao().ID == device.ID)) { return false; }
+                if (device == null || thermostats.Count >= maximum || thermostats.Any(t => t.getDevice().ID == device.ID)) { return false; }
                 ui = new CPLLCSDKExtensionUIHVAC(_owner, device, settings, cFirstId + thermostats.Count * CPLLCSDKExtensionUIHVAC.totalIDs, true);
                 ui.Name = names.TryGetValue(device.ID, out var name) && name.Length > 0 ? name : device.Name;
                 thermostats.Add(ui);
@@ -244,7 +244,7 @@ namespace SOLNOTEC.SDK.Device
         private void updateTile()
         {
             var uis = all();
-            string fb = string.Format("{0} Thermostats, {1} On", uis.Length, uis.Count(t => !string.Equals(((CPLLCHVACDevice)t.fao()).currentMode, "off", StringComparison.OrdinalIgnoreCase)));
+            string fb = string.Format("{0} Thermostats, {1} On", uis.Length, uis.Count(t => !string.Equals(((CPLLCHVACDevice)t.getDevice()).currentMode, "off", StringComparison.OrdinalIgnoreCase)));
             (_owner.Properties["iosUIAState"] as SOLNOTECProperty<string>).Value = fb;
             (_owner.Properties["iosUIAAction"] as SOLNOTECProperty<string>).Value = fb;
         }

@@ -297,28 +297,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         /// <returns><c>true</c> if this instance is in overview; otherwise, <c>false</c>.</returns>
         internal bool isInOverview() => this.getSettings()?.inOverview ?? false;
-        // The accessors as the UI files call them: cfe/far/fap/fao/faq/fas/cff/cfh/cfk/cfl/cen,
-        // establishConfiguration/Owner/id/settings/property/device (GALRODOR) and Assert/Key/... (OCS, ListStatusButton).
-        internal void cfe(ICPLLCOwner b) => this.setOwner(b);
-        internal void cfe(SOLNOTEC.BaseClass.SOLNOTECBaseDevice b) => this.setDevice(b);
-        internal void cfe(CPLLCSDKDeviceSettings b) => this.setSettings(b);
-        internal void cfe(string b) => this.setName(b);
-        internal void cfe(int b) => this.setVar(b);
-        internal void cfe(bool b) => this.setOption1(b);
-        internal ICPLLCOwner cfe() => this.getOwner();
-        internal string far() => this.getName();
-        internal CPLLCSDKDeviceSettings fap() => this.getSettings();
-        internal SOLNOTEC.BaseClass.SOLNOTECBaseDevice fao() => this.getDevice();
-        internal int faq() => this.getVar();
-        internal bool fas() => this.getOption1();
-        internal void cff(int b) => this.setPort(b);
-        internal int cff() => this.getPort();
-        internal void cfh(bool b) => this.setOption2(b);
-        internal bool cfh() => this.getOption2();
-        internal void cfk(bool b) => this.setOption3(b);
-        internal bool cfk() => this.getOption3();
-        internal bool cfl() => this.getIsTesting();
-        internal Action<string> cen => this._onConsole;
+        internal void establishConfiguration(bool b) => this.setOption1(b);
         internal void establishConfiguration(ICPLLCOwner b) => this.setOwner(b);
         internal void establishConfiguration(SOLNOTEC.BaseClass.SOLNOTECBaseDevice b) => this.setDevice(b);
         internal void establishConfiguration(CPLLCSDKDeviceSettings b) => this.setSettings(b);
@@ -328,13 +307,7 @@ namespace SOLNOTEC.SDK.Extension
         internal int id() => this.getVar();
         internal CPLLCSDKDeviceSettings settings() => this.getSettings();
         internal string property(string suffix) => this.pr(suffix);
-        internal CPLLCSDKExtensionBase device() => (CPLLCSDKExtensionBase)this.getOwner();
-        internal void Assert(ICPLLCOwner b) => this.setOwner(b);
-        internal void Assert(SOLNOTEC.BaseClass.SOLNOTECBaseDevice b) => this.setDevice(b);
-        internal void Assert(CPLLCSDKDeviceSettings b) => this.setSettings(b);
-        internal void Assert(string b) => this.setName(b);
-        internal void Assert(int b) => this.setVar(b);
-        internal void Assert(bool b) => this.setOption1(b);
+        internal CPLLCSDKExtensionBase extension() => (CPLLCSDKExtensionBase)this.getOwner();
         internal string Key => this.getName();
         internal bool getIsList() => this.getOption1();
         internal string getFieldPrefix() => this.Id;

@@ -21,18 +21,18 @@ namespace SOLNOTEC.SDK.Extension {
     //
     public CPLLCSDKExtensionUIButtonList(ICPLLCOwner owner, string type, int id, string item, int number = cMaximum) { // number of available buttons...
       if (string.IsNullOrWhiteSpace(item)) throw new ArgumentException("UiButtonList: Item invalid or missing", "item");
-      cfe(owner);
-      cfe(owner?.Settings);
-      cfe(type);
-      cfe(id);
-      cff(Math.Max(0, number)); // the number of buttons for this List
+      establishConfiguration(owner);
+      establishConfiguration(owner?.Settings);
+      establishConfiguration(type);
+      establishConfiguration(id);
+      setMaximum(Math.Max(0, number)); // the number of buttons for this List
       itemName = item.Trim();
       var itemId = CPLLCSDKUIX.uiRemoveSpaces(this.Item);
       itemKey = string.Format("{0}{1}", char.ToLowerInvariant(itemId[0]), itemId.Substring(1));
       Prefix = "UiButtonList"; // for Console, Database, Debug, etc.
       hasVisible = false;
       hasEnable = false;
-      for (var i = 0; i < cff(); i++) buttons.Add(new CPLLCSDKExtensionUIButton(owner, this.Item, id + i, new CPLLCSDKUIXButton { index = i }) { hasSequence = false, triggerOnPress = false, useText = true });
+      for (var i = 0; i < getMaximum(); i++) buttons.Add(new CPLLCSDKExtensionUIButton(owner, this.Item, id + i, new CPLLCSDKUIXButton { index = i }) { hasSequence = false, triggerOnPress = false, useText = true });
     }
     //
     // Naming helpers...
@@ -47,13 +47,13 @@ namespace SOLNOTEC.SDK.Extension {
       return names.FindIndex(a => string.Equals(a, name.Trim(), StringComparison.OrdinalIgnoreCase));
     }
     public void setNames(IList<string> list) { // the button names, in order (up to the number of buttons)
-      onConsole?.Invoke($"UiButtonList.({Id}, {far()}) - setNames({list?.Count})");
+      onConsole?.Invoke($"UiButtonList.({Id}, {getName()}) - setNames({list?.Count})");
       names.Clear();
-      names.AddRange(Enumerable.Take(list ?? new List<string>(), cff()).Select(a => a?.Trim() ?? string.Empty));
+      names.AddRange(Enumerable.Take(list ?? new List<string>(), getMaximum()).Select(a => a?.Trim() ?? string.Empty));
       for (int i = 0; i < Count; i++) { buttons[i].Value.text = names[i]; buttons[i].Value.uiText = names[i]; }
     }
     public void press(int index) { // press a button as the UI does
-      onConsole?.Invoke($"UiButtonList.({Id}, {far()}) - press({index}) IsActive={isActive}");
+      onConsole?.Invoke($"UiButtonList.({Id}, {getName()}) - press({index}) IsActive={isActive}");
       if (!isActive || index < 0 || index >= Count) return;
       handlePress(index);
     }
@@ -65,48 +65,48 @@ namespace SOLNOTEC.SDK.Extension {
     // Extension lifecycle...
     //
     public override void Dispose() {
-      onConsole?.Invoke(Id + ", " + far() + " - Dispose()");
+      onConsole?.Invoke(Id + ", " + getName() + " - Dispose()");
       foreach (var b in buttons) b.Dispose();
     }
     public override void Link(bool isTesting = false) {
-      onConsole?.Invoke($"UiButtonList.({Id}, {far()}) - Link({isTesting})");
+      onConsole?.Invoke($"UiButtonList.({Id}, {getName()}) - Link({isTesting})");
       base.Link(isTesting);
-      for (int i = 0; i < cff(); i++) {
+      for (int i = 0; i < getMaximum(); i++) {
         int j = i;
-        buttons[i].onConsole = cen; buttons[i].onException = onException;
+        buttons[i].onConsole = _onConsole; buttons[i].onException = onException;
         buttons[i].onButtonPressed = () => handlePress(j);
         buttons[i].Link(isTesting);
       }
     }
     public override void establishProperties() {
-      onConsole?.Invoke($"UiButtonList.({Id}, {far()}) - establishProperties({Count})");
+      onConsole?.Invoke($"UiButtonList.({Id}, {getName()}) - establishProperties({Count})");
       foreach (var b in buttons) b.establishProperties();
       removeProperty(prValues);
       base.addProperty<IEnumerable<DriverEntityAvailableValue>>(prValues, null, null, false, null).Value = names.Select(a => CPLLCIO.CreateAvailableValue(a, a)).ToList();
     }
     public override void establishActions() {
-      onConsole?.Invoke($"UiButtonList.({Id}, {far()}) - establishActions({Count})");
+      onConsole?.Invoke($"UiButtonList.({Id}, {getName()}) - establishActions({Count})");
       for (int i = 0; i < Count; i++) buttons[i].establishActions();
       removeAction(caPress);
       if (Count > 0) this.addSequenceAction<string>(caPress, Item + " " + CPLLCSDKExtensionUIButton.pfPressAction, itemKey, name => press(find(name)), null, null, prValues);
     }
     public override void establishEvents() {
-      onConsole?.Invoke($"UiButtonList.({Id}, {far()}) - establishEvents({Count})");
-      for (int i = 0; i < cff(); i++) { buttons[i].hasEvent = i < Count; buttons[i].establishEvents(); }
+      onConsole?.Invoke($"UiButtonList.({Id}, {getName()}) - establishEvents({Count})");
+      for (int i = 0; i < getMaximum(); i++) { buttons[i].hasEvent = i < Count; buttons[i].establishEvents(); }
     }
     //
     public override string createUI(int indent = 12) { // UI generation...
-      onConsole?.Invoke($"UiButtonList.({Id}, {far()}) - createUI({indent}), Count={Count}");
+      onConsole?.Invoke($"UiButtonList.({Id}, {getName()}) - createUI({indent}), Count={Count}");
       string s = string.Empty;
       for (int i = 0; i < Count; i++) s += buttons[i].createUI(indent + 3);
       return Count == 0 ? string.Empty : CPLLCSDKUIX.uiButtonGroupBegin(indent) + s + CPLLCSDKUIX.uiButtonGroupEnd(indent);
     }
     public override void initializeUI() {
-      onConsole?.Invoke(Id + ", " + far() + " - initializeUI()");
+      onConsole?.Invoke(Id + ", " + getName() + " - initializeUI()");
       for (int i = 0; i < Count; i++) buttons[i].initializeUI();
     }
     public override void updateUI(bool visible = true, bool enabled = true) {
-      onConsole?.Invoke($"UiButtonList.({Id}, {far()}) - updateUI({visible}, {enabled})");
+      onConsole?.Invoke($"UiButtonList.({Id}, {getName()}) - updateUI({visible}, {enabled})");
       for (int i = 0; i < Count; i++) buttons[i].updateUI(visible, enabled);
     }
   }

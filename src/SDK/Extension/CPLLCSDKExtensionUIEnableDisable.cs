@@ -24,7 +24,7 @@ namespace SOLNOTEC.SDK.Extension
 
         // accessors
 
-        public bool State { get { return device().isEnabled; } }
+        public bool State { get { return extension().isEnabled; } }
 
         // base
         
@@ -54,13 +54,13 @@ namespace SOLNOTEC.SDK.Extension
             onConsole?.Invoke(Id + ".CPLLCSDKExtensionUIEnableDisable.retrieveAttributes(" + Owner + "): called");
 
             // retrieve value
-            device().isEnabled = getSaved<string>(UI.ENABLE, CPLLCSDKCommon.enabled) == CPLLCSDKCommon.enabled;
+            extension().isEnabled = getSaved<string>(UI.ENABLE, CPLLCSDKCommon.enabled) == CPLLCSDKCommon.enabled;
 
             // fire event by new state
-            raiseEvent(device().isEnabled ? STATE.ENABLED : STATE.DISABLED);
+            raiseEvent(extension().isEnabled ? STATE.ENABLED : STATE.DISABLED);
 
             // update state after retrieve without communication
-            setState<bool>("STATE.ISENABLED", device().isEnabled);
+            setState<bool>("STATE.ISENABLED", extension().isEnabled);
         }
         // establish command properties
         public override void establishProperties()
@@ -68,7 +68,7 @@ namespace SOLNOTEC.SDK.Extension
             onConsole?.Invoke(Id + ".CPLLCSDKExtensionUIMonostableEdge.establishProperties(" + Owner + "): called");
 
             // add state property with default
-            addState<bool>("STATE.ISENABLED", Owner + " is enabled", device().isEnabled);
+            addState<bool>("STATE.ISENABLED", Owner + " is enabled", extension().isEnabled);
         }
         // establish command actions
         public override void establishActions()
@@ -82,12 +82,12 @@ namespace SOLNOTEC.SDK.Extension
         // handle enable disable
         protected virtual void handleState(bool enabled)
         {
-            onConsole?.Invoke(string.Format("CPLLCSDKExtensionUIEnableDisable.handleState({0}({1}): called with enabled:{2} from licensed:{3} with enabled:{4}", Id, Owner, enabled, device().isLicensed, device().isEnabled));
+            onConsole?.Invoke(string.Format("CPLLCSDKExtensionUIEnableDisable.handleState({0}({1}): called with enabled:{2} from licensed:{3} with enabled:{4}", Id, Owner, enabled, extension().isLicensed, extension().isEnabled));
 
-            if (!device().isLicensed || device().isEnabled == enabled) return;
+            if (!extension().isLicensed || extension().isEnabled == enabled) return;
 
             // set new state
-            device().isEnabled = enabled;
+            extension().isEnabled = enabled;
 
             // store changed on/off state without saving
             storeSaved<string>(UI.ENABLE, enabled ? CPLLCSDKCommon.enabled : CPLLCSDKCommon.disabled);

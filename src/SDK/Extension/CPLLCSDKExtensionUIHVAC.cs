@@ -25,12 +25,12 @@ namespace SOLNOTEC.SDK.Extension
 
         public CPLLCSDKExtensionUIHVAC(ICPLLCOwner owner, CPLLCHVACDevice device, CPLLCSDKDeviceSettings settings, int id, bool isList = false)
         {
-            cfe(owner);
-            cfe(device);
-            cfe(settings);
-            cfe(settings.coverType);
-            cfe(id);
-            cfe(isList);
+            establishConfiguration(owner);
+            establishConfiguration(device);
+            establishConfiguration(settings);
+            establishConfiguration(settings.coverType);
+            establishConfiguration(id);
+            establishConfiguration(isList);
 
             Prefix = "hvac";
 
@@ -68,7 +68,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void Dispose()
         {
-            onConsole?.Invoke($"{Id} {far()} Dispose");
+            onConsole?.Invoke($"{Id} {getName()} Dispose");
             thermostat.Dispose();
             uiMode.Dispose();
             uiLine?.Dispose();
@@ -78,7 +78,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             base.Link(isTesting);
 
-            thermostat.onConsole = cen;
+            thermostat.onConsole = _onConsole;
             thermostat.onException = onException;
             thermostat.onModeChanged = sendMode;
             thermostat.onHeatSetpointChanged = () => sendSetpoint(scaled.setHeatTemp);
@@ -86,12 +86,12 @@ namespace SOLNOTEC.SDK.Extension
             thermostat.onAutoSetpointChanged = () => sendSetpoint(scaled.setAutoTemp);
             thermostat.Link(isTesting);
 
-            uiMode.onConsole = cen;
+            uiMode.onConsole = _onConsole;
             uiMode.onException = onException;
             uiMode.onValueChanged = selectMode;
             uiMode.Link(isTesting);
 
-            if (uiLine != null) { uiLine.onConsole = cen; uiLine.onException = onException; uiLine.Link(isTesting); }
+            if (uiLine != null) { uiLine.onConsole = _onConsole; uiLine.onException = onException; uiLine.Link(isTesting); }
         }
 
         public override void establishAttributes()
@@ -107,7 +107,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishProperties()
         {
-            onConsole?.Invoke($"{Id} {far()} establishProperties {scaled.heat.min}-{scaled.heat.max} {scaled.cool.min}-{scaled.cool.max} celsius {scaled.isCentigrade}");
+            onConsole?.Invoke($"{Id} {getName()} establishProperties {scaled.heat.min}-{scaled.heat.max} {scaled.cool.min}-{scaled.cool.max} celsius {scaled.isCentigrade}");
             thermostat.establishProperties(scaled.heat, scaled.cool);
             uiMode.establishProperties();
             uiLine?.establishProperties();
@@ -127,8 +127,8 @@ namespace SOLNOTEC.SDK.Extension
         public override void initializeUI()
         {
             thermostat.initializeUI();
-            uiMode.initializeUI(fas() ? far() + " Mode" : "Mode");
-            uiLine?.setText(far(), getFB());
+            uiMode.initializeUI(getIsList() ? getName() + " Mode" : "Mode");
+            uiLine?.setText(getName(), getFB());
         }
 
         /// <summary>Reads the device again (in the shown scale).</summary>
@@ -143,10 +143,10 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void updateUI(bool visible = true, bool enabled = true)
         {
-            onConsole?.Invoke($"{Id} {far()} updateUI {scaled.currentMode} {visible}:{enabled}");
+            onConsole?.Invoke($"{Id} {getName()} updateUI {scaled.currentMode} {visible}:{enabled}");
             thermostat.updateUI(visible, enabled);
             uiMode.updateUI(visible, enabled);
-            uiLine?.setText(far(), getFB());
+            uiLine?.setText(getName(), getFB());
         }
 
         public override string createUI(int indent = 15)
@@ -158,7 +158,7 @@ namespace SOLNOTEC.SDK.Extension
         private void selectMode(string name)
         {
             string key = modeKey(name);
-            onConsole?.Invoke($"{Id} {far()} selectMode {name} = {key}");
+            onConsole?.Invoke($"{Id} {getName()} selectMode {name} = {key}");
             if (key != null) { thermostat.setMode(key, true); }
         }
 
@@ -166,7 +166,7 @@ namespace SOLNOTEC.SDK.Extension
         private void sendMode(string mode)
         {
             string key = modeKey(mode);
-            onConsole?.Invoke($"{Id} {far()} sendMode {mode} = {key}");
+            onConsole?.Invoke($"{Id} {getName()} sendMode {mode} = {key}");
             if (key == null || !isActive) { return; }
 
             scaled.currentMode = key;
@@ -179,7 +179,7 @@ namespace SOLNOTEC.SDK.Extension
         // the thermostat changed a setpoint: send it to the device (converted to its scale)
         private void sendSetpoint(Action<double> send)
         {
-            onConsole?.Invoke($"{Id} {far()} sendSetpoint {thermostat.getDouble()}");
+            onConsole?.Invoke($"{Id} {getName()} sendSetpoint {thermostat.getDouble()}");
             send(thermostat.getDouble());
             changed();
         }
@@ -188,7 +188,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             onButtonPressed?.Invoke();
             thermostat.updateUI(true, true);
-            uiLine?.setText(far(), getFB());
+            uiLine?.setText(getName(), getFB());
             onStateChanged?.Invoke(thermostat.getIcon(), getFB());
         }
     }

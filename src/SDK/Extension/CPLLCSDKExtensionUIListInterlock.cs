@@ -13,7 +13,7 @@ namespace SOLNOTEC.SDK.Extension {
     // The current mode as the device reports it (no callback)...
     //
     public void setMode(string mode) {
-      onConsole?.Invoke($"UiListInterlock.({Id}, {far()}) - setMode({mode})");
+      onConsole?.Invoke($"UiListInterlock.({Id}, {getName()}) - setMode({mode})");
       setCurrent(find(mode));
     }
     protected override void handlePress(int index) {
@@ -30,7 +30,7 @@ namespace SOLNOTEC.SDK.Extension {
       addState<string>(prCurrent, friendlyName(Item, "Current"), Current, prValues);
     }
     public override void updateUI(bool visible = true, bool enabled = true) { // the current button shown selected and not pressable
-      onConsole?.Invoke($"UiListInterlock.({Id}, {far()}) - updateUI({visible}, {enabled}) Current={Current}");
+      onConsole?.Invoke($"UiListInterlock.({Id}, {getName()}) - updateUI({visible}, {enabled}) Current={Current}");
       for (int i = 0; i < Count; i++) buttons[i].updateUI(names[i], i == current ? CPLLCSDKUIX.scTransActive : CPLLCSDKUIX.scTransInactive, visible, enabled && i != current);
     }
   }

@@ -148,22 +148,22 @@ namespace SOLNOTEC.SDK.Extension {
     //
     public CPLLCSDKExtensionUIListRelays(ICPLLCOwner owner, string type, int id, string item, int number = cMaximum) { // number of available relays...
       if (string.IsNullOrWhiteSpace(item)) throw new ArgumentException("UiListRelays: Item invalid or missing", "item");
-      cfe(owner);
-      cfe(owner?.Settings);
-      cfe(type);
-      cfe(id);
-      cff(Math.Max(0, Math.Min(number, cLimit))); // the number of relays for this List, up to cLimit
+      establishConfiguration(owner);
+      establishConfiguration(owner?.Settings);
+      establishConfiguration(type);
+      establishConfiguration(id);
+      setMaximum(Math.Max(0, Math.Min(number, cLimit))); // the number of relays for this List, up to cLimit
       setItem(item.Trim());
       itemId = CPLLCSDKUIX.uiRemoveSpaces(this.Item);
       itemKey = string.Format("{0}{1}", char.ToLowerInvariant(itemId[0]), itemId.Substring(1));
       Prefix = "UiListRelays"; // for Console, Database, Debug, etc.
       hasVisible = false;
       hasEnable = false;
-      relayStates = new bool?[cff()];
-      relayAvailable = Enumerable.ToArray(Enumerable.Repeat(true, cff()));
-      timers = new SOLNOTECTimer[cff()];
-      runMinutes = new long[cff()];
-      for (var i = 0; i < cff(); i++) {
+      relayStates = new bool?[getMaximum()];
+      relayAvailable = Enumerable.ToArray(Enumerable.Repeat(true, getMaximum()));
+      timers = new SOLNOTECTimer[getMaximum()];
+      runMinutes = new long[getMaximum()];
+      for (var i = 0; i < getMaximum(); i++) {
         relaySwitches.Add(new CPLLCSDKExtensionUIToggleSwitch(owner, this.Item, id + i, StateOn, StateOff) { hasSequence = false, hasSave = false });
         timerSwitches.Add(new CPLLCSDKExtensionUIToggleSwitch(owner, this.Item, id + cLimit + i, StateOn, StateOff) { hasSequence = false, hasSave = false });
         timerSliders.Add(new CPLLCSDKExtensionUISlider<long>(owner, ioLabel(i), id + i, "Minutes") { hasSequence = false, useGroup = false });
@@ -193,7 +193,7 @@ namespace SOLNOTEC.SDK.Extension {
     public string caAll(string command) => string.Format("{0}All{1}{2}", itemKey, char.ToUpperInvariant(command[0]), command.Substring(1)); // the all-relays actions
     public string uiPage(int index) => string.Format("{0}-{1}", itemId, index + 1); // the Page Id of an index
     bool usesPages() => hasTimer || hasSubItems; // whether each relay has its own page
-    string pageTitleProperty(int b) => string.Format("{0} {1} {2}", Prefix, faq(), b + 1); // the property holding the Page title of a relay
+    string pageTitleProperty(int b) => string.Format("{0} {1} {2}", Prefix, getVar(), b + 1); // the property holding the Page title of a relay
     static string eventOnKey(int b) => string.Format("{0} on", b + 1); // the Event key when a relay turns on
     static string eventOffKey(int b) => string.Format("{0} off", b + 1); // the Event key when a relay turns off
     string displayCommand(string b) => b == cmdOn ? CommandOn : b == cmdOff ? CommandOff : string.Format("{0}{1}", char.ToUpperInvariant(b[0]), b.Substring(1)); // the display form of a command
@@ -204,8 +204,8 @@ namespace SOLNOTEC.SDK.Extension {
     // Dispose of this extension (timers off, and the control objects)...
     //
     public override void Dispose() {
-      onConsole?.Invoke(Id + ", " + far() + " - Dispose()");
-      for (int fj = 0; fj < cff(); fj++) cancelTimer(fj, true, true);
+      onConsole?.Invoke(Id + ", " + getName() + " - Dispose()");
+      for (int fj = 0; fj < getMaximum(); fj++) cancelTimer(fj, true, true);
       foreach (CPLLCSDKExtensionUIToggleSwitch a in relaySwitches) a.Dispose();
       foreach (CPLLCSDKExtensionUIToggleSwitch a in timerSwitches) a.Dispose();
       foreach (CPLLCSDKExtensionUISlider<long> a in timerSliders) a.Dispose();
@@ -221,28 +221,28 @@ namespace SOLNOTEC.SDK.Extension {
     // Link this extension to the bus...
     //
     public override void Link(bool isTesting = false) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - Link({isTesting})");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - Link({isTesting})");
       base.Link(isTesting);
-      for (int fj = 0; fj < cff(); fj++) {
+      for (int fj = 0; fj < getMaximum(); fj++) {
         int fk = fj;
         var i = relaySwitches[fj];
-        i.onConsole = cen; i.onException = onException;
+        i.onConsole = _onConsole; i.onException = onException;
         i.onValueChanged = b => relayToggled(fk, b);
         i.OnText = StateOn; i.OffText = StateOff;
         i.Link(isTesting);
         i = timerSwitches[fj];
-        i.onConsole = cen; i.onException = onException;
+        i.onConsole = _onConsole; i.onException = onException;
         i.onValueChanged = b => command(fk, b ? cmdOn : cmdOff);
         i.OnText = StateOn; i.OffText = StateOff;
         i.Link(isTesting);
         var j = timerSliders[fj];
-        j.onConsole = cen; j.onException = onException;
+        j.onConsole = _onConsole; j.onException = onException;
         j.Link(isTesting);
       }
-      allOnButton.onConsole = cen; allOnButton.onException = onException;
+      allOnButton.onConsole = _onConsole; allOnButton.onException = onException;
       allOnButton.onButtonPressed = onAllOnPressed;
       allOnButton.Link(isTesting);
-      allOffButton.onConsole = cen; allOffButton.onException = onException;
+      allOffButton.onConsole = _onConsole; allOffButton.onException = onException;
       allOffButton.onButtonPressed = onAllOffPressed;
       allOffButton.Link(isTesting);
       testing = isTesting;
@@ -253,15 +253,15 @@ namespace SOLNOTEC.SDK.Extension {
     // Link a sub-list's buttons and the sub-toggles from a position on...
     //
     void linkSubList(int b, SubList d, int e, bool g) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - sub-item [{b}], linkSubList({e}) for {d.Switches.Count}");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - sub-item [{b}], linkSubList({e}) for {d.Switches.Count}");
       if (e == 0 && g) {
-        d.AllOnButton.onConsole = cen; d.AllOnButton.onException = onException; d.AllOnButton.onButtonPressed = () => command(b, cmdOn); d.AllOnButton.Link(testing);
-        d.AllOffButton.onConsole = cen; d.AllOffButton.onException = onException; d.AllOffButton.onButtonPressed = () => command(b, cmdOff); d.AllOffButton.Link(testing);
+        d.AllOnButton.onConsole = _onConsole; d.AllOnButton.onException = onException; d.AllOnButton.onButtonPressed = () => command(b, cmdOn); d.AllOnButton.Link(testing);
+        d.AllOffButton.onConsole = _onConsole; d.AllOffButton.onException = onException; d.AllOffButton.onButtonPressed = () => command(b, cmdOff); d.AllOffButton.Link(testing);
       }
       for (int h = e; h < d.Switches.Count; h++) {
         var i = d.Switches[h];
         int j = h;
-        i.onConsole = cen; i.onException = onException;
+        i.onConsole = _onConsole; i.onException = onException;
         i.onValueChanged = k => subToggled(b, j, k);
         i.OnText = StateOn; i.OffText = StateOff;
         i.Link(testing);
@@ -286,16 +286,16 @@ namespace SOLNOTEC.SDK.Extension {
     public string getName(int index) => index < 0 || index >= relayNames.Count ? string.Empty : relayNames[index];
     // The index state (false when Unknown or out of range)...
     //
-    public bool isOn(int index) => index >= 0 && index < cff() && relayStates[index].GetValueOrDefault();
-    public long getMinutes(int index) => index < 0 || index >= cff() ? 0 : timerSliders[index].Value; // the minutes currently set for the index
-    public long getRunMinutes(int index) => index < 0 || index >= cff() ? 0 : runMinutes[index]; // the minutes the latest run of the index was scheduled for
+    public bool isOn(int index) => index >= 0 && index < getMaximum() && relayStates[index].GetValueOrDefault();
+    public long getMinutes(int index) => index < 0 || index >= getMaximum() ? 0 : timerSliders[index].Value; // the minutes currently set for the index
+    public long getRunMinutes(int index) => index < 0 || index >= getMaximum() ? 0 : runMinutes[index]; // the minutes the latest run of the index was scheduled for
     public void setDefaultName(int index, string name) { // pre-name an index; the Relay Name attribute overrides this (blank = use the default)
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - setDefaultName({index}, {name})");
-      if (index < 0 || index >= cff() || string.IsNullOrWhiteSpace(name)) return;
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - setDefaultName({index}, {name})");
+      if (index < 0 || index >= getMaximum() || string.IsNullOrWhiteSpace(name)) return;
       defaultNames[index] = name.Trim();
     }
     public void clearDefaultNames() { // discard every default name set by setDefaultName(...)
-      onConsole?.Invoke(Id + ", " + far() + " - clearDefaultNames()");
+      onConsole?.Invoke(Id + ", " + getName() + " - clearDefaultNames()");
       defaultNames.Clear();
     }
     // The count of named, on, and available relays...
@@ -310,16 +310,16 @@ namespace SOLNOTEC.SDK.Extension {
     // returns (bool): true when the sub-list changed.
     //
     public bool setSubItems(int index, IList<string> names) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - setSubItems({index}, {names?.Count} names)");
-      if (!hasSubItems || index < 0 || index >= cff()) return false;
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - setSubItems({index}, {names?.Count} names)");
+      if (!hasSubItems || index < 0 || index >= getMaximum()) return false;
       var n = Math.Max(0, Math.Min(SubMax, cLimit));
       var list = Enumerable.ToList(Enumerable.Select(Enumerable.Take(names ?? new List<string>(), n), a => a));
       lock (subLock) {
         if (!subLists.TryGetValue(index, out var f)) { // create the sub-list on demand
-          int sid = faq() + 4000 + (index * 2);
+          int sid = getVar() + 4000 + (index * 2);
           f = new SubList {
-            AllOnButton = new CPLLCSDKExtensionUIButton(cfe(), Item, sid, new CPLLCSDKUIXButton { icon = SubIconOn, text = "All " + CommandOn, uiText = SubAllOn }) { hasSequence=false, hasEvent=false },
-            AllOffButton = new CPLLCSDKExtensionUIButton(cfe(), Item, sid + 1, new CPLLCSDKUIXButton { icon = SubIconOff, text = "All " + CommandOff, uiText = SubAllOff }) { hasSequence=false, hasEvent=false }
+            AllOnButton = new CPLLCSDKExtensionUIButton(getOwner(), Item, sid, new CPLLCSDKUIXButton { icon = SubIconOn, text = "All " + CommandOn, uiText = SubAllOn }) { hasSequence=false, hasEvent=false },
+            AllOffButton = new CPLLCSDKExtensionUIButton(getOwner(), Item, sid + 1, new CPLLCSDKUIXButton { icon = SubIconOff, text = "All " + CommandOff, uiText = SubAllOff }) { hasSequence=false, hasEvent=false }
           };
           subLists[index] = f;
           if (linked) linkSubList(index, f, 0, true);
@@ -328,7 +328,7 @@ namespace SOLNOTEC.SDK.Extension {
         }
         if (f.Names.SequenceEqual(list)) return false; // no change
         int c = f.Switches.Count;
-        while (f.Switches.Count < list.Count) f.Switches.Add(new CPLLCSDKExtensionUIToggleSwitch(cfe(), Item, faq() + 1000 + (index * cLimit) + f.Switches.Count, "on", "off") { hasSequence=false, hasSave=false });
+        while (f.Switches.Count < list.Count) f.Switches.Add(new CPLLCSDKExtensionUIToggleSwitch(getOwner(), Item, getVar() + 1000 + (index * cLimit) + f.Switches.Count, "on", "off") { hasSequence=false, hasSave=false });
         if (f.Switches.Count > c) {
           if (linked) linkSubList(index, f, c, false);
           if (propertiesEstablished) establishSubProperties(f, c, false);
@@ -341,7 +341,7 @@ namespace SOLNOTEC.SDK.Extension {
         if (f.States.Count > list.Count) f.States.RemoveRange(list.Count, f.States.Count - list.Count);
         if (f.Available.Count > list.Count) f.Available.RemoveRange(list.Count, f.Available.Count - list.Count);
       }
-      if (cfe().isInitialized) refreshSubList(index);
+      if (getOwner().isInitialized) refreshSubList(index);
       return true;
     }
     //
@@ -353,7 +353,7 @@ namespace SOLNOTEC.SDK.Extension {
     // Push one sub-item's state (and availability)...
     //
     public void setSubState(int index, int sub, bool on, bool available = true) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - setSubState({index}, {sub}, {on}, {available})");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - setSubState({index}, {sub}, {on}, {available})");
       lock (subLock) {
         if (!subLists.TryGetValue(index, out var f) || sub < 0 || sub >= f.cow()) return;
         f.States[sub] = on;
@@ -365,14 +365,14 @@ namespace SOLNOTEC.SDK.Extension {
       }
     }
     void establishSubActions(SubList b, int d, bool e) { // the sub-list's actions from a position on...
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - sub-item establishActions({d}) for {b.Switches.Count}");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - sub-item establishActions({d}) for {b.Switches.Count}");
       if (d == 0 && e) { b.AllOnButton.establishActions(); b.AllOffButton.establishActions(); }
       for (int h = d; h < b.Switches.Count; h++) b.Switches[h].establishActions();
     }
     // Send the sub command of a sub-toggle...
     //
     void subToggled(int b, int d, bool e) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - subToggled({b}, {d}, {e}) IsActive={isActive}");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - subToggled({b}, {d}, {e}) IsActive={isActive}");
       if (!isActive || !isNamed(b) || d < 0 || d >= subCount(b)) return;
       onSubCommand?.Invoke(b, d, e ? cmdOn : cmdOff);
     }
@@ -380,7 +380,7 @@ namespace SOLNOTEC.SDK.Extension {
     // Refresh a sub-list's UI...
     //
     void refreshSubList(int b) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - refreshSubList({b})");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - refreshSubList({b})");
       lock (subLock) { if (!subLists.TryGetValue(b, out var f)) return; for (int h = 0; h < f.cow(); h++) { f.Switches[h].initializeUI(f.Names[h]); applySubState(f, h); } f.AllOnButton.initializeUI(); f.AllOffButton.initializeUI(); }
     }
     //
@@ -401,7 +401,7 @@ namespace SOLNOTEC.SDK.Extension {
     // indent (Int, spaces): The indentation
     // returns (String): The ui source (empty, when there is no sub-list)
     private string createSubListUI(int b, int d) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - createSubItemsUI({b})");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - createSubItemsUI({b})");
       lock (subLock) { if (!subLists.TryGetValue(b, out var f) || f.cow() == 0) return string.Empty; var g = CPLLCSDKUIX.uiButtonGroupBegin(d) + f.AllOnButton.createUI(d + 3) + f.AllOffButton.createUI(d + 3) + CPLLCSDKUIX.uiButtonGroupEnd(d); if (f.cow() == 1) return g + f.Switches[0].createUI(d); g += CPLLCSDKUIX.uiControlGroupBegin(d); for (int j = 0; j < f.cow(); j++) g += f.Switches[j].createUI(d + 3); return g + CPLLCSDKUIX.uiControlGroupEnd(d); }
     }
     // The "X of Y On" summary of a sub-list (null = no sub-list)...
@@ -413,10 +413,10 @@ namespace SOLNOTEC.SDK.Extension {
     // Extension base overrides...
     //
     public override void establishAttributes() {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - establishAttributes({cff()}, Timer={hasTimer})");
-      if (!fromDevice) { for (var i = 0; i < cff(); i++) cfe().nd.addString(ioText(i), ioLabel(i), "Relay Name", string.Empty, false, false); }
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - establishAttributes({getMaximum()}, Timer={hasTimer})");
+      if (!fromDevice) { for (var i = 0; i < getMaximum(); i++) getOwner().nd.addString(ioText(i), ioLabel(i), "Relay Name", string.Empty, false, false); }
       if (hasTimer) { // the running countdowns are persisted in a saved attribute
-        cfe().nd.addSaved<string>(timerStoreKey(), string.Empty);
+        getOwner().nd.addSaved<string>(timerStoreKey(), string.Empty);
         foreach (var j in timerSliders) {
           j.Label = "Minutes";
           j.setRange(0, TimerMax, 1);
@@ -425,12 +425,12 @@ namespace SOLNOTEC.SDK.Extension {
       }
     }
     public override void retrieveAttributes() {
-      onConsole?.Invoke(Id + ", " + far() + " - retrieveAttributes()");
+      onConsole?.Invoke(Id + ", " + getName() + " - retrieveAttributes()");
       relayNames.Clear();
       namedIndices.Clear();
       var values = new List<DriverEntityAvailableValue>();
-      for (int i = 0; i < cff(); i++) {
-        string nv = fromDevice ? string.Empty : cfe().nd.getString(ioText(i))?.Trim() ?? string.Empty;
+      for (int i = 0; i < getMaximum(); i++) {
+        string nv = fromDevice ? string.Empty : getOwner().nd.getString(ioText(i))?.Trim() ?? string.Empty;
         if (nv == string.Empty && defaultNames.TryGetValue(i, out string d)) nv = d;
         relayNames.Add(nv);
         if (hasTimer) timerSliders[i].retrieveAttributes();
@@ -443,29 +443,29 @@ namespace SOLNOTEC.SDK.Extension {
       if (hasTimer && ensureRestored()) foreach (var j in namedIndices.ToList()) if (relayStates[j].GetValueOrDefault()) restoreRun(j); // re-arm each restored countdown
     }
     public override void establishProperties() {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - establishProperties, Timer={hasTimer}, All={hasAll}, Sub={hasSubItems}");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - establishProperties, Timer={hasTimer}, All={hasAll}, Sub={hasSubItems}");
       foreach (var k in relaySwitches) k.establishProperties();
       if (hasTimer) {
         base.addProperty<DriverEntityValueRange>(prMinutes, null, null, false, null).Value = new DriverEntityValueRange(0d, (double)TimerMax, 1d);
-        for (int j = 0; j < cff(); j++) {
+        for (int j = 0; j < getMaximum(); j++) {
           timerSwitches[j].establishProperties();
           timerSliders[j].establishProperties();
         }
       }
-      if (usesPages()) for (int j = 0; j < cff(); j++) { base.addProperty<string>(pageTitleProperty(j), null, null, false, null); base.addProperty<string>(CPLLCSDKUIX.uiPageSubTitle(uiPage(j)), null, null, false, null); }
+      if (usesPages()) for (int j = 0; j < getMaximum(); j++) { base.addProperty<string>(pageTitleProperty(j), null, null, false, null); base.addProperty<string>(CPLLCSDKUIX.uiPageSubTitle(uiPage(j)), null, null, false, null); }
       if (hasAll) { allOnButton.establishProperties(); allOffButton.establishProperties(); }
       propertiesEstablished = true;
       lock (subLock) foreach (var l in subLists.Values) establishSubProperties(l, 0, true);
     }
     void establishSubProperties(SubList b, int d, bool e) { // the sub-list's properties from a position on...
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - sub-item establishProperties({d}) for {b.Switches.Count}");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - sub-item establishProperties({d}) for {b.Switches.Count}");
       if (d == 0 && e) { b.AllOnButton.establishProperties(); b.AllOffButton.establishProperties(); }
       for (int h = d; h < b.Switches.Count; h++) b.Switches[h].establishProperties();
     }
     public override void establishActions() {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - establishActions({Count})");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - establishActions({Count})");
       foreach (var m in relaySwitches) m.establishActions();
-      if (hasTimer) for (int n = 0; n < cff(); n++) { timerSwitches[n].establishActions(); timerSliders[n].establishActions(); }
+      if (hasTimer) for (int n = 0; n < getMaximum(); n++) { timerSwitches[n].establishActions(); timerSliders[n].establishActions(); }
       if (hasAll) { allOnButton.establishActions(); allOffButton.establishActions(); }
       actionsEstablished = true;
       lock (subLock) foreach (var item in subLists.Values) establishSubActions(item, 0, true);
@@ -487,12 +487,12 @@ namespace SOLNOTEC.SDK.Extension {
     // A relay toggle was switched (by its position in the named list)...
     //
     void relayToggled(int b, bool d) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - Toggle({b}, {d}) IsActive={isActive}");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - Toggle({b}, {d}) IsActive={isActive}");
       if (b < 0 || b >= namedIndices.Count) return;
       command(namedIndices[b], d ? cmdOn : cmdOff, -1);
     }
     void commandByName(string b, string d, long e) { // a per-relay action by relay name, with optional minutes when turning on
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - Command({b}, {d}, {e})");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - Command({b}, {d}, {e})");
       int f = find(d);
       if (f >= 0) command(f, b, e > 0 ? e : -1);
     }
@@ -500,14 +500,14 @@ namespace SOLNOTEC.SDK.Extension {
     // Apply a command (on, off, toggle, cycle) to every named relay...
     //
     public void commandAll(string cmd) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - commandAll({cmd}) IsActive={isActive}");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - commandAll({cmd}) IsActive={isActive}");
       foreach (int i in namedIndices.ToList()) command(i, cmd, -1);
     }
     //
     // Apply a command (on, off, toggle, cycle) to one named relay...
     //
     public void command(int index, string cmd, long minutes = -1) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - command({index}, {cmd}, {minutes}) IsActive={isActive}");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - command({index}, {cmd}, {minutes}) IsActive={isActive}");
       if (!isActive || !isNamed(index)) return;
       if (hasTimer) {
         if (cmd == cmdOn || cmd == cmdToggle && !relayStates[index].GetValueOrDefault()) {
@@ -521,7 +521,7 @@ namespace SOLNOTEC.SDK.Extension {
     // Start (or restart) one index's run for a number of minutes (0 = no countdown)...
     //
     void startRun(int b, long d) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - startTimed({b}, {d})");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - startTimed({b}, {d})");
       cancelTimer(b, false, true);
       if (d <= 0) return;
       startCountdown(b, (double)(Math.Min(d, TimerMax) * 60));
@@ -531,7 +531,7 @@ namespace SOLNOTEC.SDK.Extension {
     // Start (or restart) one index's countdown in seconds and persist it...
     //
     void startCountdown(int b, double d) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - startCountdown({b}, {d})");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - startCountdown({b}, {d})");
       lock (timerLock) {
         timers[b]?.Dispose();
         timers[b] = new SOLNOTECTimer(() => turnOffElapsed(b), d, false, false);
@@ -547,13 +547,13 @@ namespace SOLNOTEC.SDK.Extension {
       if (!ensureRestored()) return;
       string runs;
       lock (timerLock) runs = string.Join(";", Enumerable.Select(Enumerable.Concat(liveRuns, Enumerable.Where(savedRuns, isNotLive)), a => $"{a.Key}:{a.Value}"));
-      onConsole?.Invoke(Id + ", " + far() + " - persist(" + runs + ")");
-      try { this.storeSaved<string>(timerStoreKey(), runs); } catch (Exception e) { onException?.Invoke(Id + ", " + far() + " - persist timers exception:", e); }
+      onConsole?.Invoke(Id + ", " + getName() + " - persist(" + runs + ")");
+      try { this.storeSaved<string>(timerStoreKey(), runs); } catch (Exception e) { onException?.Invoke(Id + ", " + getName() + " - persist timers exception:", e); }
     }
     // Restore an index's persisted countdown (or turn it off when it already elapsed)...
     //
     void restoreRun(int b) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - Off({b})");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - Off({b})");
       try {
         if (!isNamed(b)) return;
         if (!this.ensureRestored()) return;
@@ -566,19 +566,19 @@ namespace SOLNOTEC.SDK.Extension {
         d = (new DateTime(e, DateTimeKind.Utc) - DateTime.UtcNow).TotalSeconds;
         if (d > 1) startCountdown(b, d); else { persistRuns(); turnOffElapsed(b); }
       } catch (Exception e) {
-        onException?.Invoke(Id + ", " + far() + " - Off exception:", e);
+        onException?.Invoke(Id + ", " + getName() + " - Off exception:", e);
       }
     }
     // Load the persisted countdowns once the saved attributes are restored (true when loaded)...
     //
     bool ensureRestored() {
       if (savedRuns != null) return true;
-      if (!hasTimer || cfl()) return false;
-      if (cfe()?.nd?.isRestored != true) return false;
+      if (!hasTimer || getIsTesting()) return false;
+      if (getOwner()?.nd?.isRestored != true) return false;
       var d = new Dictionary<int, long>();
       foreach (var e in (base.getSaved<string>(timerStoreKey(), string.Empty) ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) { // index:ticks pairs
         var g = e.Split(new[] { ':' });
-        if (g.Length == 2 && int.TryParse(g[0], out int h) && long.TryParse(g[1], out long j) && h >= 0 && h < cff()) d[h] = j;
+        if (g.Length == 2 && int.TryParse(g[0], out int h) && long.TryParse(g[1], out long j) && h >= 0 && h < getMaximum()) d[h] = j;
       }
       bool k;
       lock (timerLock) {
@@ -594,7 +594,7 @@ namespace SOLNOTEC.SDK.Extension {
     // Clear a persisted countdown...
     //
     void clearSavedRun(int index) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - clearTimer({index})");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - clearTimer({index})");
       if (!hasTimer) return;
       try {
         bool e = ensureRestored(), g;
@@ -604,23 +604,23 @@ namespace SOLNOTEC.SDK.Extension {
         }
         if (g && e) persistRuns();
       } catch (Exception e) {
-        onException?.Invoke(Id + ", " + far() + " - clearTimer exception:", e);
+        onException?.Invoke(Id + ", " + getName() + " - clearTimer exception:", e);
       }
     }
     //
     // True while a persisted countdown exists for the index...
     //
     public bool hasSavedRun(int index) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - isRestoreWindow({index})");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - isRestoreWindow({index})");
       try {
         if (!ensureRestored()) return false;
         lock (timerLock) return savedRuns.ContainsKey(index);
-      } catch (Exception e) { onException?.Invoke(Id + ", " + far() + " - isRestoreWindow exception:", e); return false; }
+      } catch (Exception e) { onException?.Invoke(Id + ", " + getName() + " - isRestoreWindow exception:", e); return false; }
     }
     // Cancel an index's countdown and optionally clear the persisted run...
     //
     void cancelTimer(int b, bool d, bool e) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - cancelTimer({b}, {d}, {e})");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - cancelTimer({b}, {d}, {e})");
       bool g;
       lock (timerLock) {
         timers[b]?.Dispose();
@@ -637,12 +637,12 @@ namespace SOLNOTEC.SDK.Extension {
     // Turn an index off when its countdown elapses...
     //
     void turnOffElapsed(int b) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - elapsed({b}) IsActive={isActive}");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - elapsed({b}) IsActive={isActive}");
       try {
         cancelTimer(b, false, true);
         if (isNamed(b)) onCommand?.Invoke(b, cmdOff);
       } catch (Exception e) {
-        onException?.Invoke(Id + ", " + far() + " - elapsed exception:", e);
+        onException?.Invoke(Id + ", " + getName() + " - elapsed exception:", e);
       }
     }
     #endregion
@@ -653,22 +653,22 @@ namespace SOLNOTEC.SDK.Extension {
     //
     string eventCaption(int b, string d) {
       string e = relayNames[b] + " " + d;
-      if (fap() == null || !fap().eventItem) return e;
+      if (getSettings() == null || !getSettings().eventItem) return e;
       return CPLLCSDKExtensionUIBase.friendlyName(Item, e);
     }
     //
     // The activity events - one per relay per state...
     //
     public override void establishEvents() {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - establishEvents({Count})");
-      for (int i = 0; i < cff(); i++) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - establishEvents({Count})");
+      for (int i = 0; i < getMaximum(); i++) {
         removeEvent(eventOnKey(i)); removeEvent(eventOffKey(i));
         if (isNamed(i)) { addEvent(eventOnKey(i), eventCaption(i, EventOn)); addEvent(eventOffKey(i), eventCaption(i, EventOff)); }
       }
     }
     //
     public override string createUI(int indent = 12) { // UI generation...
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - createUI({indent}), Count={Count}");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - createUI({indent}), Count={Count}");
       string s = hasAll && Count > 0 ? CPLLCSDKUIX.uiButtonGroupBegin(indent) + allOnButton.createUI(indent + 3) + allOffButton.createUI(indent + 3) + CPLLCSDKUIX.uiButtonGroupEnd(indent) : string.Empty; // the flat all-relays buttons above the toggles
       if (Count < 2) return s + (Count == 1 ? relaySwitches[0].createUI(indent) : string.Empty);
       string i = string.Empty;
@@ -679,7 +679,7 @@ namespace SOLNOTEC.SDK.Extension {
     // Generate the UI pages (when hasTimer or when there are sub items)...
     //
     public string createPages() {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - createPages() Timer={hasTimer} Sub={hasSubItems} Count={Count}");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - createPages() Timer={hasTimer} Sub={hasSubItems} Count={Count}");
       if (!usesPages()) return string.Empty;
       string s = string.Empty;
       foreach (int i in namedIndices) {
@@ -691,11 +691,11 @@ namespace SOLNOTEC.SDK.Extension {
       return s;
     }
     public string createAlerts(int indent = 6) { // UiListRelays has no alerts
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - createAlerts({indent}) [UiListRelays has no alerts]");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - createAlerts({indent}) [UiListRelays has no alerts]");
       return string.Empty;
     }
     public override void initializeUI() {
-      onConsole?.Invoke(Id + ", " + far() + " - initializeUI()");
+      onConsole?.Invoke(Id + ", " + getName() + " - initializeUI()");
       for (int i = 0; i < namedIndices.Count; i++) { // Every named index...
         relaySwitches[i].initializeUI(relayNames[namedIndices[i]]);
         refreshRow(i);
@@ -717,8 +717,8 @@ namespace SOLNOTEC.SDK.Extension {
     // Push one relay's state (and availability) - raises the Event on a reported transition only...
     //
     public void setState(int index, bool on, bool available = true) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - setState({index}, {on}, {available})");
-      if (index < 0 || index >= cff()) return;
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - setState({index}, {on}, {available})");
+      if (index < 0 || index >= getMaximum()) return;
       bool? d = relayStates[index];
       relayAvailable[index] = available;
       if (!d.HasValue && !available) { // unavailable before the first state: show it unavailable, store no state
@@ -736,7 +736,7 @@ namespace SOLNOTEC.SDK.Extension {
       if (d.HasValue && d.Value != on && available && isNamed(index)) raiseEvent(on ? eventOnKey(index) : eventOffKey(index));
     }
     void refreshRow(int b) { // a relay toggle by its position in the named list...
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - refreshRow({b})");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - refreshRow({b})");
       int fj = namedIndices[b];
       var a = relaySwitches[b];
       a.setLabel(relayNames[fj]);
@@ -747,7 +747,7 @@ namespace SOLNOTEC.SDK.Extension {
     // Refresh one index's page (timer toggle and page subtitle)...
     //
     void refreshPage(int b) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {far()}) - UIPageSubTitleRefresh({b})");
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - UIPageSubTitleRefresh({b})");
       if (hasTimer) {
         var a = timerSwitches[b];
         a.setLabel(relayNames[b]);

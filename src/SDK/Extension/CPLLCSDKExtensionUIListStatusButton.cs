@@ -23,10 +23,10 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIListStatusButton(ICPLLCOwner owner, string type, int id, int maximum = cMaximum, bool hasAction = false, bool hasStatusIcon = false)
         : base()
         {
-            this.Assert(owner);
-            this.Assert(owner?.Settings);
-            this.Assert(type);
-            this.Assert(id);
+            this.establishConfiguration(owner);
+            this.establishConfiguration(owner?.Settings);
+            this.establishConfiguration(type);
+            this.establishConfiguration(id);
             this.setMaximum(Math.Max(0, maximum));
             this.setHasSequence(hasAction);
             this.setHasEvent(hasAction);

@@ -21,12 +21,12 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIOCS(ICPLLCOwner owner, SOLNOTECBaseDevice device, CPLLCSDKDeviceSettings settings, int id, CPLLCSDKUIXButton close, CPLLCSDKUIXButton open, CPLLCSDKUIXButton stop, bool isList = false, bool alwaysTrigger = false)
         : base()
         {
-            this.Assert(owner);
-            this.Assert(device);
-            this.Assert(settings);
-            this.Assert(this.getSettings().coverType);
-            this.Assert(id);
-            this.Assert(isList);
+            this.establishConfiguration(owner);
+            this.establishConfiguration(device);
+            this.establishConfiguration(settings);
+            this.establishConfiguration(this.getSettings().coverType);
+            this.establishConfiguration(id);
+            this.establishConfiguration(isList);
             this.setAlways(alwaysTrigger);
 
             //------------------------------

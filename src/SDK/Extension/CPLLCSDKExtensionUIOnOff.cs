@@ -44,20 +44,20 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIOnOff(ICPLLCOwner owner, SOLNOTEC.BaseClass.SOLNOTECBaseDevice device, CPLLCSDKDeviceSettings settings, int id, CPLLCSDKUIXButton on, CPLLCSDKUIXButton off)
         {
             // control
-            cfe(owner);
-            cfe(device);
-            cfe(settings);
-            cfe(fap().coverType);
+            establishConfiguration(owner);
+            establishConfiguration(device);
+            establishConfiguration(settings);
+            establishConfiguration(getSettings().coverType);
 
             // ui
-            cfe(id);
+            establishConfiguration(id);
             Prefix = CPLLCSDKUIX.tpControlPrefix;
             setResOnButton(on);
             setResOffButton(off);
 
             // controls
-            setOnButton(new CPLLCSDKExtensionUIButton(cfe(), far(), id + 0, resOnButton()) { useText = true, triggerOnPress = false });
-            setOffButton(new CPLLCSDKExtensionUIButton(cfe(), far(), id + 1, resOffButton()) { useText = true, triggerOnPress = false });
+            setOnButton(new CPLLCSDKExtensionUIButton(getOwner(), getName(), id + 0, resOnButton()) { useText = true, triggerOnPress = false });
+            setOffButton(new CPLLCSDKExtensionUIButton(getOwner(), getName(), id + 1, resOffButton()) { useText = true, triggerOnPress = false });
         }
 
 
@@ -134,28 +134,28 @@ namespace SOLNOTEC.SDK.Extension
         /// This property generates a save name by concatenating a predefined prefix with the trimmed friendly name.
         /// </summary>
         public string ioSave
-            => CPLLCSDKUIX.tpControlPrefix + CPLLCSDKUIX.uiRemoveSpaces(far()) + "_Save";
+            => CPLLCSDKUIX.tpControlPrefix + CPLLCSDKUIX.uiRemoveSpaces(getName()) + "_Save";
 
         /// <summary>
         /// Computes the action id.
         /// </summary>
         /// <remarks>This property generates a action-id by concatenating a predefined prefix with the trimmed friendly name.</remarks>
         private string actionId()
-            => CPLLCSDKUIX.tpControlPrefix + CPLLCSDKUIX.uiRemoveSpaces(far()) + "_On_Off";
+            => CPLLCSDKUIX.tpControlPrefix + CPLLCSDKUIX.uiRemoveSpaces(getName()) + "_On_Off";
 
         /// <summary>
         /// Computes the state id.
         /// </summary>
         /// <remarks>This property generates a state-id by concatenating a predefined prefix with the trimmed friendly name.</remarks>
         private string stateId()
-            => CPLLCSDKUIX.tpControlPrefix + CPLLCSDKUIX.uiRemoveSpaces(far()) + "_On_Off_State";
+            => CPLLCSDKUIX.tpControlPrefix + CPLLCSDKUIX.uiRemoveSpaces(getName()) + "_On_Off_State";
 
         /// <summary>
         /// Dispose of any allocations
         /// </summary>
         public override void Dispose()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Disposing ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Disposing ...");
 
             onButton()?.Dispose();
             offButton()?.Dispose();
@@ -166,18 +166,18 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public override void Link(bool isTesting = false)
         {
-            onConsole?.Invoke(string.Format("{0}: {1}, Link ... {2}", Id, far(), isTesting));
+            onConsole?.Invoke(string.Format("{0}: {1}, Link ... {2}", Id, getName(), isTesting));
 
             // get the base
             base.Link(isTesting);
 
             // link buttons
-            onButton().onConsole = cen;
+            onButton().onConsole = _onConsole;
             onButton().onException = onException;
             onButton().onButtonPressed = onPressed;
 
             // link buttons
-            offButton().onConsole = cen;
+            offButton().onConsole = _onConsole;
             offButton().onException = onException;
             offButton().onButtonPressed = offPressed;
         }
@@ -191,7 +191,7 @@ namespace SOLNOTEC.SDK.Extension
         /// If you have an int/long, longKeys() first to setup</remarks>
         public override void establishAttributes()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Establish saved attributes ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Establish saved attributes ...");
 
             establishAttributes(CPLLCSDKUI.prFalse);
         }
@@ -206,7 +206,7 @@ namespace SOLNOTEC.SDK.Extension
         /// <param name="value">The initial saved value.</param>
         public void establishAttributes(string value)
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Establish saved attributes using value " + value);
+            onConsole?.Invoke(Id + ": " + getName() + ", Establish saved attributes using value " + value);
 
             addSaved(ioSave, value);
         }
@@ -223,7 +223,7 @@ namespace SOLNOTEC.SDK.Extension
             // seed the value
             storeValue(getSaved(ioSave, CPLLCSDKUI.prFalse) == CPLLCSDKUI.prOneS);
 
-            onConsole?.Invoke(string.Format("{0}: {1}, Retrieve saved attributes {2} ...", Id, far(), Value));
+            onConsole?.Invoke(string.Format("{0}: {1}, Retrieve saved attributes {2} ...", Id, getName(), Value));
         }
 
         /// <summary>
@@ -232,13 +232,13 @@ namespace SOLNOTEC.SDK.Extension
         /// <remarks>This virtual method is intended to be overridden in derived classes to provide specific behavior or properties. It acts as a starting point for custom property logic.</remarks>
         public override void establishProperties()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Establish properties ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Establish properties ...");
 
             // we have to have on/off...
             onButton().establishProperties();
             offButton().establishProperties();
 
-            addState(stateId(), friendlyName(far(), CPLLCSDKUIX.edOut), Value, null);
+            addState(stateId(), friendlyName(getName(), CPLLCSDKUIX.edOut), Value, null);
         }
 
         /// <summary>
@@ -251,7 +251,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </remarks>
         public override void establishActions()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Establish actions ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Establish actions ...");
 
             // on/off being called directly
             onButton().usePress = false;
@@ -261,7 +261,7 @@ namespace SOLNOTEC.SDK.Extension
             offButton().establishActions();
 
             // bridge friendly action name to control
-            addSequenceAction(actionId(), friendlyName(far(), CPLLCSDKExtensionUIButton.pfPressAction), toggleStates);
+            addSequenceAction(actionId(), friendlyName(getName(), CPLLCSDKExtensionUIButton.pfPressAction), toggleStates);
         }
 
         /// <summary>
@@ -272,14 +272,14 @@ namespace SOLNOTEC.SDK.Extension
         {
             try
             {
-                onConsole?.Invoke(string.Format("{0}: {1}, handling state {2}.", Id, far(), state));
+                onConsole?.Invoke(string.Format("{0}: {1}, handling state {2}.", Id, getName(), state));
 
                 // we have to be active
                 if (!isActive)
                     return;
 
                 // batch the commands so everything is updated together
-                using (cfe().Base.PropertyChangeTracker.StartBatchedUpdate())
+                using (getOwner().Base.PropertyChangeTracker.StartBatchedUpdate())
                 {
                     // set the states so the UI shows properly
                     setState(state);
@@ -300,7 +300,7 @@ namespace SOLNOTEC.SDK.Extension
             }
             catch (Exception ex)
             {
-                onException?.Invoke(Id + ": " + far() + ", handle state failure!", ex);
+                onException?.Invoke(Id + ": " + getName() + ", handle state failure!", ex);
             }
         }
 
@@ -310,7 +310,7 @@ namespace SOLNOTEC.SDK.Extension
         /// <param name="state">The desired state.</param>
         public void setValue(bool state)
         {
-            onConsole?.Invoke(string.Format("{0}: {1}, Set value {2} ...", Id, far(), state));
+            onConsole?.Invoke(string.Format("{0}: {1}, Set value {2} ...", Id, getName(), state));
 
             // just display the state
             setState(state);
@@ -323,7 +323,7 @@ namespace SOLNOTEC.SDK.Extension
         /// <param name="b">The state.</param>
         private void setState(bool b)
         {
-            onConsole?.Invoke(string.Format("{0}: {1}, Set state {2} ...", Id, far(), b));
+            onConsole?.Invoke(string.Format("{0}: {1}, Set state {2} ...", Id, getName(), b));
 
             // store the state
             storeValue(b);
@@ -339,7 +339,7 @@ namespace SOLNOTEC.SDK.Extension
         /// <remarks>This virtual method is intended to be overridden in derived classes to provide specific behavior or properties. It acts as a starting point for custom event logic.</remarks>
         public override void establishEvents()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Establish events ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Establish events ...");
 
             // attach events
             onButton().establishEvents();
@@ -352,7 +352,7 @@ namespace SOLNOTEC.SDK.Extension
         /// <param name="indent">The indent to use, default to 15.</param>
         public override string createUI(int indent = 15)
         {
-            onConsole?.Invoke(string.Format("{0}: {1}, Create UI, indent: {2} ...", Id, far(), indent));
+            onConsole?.Invoke(string.Format("{0}: {1}, Create UI, indent: {2} ...", Id, getName(), indent));
             return
 CPLLCSDKUIX.uiButtonGroupBegin(indent) +
 onButton().createUI(indent + 3) +
@@ -366,7 +366,7 @@ CPLLCSDKUIX.uiButtonGroupEnd(indent);
         /// <remarks>Access the containers directly, set the approriate touch panel (this was set by the parent).</remarks>
         public override void initializeUI()
         {
-            onConsole?.Invoke(string.Format("{0}: {1}, Value {2}, Initialize UI ...", Id, far(), Value));
+            onConsole?.Invoke(string.Format("{0}: {1}, Value {2}, Initialize UI ...", Id, getName(), Value));
 
             // initialize buttons
             onButton().setButton(resOnButton().text, Value ? CPLLCSDKUIX.scTransActive : CPLLCSDKUIX.scTransInactive);
@@ -381,7 +381,7 @@ CPLLCSDKUIX.uiButtonGroupEnd(indent);
         /// <remarks>Visible and enabled are only to be used when child UI components are nested.</remarks>
         public override void updateUI(bool visible = true, bool enabled = true)
         {
-            onConsole?.Invoke(string.Format("{0}: {1}, Value {2}, Update UI ...", Id, far(), Value));
+            onConsole?.Invoke(string.Format("{0}: {1}, Value {2}, Update UI ...", Id, getName(), Value));
 
             // on button
             onButton().updateUI(resOnButton().text, Value ? CPLLCSDKUIX.scTransActive : CPLLCSDKUIX.scTransInactive, visible, !Value);

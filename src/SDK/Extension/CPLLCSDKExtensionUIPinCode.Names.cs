@@ -17,18 +17,18 @@ namespace SOLNOTEC.SDK.Extension
 
         /// <summary>Visible while the pin code is not shown (the controls it protects).</summary>
         public string prPCHVisible
-            => string.Format("{0}PCHVisible", faq());
+            => string.Format("{0}PCHVisible", getVar());
 
         /// <summary>Friendly prefix of the pin code events.</summary>
         public string prPCF
-            => string.IsNullOrEmpty(far()) ? string.Empty : far() + " ";
+            => string.IsNullOrEmpty(getName()) ? string.Empty : getName() + " ";
 
         /// <summary>Event raised when the pin code is shown.</summary>
         public string evShowPC
-            => string.Format("{0}ShowPC", faq());
+            => string.Format("{0}ShowPC", getVar());
 
         /// <summary>Event raised when the pin code is hidden.</summary>
         public string evHidePC
-            => string.Format("{0}HidePC", faq());
+            => string.Format("{0}HidePC", getVar());
     }
 }

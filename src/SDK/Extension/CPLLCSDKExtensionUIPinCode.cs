@@ -68,15 +68,15 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIPinCode(ICPLLCOwner owner, SOLNOTEC.BaseClass.SOLNOTECBaseDevice device, CPLLCSDKDeviceSettings settings, int id)
         {
             // control
-            cfe(owner);
-            cfe(device);
-            cfe(settings);
-            cfe(fap().coverType);
+            establishConfiguration(owner);
+            establishConfiguration(device);
+            establishConfiguration(settings);
+            establishConfiguration(getSettings().coverType);
 
             // ui
-            cfe(id);
+            establishConfiguration(id);
             Prefix = CPLLCSDKUIX.tpPCPrefix;
-            setPinCodeKeypad(new CPLLCSDKExtensionUIKeypad(cfe(), CPLLCSDKUIXKeypadPinCode.ksPinCodeOpts, id + 0, pfPinCode, pfPinCodeDef));
+            setPinCodeKeypad(new CPLLCSDKExtensionUIKeypad(getOwner(), CPLLCSDKUIXKeypadPinCode.ksPinCodeOpts, id + 0, pfPinCode, pfPinCodeDef));
             setBaseButton(createButton(CPLLCSDKUIX.ksBase, id + 1));
             setBaseRButton(createButton(CPLLCSDKUIX.ksRBase, id + 2));
             setLockButton(createButton(CPLLCSDKUIX.ksLock, id + 3));
@@ -99,49 +99,49 @@ namespace SOLNOTEC.SDK.Extension
         /// Prompt visible pin code property name.
         /// </summary>
         public string prPCVisible
-            => string.Format("{0}PCVisible", faq());
+            => string.Format("{0}PCVisible", getVar());
 
         /// <summary>
         /// Prompt visible pin code An property name.
         /// </summary>
         public string prPCCVisible
-            => string.Format("{0}PCCVisible", faq());
+            => string.Format("{0}PCCVisible", getVar());
 
         /// <summary>
         /// Propmpt visible pin code unlocked property name.
         /// </summary>
         public string prPCUVisible
-            => string.Format("{0}PCUVisible", faq());
+            => string.Format("{0}PCUVisible", getVar());
 
         /// <summary>
         /// Saved key for the base pin code.
         /// </summary>
         private string savedBaseId()
-            => string.Format("{0}PCB", faq());
+            => string.Format("{0}PCB", getVar());
 
         /// <summary>
         /// State id for the has pin code state.
         /// </summary>
         private string stateId()
-            => string.Format("{0}PCBR", faq());
+            => string.Format("{0}PCBR", getVar());
 
         /// <summary>
         /// Saved key for the last known default pin code.
         /// </summary>
         private string savedDefaultId()
-            => string.Format("{0}PCL", faq());
+            => string.Format("{0}PCL", getVar());
 
         /// <summary>
         /// Setting id for the default pin code.
         /// </summary>
         private string pinCodeId()
-            => string.Format("{0}PCU", faq());
+            => string.Format("{0}PCU", getVar());
 
         /// <summary>
         /// Setting id for the rehide seconds.
         /// </summary>
         private string rehideId()
-            => string.Format("{0}PC", faq());
+            => string.Format("{0}PC", getVar());
 
         /// <summary>
         /// Get the device in the registry representing the secure pin code.
@@ -283,7 +283,7 @@ namespace SOLNOTEC.SDK.Extension
         private CPLLCSDKExtensionUIButton createButton(string name, int id)
         {
             // create a new button
-            return new CPLLCSDKExtensionUIButton(cfe(), name, id, new CPLLCSDKUIXButton())
+            return new CPLLCSDKExtensionUIButton(getOwner(), name, id, new CPLLCSDKUIXButton())
             {
                 hasSequence = false,
                 usePress = false,
@@ -299,7 +299,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public override void Dispose()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Disposing ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Disposing ...");
 
             hideTimer()?.Dispose();
             pinCodeKeypad()?.Dispose();
@@ -315,33 +315,33 @@ namespace SOLNOTEC.SDK.Extension
         /// <param name="isTesting">Are we only testing? Default to false..</param>
         public override void Link(bool isTesting = false)
         {
-            onConsole?.Invoke(string.Format("{0}: {1}, Link ... {2}", Id, far(), isTesting));
+            onConsole?.Invoke(string.Format("{0}: {1}, Link ... {2}", Id, getName(), isTesting));
 
             // get the base
             base.Link(isTesting);
 
             // link primary
-            pinCodeKeypad().onConsole = cen;
+            pinCodeKeypad().onConsole = _onConsole;
             pinCodeKeypad().onException = onException;
             pinCodeKeypad().onValueChanged = onValueChanged;
 
             // link controls
-            baseButton().onConsole = cen;
+            baseButton().onConsole = _onConsole;
             baseButton().onException = onException;
             baseButton().onButtonPressed = verifyBase;
 
             // link controls
-            baseRButton().onConsole = cen;
+            baseRButton().onConsole = _onConsole;
             baseRButton().onException = onException;
             baseRButton().onButtonPressed = verifyBaseR;
 
             // link controls
-            lockButton().onConsole = cen;
+            lockButton().onConsole = _onConsole;
             lockButton().onException = onException;
             lockButton().onButtonPressed = sysLock;
 
             // link controls
-            unlockButton().onConsole = cen;
+            unlockButton().onConsole = _onConsole;
             unlockButton().onException = onException;
             unlockButton().onButtonPressed = sysUnLock;
         }
@@ -352,20 +352,20 @@ namespace SOLNOTEC.SDK.Extension
         public override void establishAttributes()
         {
             onConsole?.Invoke(string.Format(
-                "{0}: {1}, Establish saved attributes hasUI {2} promptPin {3} ...", Id, far(), fap().hasUi, fap().promptPin));
+                "{0}: {1}, Establish saved attributes hasUI {2} promptPin {3} ...", Id, getName(), getSettings().hasUi, getSettings().promptPin));
 
             addSaved(savedBaseId(), string.Empty);
             addSaved(savedDefaultId(), string.Empty);
 
             // check
-            if (!fap().hasUi || !fap().promptPin)
+            if (!getSettings().hasUi || !getSettings().promptPin)
                 return;
 
             // secure pin code
-            cfe().nd.addString(pinCodeId(), CPLLCSDKUIX.pkPinCodeC, CPLLCSDKUIX.pkPinCodeD, fap().defPin ?? string.Empty, fap().forcePin, false);
+            getOwner().nd.addString(pinCodeId(), CPLLCSDKUIX.pkPinCodeC, CPLLCSDKUIX.pkPinCodeD, getSettings().defPin ?? string.Empty, getSettings().forcePin, false);
 
             // rehide seconds value
-            cfe().nd.addNumber(rehideId(), CPLLCSDKUIX.pkSRehide, CPLLCSDKUIX.pkUSRD, 10, true, false);
+            getOwner().nd.addNumber(rehideId(), CPLLCSDKUIX.pkSRehide, CPLLCSDKUIX.pkUSRD, 10, true, false);
         }
 
         /// <summary>
@@ -374,16 +374,16 @@ namespace SOLNOTEC.SDK.Extension
         public override void retrieveAttributes()
         {
             onConsole?.Invoke(string.Format(
-                "{0}: {1}, Retrieve saved attributes hasUI {2} promptPin {3} ...", Id, far(), fap().hasUi, fap().promptPin));
+                "{0}: {1}, Retrieve saved attributes hasUI {2} promptPin {3} ...", Id, getName(), getSettings().hasUi, getSettings().promptPin));
 
             // have to use the base pin code
             setBasePinCode(getSaved(savedBaseId(), string.Empty));
 
             // default pin code
-            setDefaultPinCode(cfe().nd.getString(pinCodeId()));
+            setDefaultPinCode(getOwner().nd.getString(pinCodeId()));
 
             // rehide seconds value
-            setRehideSeconds(cfe().nd.getLong(rehideId()));
+            setRehideSeconds(getOwner().nd.getLong(rehideId()));
 
             // state
             setHasPinCode(!string.IsNullOrEmpty(defaultPinCode()));
@@ -427,7 +427,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public override void establishProperties()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Establish properties ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Establish properties ...");
 
             // hide/show view more secure display
             base.addProperty(prPCVisible, null, null, false, null);
@@ -440,7 +440,7 @@ namespace SOLNOTEC.SDK.Extension
 
 
             // we have a pin code
-            if (fap().hasUi && fap().promptPin)
+            if (getSettings().hasUi && getSettings().promptPin)
             {
                 addState(stateId(), CPLLCSDKUIX.yePC, hasPinCode, null);
             }
@@ -462,7 +462,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </remarks>
         public override void establishActions()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Establish actions ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Establish actions ...");
 
             // configure
             pinCodeKeypad().establishActions();
@@ -477,7 +477,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private void onValueChanged(string newValue)
         {
-            onConsole?.Invoke(Id + ": " + far() + ", onValueChanged ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", onValueChanged ...");
 
             setEnteredPinCode(newValue);
 
@@ -498,7 +498,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private void verifyBase()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Verify base pin code ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Verify base pin code ...");
 
             // check
             if (!pinCodesMatch())
@@ -512,7 +512,7 @@ namespace SOLNOTEC.SDK.Extension
             pinCodeKeypad().setValue(enteredPinCode());
 
             // batch the commands so everything is updated together
-            using (cfe().Base.PropertyChangeTracker.StartBatchedUpdate())
+            using (getOwner().Base.PropertyChangeTracker.StartBatchedUpdate())
             {
                 // default
                 setProperty(prPCCL, enteredPinCode());
@@ -527,7 +527,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private void verifyBaseR()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Verify re-enter base pin code ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Verify re-enter base pin code ...");
 
             // check
             if (pinCodesMatch())
@@ -539,7 +539,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private void sysLock()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Lock ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Lock ...");
 
             // base pin code has to be confirmed again
             bBaseVerified = false;
@@ -549,7 +549,7 @@ namespace SOLNOTEC.SDK.Extension
             pinCodeKeypad().setValue(enteredPinCode());
 
             // batch the commands so everything is updated together
-            using (cfe().Base.PropertyChangeTracker.StartBatchedUpdate())
+            using (getOwner().Base.PropertyChangeTracker.StartBatchedUpdate())
             {
                 // default
                 setProperty(prPCCL, enteredPinCode());
@@ -565,7 +565,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private void sysUnLock()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Unlock ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Unlock ...");
 
             // base pin code has to be confirmed first
             if (!bBaseVerified)
@@ -592,7 +592,7 @@ namespace SOLNOTEC.SDK.Extension
         /// <param name="raise">Raise event when complete? Default to true.</param>
         public void showPinCode(bool raise = true)
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Show pin code ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Show pin code ...");
 
             // base pin code has to be confirmed again
             bBaseVerified = false;
@@ -602,7 +602,7 @@ namespace SOLNOTEC.SDK.Extension
             pinCodeKeypad().setValue(enteredPinCode());
 
             // batch the commands so everything is updated together
-            using (cfe().Base.PropertyChangeTracker.StartBatchedUpdate())
+            using (getOwner().Base.PropertyChangeTracker.StartBatchedUpdate())
             {
                 // default
                 setProperty(prPCCL, enteredPinCode());
@@ -635,7 +635,7 @@ namespace SOLNOTEC.SDK.Extension
         /// <param name="raise">Raise event when complete? Default to true.</param>
         public void hidePinCode(bool raise = true)
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Hide pin code ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Hide pin code ...");
 
             // base pin code has to be confirmed again
             bBaseVerified = false;
@@ -645,7 +645,7 @@ namespace SOLNOTEC.SDK.Extension
             pinCodeKeypad().setValue(enteredPinCode());
 
             // batch the commands so everything is updated together
-            using (cfe().Base.PropertyChangeTracker.StartBatchedUpdate())
+            using (getOwner().Base.PropertyChangeTracker.StartBatchedUpdate())
             {
                 // default
                 setProperty(prPCCL, enteredPinCode());
@@ -680,7 +680,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public void timerStart()
         {
-            onConsole?.Invoke(string.Format("{0}: {1}, Start rehide timer, has a pin code {2} ...", Id, far(), hasPinCode));
+            onConsole?.Invoke(string.Format("{0}: {1}, Start rehide timer, has a pin code {2} ...", Id, getName(), hasPinCode));
 
             // no need
             if (!hasPinCode)
@@ -701,7 +701,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public void timerExtend()
         {
-            onConsole?.Invoke(string.Format("{0}: {1}, Extend rehide timer, has a pin code {2} is enabled {3} ...", Id, far(), hasPinCode, timerActive()));
+            onConsole?.Invoke(string.Format("{0}: {1}, Extend rehide timer, has a pin code {2} is enabled {3} ...", Id, getName(), hasPinCode, timerActive()));
 
             // no need
             if (!hasPinCode || !timerActive())
@@ -719,7 +719,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public void timerStop()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Stop rehide timer ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Stop rehide timer ...");
 
             // timer ended
             setTimerActive(false);
@@ -737,10 +737,10 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public override void establishEvents()
         {
-            onConsole?.Invoke(string.Format("{0}: {1}, Establish events, promptPin {2} ...", Id, far(), fap().promptPin));
+            onConsole?.Invoke(string.Format("{0}: {1}, Establish events, promptPin {2} ...", Id, getName(), getSettings().promptPin));
 
             // check
-            if (!fap().promptPin)
+            if (!getSettings().promptPin)
             {
                 removeEvent(evShowPC);
                 removeEvent(evHidePC);
@@ -758,12 +758,12 @@ namespace SOLNOTEC.SDK.Extension
         /// <param name="name">The event name to use.</param>
         public void establishEvents(string name)
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Establish events, name " + name);
+            onConsole?.Invoke(Id + ": " + getName() + ", Establish events, name " + name);
 
             addEvent(evShowPC, name + "Show" + CPLLCSDKUIX.pkPC);
             addEvent(evHidePC, name + "Hide" + CPLLCSDKUIX.pkPC);
 
-            cfh(true);
+            setEventsReady(true);
         }
 
         /// <summary>
@@ -772,7 +772,7 @@ namespace SOLNOTEC.SDK.Extension
         /// <param name="indent">The indent to use for the nested controls, default to 15.</param>
         public override string createUI(int indent = 15)
         {
-            onConsole?.Invoke(string.Format("{0}: {1}, Create UI, indent: {2} ...", Id, far(), indent));
+            onConsole?.Invoke(string.Format("{0}: {1}, Create UI, indent: {2} ...", Id, getName(), indent));
             return
 CPLLCSDKUIX.uiControlGroupBegin(prPCVisible, 12) +
 // secure pin code
@@ -794,7 +794,7 @@ CPLLCSDKUIX.uiControlGroupEnd(12);
         /// <remarks>Access the containers directly, set the approriate touch panel (this was set by the parent).</remarks>
         public override void initializeUI()
         {
-            onConsole?.Invoke(string.Format("{0}: {1}, Value {2}, Initialize UI ...", Id, far(), hasPinCode));
+            onConsole?.Invoke(string.Format("{0}: {1}, Value {2}, Initialize UI ...", Id, getName(), hasPinCode));
 
             // set default
             if (hasPinCode)
@@ -818,7 +818,7 @@ CPLLCSDKUIX.uiControlGroupEnd(12);
             unlockButton().setButton(CPLLCSDKUIX.axUnLock, CPLLCSDKUIX.scTransActive);    // unlock
 
             // initialized
-            cfk(true);
+            initializeUICompleted(true);
         }
 
         /// <summary>
@@ -826,10 +826,10 @@ CPLLCSDKUIX.uiControlGroupEnd(12);
         /// </summary>
         public override void updateUI(bool visible = true, bool enabled = true)
         {
-            onConsole?.Invoke(string.Format("{0}: {1}, Has UI? {2} Update UI, hasPinCode {3} ...", Id, far(), visible, enabled, cfk()));
+            onConsole?.Invoke(string.Format("{0}: {1}, Has UI? {2} Update UI, hasPinCode {3} ...", Id, getName(), visible, enabled, isInitializeUICompleted()));
 
             // host components are not initialized
-            if (!cfk())
+            if (!isInitializeUICompleted())
                 initializeUI();
 
             pinCodeKeypad().updateUI(true, true);

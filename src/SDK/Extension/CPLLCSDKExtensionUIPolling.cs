@@ -35,13 +35,13 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIPolling(ICPLLCOwner owner, SOLNOTEC.BaseClass.SOLNOTECBaseDevice device, CPLLCSDKDeviceSettings settings, int id)
         {
             // control
-            cfe(owner);
-            cfe(device);
-            cfe(settings);
-            cfe(settings?.coverType);
+            establishConfiguration(owner);
+            establishConfiguration(device);
+            establishConfiguration(settings);
+            establishConfiguration(settings?.coverType);
 
             // ui
-            cfe(id);
+            establishConfiguration(id);
             Prefix = CPLLCSDKUIX.tpPrefix;
         }
 
@@ -76,20 +76,20 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         /// <remarks>Integer property..</remarks>
         private string secondsId()
-            => string.Format("{0}PollPollSecIn", faq());
+            => string.Format("{0}PollPollSecIn", getVar());
 
         /// <summary>
         /// Computes the if polling device should used.
         /// </summary>
         private string enabledId()
-            => string.Format("{0}PollPoll", faq());
+            => string.Format("{0}PollPoll", getVar());
 
         /// <summary>
         /// Dispose of any streams
         /// </summary>
         public override void Dispose()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Disposing ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Disposing ...");
 
             poller()?.Dispose();
         }
@@ -99,7 +99,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public override void Link(bool isTesting = false)
         {
-            onConsole?.Invoke(string.Format("{0}: {1}, Link ... {2}", Id, far(), isTesting));
+            onConsole?.Invoke(string.Format("{0}: {1}, Link ... {2}", Id, getName(), isTesting));
 
             // get the base
             base.Link(isTesting);
@@ -114,20 +114,20 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public override void establishAttributes()
         {
-            onConsole?.Invoke(string.Format("{0}: {1}, Polling at {2} rate seconds (min {3}/max {4}) ...", Id, far(), fao().pollingSeconds, fao().pollingMin, fao().pollingMax));
+            onConsole?.Invoke(string.Format("{0}: {1}, Polling at {2} rate seconds (min {3}/max {4}) ...", Id, getName(), getDevice().pollingSeconds, getDevice().pollingMin, getDevice().pollingMax));
 
             // validate
-            var mn = Math.Max(1, fao().pollingMin);
-            var mx = Math.Max(mn, fao().pollingMax);
+            var mn = Math.Max(1, getDevice().pollingMin);
+            var mx = Math.Max(mn, getDevice().pollingMax);
 
             // within range
-            var sec = fao().pollingSeconds < mn || fao().pollingSeconds > mx ? mn : fao().pollingSeconds;
+            var sec = getDevice().pollingSeconds < mn || getDevice().pollingSeconds > mx ? mn : getDevice().pollingSeconds;
 
             // polling device
-            cfe().nd.addBoolean(enabledId(), CPLLCSDKUIX.plDisabled, CPLLCSDKUIX.plEnabled, false, false, false);
+            getOwner().nd.addBoolean(enabledId(), CPLLCSDKUIX.plDisabled, CPLLCSDKUIX.plEnabled, false, false, false);
 
             // polling seconds now created with the initial value
-            cfe().nd.addNumber(secondsId(), CPLLCSDKUIX.plRate, CPLLCSDKUIX.plFreq, sec, mn, mx, false, false);
+            getOwner().nd.addNumber(secondsId(), CPLLCSDKUIX.plRate, CPLLCSDKUIX.plFreq, sec, mn, mx, false, false);
         }
 
         /// <summary>
@@ -136,13 +136,13 @@ namespace SOLNOTEC.SDK.Extension
         public override void retrieveAttributes()
         {
             // now the current value of polling
-            onConsole?.Invoke(Id + ": " + far() + ", Retrieve saved attributes ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Retrieve saved attributes ...");
 
             // initialize polling button
-            setPollingEnabled(cfe().nd.getBool(enabledId()));
+            setPollingEnabled(getOwner().nd.getBool(enabledId()));
 
             // polling seconds now retrieved with the current value, no longer direct on device property
-            fao().pollingSeconds = (int)cfe().nd.getLong(secondsId());
+            getDevice().pollingSeconds = (int)getOwner().nd.getLong(secondsId());
         }
 
         /// <summary>
@@ -150,7 +150,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public override void establishProperties()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Establish properties ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Establish properties ...");
         }
 
         /// <summary>
@@ -158,7 +158,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public void startPolling()
         {
-            onConsole?.Invoke(string.Format("{0}: {1}, Start polling, enabled {2}, seconds {3} ...", Id, far(), pollingEnabled(), fao().pollingSeconds));
+            onConsole?.Invoke(string.Format("{0}: {1}, Start polling, enabled {2}, seconds {3} ...", Id, getName(), pollingEnabled(), getDevice().pollingSeconds));
 
             // clear
             poller().Stop();
@@ -168,7 +168,7 @@ namespace SOLNOTEC.SDK.Extension
                 return;
 
             // start
-            poller().Start(fao().pollingSeconds);
+            poller().Start(getDevice().pollingSeconds);
         }
 
         /// <summary>
@@ -176,7 +176,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public void stopPolling()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Stop polling ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Stop polling ...");
 
             // stop
             poller().Stop();
@@ -187,7 +187,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private void onPollingInvoke()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Polling triggered ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Polling triggered ...");
 
             // delegate it
             onPollingTriggered?.Invoke();

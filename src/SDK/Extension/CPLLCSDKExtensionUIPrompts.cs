@@ -27,14 +27,14 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIPrompts(ICPLLCOwner owner, SOLNOTEC.BaseClass.SOLNOTECBaseDevice device, CPLLCSDKDeviceSettings settings, int id, bool isList = false)
         {
             // control
-            cfe(owner);
-            cfe(device);
-            cfe(settings);
-            cfe(fap().coverType);
+            establishConfiguration(owner);
+            establishConfiguration(device);
+            establishConfiguration(settings);
+            establishConfiguration(getSettings().coverType);
 
             // ui
-            cfe(id);
-            cfe(isList);
+            establishConfiguration(id);
+            establishConfiguration(isList);
             Prefix = CPLLCSDKUIX.tpPromptsPrefix;
         }
 
@@ -43,37 +43,37 @@ namespace SOLNOTEC.SDK.Extension
         /// Prompt click toggle property name.
         /// </summary>
         private string clickId()
-            => string.Format("{0}PromptC", faq());
+            => string.Format("{0}PromptC", getVar());
 
         /// <summary>
         /// Prompt auto toggle property name.
         /// </summary>
         private string autoId()
-            => string.Format("{0}PromptT", faq());
+            => string.Format("{0}PromptT", getVar());
 
         /// <summary>
         /// Prompt has auto seconds property name.
         /// </summary>
         private string hasAutoSecondsId()
-            => string.Format("{0}AutoOn", faq());
+            => string.Format("{0}AutoOn", getVar());
 
         /// <summary>
         /// Prompt auto seconds property name.
         /// </summary>
         private string autoSecondsId()
-            => string.Format("{0}AutoOnSec", faq());
+            => string.Format("{0}AutoOnSec", getVar());
 
         /// <summary>
         /// Prompt feedback property name.
         /// </summary>
         private string feedbackId()
-            => string.Format("{0}PromptFeed", faq());
+            => string.Format("{0}PromptFeed", getVar());
 
         /// <summary>
         /// Prompt IsTile only property name.
         /// </summary>
         private string tileOnlyId()
-            => string.Format("{0}HasTileOnly", faq());
+            => string.Format("{0}HasTileOnly", getVar());
 
 
 
@@ -82,7 +82,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public override void Dispose()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Disposing ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Disposing ...");
         }
 
         /// <summary>
@@ -90,62 +90,62 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public override void establishAttributes()
         {
-            onConsole?.Invoke(string.Format("{0}: {1}, promptsAll {2} ...", Id, far(), fas()));
+            onConsole?.Invoke(string.Format("{0}: {1}, promptsAll {2} ...", Id, getName(), getIsList()));
 
             // all controls
-            if (fas())
+            if (getIsList())
             {
                 // click
-                if (fap().promptClick)
-                    cfe().nd.addBoolean(clickId(), far() + " " + CPLLCSDKUIX.txEnableClick, CPLLCSDKUIX.tdEnableClick, fap().defClick, true, false);
+                if (getSettings().promptClick)
+                    getOwner().nd.addBoolean(clickId(), getName() + " " + CPLLCSDKUIX.txEnableClick, CPLLCSDKUIX.tdEnableClick, getSettings().defClick, true, false);
 
                 // tile only
-                if (fap().promptTileOnly)
-                    cfe().nd.addBoolean(tileOnlyId(), far() + " " + CPLLCSDKUIX.txHasTileOnly, CPLLCSDKUIX.tdHasTileOnly, fap().defTileOnly, true, false);
+                if (getSettings().promptTileOnly)
+                    getOwner().nd.addBoolean(tileOnlyId(), getName() + " " + CPLLCSDKUIX.txHasTileOnly, CPLLCSDKUIX.tdHasTileOnly, getSettings().defTileOnly, true, false);
 
                 // auto
-                if (fap().promptAuto)
-                    cfe().nd.addBoolean(autoId(), far() + " " + CPLLCSDKUIX.txEnableTClick, CPLLCSDKUIX.tdEnableTClick, false, true, false);
+                if (getSettings().promptAuto)
+                    getOwner().nd.addBoolean(autoId(), getName() + " " + CPLLCSDKUIX.txEnableTClick, CPLLCSDKUIX.tdEnableTClick, false, true, false);
 
                 // auto seconds
-                if (fap().promptAutoSeconds)
-                    cfe().nd.addBoolean(hasAutoSecondsId(), far() + " " + CPLLCSDKUIX.txEnableHasAutoSeconds, CPLLCSDKUIX.tdEnableHasAutoSeconds, false, true, false);
+                if (getSettings().promptAutoSeconds)
+                    getOwner().nd.addBoolean(hasAutoSecondsId(), getName() + " " + CPLLCSDKUIX.txEnableHasAutoSeconds, CPLLCSDKUIX.tdEnableHasAutoSeconds, false, true, false);
 
                 // slider
-                if (fap().promptAuto)
-                    cfe().nd.addNumber(autoSecondsId(), far() + " " + CPLLCSDKUIX.txEnableAutoSeconds, fap().promptAutoSeconds ? CPLLCSDKUIX.tdEnableAutoSeconds : CPLLCSDKUIX.tdEnableAutoAll, (int)fap().max, 1, 0, true, false);
+                if (getSettings().promptAuto)
+                    getOwner().nd.addNumber(autoSecondsId(), getName() + " " + CPLLCSDKUIX.txEnableAutoSeconds, getSettings().promptAutoSeconds ? CPLLCSDKUIX.tdEnableAutoSeconds : CPLLCSDKUIX.tdEnableAutoAll, (int)getSettings().max, 1, 0, true, false);
 
                 // feedback
-                if (fap().promptFeedback)
-                    cfe().nd.addBoolean(feedbackId(), far() + " " + CPLLCSDKUIX.txEnableFeedback, CPLLCSDKUIX.tdEnableFeedback, fap().defFeedback, true, false);
+                if (getSettings().promptFeedback)
+                    getOwner().nd.addBoolean(feedbackId(), getName() + " " + CPLLCSDKUIX.txEnableFeedback, CPLLCSDKUIX.tdEnableFeedback, getSettings().defFeedback, true, false);
             }
 
             // or use the defaults
             else
             {
                 // click
-                if (fap().promptClick)
-                    cfe().nd.addBoolean(clickId(), CPLLCSDKUIX.txEnableClick, CPLLCSDKUIX.tdEnableClick, fap().defClick, true, false);
+                if (getSettings().promptClick)
+                    getOwner().nd.addBoolean(clickId(), CPLLCSDKUIX.txEnableClick, CPLLCSDKUIX.tdEnableClick, getSettings().defClick, true, false);
 
                 // tile only
-                if (fap().promptTileOnly)
-                    cfe().nd.addBoolean(tileOnlyId(), CPLLCSDKUIX.txHasTileOnly, CPLLCSDKUIX.tdHasTileOnly, fap().defTileOnly, true, false);
+                if (getSettings().promptTileOnly)
+                    getOwner().nd.addBoolean(tileOnlyId(), CPLLCSDKUIX.txHasTileOnly, CPLLCSDKUIX.tdHasTileOnly, getSettings().defTileOnly, true, false);
 
                 // auto
-                if (fap().promptAuto)
-                    cfe().nd.addBoolean(autoId(), CPLLCSDKUIX.txEnableTClick, CPLLCSDKUIX.tdEnableTClick, false, true, false);
+                if (getSettings().promptAuto)
+                    getOwner().nd.addBoolean(autoId(), CPLLCSDKUIX.txEnableTClick, CPLLCSDKUIX.tdEnableTClick, false, true, false);
 
                 // auto seconds  
-                if (fap().promptAutoSeconds)
-                    cfe().nd.addBoolean(hasAutoSecondsId(), CPLLCSDKUIX.txEnableHasAutoSeconds, CPLLCSDKUIX.tdEnableHasAutoSeconds, false, true, false);
+                if (getSettings().promptAutoSeconds)
+                    getOwner().nd.addBoolean(hasAutoSecondsId(), CPLLCSDKUIX.txEnableHasAutoSeconds, CPLLCSDKUIX.tdEnableHasAutoSeconds, false, true, false);
 
                 // slider
-                if (fap().promptAuto)
-                    cfe().nd.addNumber(autoSecondsId(), CPLLCSDKUIX.txEnableAutoSeconds, fap().promptAutoSeconds ? CPLLCSDKUIX.tdEnableAutoSeconds : CPLLCSDKUIX.tdEnableAutoAll, (int)fap().max, 1, 0, true, false);
+                if (getSettings().promptAuto)
+                    getOwner().nd.addNumber(autoSecondsId(), CPLLCSDKUIX.txEnableAutoSeconds, getSettings().promptAutoSeconds ? CPLLCSDKUIX.tdEnableAutoSeconds : CPLLCSDKUIX.tdEnableAutoAll, (int)getSettings().max, 1, 0, true, false);
 
                 // feedback
-                if (fap().promptFeedback)
-                    cfe().nd.addBoolean(feedbackId(), CPLLCSDKUIX.txEnableFeedback, CPLLCSDKUIX.tdEnableFeedback, fap().defFeedback, true, false);
+                if (getSettings().promptFeedback)
+                    getOwner().nd.addBoolean(feedbackId(), CPLLCSDKUIX.txEnableFeedback, CPLLCSDKUIX.tdEnableFeedback, getSettings().defFeedback, true, false);
             }
         }
 
@@ -154,20 +154,20 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public override void retrieveAttributes()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Retrieve saved attributes ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Retrieve saved attributes ...");
 
             // prompts from user
-            fap().hasClick = fap().promptClick ? cfe().nd.getBool(clickId()) : fap().defClick;
-            fap().hasTileOnly = fap().promptTileOnly ? cfe().nd.getBool(tileOnlyId()) : fap().defTileOnly;
-            fap().hasAuto = cfe().nd.getBool(autoId());
-            fap().hasAutoSeconds = fap().promptAutoSeconds && cfe().nd.getBool(hasAutoSecondsId());
+            getSettings().hasClick = getSettings().promptClick ? getOwner().nd.getBool(clickId()) : getSettings().defClick;
+            getSettings().hasTileOnly = getSettings().promptTileOnly ? getOwner().nd.getBool(tileOnlyId()) : getSettings().defTileOnly;
+            getSettings().hasAuto = getOwner().nd.getBool(autoId());
+            getSettings().hasAutoSeconds = getSettings().promptAutoSeconds && getOwner().nd.getBool(hasAutoSecondsId());
 
             // prompt for auto seconds
-            if (fap().promptAuto)
-                fap().max = System.Math.Max(1, cfe().nd.getLong(autoSecondsId()));
+            if (getSettings().promptAuto)
+                getSettings().max = System.Math.Max(1, getOwner().nd.getLong(autoSecondsId()));
 
             // hasFeedback
-            fap().useOnlyFeedback = fap().promptFeedback ? cfe().nd.getBool(feedbackId()) : fap().defFeedback;
+            getSettings().useOnlyFeedback = getSettings().promptFeedback ? getOwner().nd.getBool(feedbackId()) : getSettings().defFeedback;
         }
 
         /// <summary>
@@ -175,7 +175,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public override void establishProperties()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Establish properties ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Establish properties ...");
         }
     }
 }

@@ -34,9 +34,9 @@ namespace SOLNOTEC.SDK.Extension
 			//--------------------------------------------------------------------------
 			//	constructor
 			//--------------------------------------------------------------------------
-			cfe(owner);
-			cfe(type);
-			cfe(id);
+			establishConfiguration(owner);
+			establishConfiguration(type);
+			establishConfiguration(id);
 
 			Prefix = ab.ka(843453769);
 
@@ -104,7 +104,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override void Dispose()
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843505821));
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843505821));
 		}
 
 		//----------------------------------------------------------------------------------------
@@ -113,7 +113,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override void establishProperties()
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843450198), Id, far(), Minimum, Maximum, Lines));
+			onConsole?.Invoke(string.Format(ab.ka(843450198), Id, getName(), Minimum, Maximum, Lines));
 
 			base.establishProperties();
 
@@ -124,7 +124,7 @@ namespace SOLNOTEC.SDK.Extension
 				new DriverEntityValueRange(Convert.ToInt64(Minimum), Convert.ToInt64(Maximum), 1);
 
 			addProperty<DriverEntityValueRange>(prRange).Value = a;
-			addProperty<T>(prValue, prRange, null, true, far());
+			addProperty<T>(prValue, prRange, null, true, getName());
 
 			addProperty<string>(prLine1);
 			if (Lines > 1) { addProperty<string>(prLine2); }
@@ -138,7 +138,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override string createUI(int indent = 15)
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843463904), Id, far(), indent));
+			onConsole?.Invoke(string.Format(ab.ka(843463904), Id, getName(), indent));
 			return
 				CPLLCSDKUIX.uiBeginOfLine(ab.ka(843453816), indent) +
 				CPLLCSDKUIX.uiId(Id) +
@@ -154,7 +154,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override void initializeUI()
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843453802), Id, far(), Label, Value));
+			onConsole?.Invoke(string.Format(ab.ka(843453802), Id, getName(), Label, Value));
 			this.setProperty<string>(prLabel, Label);
 			this.setProperty<T>(prValue, Value);
 			this.setProperty<string>(prLine1, Text[0]);
@@ -165,21 +165,21 @@ namespace SOLNOTEC.SDK.Extension
 
 		public void setLabel(string label)
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843462561) + label);
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843462561) + label);
 			Label = label;
 			this.setProperty<string>(prLabel, Label);
 		}
 
 		public void setValue(T value)
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843453744), Id, far(), value));
+			onConsole?.Invoke(string.Format(ab.ka(843453744), Id, getName(), value));
 			storeValue(value);
 			this.setProperty<T>(prValue, Value);
 		}
 
 		public void setLines(string line1, string line2 = "", string line3 = "")
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843453910) + line1 + ab.ka(843508750) + line2 + ab.ka(843508750) + line3);
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843453910) + line1 + ab.ka(843508750) + line2 + ab.ka(843508750) + line3);
 			Text[0] = line1 ?? string.Empty;
 			Text[1] = line2 ?? string.Empty;
 			Text[2] = line3 ?? string.Empty;
@@ -190,7 +190,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		public void setFillColor(string color)
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843453888) + color);
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843453888) + color);
 			FillColor = color;
 			this.setProperty<string>(prColor, FillColor);
 		}

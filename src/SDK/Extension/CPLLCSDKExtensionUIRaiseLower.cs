@@ -27,7 +27,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override void establishProperties()
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843489546));
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843489546));
 
 			base.establishProperties();
 			addProperty<string>(prFormat);
@@ -39,7 +39,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override string createUI(int indent = 15)
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843463904), Id, far(), indent));
+			onConsole?.Invoke(string.Format(ab.ka(843463904), Id, getName(), indent));
 			return
 				CPLLCSDKUIX.uiBeginOfLine(ab.ka(843453921), indent) +
 				CPLLCSDKUIX.uiId(Id) +
@@ -52,14 +52,14 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override void initializeUI()
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843463848) + Format);
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843463848) + Format);
 			base.initializeUI();
 			this.setProperty<string>(prFormat, Format);
 		}
 
 		public void setFormat(string format)
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843453848) + format);
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843453848) + format);
 			Format = format;
 			this.setProperty<string>(prFormat, Format);
 		}

@@ -34,12 +34,12 @@ namespace SOLNOTEC.SDK.Extension
 			//----------------------------------------------------------------------------------------
 			//	constructor
 			//----------------------------------------------------------------------------------------
-			cfe(owner);
-			cfe(device);
-			cfe(settings);
-			cfe(fap().coverType);
-			cfe(id);
-			cfe(isList);
+			establishConfiguration(owner);
+			establishConfiguration(device);
+			establishConfiguration(settings);
+			establishConfiguration(getSettings().coverType);
+			establishConfiguration(id);
+			establishConfiguration(isList);
 
 			alwaysTriggers(alwaysTrigger);
 
@@ -47,13 +47,13 @@ namespace SOLNOTEC.SDK.Extension
 
 			On = on;
 			Off = off;
-			Value = fao().isOn;
+			Value = getDevice().isOn;
 
 			On.noAttributes = true;
 			Off.noAttributes = true;
 
-			buttonOn(new CPLLCSDKExtensionUIButton(cfe(), far(), id, On) { triggerOnPress = false });
-			buttonOff(new CPLLCSDKExtensionUIButton(cfe(), far(), id + 1, Off) { triggerOnPress = false });
+			buttonOn(new CPLLCSDKExtensionUIButton(getOwner(), getName(), id, On) { triggerOnPress = false });
+			buttonOff(new CPLLCSDKExtensionUIButton(getOwner(), getName(), id + 1, Off) { triggerOnPress = false });
 		}
 
 		public CPLLCSDKUIXButton On
@@ -116,29 +116,29 @@ namespace SOLNOTEC.SDK.Extension
 
 		private bool isPassive()
 		{
-			return !fap().hasActions && !fap().hasFeedbackActions && fap().eatClick;
+			return !getSettings().hasActions && !getSettings().hasFeedbackActions && getSettings().eatClick;
 		}
 
-		private string savedKey() { return string.Format(ab.ka(843453877), faq()); }
+		private string savedKey() { return string.Format(ab.ka(843453877), getVar()); }
 
-		private string titleKey() { return string.Format(ab.ka(843453857), faq()); }
+		private string titleKey() { return string.Format(ab.ka(843453857), getVar()); }
 
-		private string toggleActionKey() { return string.Format(ab.ka(843573855), faq()); }
+		private string toggleActionKey() { return string.Format(ab.ka(843573855), getVar()); }
 
-		private string stateKey() { return string.Format(ab.ka(843573832), faq()); }
+		private string stateKey() { return string.Format(ab.ka(843573832), getVar()); }
 
-		private string iconKey(string a) { return string.Format(ab.ka(843573882), faq(), a); }
+		private string iconKey(string a) { return string.Format(ab.ka(843573882), getVar(), a); }
 
-		private string textKey(string a) { return string.Format(ab.ka(843573779), faq(), a); }
+		private string textKey(string a) { return string.Format(ab.ka(843573779), getVar(), a); }
 
-		private string feedbackKey(string a) { return string.Format(ab.ka(843573768), faq(), a); }
+		private string feedbackKey(string a) { return string.Format(ab.ka(843573768), getVar(), a); }
 
 		public override string Name
 		{
-			get { return far(); }
+			get { return getName(); }
 			set
 			{
-				cfe(value);
+				establishConfiguration(value);
 				buttonOn().Name = value;
 				buttonOff().Name = value;
 			}
@@ -183,7 +183,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override void Dispose()
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843505821));
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843505821));
 			buttonOn()?.Dispose();
 			buttonOff()?.Dispose();
 		}
@@ -194,14 +194,14 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override void Link(bool isTesting = false)
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843480155), Id, far(), isTesting));
+			onConsole?.Invoke(string.Format(ab.ka(843480155), Id, getName(), isTesting));
 			base.Link(isTesting);
 
-			buttonOn().onConsole = cen;
+			buttonOn().onConsole = _onConsole;
 			buttonOn().onException = onException;
 			buttonOn().onButtonPressed = pressOn;
 
-			buttonOff().onConsole = cen;
+			buttonOff().onConsole = _onConsole;
 			buttonOff().onException = onException;
 			buttonOff().onButtonPressed = pressOff;
 		}
@@ -212,25 +212,25 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override void establishAttributes()
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843489450), Id, far(), fap().promptFields));
+			onConsole?.Invoke(string.Format(ab.ka(843489450), Id, getName(), getSettings().promptFields));
 
 			addSaved<string>(savedKey(), ab.ka(843508704));
 
-			if (!fap().promptFields) { return; }
+			if (!getSettings().promptFields) { return; }
 
-			if (!fas())
+			if (!getIsList())
 			{
-				var t = CPLLCIO.checkTranslation(fap().uiTitle);
-				cfe().nd.addString(titleKey(), ab.ka(843503631), ab.ka(843503654), t, true, false);
+				var t = CPLLCIO.checkTranslation(getSettings().uiTitle);
+				getOwner().nd.addString(titleKey(), ab.ka(843503631), ab.ka(843503654), t, true, false);
 			}
 
-			cfe().nd.addString(iconKey(ab.ka(843489823)), far() + ab.ka(843508567) + On.uiText + ab.ka(843503869), ab.ka(843503841) + On.uiText, On.icon, true, false);
-			cfe().nd.addString(textKey(ab.ka(843489823)), far() + ab.ka(843508567) + On.uiText + ab.ka(843503804), ab.ka(843503776) + On.uiText + ab.ka(843503939), On.uiText, true, false);
-			cfe().nd.addString(feedbackKey(ab.ka(843489823)), far() + ab.ka(843508567) + On.uiText + ab.ka(843503980), ab.ka(843503900) + On.uiText, On.uiText, true, false);
+			getOwner().nd.addString(iconKey(ab.ka(843489823)), getName() + ab.ka(843508567) + On.uiText + ab.ka(843503869), ab.ka(843503841) + On.uiText, On.icon, true, false);
+			getOwner().nd.addString(textKey(ab.ka(843489823)), getName() + ab.ka(843508567) + On.uiText + ab.ka(843503804), ab.ka(843503776) + On.uiText + ab.ka(843503939), On.uiText, true, false);
+			getOwner().nd.addString(feedbackKey(ab.ka(843489823)), getName() + ab.ka(843508567) + On.uiText + ab.ka(843503980), ab.ka(843503900) + On.uiText, On.uiText, true, false);
 
-			cfe().nd.addString(iconKey(ab.ka(843489878)), far() + ab.ka(843508567) + Off.uiText + ab.ka(843503869), ab.ka(843503841) + Off.uiText, Off.icon, true, false);
-			cfe().nd.addString(textKey(ab.ka(843489878)), far() + ab.ka(843508567) + Off.uiText + ab.ka(843503804), ab.ka(843503776) + Off.uiText + ab.ka(843503939), Off.uiText, true, false);
-			cfe().nd.addString(feedbackKey(ab.ka(843489878)), far() + ab.ka(843508567) + Off.uiText + ab.ka(843503980), ab.ka(843503900) + Off.uiText, Off.uiText, true, false);
+			getOwner().nd.addString(iconKey(ab.ka(843489878)), getName() + ab.ka(843508567) + Off.uiText + ab.ka(843503869), ab.ka(843503841) + Off.uiText, Off.icon, true, false);
+			getOwner().nd.addString(textKey(ab.ka(843489878)), getName() + ab.ka(843508567) + Off.uiText + ab.ka(843503804), ab.ka(843503776) + Off.uiText + ab.ka(843503939), Off.uiText, true, false);
+			getOwner().nd.addString(feedbackKey(ab.ka(843489878)), getName() + ab.ka(843508567) + Off.uiText + ab.ka(843503980), ab.ka(843503900) + Off.uiText, Off.uiText, true, false);
 		}
 
 		public override void retrieveAttributes()
@@ -238,55 +238,55 @@ namespace SOLNOTEC.SDK.Extension
 			Value = getSaved<string>(savedKey(), ab.ka(843508704)) == ab.ka(843508714);
 			setState<bool>(stateKey(), Value);
 
-			onConsole?.Invoke(string.Format(ab.ka(843452357), Id, far(), Value, fap().promptFields));
+			onConsole?.Invoke(string.Format(ab.ka(843452357), Id, getName(), Value, getSettings().promptFields));
 
-			if (!fap().promptFields) { return; }
+			if (!getSettings().promptFields) { return; }
 
-			if (!fas())
+			if (!getIsList())
 			{
-				fap().uiTitle = cfe().nd.getString(titleKey());
+				getSettings().uiTitle = getOwner().nd.getString(titleKey());
 			}
 
-			On.icon = cfe().nd.getString(iconKey(ab.ka(843489823)));
-			On.uiText = cfe().nd.getString(textKey(ab.ka(843489823)));
-			On.uiFeedback = cfe().nd.getString(feedbackKey(ab.ka(843489823)));
+			On.icon = getOwner().nd.getString(iconKey(ab.ka(843489823)));
+			On.uiText = getOwner().nd.getString(textKey(ab.ka(843489823)));
+			On.uiFeedback = getOwner().nd.getString(feedbackKey(ab.ka(843489823)));
 			On.uiMoving = On.uiFeedback;
 			On.text = On.uiText;
 
-			Off.icon = cfe().nd.getString(iconKey(ab.ka(843489878)));
-			Off.uiText = cfe().nd.getString(textKey(ab.ka(843489878)));
-			Off.uiFeedback = cfe().nd.getString(feedbackKey(ab.ka(843489878)));
+			Off.icon = getOwner().nd.getString(iconKey(ab.ka(843489878)));
+			Off.uiText = getOwner().nd.getString(textKey(ab.ka(843489878)));
+			Off.uiFeedback = getOwner().nd.getString(feedbackKey(ab.ka(843489878)));
 			Off.uiMoving = Off.uiFeedback;
 			Off.text = Off.uiText;
 		}
 
 		public override void establishProperties()
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843489546));
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843489546));
 
 			buttonOn().establishProperties();
 			buttonOff().establishProperties();
 
-			if (!fas()) { addState<bool>(stateKey(), friendlyName(far(), ab.ka(843464468)), Value, null); }
+			if (!getIsList()) { addState<bool>(stateKey(), friendlyName(getName(), ab.ka(843464468)), Value, null); }
 		}
 
 		public override void establishActions()
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843479634), Id, far(), fap().hasActions));
+			onConsole?.Invoke(string.Format(ab.ka(843479634), Id, getName(), getSettings().hasActions));
 
 			buttonOn().usePress = false;
-			buttonOn().hasSequence = fap().hasActions;
+			buttonOn().hasSequence = getSettings().hasActions;
 			buttonOn().establishActions();
 
 			buttonOff().usePress = false;
-			buttonOff().hasSequence = fap().hasActions;
+			buttonOff().hasSequence = getSettings().hasActions;
 			buttonOff().establishActions();
 
 			removeAction(toggleActionKey());
 
-			if (fap().hasActions)
+			if (getSettings().hasActions)
 			{
-				addSequenceAction(toggleActionKey(), friendlyName(far(), ab.ka(843489994)), pressToggle);
+				addSequenceAction(toggleActionKey(), friendlyName(getName(), ab.ka(843489994)), pressToggle);
 			}
 
 			addUIAction(ab.ka(843495481), handleUIChange);
@@ -294,16 +294,16 @@ namespace SOLNOTEC.SDK.Extension
 
 		private void handleUIChange()
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843573793), Id, far(), fap().hasClick, fap().eatClick));
+			onConsole?.Invoke(string.Format(ab.ka(843573793), Id, getName(), getSettings().hasClick, getSettings().eatClick));
 
-			if (!fap().hasClick || fap().eatClick || fap().hasPin) { return; }
+			if (!getSettings().hasClick || getSettings().eatClick || getSettings().hasPin) { return; }
 
 			toggle();
 		}
 
 		protected virtual void handlePress(bool state)
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843462282), Id, far(), state));
+			onConsole?.Invoke(string.Format(ab.ka(843462282), Id, getName(), state));
 			if (!isActive) { return; }
 
 			//--------------------------------------------------------------------------
@@ -316,7 +316,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		public void toggle()
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843573954), Id, far(), Value));
+			onConsole?.Invoke(string.Format(ab.ka(843573954), Id, getName(), Value));
 			if (!isActive) { return; }
 
 			//--------------------------------------------------------------------------
@@ -329,13 +329,13 @@ namespace SOLNOTEC.SDK.Extension
 
 		public void command(bool state)
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843454677), Id, far(), state));
+			onConsole?.Invoke(string.Format(ab.ka(843454677), Id, getName(), state));
 			setValue(state, false);
 		}
 
 		public void setFeedback(bool state)
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843454670), Id, far(), state));
+			onConsole?.Invoke(string.Format(ab.ka(843454670), Id, getName(), state));
 			setValue(state, true);
 		}
 
@@ -345,7 +345,7 @@ namespace SOLNOTEC.SDK.Extension
 			//	entity model ui action "Change"
 			//--------------------------------------------------------------------------
 
-			onConsole?.Invoke(string.Format(ab.ka(843573988), Id, far(), state, isWaiting));
+			onConsole?.Invoke(string.Format(ab.ka(843573988), Id, getName(), state, isWaiting));
 
 			if (isWaiting) 
 			{ 
@@ -389,7 +389,7 @@ namespace SOLNOTEC.SDK.Extension
 		{
 			try
 			{
-				onConsole?.Invoke(string.Format(ab.ka(843573892), Id, far(), b, d, fap().useOnlyFeedback));
+				onConsole?.Invoke(string.Format(ab.ka(843573892), Id, getName(), b, d, getSettings().useOnlyFeedback));
 
 				if (!isActive) { return; }
 
@@ -401,9 +401,9 @@ namespace SOLNOTEC.SDK.Extension
 				if (!d) { suppressChanges(true); }
 				try
 				{
-					using (((Crestron.DeviceDrivers.SDK.EntityModel.BaseDriverEntity)cfe().Base).PropertyChangeTracker.StartBatchedUpdate(false))
+					using (((Crestron.DeviceDrivers.SDK.EntityModel.BaseDriverEntity)getOwner().Base).PropertyChangeTracker.StartBatchedUpdate(false))
 					{
-						isWaiting = fap().useOnlyFeedback && !d;
+						isWaiting = getSettings().useOnlyFeedback && !d;
 						if (!isWaiting) { storeValue(b); }
 
 						updateUI(true, true);
@@ -420,12 +420,12 @@ namespace SOLNOTEC.SDK.Extension
 
 				if (b) { triggerOn(); } else { triggerOff(); }
 			}
-			catch (Exception t2) { onException?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843454792), t2); }
+			catch (Exception t2) { onException?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843454792), t2); }
 		}
 
 		private void storeValue(bool b)
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843454820), Id, far(), b));
+			onConsole?.Invoke(string.Format(ab.ka(843454820), Id, getName(), b));
 			Value = b;
 			storeSaved<string>(savedKey(), Value ? ab.ka(843508714) : ab.ka(843508704));
 			setState<bool>(stateKey(), Value);
@@ -437,19 +437,19 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override void establishEvents()
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843489778));
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843489778));
 
 			buttonOn().usePressed = false;
 			buttonOn().establishEvents();
 			buttonOff().usePressed = false;
 			buttonOff().establishEvents();
 
-			cfh(true);
+			setEventsReady(true);
 		}
 
 		private void triggerOn()
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843573933));
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843573933));
 
 			//--------------------------------------------------------------------------
 			//	execute only on index changes, unless always triggered
@@ -461,7 +461,7 @@ namespace SOLNOTEC.SDK.Extension
 				//	execute event
 				//--------------------------------------------------------------------------
 
-				if (cfh()) { buttonOn().triggerEvent(); }
+				if (eventsReady()) { buttonOn().triggerEvent(); }
 			}
 
 			lastIndex(1);
@@ -469,7 +469,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		private void triggerOff()
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843574111));
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843574111));
 
 			//--------------------------------------------------------------------------
 			//	execute only on index changes, unless always triggered
@@ -481,7 +481,7 @@ namespace SOLNOTEC.SDK.Extension
 				//	execute event
 				//--------------------------------------------------------------------------
 
-				if (cfh()) { buttonOff().triggerEvent(); }
+				if (eventsReady()) { buttonOff().triggerEvent(); }
 			}
 
 			lastIndex(2);
@@ -493,7 +493,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override string createUI(int indent = 15)
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843463904), Id, far(), indent));
+			onConsole?.Invoke(string.Format(ab.ka(843463904), Id, getName(), indent));
 			return
 				CPLLCSDKUIX.uiButtonGroupBegin(indent) +
 				buttonOn().createUI(indent + 3) +
@@ -503,11 +503,11 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override void initializeUI()
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843463848) + On.text + ab.ka(843508750) + Off.text);
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843463848) + On.text + ab.ka(843508750) + Off.text);
 
 			if (showsTile)
 			{
-				this.setProperty<string>(ab.ka(843490444), fap().uiTitle);
+				this.setProperty<string>(ab.ka(843490444), getSettings().uiTitle);
 			}
 
 			//--------------------------------------------------------------------------
@@ -523,19 +523,19 @@ namespace SOLNOTEC.SDK.Extension
 
 			if (hasPage()) { this.setProperty<string>(pageProperty(), getFB()); }
 
-			cfk(true);
+			initializeUICompleted(true);
 		}
 
 		public override void updateUI(bool visible = true, bool enabled = true)
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843464624), Id, far(), Value, fap().uiTitle));
-			if (!cfk()) { initializeUI(); }
+			onConsole?.Invoke(string.Format(ab.ka(843464624), Id, getName(), Value, getSettings().uiTitle));
+			if (!isInitializeUICompleted()) { initializeUI(); }
 
 			buttonOn().updateUI(On.active, !isWaiting && !Value);
 
 			buttonOff().updateUI(Off.active, !isWaiting && Value);
 
-			if (fas())
+			if (getIsList())
 			{
 				if (hasPage()) { this.setProperty<string>(pageProperty(), getFB()); }
 			}
@@ -543,7 +543,7 @@ namespace SOLNOTEC.SDK.Extension
 			{
 				if (showsTile)
 				{
-					this.setProperty<string>(ab.ka(843490444), fap().uiTitle);
+					this.setProperty<string>(ab.ka(843490444), getSettings().uiTitle);
 				}
 			}
 

@@ -12,11 +12,11 @@ namespace SOLNOTEC.SDK.Extension
 			//----------------------------------------------------------------------------------------
 			//	constructor
 			//----------------------------------------------------------------------------------------
-			cfe(owner);
-			cfe(device);
-			cfe(settings);
-			cfe(fap().coverType);
-			cfe(id);
+			establishConfiguration(owner);
+			establishConfiguration(device);
+			establishConfiguration(settings);
+			establishConfiguration(getSettings().coverType);
+			establishConfiguration(id);
 
 			Prefix = ab.ka(843574088);
 		}
@@ -25,8 +25,8 @@ namespace SOLNOTEC.SDK.Extension
 		//	Entity Model
 		//----------------------------------------------------------------------------------------
 
-		private string homeKey() { return string.Format(ab.ka(843574131), faq()); }
-		private string roomKey() { return string.Format(ab.ka(843574127), faq()); }
+		private string homeKey() { return string.Format(ab.ka(843574131), getVar()); }
+		private string roomKey() { return string.Format(ab.ka(843574127), getVar()); }
 
 		//----------------------------------------------------------------------------------------
 		//	Dispose
@@ -34,31 +34,31 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override void Dispose()
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843505821));
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843505821));
 		}
 
 		public override void establishAttributes()
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843452208), Id, far(), fap().promptScreen, fap().hasUi));
+			onConsole?.Invoke(string.Format(ab.ka(843452208), Id, getName(), getSettings().promptScreen, getSettings().hasUi));
 
-			if (!fap().hasUi || !fap().promptScreen) { return; }
+			if (!getSettings().hasUi || !getSettings().promptScreen) { return; }
 
-			cfe().nd.addBoolean(homeKey(), ab.ka(843497523), ab.ka(843497685), fap().defHome, true, false);
-			cfe().nd.addBoolean(roomKey(), ab.ka(843497783), ab.ka(843497769), fap().defRoom, true, false);
+			getOwner().nd.addBoolean(homeKey(), ab.ka(843497523), ab.ka(843497685), getSettings().defHome, true, false);
+			getOwner().nd.addBoolean(roomKey(), ab.ka(843497783), ab.ka(843497769), getSettings().defRoom, true, false);
 		}
 
 		public override void retrieveAttributes()
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843464133));
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843464133));
 
-			var e = fap().hasUi && fap().promptScreen;
-			fap().hasHome = e ? cfe().nd.getBool(homeKey()) : fap().defHome;
-			fap().hasRoom = e ? cfe().nd.getBool(roomKey()) : fap().defRoom;
+			var e = getSettings().hasUi && getSettings().promptScreen;
+			getSettings().hasHome = e ? getOwner().nd.getBool(homeKey()) : getSettings().defHome;
+			getSettings().hasRoom = e ? getOwner().nd.getBool(roomKey()) : getSettings().defRoom;
 		}
 
 		public override void establishProperties()
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843489546));
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843489546));
 		}
 	}
 }

@@ -21,8 +21,8 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override void establishProperties()
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843463743), Id, far(), _available.Count));
-			if (_available.Count > maxSegments) { onException?.Invoke(string.Format(ab.ka(843574018), Id, far(), _available.Count, maxSegments), null); }
+			onConsole?.Invoke(string.Format(ab.ka(843463743), Id, getName(), _available.Count));
+			if (_available.Count > maxSegments) { onException?.Invoke(string.Format(ab.ka(843574018), Id, getName(), _available.Count, maxSegments), null); }
 			base.establishProperties();
 		}
 
@@ -32,7 +32,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override string createUI(int indent = 15)
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843463904), Id, far(), indent));
+			onConsole?.Invoke(string.Format(ab.ka(843463904), Id, getName(), indent));
 			return
 				CPLLCSDKUIX.uiBeginOfLine(ab.ka(843574260), indent) +
 				CPLLCSDKUIX.uiId(Id) +

@@ -61,17 +61,17 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override void establishAttributes()
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843489651));
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843489651));
 
-			cfe().nd.addString(ioName, string.Format(ab.ka(843574242), Number), ab.ka(843573320), string.Empty, false, false);
+			getOwner().nd.addString(ioName, string.Format(ab.ka(843574242), Number), ab.ka(843573320), string.Empty, false, false);
 			addSaved<bool>(ioSaved, false);
 		}
 
 		public override void retrieveAttributes()
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843464133));
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843464133));
 
-			setSignalName(cfe().nd.getString(ioName)?.Trim() ?? string.Empty);
+			setSignalName(getOwner().nd.getString(ioName)?.Trim() ?? string.Empty);
 			storeState(getSaved<bool>(ioSaved, false));
 
 			Label = SignalName;
@@ -84,7 +84,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override void establishActions()
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843479634), Id, far(), isUsed));
+			onConsole?.Invoke(string.Format(ab.ka(843479634), Id, getName(), isUsed));
 
 			base.establishActions();
 
@@ -98,19 +98,19 @@ namespace SOLNOTEC.SDK.Extension
 
 		public void raise()
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843573488));
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843573488));
 			changeState(true);
 		}
 
 		public void lower()
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843573478));
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843573478));
 			changeState(false);
 		}
 
 		private void changeState(bool b)
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843573396), Id, far(), b, isActive, isUsed));
+			onConsole?.Invoke(string.Format(ab.ka(843573396), Id, getName(), b, isActive, isUsed));
 			if (!isActive || !isUsed) { return; }
 
 			setState(b);
@@ -120,13 +120,13 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override void initializeUI()
 		{
-			onConsole?.Invoke(Id + ab.ka(843464556) + far() + ab.ka(843464581));
+			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843464581));
 			refresh();
 		}
 
 		public void setState(bool state)
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843573427), Id, far(), state));
+			onConsole?.Invoke(string.Format(ab.ka(843573427), Id, getName(), state));
 			storeState(state);
 			storeSaved<bool>(ioSaved, state);
 			refresh();

@@ -16,9 +16,9 @@ namespace SOLNOTEC.SDK.Extension
 			//--------------------------------------------------------------------------
 			//	constructor
 			//--------------------------------------------------------------------------
-			cfe(owner);
-			cfe(type);
-			cfe(id);
+			establishConfiguration(owner);
+			establishConfiguration(type);
+			establishConfiguration(id);
 
 			Prefix = "Text";
 
@@ -53,7 +53,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override void establishProperties()
 		{
-			onConsole?.Invoke(Id + ": " + far() + ", Establish properties, lines " + Lines);
+			onConsole?.Invoke(Id + ": " + getName() + ", Establish properties, lines " + Lines);
 
 			base.establishProperties();
 
@@ -69,7 +69,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override string createUI(int indent = 15)
 		{
-			onConsole?.Invoke(string.Format("{0}: {1}, Create UI, indent: {2} ...", Id, far(), indent));
+			onConsole?.Invoke(string.Format("{0}: {1}, Create UI, indent: {2} ...", Id, getName(), indent));
 			return
 				CPLLCSDKUIX.uiBeginOfLine("textdisplay", indent) +
 				CPLLCSDKUIX.uiId(Id) +
@@ -83,7 +83,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		public override void initializeUI()
 		{
-			onConsole?.Invoke(Id + ": " + far() + ", Initialize UI " + Label);
+			onConsole?.Invoke(Id + ": " + getName() + ", Initialize UI " + Label);
 			this.setProperty<string>(prLabel, Label);
 			this.setProperty<string>(prLine1, Text[0]);
 			this.setProperty<string>(prLine2, Text[1]);
@@ -92,7 +92,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		public void setText(string label, string line1, string line2 = "", string line3 = "")
 		{
-			onConsole?.Invoke(Id + ": " + far() + ", Set text " + label + " | " + line1 + " | " + line2 + " | " + line3);
+			onConsole?.Invoke(Id + ": " + getName() + ", Set text " + label + " | " + line1 + " | " + line2 + " | " + line3);
 			Label = label;
 			Text[0] = line1 ?? string.Empty;
 			Text[1] = line2 ?? string.Empty;

@@ -445,7 +445,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public override void Dispose()
         {
-            onConsole?.Invoke($"{Id} = DISPOSE {far()} {"{"} COMPLETE {"}"}");
+            onConsole?.Invoke($"{Id} = DISPOSE {getName()} {"{"} COMPLETE {"}"}");
         }
 
 
@@ -456,7 +456,7 @@ namespace SOLNOTEC.SDK.Extension
             double autoVal = (double)this.scaledThermostatDevice().auto.value;
             string modeVal = this.scaledThermostatDevice().currentMode;
 
-            this.onConsole?.Invoke($"{Id} = ESTABLISHATTRIBUTES {far()} {"{"} heat: {heatVal} cool: {coolVal} auto: {autoVal} mode: {modeVal} {"}"}");
+            this.onConsole?.Invoke($"{Id} = ESTABLISHATTRIBUTES {getName()} {"{"} heat: {heatVal} cool: {coolVal} auto: {autoVal} mode: {modeVal} {"}"}");
 
             if (isFahrenheitCPLLCSDK())
             {
@@ -477,10 +477,10 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void retrieveAttributes()
         {
-            bool imp = this.fap().useSaveState;
+            bool imp = this.getSettings().useSaveState;
             string mode = imp ? this.getSaved(modeID(), string.Empty) : this.settingsThermostat().currentMode;
 
-            this.onConsole?.Invoke($"{Id} = RETRIEVEATTRIBUTES {far()} {"{"} importing: {imp} mode: {mode} {"}"}");
+            this.onConsole?.Invoke($"{Id} = RETRIEVEATTRIBUTES {getName()} {"{"} importing: {imp} mode: {mode} {"}"}");
 
             if (!imp)
             {
@@ -543,7 +543,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private double retrieveSavedSetpoint(string b)
         {
-            this.onConsole?.Invoke($"{Id} = RETRIEVESAVEDSETPOINT {far()} {"{"} variable: {b} fahrenheit: {isFahrenheitCPLLCSDK()} {"}"}");
+            this.onConsole?.Invoke($"{Id} = RETRIEVESAVEDSETPOINT {getName()} {"{"} variable: {b} fahrenheit: {isFahrenheitCPLLCSDK()} {"}"}");
 
             if (!isFahrenheitCPLLCSDK())
             {
@@ -554,7 +554,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private void saveSetpointDevice(string b, T d, SOLNOTEC.BaseClass.SOLNOTECRange e)
         {
-            this.onConsole?.Invoke($"{Id} = SAVESETPOINTDEVICE {far()} {"{"} variable: {b} shown: {d} {"}"}");
+            this.onConsole?.Invoke($"{Id} = SAVESETPOINTDEVICE {getName()} {"{"} variable: {b} shown: {d} {"}"}");
 
             double deviceSetpointValue = this.scaledAccess()?.toDevice(Convert.ToDouble(d), e) ?? Convert.ToDouble(d);
 
@@ -571,7 +571,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public void establishProperties(SOLNOTEC.BaseClass.SOLNOTECRange heat, SOLNOTEC.BaseClass.SOLNOTECRange cool)
         {
-            this.onConsole?.Invoke($"{Id} = ESTABLISHPROPERTIES {far()} {"{"} heat: {heat} cool: {cool} {"}"}");
+            this.onConsole?.Invoke($"{Id} = ESTABLISHPROPERTIES {getName()} {"{"} heat: {heat} cool: {cool} {"}"}");
 
             this.addProperty<DriverEntityValueRange>(this.prHeatRange());
             this.addProperty<DriverEntityValueRange>(this.prCoolRange());
@@ -602,7 +602,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public void removeProperties()
         {
-            onConsole?.Invoke($"{Id} = REMOVEPROPERTIES {far()} {"{"} COMPLETE {"}"}");
+            onConsole?.Invoke($"{Id} = REMOVEPROPERTIES {getName()} {"{"} COMPLETE {"}"}");
 
             // Remove actions
             foreach (string b in new string[]
@@ -677,7 +677,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private void updateSetpointBounds(SOLNOTEC.BaseClass.SOLNOTECRange heatRange, SOLNOTEC.BaseClass.SOLNOTECRange coolRange)
         {
-            this.onConsole?.Invoke($"{Id} = UPDATESETPOINTBOUNDS {far()} {"{"} heat: {heatRange} cool: {coolRange} {"}"}");
+            this.onConsole?.Invoke($"{Id} = UPDATESETPOINTBOUNDS {getName()} {"{"} heat: {heatRange} cool: {coolRange} {"}"}");
 
             var spCeiling = heatRange.max;
             var otCap = coolRange.min;
@@ -718,7 +718,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishActions()
         {
-            this.onConsole?.Invoke($"{Id} = ESTABLISHACTIONS {far()} {"{"} single: {this.settingsThermostat().useSingleSetPoint} {"}"}");
+            this.onConsole?.Invoke($"{Id} = ESTABLISHACTIONS {getName()} {"{"} single: {this.settingsThermostat().useSingleSetPoint} {"}"}");
 
             bool single = this.settingsThermostat().useSingleSetPoint;
 
@@ -751,7 +751,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private void applySetpointValue(bool supported, string handle, T baseline, T candidate, System.Action<T> handler)
         {
-            this.onConsole?.Invoke($"{Id} = APPLYSETPOINTVALUE {far()} {"{"} handle: {handle} candidate: {candidate} supported: {supported} {"}"}");
+            this.onConsole?.Invoke($"{Id} = APPLYSETPOINTVALUE {getName()} {"{"} handle: {handle} candidate: {candidate} supported: {supported} {"}"}");
 
             if (supported)
             {
@@ -764,7 +764,7 @@ namespace SOLNOTEC.SDK.Extension
 
         protected virtual void handleHeatSetpoint(T value)
         {
-            this.onConsole?.Invoke($"{Id} = HANDLEHEATSETPOINT {far()} {"{"} value: {value} active: {this.isActive} {"}"}");
+            this.onConsole?.Invoke($"{Id} = HANDLEHEATSETPOINT {getName()} {"{"} value: {value} active: {this.isActive} {"}"}");
 
             if (!this.isActive)
             {
@@ -790,7 +790,7 @@ namespace SOLNOTEC.SDK.Extension
 
         protected virtual void handleCoolSetpoint(T value)
         {
-            this.onConsole?.Invoke($"{Id} = HANDLECOOLSETPOINT {far()} {"{"} value: {value} active: {this.isActive} {"}"}");
+            this.onConsole?.Invoke($"{Id} = HANDLECOOLSETPOINT {getName()} {"{"} value: {value} active: {this.isActive} {"}"}");
 
             if (!this.isActive)
             {
@@ -817,7 +817,7 @@ namespace SOLNOTEC.SDK.Extension
 
         protected virtual void handleAutoSetpoint(T value)
         {
-            this.onConsole?.Invoke($"{Id} = HANDLEAUTOSETPOINT {far()} {"{"} value: {value} active: {this.isActive} {"}"}");
+            this.onConsole?.Invoke($"{Id} = HANDLEAUTOSETPOINT {getName()} {"{"} value: {value} active: {this.isActive} {"}"}");
 
             if (!this.isActive)
             {
@@ -843,7 +843,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private void invalidateModeSupportState()
         {
-            this.onConsole?.Invoke($"{Id} = INVALIDATEMODESUPPORTSTATE {far()} {"{"} mode: {modeId()} hasCurrentTemp: {this.settingsThermostat().hasCurrentTemp} {"}"}");
+            this.onConsole?.Invoke($"{Id} = INVALIDATEMODESUPPORTSTATE {getName()} {"{"} mode: {modeId()} hasCurrentTemp: {this.settingsThermostat().hasCurrentTemp} {"}"}");
 
             if (this.settingsThermostat().hasCurrentTemp)
             {
@@ -871,7 +871,7 @@ namespace SOLNOTEC.SDK.Extension
         // EVENTS
         public override void establishEvents()
         {
-            this.onConsole?.Invoke($"{Id} = ESTABLISHEVENTS {far()} {"{"} COMPLETE {"}"}");
+            this.onConsole?.Invoke($"{Id} = ESTABLISHEVENTS {getName()} {"{"} COMPLETE {"}"}");
 
             addEvent(eTriggerOn(), eTriggerOnLabel);
             addEvent(eTriggerOff(), eTriggerOffLabel);
@@ -883,7 +883,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private void triggerThermostat()
         {
-            this.onConsole?.Invoke($"{Id} = TRIGGERTHERMOSTAT {far()} {"{"} mode: {modeId()} temp: {currentTemp} old: {trigger()} hasCurrentTemp: {this.settingsThermostat().hasCurrentTemp} {"}"}");
+            this.onConsole?.Invoke($"{Id} = TRIGGERTHERMOSTAT {getName()} {"{"} mode: {modeId()} temp: {currentTemp} old: {trigger()} hasCurrentTemp: {this.settingsThermostat().hasCurrentTemp} {"}"}");
 
             if (!this.settingsThermostat().hasCurrentTemp)
             {
@@ -936,7 +936,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public void triggerOn()
         {
-            this.onConsole?.Invoke($"{Id} = TRIGGERON {far()} {"{"} COMPLETE {"}"}");
+            this.onConsole?.Invoke($"{Id} = TRIGGERON {getName()} {"{"} COMPLETE {"}"}");
 
             if (tstatus() != 2 && eventsReady())
             {
@@ -949,7 +949,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public void triggerOff()
         {
-            this.onConsole?.Invoke($"{Id} = TRIGGEROFF {far()} {"{"} COMPLETE {"}"}");
+            this.onConsole?.Invoke($"{Id} = TRIGGEROFF {getName()} {"{"} COMPLETE {"}"}");
 
             if (tstatus() != 3 && eventsReady())
             {
@@ -967,7 +967,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public override string createUI(int indent = 15)
         {
-            onConsole?.Invoke($"{Id} = CREATEUI {far()} {"{"} indent: {indent} context: {context()} {"}"}");
+            onConsole?.Invoke($"{Id} = CREATEUI {getName()} {"{"} indent: {indent} context: {context()} {"}"}");
 
             return CPLLCSDKUIX.uiBeginOfLine("\"td-mini-card-header-3\": ", indent) + CPLLCSDKUIX.uiId(Id) + CPLLCSDKUIX.uiBound("label", prcDeviceIcon()) + CPLLCSDKUIX.uiBound("icon", prState()) + CPLLCSDKUIX.uiEndofLine(false) +
 
@@ -990,7 +990,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public void setMode(string mode, bool trigger = true)
         {
-            this.onConsole?.Invoke($"{Id} = SETMODE {far()} {"{"} mode: {mode} trigger: {trigger} {"}"}");
+            this.onConsole?.Invoke($"{Id} = SETMODE {getName()} {"{"} mode: {mode} trigger: {trigger} {"}"}");
 
             if (string.IsNullOrEmpty(mode))
             {
@@ -1075,7 +1075,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private void refreshCoolFromDevice()
         {
-            this.onConsole?.Invoke($"{Id} = REFRESHCOOLFROMDEVICE {far()} {"{"} cool: {cool()} future: {future()} active: {this.isActive} {"}"}");
+            this.onConsole?.Invoke($"{Id} = REFRESHCOOLFROMDEVICE {getName()} {"{"} cool: {cool()} future: {future()} active: {this.isActive} {"}"}");
 
             double currentCool = Convert.ToDouble(cool());
             if (!this.isActive || currentCool == future())
@@ -1098,7 +1098,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private void updateSetpointEnabledStates(bool h, bool c, bool a)
         {
-            onConsole?.Invoke($"{Id} = UPDATESETPOINTENABLEDSTATES {far()} {"{"} h: {h} c: {c} a: {a} {"}"}");
+            onConsole?.Invoke($"{Id} = UPDATESETPOINTENABLEDSTATES {getName()} {"{"} h: {h} c: {c} a: {a} {"}"}");
 
             bool svc = this.settingsThermostat().useSingleSetPoint;
             bool v = (h || c || a) && (a || svc);
@@ -1118,7 +1118,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void initializeUI()
         {
-            this.onConsole?.Invoke($"{Id} = INITIALIZEUI {far()} {"{"} context: {context()} value: {Value} {"}"}");
+            this.onConsole?.Invoke($"{Id} = INITIALIZEUI {getName()} {"{"} context: {context()} value: {Value} {"}"}");
 
             this.setProperty(this.prcDeviceLabel(), this.context());
             this.setProperty(this.prActMode(), this.context());
@@ -1133,7 +1133,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void updateDeviceValues()
         {
-            onConsole?.Invoke($"{Id} = UPDATEDEVICEVALUES {far()} {"{"} COMPLETE {"}"}");
+            onConsole?.Invoke($"{Id} = UPDATEDEVICEVALUES {getName()} {"{"} COMPLETE {"}"}");
 
             this.currentTemp = CPLLCSDKExtensionUIThermostat<T>.hostGeneric(this.settingsThermostat().currentTemp);
             this.auto(CPLLCSDKExtensionUIThermostat<T>.hostGeneric(this.settingsThermostat().auto.value));
@@ -1148,7 +1148,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public void setCurrentTemp(T value)
         {
-            this.onConsole?.Invoke($"{Id} = SETCURRENTTEMP {far()} {"{"} value: {value} {"}"}");
+            this.onConsole?.Invoke($"{Id} = SETCURRENTTEMP {getName()} {"{"} value: {value} {"}"}");
 
             this.currentTemp = value;
         }
@@ -1156,7 +1156,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void updateUI(bool visible = true, bool enabled = true)
         {
-            this.onConsole?.Invoke($"{Id} = UPDATEUI {far()} {"{"} value: {Value} visible: {visible} {"}"}");
+            this.onConsole?.Invoke($"{Id} = UPDATEUI {getName()} {"{"} value: {Value} visible: {visible} {"}"}");
 
             if (!this.isInitializeUICompleted())
             {

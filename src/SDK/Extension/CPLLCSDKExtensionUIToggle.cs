@@ -16,7 +16,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		public void resetUi()
 		{
-			onConsole?.Invoke(Id + ": " + far() + ", Reset UI " + Value);
+			onConsole?.Invoke(Id + ": " + getName() + ", Reset UI " + Value);
 			initializeUI();
 			updateUI(true, true);
 			onStateChanged?.Invoke(getIcon(), getFB());

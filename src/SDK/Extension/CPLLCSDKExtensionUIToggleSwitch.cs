@@ -48,7 +48,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public override void establishProperties()
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Establish properties ...");
+            onConsole?.Invoke(Id + ": " + getName() + ", Establish properties ...");
 
             base.establishProperties();
 
@@ -70,7 +70,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public void setLabel(string label)
         {
-            onConsole?.Invoke(Id + ": " + far() + ", Set label " + label);
+            onConsole?.Invoke(Id + ": " + getName() + ", Set label " + label);
 
             Label = label;
             setProperty(prLabel, label);
@@ -90,7 +90,7 @@ namespace SOLNOTEC.SDK.Extension
         /// <param name="indent">The indent to use, default to 15.</param>
         public override string createUI(int indent = 15)
         {
-            onConsole?.Invoke(string.Format("{0}: {1}, Create UI, indent: {2} ...", Id, far(), indent));
+            onConsole?.Invoke(string.Format("{0}: {1}, Create UI, indent: {2} ...", Id, getName(), indent));
             return
 CPLLCSDKUIX.uiBeginOfLine("toggle", indent) + CPLLCSDKUIX.uiId(Id) +
 CPLLCSDKUIX.uiLabel(prLabel) + CPLLCSDKUIX.uiSecondaryLabel(prSecondary) + CPLLCSDKUIX.uiToggleValue(prValue) +
