@@ -831,12 +831,12 @@ namespace SOLNOTEC.SDK.Extension {
 
                 _hasPolling = false;
                 if (Attributes.ContainsKey(ab.ka(843505156))) {
-                    bool poller = (Attributes.ContainsKey(ab.ka(843504055)))
+                    bool pollingEnabled = (Attributes.ContainsKey(ab.ka(843504055)))
                         ? io.getBool(ab.ka(843504055))
                         : true;
 
                     _pollingSeconds = (int) io.getLong(ab.ka(843505156));
-                    _hasPolling = poller && (_pollingSeconds > 0);
+                    _hasPolling = pollingEnabled && (_pollingSeconds > 0);
 
                     if (_hasPolling)
                         _pollingSeconds = Math.Min(Math.Max(_pollingSeconds, Math.Max(1, Device.pollingMin)),
@@ -983,7 +983,7 @@ namespace SOLNOTEC.SDK.Extension {
         }
 
         private bool _heardFromHome;
-        private void setHeardFromHome(bool b) => _heardFromHome = b;
+        private void setHeardFromHome(bool heard) => _heardFromHome = heard;
 
         public void commandArrived() {
             setHeardFromHome(true);
@@ -991,12 +991,12 @@ namespace SOLNOTEC.SDK.Extension {
 
         public void resendOnline() {
             try {
-                ICPLLCProperty test;
+                ICPLLCProperty available;
 
-                if (!Properties.TryGetValue(ab.ka(843492821), out test) || test == null)
+                if (!Properties.TryGetValue(ab.ka(843492821), out available) || available == null)
                     return;
 
-                if (!((test as SOLNOTECProperty<bool>)?.Value ?? false)) {
+                if (!((available as SOLNOTECProperty<bool>)?.Value ?? false)) {
                     setHeardFromHome(false);
                     return;
                 }
@@ -1006,12 +1006,12 @@ namespace SOLNOTEC.SDK.Extension {
 
                 onConsole?.Invoke(ab.ka(843463644));
 
-                if (test is SOLNOTECProperty<bool> regs) {
-                    regs.Value = false;
-                    regs.Value = true;
+                if (available is SOLNOTECProperty<bool> availableFlag) {
+                    availableFlag.Value = false;
+                    availableFlag.Value = true;
                 }
                 else
-                    test.Resend();
+                    available.Resend();
             }
             catch (Exception e) {
                 onException(ab.ka(843463644), e);

@@ -868,15 +868,15 @@ namespace SOLNOTEC.SDK.Extension
             {
             List<string> result = new List<string>();
             if (args == null || !args.ContainsKey(CPLLCSDKExtensionUIBase.cArgs)) return result;
-            if (args[CPLLCSDKExtensionUIBase.cArgs].TryGetValueAsList<string>(out List<string> sa) && sa != null)
+            if (args[CPLLCSDKExtensionUIBase.cArgs].TryGetValueAsList<string>(out List<string> strings) && strings != null)
                 {
-                return sa;
+                return strings;
                 }
-            if (args[CPLLCSDKExtensionUIBase.cArgs].TryGetValueAsList<long>(out List<long> ba) && ba != null)
+            if (args[CPLLCSDKExtensionUIBase.cArgs].TryGetValueAsList<long>(out List<long> numbers) && numbers != null)
                 {
-                foreach (long b in ba)
+                foreach (long number in numbers)
                     {
-                    result.Add(string.Format("{0}", b));
+                    result.Add(string.Format("{0}", number));
                     }
                 return result;
                 }
@@ -885,9 +885,9 @@ namespace SOLNOTEC.SDK.Extension
                 result.Add(s);
                 return result;
                 }
-            if (args[CPLLCSDKExtensionUIBase.cArgs].TryGetValue<long>(out long b1))
+            if (args[CPLLCSDKExtensionUIBase.cArgs].TryGetValue<long>(out long value))
                 {
-                result.Add(string.Format("{0}", b1 ));
+                result.Add(string.Format("{0}", value ));
                 return result;
                 }
             result.Add(args[CPLLCSDKExtensionUIBase.cArgs].ToString());

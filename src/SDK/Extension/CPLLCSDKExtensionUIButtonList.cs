@@ -66,7 +66,7 @@ namespace SOLNOTEC.SDK.Extension {
     //
     public override void Dispose() {
       onConsole?.Invoke(Id + ", " + getName() + " - Dispose()");
-      foreach (var b in buttons) b.Dispose();
+      foreach (var button in buttons) button.Dispose();
     }
     public override void Link(bool isTesting = false) {
       onConsole?.Invoke($"UiButtonList.({Id}, {getName()}) - Link({isTesting})");
@@ -80,7 +80,7 @@ namespace SOLNOTEC.SDK.Extension {
     }
     public override void establishProperties() {
       onConsole?.Invoke($"UiButtonList.({Id}, {getName()}) - establishProperties({Count})");
-      foreach (var b in buttons) b.establishProperties();
+      foreach (var button in buttons) button.establishProperties();
       removeProperty(prValues);
       base.addProperty<IEnumerable<DriverEntityAvailableValue>>(prValues, null, null, false, null).Value = names.Select(a => CPLLCIO.CreateAvailableValue(a, a)).ToList();
     }
@@ -97,9 +97,9 @@ namespace SOLNOTEC.SDK.Extension {
     //
     public override string createUI(int indent = 12) { // UI generation...
       onConsole?.Invoke($"UiButtonList.({Id}, {getName()}) - createUI({indent}), Count={Count}");
-      string s = string.Empty;
-      for (int i = 0; i < Count; i++) s += buttons[i].createUI(indent + 3);
-      return Count == 0 ? string.Empty : CPLLCSDKUIX.uiButtonGroupBegin(indent) + s + CPLLCSDKUIX.uiButtonGroupEnd(indent);
+      string ui = string.Empty;
+      for (int i = 0; i < Count; i++) ui += buttons[i].createUI(indent + 3);
+      return Count == 0 ? string.Empty : CPLLCSDKUIX.uiButtonGroupBegin(indent) + ui + CPLLCSDKUIX.uiButtonGroupEnd(indent);
     }
     public override void initializeUI() {
       onConsole?.Invoke(Id + ", " + getName() + " - initializeUI()");

@@ -25,7 +25,7 @@ namespace SOLNOTEC.SDK.Extension
         // base
 
         // the command accessor
-        string command(int i) { return string.Format("{0}.EVENT.{1}", Id, i); }
+        string eventName(int index) { return string.Format("{0}.EVENT.{1}", Id, index); }
 
         // establish command properties
         public override void establishAttributes()
@@ -64,7 +64,7 @@ namespace SOLNOTEC.SDK.Extension
             // add the events for all devices
             for (int i = 0; i < _available.Count; i++)
             {
-                addEvent(command(i), Owner + " on " + _available[i]);
+                addEvent(eventName(i), Owner + " on " + _available[i]);
             }
         }
         // store new value

@@ -24,17 +24,17 @@ namespace SOLNOTEC.SDK.Extension
             establishConfiguration(settings);
             establishConfiguration(settings.coverType);
             establishConfiguration(id);
-            prButtonOn = on;
-            prButtonOff = off;
+            buttonOn = on;
+            buttonOff = off;
 
             Prefix = UI.FEEDBACK;
         }
 
         // property store
-        CPLLCSDKUIXButton prButtonOn { get { return cuButtonOn; } set { cuButtonOn = value; } }
+        CPLLCSDKUIXButton buttonOn { get { return cuButtonOn; } set { cuButtonOn = value; } }
 
         // property store
-        CPLLCSDKUIXButton prButtonOff { get { return cuButtonOff; } set { cuButtonOff = value; } }
+        CPLLCSDKUIXButton buttonOff { get { return cuButtonOff; } set { cuButtonOff = value; } }
 
         // base
         
@@ -73,8 +73,8 @@ namespace SOLNOTEC.SDK.Extension
                 return;
             }
 
-            addSequenceAction(caOn, friendlyName(settings().coverType, $"off to {prButtonOn.text}"), () => { handleFeedback(true); });
-            addSequenceAction(caOff, friendlyName(settings().coverType, $"off to {prButtonOff.text}"), () => { handleFeedback(false); });
+            addSequenceAction(caOn, friendlyName(settings().coverType, $"off to {buttonOn.text}"), () => { handleFeedback(true); });
+            addSequenceAction(caOff, friendlyName(settings().coverType, $"off to {buttonOff.text}"), () => { handleFeedback(false); });
         }
         // handle feedback
         protected virtual void handleFeedback(bool state)

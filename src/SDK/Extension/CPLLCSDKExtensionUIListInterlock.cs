@@ -20,8 +20,8 @@ namespace SOLNOTEC.SDK.Extension {
       setCurrent(index);
       base.handlePress(index);
     }
-    void setCurrent(int b) {
-      current = b;
+    void setCurrent(int index) {
+      current = index;
       setState<string>(prCurrent, Current);
       updateUI(true, true);
     }

@@ -1,7 +1,7 @@
 namespace SOLNOTEC.SDK.Extension {
   public partial class CPLLCSDKExtensionUIListRelays {
     private sealed partial class SubList {
-      public int cow() => Names.Count; // the number of sub-items in use
+      public int count() => Names.Count; // the number of sub-items in use
     }
   }
 }

@@ -35,7 +35,7 @@ namespace SOLNOTEC.SDK.Extension {
     //
     private string itemName;
     public string Item { get => itemName; }
-    private void setItem(string b) { itemName = b; }
+    private void setItem(string name) { itemName = name; }
     public int Count => namedIndices.Count;
     string idStem = null; // A string prefix for ID's (string, null=Control Name)
     public string IdStem { get => idStem; set => idStem = value; }
@@ -193,10 +193,10 @@ namespace SOLNOTEC.SDK.Extension {
     public string caAll(string command) => string.Format("{0}All{1}{2}", itemKey, char.ToUpperInvariant(command[0]), command.Substring(1)); // the all-relays actions
     public string uiPage(int index) => string.Format("{0}-{1}", itemId, index + 1); // the Page Id of an index
     bool usesPages() => hasTimer || hasSubItems; // whether each relay has its own page
-    string pageTitleProperty(int b) => string.Format("{0} {1} {2}", Prefix, getVar(), b + 1); // the property holding the Page title of a relay
-    static string eventOnKey(int b) => string.Format("{0} on", b + 1); // the Event key when a relay turns on
-    static string eventOffKey(int b) => string.Format("{0} off", b + 1); // the Event key when a relay turns off
-    string displayCommand(string b) => b == cmdOn ? CommandOn : b == cmdOff ? CommandOff : string.Format("{0}{1}", char.ToUpperInvariant(b[0]), b.Substring(1)); // the display form of a command
+    string pageTitleProperty(int index) => string.Format("{0} {1} {2}", Prefix, getVar(), index + 1); // the property holding the Page title of a relay
+    static string eventOnKey(int index) => string.Format("{0} on", index + 1); // the Event key when a relay turns on
+    static string eventOffKey(int index) => string.Format("{0} off", index + 1); // the Event key when a relay turns off
+    string displayCommand(string cmd) => cmd == cmdOn ? CommandOn : cmd == cmdOff ? CommandOff : string.Format("{0}{1}", char.ToUpperInvariant(cmd[0]), cmd.Substring(1)); // the display form of a command
     #endregion
 
     #region Extension lifecycle...
@@ -205,16 +205,16 @@ namespace SOLNOTEC.SDK.Extension {
     //
     public override void Dispose() {
       onConsole?.Invoke(Id + ", " + getName() + " - Dispose()");
-      for (int fj = 0; fj < getMaximum(); fj++) cancelTimer(fj, true, true);
-      foreach (CPLLCSDKExtensionUIToggleSwitch a in relaySwitches) a.Dispose();
-      foreach (CPLLCSDKExtensionUIToggleSwitch a in timerSwitches) a.Dispose();
-      foreach (CPLLCSDKExtensionUISlider<long> a in timerSliders) a.Dispose();
+      for (int i = 0; i < getMaximum(); i++) cancelTimer(i, true, true);
+      foreach (CPLLCSDKExtensionUIToggleSwitch toggle in relaySwitches) toggle.Dispose();
+      foreach (CPLLCSDKExtensionUIToggleSwitch toggle in timerSwitches) toggle.Dispose();
+      foreach (CPLLCSDKExtensionUISlider<long> slider in timerSliders) slider.Dispose();
       allOnButton.Dispose();
       allOffButton.Dispose();
-      lock (subLock) foreach (var f in subLists.Values) {
-        foreach (CPLLCSDKExtensionUIToggleSwitch a in f.Switches) a.Dispose();
-        f.AllOnButton.Dispose();
-        f.AllOffButton.Dispose();
+      lock (subLock) foreach (var subList in subLists.Values) {
+        foreach (CPLLCSDKExtensionUIToggleSwitch toggle in subList.Switches) toggle.Dispose();
+        subList.AllOnButton.Dispose();
+        subList.AllOffButton.Dispose();
       }
     }
     //
@@ -223,21 +223,21 @@ namespace SOLNOTEC.SDK.Extension {
     public override void Link(bool isTesting = false) {
       onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - Link({isTesting})");
       base.Link(isTesting);
-      for (int fj = 0; fj < getMaximum(); fj++) {
-        int fk = fj;
-        var i = relaySwitches[fj];
-        i.onConsole = _onConsole; i.onException = onException;
-        i.onValueChanged = b => relayToggled(fk, b);
-        i.OnText = StateOn; i.OffText = StateOff;
-        i.Link(isTesting);
-        i = timerSwitches[fj];
-        i.onConsole = _onConsole; i.onException = onException;
-        i.onValueChanged = b => command(fk, b ? cmdOn : cmdOff);
-        i.OnText = StateOn; i.OffText = StateOff;
-        i.Link(isTesting);
-        var j = timerSliders[fj];
-        j.onConsole = _onConsole; j.onException = onException;
-        j.Link(isTesting);
+      for (int i = 0; i < getMaximum(); i++) {
+        int index = i;
+        var toggle = relaySwitches[i];
+        toggle.onConsole = _onConsole; toggle.onException = onException;
+        toggle.onValueChanged = b => relayToggled(index, b);
+        toggle.OnText = StateOn; toggle.OffText = StateOff;
+        toggle.Link(isTesting);
+        toggle = timerSwitches[i];
+        toggle.onConsole = _onConsole; toggle.onException = onException;
+        toggle.onValueChanged = b => command(index, b ? cmdOn : cmdOff);
+        toggle.OnText = StateOn; toggle.OffText = StateOff;
+        toggle.Link(isTesting);
+        var slider = timerSliders[i];
+        slider.onConsole = _onConsole; slider.onException = onException;
+        slider.Link(isTesting);
       }
       allOnButton.onConsole = _onConsole; allOnButton.onException = onException;
       allOnButton.onButtonPressed = onAllOnPressed;
@@ -252,19 +252,19 @@ namespace SOLNOTEC.SDK.Extension {
     //
     // Link a sub-list's buttons and the sub-toggles from a position on...
     //
-    void linkSubList(int b, SubList d, int e, bool g) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - sub-item [{b}], linkSubList({e}) for {d.Switches.Count}");
-      if (e == 0 && g) {
-        d.AllOnButton.onConsole = _onConsole; d.AllOnButton.onException = onException; d.AllOnButton.onButtonPressed = () => command(b, cmdOn); d.AllOnButton.Link(testing);
-        d.AllOffButton.onConsole = _onConsole; d.AllOffButton.onException = onException; d.AllOffButton.onButtonPressed = () => command(b, cmdOff); d.AllOffButton.Link(testing);
+    void linkSubList(int index, SubList subList, int from, bool withButtons) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - sub-item [{index}], linkSubList({from}) for {subList.Switches.Count}");
+      if (from == 0 && withButtons) {
+        subList.AllOnButton.onConsole = _onConsole; subList.AllOnButton.onException = onException; subList.AllOnButton.onButtonPressed = () => command(index, cmdOn); subList.AllOnButton.Link(testing);
+        subList.AllOffButton.onConsole = _onConsole; subList.AllOffButton.onException = onException; subList.AllOffButton.onButtonPressed = () => command(index, cmdOff); subList.AllOffButton.Link(testing);
       }
-      for (int h = e; h < d.Switches.Count; h++) {
-        var i = d.Switches[h];
-        int j = h;
-        i.onConsole = _onConsole; i.onException = onException;
-        i.onValueChanged = k => subToggled(b, j, k);
-        i.OnText = StateOn; i.OffText = StateOff;
-        i.Link(testing);
+      for (int i = from; i < subList.Switches.Count; i++) {
+        var toggle = subList.Switches[i];
+        int position = i;
+        toggle.onConsole = _onConsole; toggle.onException = onException;
+        toggle.onValueChanged = k => subToggled(index, position, k);
+        toggle.OnText = StateOn; toggle.OffText = StateOff;
+        toggle.Link(testing);
       }
     }
     #endregion
@@ -275,7 +275,7 @@ namespace SOLNOTEC.SDK.Extension {
     //
     public int find(string name) {
       if (string.IsNullOrWhiteSpace(name)) return -1;
-      foreach (int fj in namedIndices) if (string.Equals(relayNames[fj], name.Trim(), StringComparison.OrdinalIgnoreCase)) return fj;
+      foreach (int index in namedIndices) if (string.Equals(relayNames[index], name.Trim(), StringComparison.OrdinalIgnoreCase)) return index;
       return -1;
     }
     // True when the index has a valid name...
@@ -312,34 +312,34 @@ namespace SOLNOTEC.SDK.Extension {
     public bool setSubItems(int index, IList<string> names) {
       onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - setSubItems({index}, {names?.Count} names)");
       if (!hasSubItems || index < 0 || index >= getMaximum()) return false;
-      var n = Math.Max(0, Math.Min(SubMax, cLimit));
-      var list = Enumerable.ToList(Enumerable.Select(Enumerable.Take(names ?? new List<string>(), n), a => a));
+      var limit = Math.Max(0, Math.Min(SubMax, cLimit));
+      var list = Enumerable.ToList(Enumerable.Select(Enumerable.Take(names ?? new List<string>(), limit), a => a));
       lock (subLock) {
-        if (!subLists.TryGetValue(index, out var f)) { // create the sub-list on demand
-          int sid = getVar() + 4000 + (index * 2);
-          f = new SubList {
-            AllOnButton = new CPLLCSDKExtensionUIButton(getOwner(), Item, sid, new CPLLCSDKUIXButton { icon = SubIconOn, text = "All " + CommandOn, uiText = SubAllOn }) { hasSequence=false, hasEvent=false },
-            AllOffButton = new CPLLCSDKExtensionUIButton(getOwner(), Item, sid + 1, new CPLLCSDKUIXButton { icon = SubIconOff, text = "All " + CommandOff, uiText = SubAllOff }) { hasSequence=false, hasEvent=false }
+        if (!subLists.TryGetValue(index, out var subList)) { // create the sub-list on demand
+          int buttonId = getVar() + 4000 + (index * 2);
+          subList = new SubList {
+            AllOnButton = new CPLLCSDKExtensionUIButton(getOwner(), Item, buttonId, new CPLLCSDKUIXButton { icon = SubIconOn, text = "All " + CommandOn, uiText = SubAllOn }) { hasSequence=false, hasEvent=false },
+            AllOffButton = new CPLLCSDKExtensionUIButton(getOwner(), Item, buttonId + 1, new CPLLCSDKUIXButton { icon = SubIconOff, text = "All " + CommandOff, uiText = SubAllOff }) { hasSequence=false, hasEvent=false }
           };
-          subLists[index] = f;
-          if (linked) linkSubList(index, f, 0, true);
-          if (propertiesEstablished) establishSubProperties(f, 0, true);
-          if (actionsEstablished) establishSubActions(f, 0, true);
+          subLists[index] = subList;
+          if (linked) linkSubList(index, subList, 0, true);
+          if (propertiesEstablished) establishSubProperties(subList, 0, true);
+          if (actionsEstablished) establishSubActions(subList, 0, true);
         }
-        if (f.Names.SequenceEqual(list)) return false; // no change
-        int c = f.Switches.Count;
-        while (f.Switches.Count < list.Count) f.Switches.Add(new CPLLCSDKExtensionUIToggleSwitch(getOwner(), Item, getVar() + 1000 + (index * cLimit) + f.Switches.Count, "on", "off") { hasSequence=false, hasSave=false });
-        if (f.Switches.Count > c) {
-          if (linked) linkSubList(index, f, c, false);
-          if (propertiesEstablished) establishSubProperties(f, c, false);
-          if (actionsEstablished) establishSubActions(f, c, false);
+        if (subList.Names.SequenceEqual(list)) return false; // no change
+        int oldCount = subList.Switches.Count;
+        while (subList.Switches.Count < list.Count) subList.Switches.Add(new CPLLCSDKExtensionUIToggleSwitch(getOwner(), Item, getVar() + 1000 + (index * cLimit) + subList.Switches.Count, "on", "off") { hasSequence=false, hasSave=false });
+        if (subList.Switches.Count > oldCount) {
+          if (linked) linkSubList(index, subList, oldCount, false);
+          if (propertiesEstablished) establishSubProperties(subList, oldCount, false);
+          if (actionsEstablished) establishSubActions(subList, oldCount, false);
         }
-        f.Names.Clear();
-        f.Names.AddRange(list);
-        while (f.States.Count < list.Count) f.States.Add(null); // keep the sub array lengths in step (state is pushed separately with setSubState)
-        while (f.Available.Count < list.Count) f.Available.Add(true);
-        if (f.States.Count > list.Count) f.States.RemoveRange(list.Count, f.States.Count - list.Count);
-        if (f.Available.Count > list.Count) f.Available.RemoveRange(list.Count, f.Available.Count - list.Count);
+        subList.Names.Clear();
+        subList.Names.AddRange(list);
+        while (subList.States.Count < list.Count) subList.States.Add(null); // keep the sub array lengths in step (state is pushed separately with setSubState)
+        while (subList.Available.Count < list.Count) subList.Available.Add(true);
+        if (subList.States.Count > list.Count) subList.States.RemoveRange(list.Count, subList.States.Count - list.Count);
+        if (subList.Available.Count > list.Count) subList.Available.RemoveRange(list.Count, subList.Available.Count - list.Count);
       }
       if (getOwner().isInitialized) refreshSubList(index);
       return true;
@@ -348,50 +348,50 @@ namespace SOLNOTEC.SDK.Extension {
     // This index's sub-item count (0 => no sub-list)...
     //
     public int subCount(int index) {
-      lock (subLock) { return subLists.TryGetValue(index, out var f) ? f.cow() : 0; }
+      lock (subLock) { return subLists.TryGetValue(index, out var subList) ? subList.count() : 0; }
     }
     // Push one sub-item's state (and availability)...
     //
     public void setSubState(int index, int sub, bool on, bool available = true) {
       onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - setSubState({index}, {sub}, {on}, {available})");
       lock (subLock) {
-        if (!subLists.TryGetValue(index, out var f) || sub < 0 || sub >= f.cow()) return;
-        f.States[sub] = on;
-        f.Available[sub] = available;
-        applySubState(f, sub);
+        if (!subLists.TryGetValue(index, out var subList) || sub < 0 || sub >= subList.count()) return;
+        subList.States[sub] = on;
+        subList.Available[sub] = available;
+        applySubState(subList, sub);
       }
       if (isNamed(index)) {
         refreshPage(index);
       }
     }
-    void establishSubActions(SubList b, int d, bool e) { // the sub-list's actions from a position on...
-      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - sub-item establishActions({d}) for {b.Switches.Count}");
-      if (d == 0 && e) { b.AllOnButton.establishActions(); b.AllOffButton.establishActions(); }
-      for (int h = d; h < b.Switches.Count; h++) b.Switches[h].establishActions();
+    void establishSubActions(SubList subList, int from, bool withButtons) { // the sub-list's actions from a position on...
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - sub-item establishActions({from}) for {subList.Switches.Count}");
+      if (from == 0 && withButtons) { subList.AllOnButton.establishActions(); subList.AllOffButton.establishActions(); }
+      for (int i = from; i < subList.Switches.Count; i++) subList.Switches[i].establishActions();
     }
     // Send the sub command of a sub-toggle...
     //
-    void subToggled(int b, int d, bool e) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - subToggled({b}, {d}, {e}) IsActive={isActive}");
-      if (!isActive || !isNamed(b) || d < 0 || d >= subCount(b)) return;
-      onSubCommand?.Invoke(b, d, e ? cmdOn : cmdOff);
+    void subToggled(int index, int sub, bool on) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - subToggled({index}, {sub}, {on}) IsActive={isActive}");
+      if (!isActive || !isNamed(index) || sub < 0 || sub >= subCount(index)) return;
+      onSubCommand?.Invoke(index, sub, on ? cmdOn : cmdOff);
     }
     //
     // Refresh a sub-list's UI...
     //
-    void refreshSubList(int b) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - refreshSubList({b})");
-      lock (subLock) { if (!subLists.TryGetValue(b, out var f)) return; for (int h = 0; h < f.cow(); h++) { f.Switches[h].initializeUI(f.Names[h]); applySubState(f, h); } f.AllOnButton.initializeUI(); f.AllOffButton.initializeUI(); }
+    void refreshSubList(int index) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - refreshSubList({index})");
+      lock (subLock) { if (!subLists.TryGetValue(index, out var subList)) return; for (int i = 0; i < subList.count(); i++) { subList.Switches[i].initializeUI(subList.Names[i]); applySubState(subList, i); } subList.AllOnButton.initializeUI(); subList.AllOffButton.initializeUI(); }
     }
     //
     // Apply one sub-item's last-known state/availability to its sub-toggle...
     //
-    static void applySubState(SubList b, int d) {
-      var i = b.Switches[d];
-      i.setLabel(b.Names[d]);
-      i.setValue(b.States[d].GetValueOrDefault());
-      if (!b.Available[d]) { i.setSecondary("unavailable"); return; }
-      if (!b.States[d].HasValue) i.setSecondary(string.Empty);
+    static void applySubState(SubList subList, int sub) {
+      var toggle = subList.Switches[sub];
+      toggle.setLabel(subList.Names[sub]);
+      toggle.setValue(subList.States[sub].GetValueOrDefault());
+      if (!subList.Available[sub]) { toggle.setSecondary("unavailable"); return; }
+      if (!subList.States[sub].HasValue) toggle.setSecondary(string.Empty);
     }
     // Generate one index's sub-list ui source...
     //
@@ -400,12 +400,12 @@ namespace SOLNOTEC.SDK.Extension {
     // index (Int, 0-based): The relay index...
     // indent (Int, spaces): The indentation
     // returns (String): The ui source (empty, when there is no sub-list)
-    private string createSubListUI(int b, int d) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - createSubItemsUI({b})");
-      lock (subLock) { if (!subLists.TryGetValue(b, out var f) || f.cow() == 0) return string.Empty; var g = CPLLCSDKUIX.uiButtonGroupBegin(d) + f.AllOnButton.createUI(d + 3) + f.AllOffButton.createUI(d + 3) + CPLLCSDKUIX.uiButtonGroupEnd(d); if (f.cow() == 1) return g + f.Switches[0].createUI(d); g += CPLLCSDKUIX.uiControlGroupBegin(d); for (int j = 0; j < f.cow(); j++) g += f.Switches[j].createUI(d + 3); return g + CPLLCSDKUIX.uiControlGroupEnd(d); }
+    private string createSubListUI(int index, int indent) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - createSubItemsUI({index})");
+      lock (subLock) { if (!subLists.TryGetValue(index, out var subList) || subList.count() == 0) return string.Empty; var ui = CPLLCSDKUIX.uiButtonGroupBegin(indent) + subList.AllOnButton.createUI(indent + 3) + subList.AllOffButton.createUI(indent + 3) + CPLLCSDKUIX.uiButtonGroupEnd(indent); if (subList.count() == 1) return ui + subList.Switches[0].createUI(indent); ui += CPLLCSDKUIX.uiControlGroupBegin(indent); for (int j = 0; j < subList.count(); j++) ui += subList.Switches[j].createUI(indent + 3); return ui + CPLLCSDKUIX.uiControlGroupEnd(indent); }
     }
     // The "X of Y On" summary of a sub-list (null = no sub-list)...
-    string subSummary(int b) { lock (subLock) { if (!subLists.TryGetValue(b, out var f) || f.cow() == 0) return null; return $"{Enumerable.Count(f.States, a => a == true)} of {f.cow()} {TileOn}"; } }
+    string subSummary(int index) { lock (subLock) { if (!subLists.TryGetValue(index, out var subList) || subList.count() == 0) return null; return $"{Enumerable.Count(subList.States, a => a == true)} of {subList.count()} {TileOn}"; } }
     #endregion
 
     #region Extension base overrides (attributes, properties and actions)...
@@ -430,11 +430,11 @@ namespace SOLNOTEC.SDK.Extension {
       namedIndices.Clear();
       var values = new List<DriverEntityAvailableValue>();
       for (int i = 0; i < getMaximum(); i++) {
-        string nv = fromDevice ? string.Empty : getOwner().nd.getString(ioText(i))?.Trim() ?? string.Empty;
-        if (nv == string.Empty && defaultNames.TryGetValue(i, out string d)) nv = d;
-        relayNames.Add(nv);
+        string name = fromDevice ? string.Empty : getOwner().nd.getString(ioText(i))?.Trim() ?? string.Empty;
+        if (name == string.Empty && defaultNames.TryGetValue(i, out string defaultName)) name = defaultName;
+        relayNames.Add(name);
         if (hasTimer) timerSliders[i].retrieveAttributes();
-        if (nv == string.Empty) cancelTimer(i, false, false); else { namedIndices.Add(i); values.Add(CPLLCIO.CreateAvailableValue(nv, nv)); }
+        if (name == string.Empty) cancelTimer(i, false, false); else { namedIndices.Add(i); values.Add(CPLLCIO.CreateAvailableValue(name, name)); }
       }
       for (var i = 0; i < relaySwitches.Count; i++) relaySwitches[i].Navigation = usesPages() && i < namedIndices.Count ? uiPage(namedIndices[i]) : null;
       removeProperty(prValues);
@@ -444,7 +444,7 @@ namespace SOLNOTEC.SDK.Extension {
     }
     public override void establishProperties() {
       onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - establishProperties, Timer={hasTimer}, All={hasAll}, Sub={hasSubItems}");
-      foreach (var k in relaySwitches) k.establishProperties();
+      foreach (var toggle in relaySwitches) toggle.establishProperties();
       if (hasTimer) {
         base.addProperty<DriverEntityValueRange>(prMinutes, null, null, false, null).Value = new DriverEntityValueRange(0d, (double)TimerMax, 1d);
         for (int j = 0; j < getMaximum(); j++) {
@@ -455,25 +455,25 @@ namespace SOLNOTEC.SDK.Extension {
       if (usesPages()) for (int j = 0; j < getMaximum(); j++) { base.addProperty<string>(pageTitleProperty(j), null, null, false, null); base.addProperty<string>(CPLLCSDKUIX.uiPageSubTitle(uiPage(j)), null, null, false, null); }
       if (hasAll) { allOnButton.establishProperties(); allOffButton.establishProperties(); }
       propertiesEstablished = true;
-      lock (subLock) foreach (var l in subLists.Values) establishSubProperties(l, 0, true);
+      lock (subLock) foreach (var subList in subLists.Values) establishSubProperties(subList, 0, true);
     }
-    void establishSubProperties(SubList b, int d, bool e) { // the sub-list's properties from a position on...
-      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - sub-item establishProperties({d}) for {b.Switches.Count}");
-      if (d == 0 && e) { b.AllOnButton.establishProperties(); b.AllOffButton.establishProperties(); }
-      for (int h = d; h < b.Switches.Count; h++) b.Switches[h].establishProperties();
+    void establishSubProperties(SubList subList, int from, bool withButtons) { // the sub-list's properties from a position on...
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - sub-item establishProperties({from}) for {subList.Switches.Count}");
+      if (from == 0 && withButtons) { subList.AllOnButton.establishProperties(); subList.AllOffButton.establishProperties(); }
+      for (int i = from; i < subList.Switches.Count; i++) subList.Switches[i].establishProperties();
     }
     public override void establishActions() {
       onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - establishActions({Count})");
-      foreach (var m in relaySwitches) m.establishActions();
-      if (hasTimer) for (int n = 0; n < getMaximum(); n++) { timerSwitches[n].establishActions(); timerSliders[n].establishActions(); }
+      foreach (var toggle in relaySwitches) toggle.establishActions();
+      if (hasTimer) for (int i = 0; i < getMaximum(); i++) { timerSwitches[i].establishActions(); timerSliders[i].establishActions(); }
       if (hasAll) { allOnButton.establishActions(); allOffButton.establishActions(); }
       actionsEstablished = true;
       lock (subLock) foreach (var item in subLists.Values) establishSubActions(item, 0, true);
-      foreach (string o in commands) {
-        removeAction(caCommand(o));
-        if (this.Count != 0 && (o != cmdCycle || this.hasCycle)) {
-          if (o == cmdOn && hasTimer) this.addSequenceAction<string, long>(caCommand(o), caName(o), itemKey, "minutes", (name, minutes) => commandByName(o, name, minutes), -1L, prValues, prMinutes);
-          else this.addSequenceAction<string>(caCommand(o), caName(o), itemKey, name => commandByName(o, name, -1), null, null, prValues);
+      foreach (string cmd in commands) {
+        removeAction(caCommand(cmd));
+        if (this.Count != 0 && (cmd != cmdCycle || this.hasCycle)) {
+          if (cmd == cmdOn && hasTimer) this.addSequenceAction<string, long>(caCommand(cmd), caName(cmd), itemKey, "minutes", (name, minutes) => commandByName(cmd, name, minutes), -1L, prValues, prMinutes);
+          else this.addSequenceAction<string>(caCommand(cmd), caName(cmd), itemKey, name => commandByName(cmd, name, -1), null, null, prValues);
         }
       }
       removeAction(caAll(cmdOn));
@@ -486,15 +486,15 @@ namespace SOLNOTEC.SDK.Extension {
     //
     // A relay toggle was switched (by its position in the named list)...
     //
-    void relayToggled(int b, bool d) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - Toggle({b}, {d}) IsActive={isActive}");
-      if (b < 0 || b >= namedIndices.Count) return;
-      command(namedIndices[b], d ? cmdOn : cmdOff, -1);
+    void relayToggled(int row, bool on) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - Toggle({row}, {on}) IsActive={isActive}");
+      if (row < 0 || row >= namedIndices.Count) return;
+      command(namedIndices[row], on ? cmdOn : cmdOff, -1);
     }
-    void commandByName(string b, string d, long e) { // a per-relay action by relay name, with optional minutes when turning on
-      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - Command({b}, {d}, {e})");
-      int f = find(d);
-      if (f >= 0) command(f, b, e > 0 ? e : -1);
+    void commandByName(string cmd, string name, long minutes) { // a per-relay action by relay name, with optional minutes when turning on
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - Command({cmd}, {name}, {minutes})");
+      int index = find(name);
+      if (index >= 0) command(index, cmd, minutes > 0 ? minutes : -1);
     }
     //
     // Apply a command (on, off, toggle, cycle) to every named relay...
@@ -520,24 +520,24 @@ namespace SOLNOTEC.SDK.Extension {
     //
     // Start (or restart) one index's run for a number of minutes (0 = no countdown)...
     //
-    void startRun(int b, long d) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - startTimed({b}, {d})");
-      cancelTimer(b, false, true);
-      if (d <= 0) return;
-      startCountdown(b, (double)(Math.Min(d, TimerMax) * 60));
+    void startRun(int index, long minutes) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - startTimed({index}, {minutes})");
+      cancelTimer(index, false, true);
+      if (minutes <= 0) return;
+      startCountdown(index, (double)(Math.Min(minutes, TimerMax) * 60));
     }
     string timerStoreKey() => $"{IdStem ?? itemKey}Timer"; // the saved attribute with the running countdowns
     //
     // Start (or restart) one index's countdown in seconds and persist it...
     //
-    void startCountdown(int b, double d) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - startCountdown({b}, {d})");
+    void startCountdown(int index, double seconds) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - startCountdown({index}, {seconds})");
       lock (timerLock) {
-        timers[b]?.Dispose();
-        timers[b] = new SOLNOTECTimer(() => turnOffElapsed(b), d, false, false);
-        liveRuns[b] = DateTime.UtcNow.AddSeconds(d).Ticks;
-        if (savedRuns != null) savedRuns.Remove(b);
-        else pendingClears.Add(b);
+        timers[index]?.Dispose();
+        timers[index] = new SOLNOTECTimer(() => turnOffElapsed(index), seconds, false, false);
+        liveRuns[index] = DateTime.UtcNow.AddSeconds(seconds).Ticks;
+        if (savedRuns != null) savedRuns.Remove(index);
+        else pendingClears.Add(index);
       }
       persistRuns();
     }
@@ -552,19 +552,19 @@ namespace SOLNOTEC.SDK.Extension {
     }
     // Restore an index's persisted countdown (or turn it off when it already elapsed)...
     //
-    void restoreRun(int b) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - Off({b})");
+    void restoreRun(int index) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - Off({index})");
       try {
-        if (!isNamed(b)) return;
+        if (!isNamed(index)) return;
         if (!this.ensureRestored()) return;
-        double d;
-        long e;
+        double seconds;
+        long ticks;
         lock (timerLock) {
-          if (!savedRuns.TryGetValue(b, out e)) return;
-          savedRuns.Remove(b);
+          if (!savedRuns.TryGetValue(index, out ticks)) return;
+          savedRuns.Remove(index);
         }
-        d = (new DateTime(e, DateTimeKind.Utc) - DateTime.UtcNow).TotalSeconds;
-        if (d > 1) startCountdown(b, d); else { persistRuns(); turnOffElapsed(b); }
+        seconds = (new DateTime(ticks, DateTimeKind.Utc) - DateTime.UtcNow).TotalSeconds;
+        if (seconds > 1) startCountdown(index, seconds); else { persistRuns(); turnOffElapsed(index); }
       } catch (Exception e) {
         onException?.Invoke(Id + ", " + getName() + " - Off exception:", e);
       }
@@ -575,20 +575,20 @@ namespace SOLNOTEC.SDK.Extension {
       if (savedRuns != null) return true;
       if (!hasTimer || getIsTesting()) return false;
       if (getOwner()?.nd?.isRestored != true) return false;
-      var d = new Dictionary<int, long>();
-      foreach (var e in (base.getSaved<string>(timerStoreKey(), string.Empty) ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) { // index:ticks pairs
-        var g = e.Split(new[] { ':' });
-        if (g.Length == 2 && int.TryParse(g[0], out int h) && long.TryParse(g[1], out long j) && h >= 0 && h < getMaximum()) d[h] = j;
+      var restored = new Dictionary<int, long>();
+      foreach (var pair in (base.getSaved<string>(timerStoreKey(), string.Empty) ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) { // index:ticks pairs
+        var parts = pair.Split(new[] { ':' });
+        if (parts.Length == 2 && int.TryParse(parts[0], out int index) && long.TryParse(parts[1], out long ticks) && index >= 0 && index < getMaximum()) restored[index] = ticks;
       }
-      bool k;
+      bool changed;
       lock (timerLock) {
         if (savedRuns != null) return true;
-        k = liveRuns.Count > 0;
-        foreach (int f in pendingClears) k |= d.Remove(f);
+        changed = liveRuns.Count > 0;
+        foreach (int cleared in pendingClears) changed |= restored.Remove(cleared);
         pendingClears.Clear();
-        savedRuns = d;
+        savedRuns = restored;
       }
-      if (k) persistRuns();
+      if (changed) persistRuns();
       return true;
     }
     // Clear a persisted countdown...
@@ -597,12 +597,12 @@ namespace SOLNOTEC.SDK.Extension {
       onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - clearTimer({index})");
       if (!hasTimer) return;
       try {
-        bool e = ensureRestored(), g;
+        bool restored = ensureRestored(), removed;
         lock (timerLock) {
-          g = savedRuns != null && savedRuns.Remove(index);
+          removed = savedRuns != null && savedRuns.Remove(index);
           if (savedRuns == null) pendingClears.Add(index);
         }
-        if (g && e) persistRuns();
+        if (removed && restored) persistRuns();
       } catch (Exception e) {
         onException?.Invoke(Id + ", " + getName() + " - clearTimer exception:", e);
       }
@@ -619,28 +619,28 @@ namespace SOLNOTEC.SDK.Extension {
     }
     // Cancel an index's countdown and optionally clear the persisted run...
     //
-    void cancelTimer(int b, bool d, bool e) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - cancelTimer({b}, {d}, {e})");
-      bool g;
+    void cancelTimer(int index, bool disposing, bool clearSaved) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - cancelTimer({index}, {disposing}, {clearSaved})");
+      bool changed;
       lock (timerLock) {
-        timers[b]?.Dispose();
-        timers[b] = null;
-        g = !d && liveRuns.Remove(b);
-        if (!d && e && hasTimer) {
-          if (savedRuns == null) pendingClears.Add(b);
-          else if (savedRuns.Remove(b)) g = true;
+        timers[index]?.Dispose();
+        timers[index] = null;
+        changed = !disposing && liveRuns.Remove(index);
+        if (!disposing && clearSaved && hasTimer) {
+          if (savedRuns == null) pendingClears.Add(index);
+          else if (savedRuns.Remove(index)) changed = true;
         }
       }
-      if (g) persistRuns();
+      if (changed) persistRuns();
     }
     //
     // Turn an index off when its countdown elapses...
     //
-    void turnOffElapsed(int b) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - elapsed({b}) IsActive={isActive}");
+    void turnOffElapsed(int index) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - elapsed({index}) IsActive={isActive}");
       try {
-        cancelTimer(b, false, true);
-        if (isNamed(b)) onCommand?.Invoke(b, cmdOff);
+        cancelTimer(index, false, true);
+        if (isNamed(index)) onCommand?.Invoke(index, cmdOff);
       } catch (Exception e) {
         onException?.Invoke(Id + ", " + getName() + " - elapsed exception:", e);
       }
@@ -651,10 +651,10 @@ namespace SOLNOTEC.SDK.Extension {
     //
     // The Event caption of a relay...
     //
-    string eventCaption(int b, string d) {
-      string e = relayNames[b] + " " + d;
-      if (getSettings() == null || !getSettings().eventItem) return e;
-      return CPLLCSDKExtensionUIBase.friendlyName(Item, e);
+    string eventCaption(int index, string state) {
+      string caption = relayNames[index] + " " + state;
+      if (getSettings() == null || !getSettings().eventItem) return caption;
+      return CPLLCSDKExtensionUIBase.friendlyName(Item, caption);
     }
     //
     // The activity events - one per relay per state...
@@ -669,11 +669,11 @@ namespace SOLNOTEC.SDK.Extension {
     //
     public override string createUI(int indent = 12) { // UI generation...
       onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - createUI({indent}), Count={Count}");
-      string s = hasAll && Count > 0 ? CPLLCSDKUIX.uiButtonGroupBegin(indent) + allOnButton.createUI(indent + 3) + allOffButton.createUI(indent + 3) + CPLLCSDKUIX.uiButtonGroupEnd(indent) : string.Empty; // the flat all-relays buttons above the toggles
-      if (Count < 2) return s + (Count == 1 ? relaySwitches[0].createUI(indent) : string.Empty);
-      string i = string.Empty;
-      for (int j = 0; j < Count; j++) i += relaySwitches[j].createUI(indent + 3);
-      return s + CPLLCSDKUIX.uiControlGroupBegin(indent) + i + CPLLCSDKUIX.uiControlGroupEnd(indent);
+      string allButtons = hasAll && Count > 0 ? CPLLCSDKUIX.uiButtonGroupBegin(indent) + allOnButton.createUI(indent + 3) + allOffButton.createUI(indent + 3) + CPLLCSDKUIX.uiButtonGroupEnd(indent) : string.Empty; // the flat all-relays buttons above the toggles
+      if (Count < 2) return allButtons + (Count == 1 ? relaySwitches[0].createUI(indent) : string.Empty);
+      string toggles = string.Empty;
+      for (int j = 0; j < Count; j++) toggles += relaySwitches[j].createUI(indent + 3);
+      return allButtons + CPLLCSDKUIX.uiControlGroupBegin(indent) + toggles + CPLLCSDKUIX.uiControlGroupEnd(indent);
     }
     //
     // Generate the UI pages (when hasTimer or when there are sub items)...
@@ -681,14 +681,14 @@ namespace SOLNOTEC.SDK.Extension {
     public string createPages() {
       onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - createPages() Timer={hasTimer} Sub={hasSubItems} Count={Count}");
       if (!usesPages()) return string.Empty;
-      string s = string.Empty;
+      string pages = string.Empty;
       foreach (int i in namedIndices) {
-        s += CPLLCSDKUIX.uiPageBegin(uiPage(i), "{" + pageTitleProperty(i) + "}", null);
-        if (hasTimer) s += CPLLCSDKUIX.uiControlGroupBegin(12) + timerSwitches[i].createUI(15) + timerSliders[i].createUI(15) + CPLLCSDKUIX.uiControlGroupEnd(12);
-        if (hasSubItems) s += createSubListUI(i, 12);
-        s += CPLLCSDKUIX.uiPageEnd();
+        pages += CPLLCSDKUIX.uiPageBegin(uiPage(i), "{" + pageTitleProperty(i) + "}", null);
+        if (hasTimer) pages += CPLLCSDKUIX.uiControlGroupBegin(12) + timerSwitches[i].createUI(15) + timerSliders[i].createUI(15) + CPLLCSDKUIX.uiControlGroupEnd(12);
+        if (hasSubItems) pages += createSubListUI(i, 12);
+        pages += CPLLCSDKUIX.uiPageEnd();
       }
-      return s;
+      return pages;
     }
     public string createAlerts(int indent = 6) { // UiListRelays has no alerts
       onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - createAlerts({indent}) [UiListRelays has no alerts]");
@@ -719,44 +719,44 @@ namespace SOLNOTEC.SDK.Extension {
     public void setState(int index, bool on, bool available = true) {
       onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - setState({index}, {on}, {available})");
       if (index < 0 || index >= getMaximum()) return;
-      bool? d = relayStates[index];
+      bool? previous = relayStates[index];
       relayAvailable[index] = available;
-      if (!d.HasValue && !available) { // unavailable before the first state: show it unavailable, store no state
-        int e = namedIndices.IndexOf(index);
-        if (e >= 0) refreshRow(e);
+      if (!previous.HasValue && !available) { // unavailable before the first state: show it unavailable, store no state
+        int unavailableRow = namedIndices.IndexOf(index);
+        if (unavailableRow >= 0) refreshRow(unavailableRow);
         if (usesPages() && isNamed(index)) refreshPage(index);
         return;
       }
       relayStates[index] = on;
-      if (!on && d.GetValueOrDefault()) cancelTimer(index, false, true); else if (!on && !d.HasValue) clearSavedRun(index);
-      if (!d.HasValue && on && hasTimer) restoreRun(index);
-      int f = namedIndices.IndexOf(index);
-      if (f >= 0) refreshRow(f);
+      if (!on && previous.GetValueOrDefault()) cancelTimer(index, false, true); else if (!on && !previous.HasValue) clearSavedRun(index);
+      if (!previous.HasValue && on && hasTimer) restoreRun(index);
+      int row = namedIndices.IndexOf(index);
+      if (row >= 0) refreshRow(row);
       if (usesPages() && isNamed(index)) refreshPage(index);
-      if (d.HasValue && d.Value != on && available && isNamed(index)) raiseEvent(on ? eventOnKey(index) : eventOffKey(index));
+      if (previous.HasValue && previous.Value != on && available && isNamed(index)) raiseEvent(on ? eventOnKey(index) : eventOffKey(index));
     }
-    void refreshRow(int b) { // a relay toggle by its position in the named list...
-      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - refreshRow({b})");
-      int fj = namedIndices[b];
-      var a = relaySwitches[b];
-      a.setLabel(relayNames[fj]);
-      a.setValue(relayStates[fj].GetValueOrDefault());
-      if (!relayAvailable[fj]) { a.setSecondary("unavailable"); return; }
-      if (!relayStates[fj].HasValue) a.setSecondary(string.Empty);
+    void refreshRow(int row) { // a relay toggle by its position in the named list...
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - refreshRow({row})");
+      int index = namedIndices[row];
+      var toggle = relaySwitches[row];
+      toggle.setLabel(relayNames[index]);
+      toggle.setValue(relayStates[index].GetValueOrDefault());
+      if (!relayAvailable[index]) { toggle.setSecondary("unavailable"); return; }
+      if (!relayStates[index].HasValue) toggle.setSecondary(string.Empty);
     }
     // Refresh one index's page (timer toggle and page subtitle)...
     //
-    void refreshPage(int b) {
-      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - UIPageSubTitleRefresh({b})");
+    void refreshPage(int index) {
+      onConsole?.Invoke($"UiListRelays.({Id}, {getName()}) - UIPageSubTitleRefresh({index})");
       if (hasTimer) {
-        var a = timerSwitches[b];
-        a.setLabel(relayNames[b]);
-        a.setValue(relayStates[b].GetValueOrDefault());
-        if (!relayAvailable[b]) a.setSecondary("unavailable");
+        var toggle = timerSwitches[index];
+        toggle.setLabel(relayNames[index]);
+        toggle.setValue(relayStates[index].GetValueOrDefault());
+        if (!relayAvailable[index]) toggle.setSecondary("unavailable");
       }
-      string h = !relayAvailable[b] ? "unavailable" : !relayStates[b].HasValue ? string.Empty : relayStates[b].GetValueOrDefault() ? StateOn : StateOff;
-      if (hasSubItems && relayAvailable[b]) h = subSummary(b) ?? h;
-      this.setProperty<string>(CPLLCSDKUIX.uiPageSubTitle(uiPage(b)), h);
+      string subtitle = !relayAvailable[index] ? "unavailable" : !relayStates[index].HasValue ? string.Empty : relayStates[index].GetValueOrDefault() ? StateOn : StateOff;
+      if (hasSubItems && relayAvailable[index]) subtitle = subSummary(index) ?? subtitle;
+      this.setProperty<string>(CPLLCSDKUIX.uiPageSubTitle(uiPage(index)), subtitle);
     }
     #endregion
 
@@ -766,10 +766,10 @@ namespace SOLNOTEC.SDK.Extension {
     //
     void onAllOnPressed() => commandAll(cmdOn);
     void onAllOffPressed() => commandAll(cmdOff);
-    bool isOnAndAvailable(int b) => relayStates[b].GetValueOrDefault() && relayAvailable[b];
+    bool isOnAndAvailable(int index) => relayStates[index].GetValueOrDefault() && relayAvailable[index];
     void onAllOnAction() => commandAll(cmdOn);
     void onAllOffAction() => commandAll(cmdOff);
-    bool isNotLive(KeyValuePair<int, long> b) => !liveRuns.ContainsKey(b.Key);
+    bool isNotLive(KeyValuePair<int, long> run) => !liveRuns.ContainsKey(run.Key);
     #endregion
 
     #region Sub-list model...

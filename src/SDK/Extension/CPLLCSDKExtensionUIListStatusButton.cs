@@ -40,7 +40,7 @@ namespace SOLNOTEC.SDK.Extension
             //------------------------------
             for (var i = 0; i < this.getMaximum(); i++)
             {
-                var args = new CPLLCSDKUIXButton()
+                var button = new CPLLCSDKUIXButton()
                 {
                     index = i,
                     hasAction = hasAction,
@@ -48,11 +48,11 @@ namespace SOLNOTEC.SDK.Extension
                     hasStatusIcon = hasStatusIcon,
                 };
                 //------------------------------
-                var b = new CPLLCSDKExtensionUIStatusButton(owner, type + (i + 1), id + i, args);
-                b.hasSequence = hasAction;
-                b.hasEvent = hasAction;
-                b.keepStatus = true;
-                this.Buttons.Add(b);
+                var statusButton = new CPLLCSDKExtensionUIStatusButton(owner, type + (i + 1), id + i, button);
+                statusButton.hasSequence = hasAction;
+                statusButton.hasEvent = hasAction;
+                statusButton.keepStatus = true;
+                this.Buttons.Add(statusButton);
             }
         }
 
@@ -74,9 +74,9 @@ namespace SOLNOTEC.SDK.Extension
         public override void Dispose()
         {
             this.onConsole?.Invoke($"{this.Id}.{this.Key}.Dispose");
-            foreach (var r in this.Buttons)
+            foreach (var button in this.Buttons)
             {
-                r.Dispose();
+                button.Dispose();
             }
         }
         /// <summary />
@@ -84,22 +84,22 @@ namespace SOLNOTEC.SDK.Extension
         {
             this.onConsole?.Invoke($"{this.Id}.{this.Key}.Link {isTesting}");
             base.Link(isTesting);
-            foreach (var r in this.Buttons)
+            foreach (var button in this.Buttons)
             {
                 //------------------------------
-                var index = r.Value.index;
-                r.onConsole = this.onConsole;
-                r.onException = this.onException;
-                r.onButtonPressed = () => this.handlePress(index);
+                var index = button.Value.index;
+                button.onConsole = this.onConsole;
+                button.onException = this.onException;
+                button.onButtonPressed = () => this.handlePress(index);
             }
         }
         /// <summary />
         public override void establishProperties()
         {
             this.onConsole?.Invoke($"{this.Id}.{this.Key}.establishProperties {this.getMaximum()}");
-            foreach (var b in this.Buttons)
+            foreach (var button in this.Buttons)
             {
-                b.establishProperties();
+                button.establishProperties();
             }
         }
         /// <summary />
@@ -110,9 +110,9 @@ namespace SOLNOTEC.SDK.Extension
             {
                 return;
             }
-            foreach (var b in this.Buttons)
+            foreach (var button in this.Buttons)
             {
-                b.establishActions();
+                button.establishActions();
             }
         }
         /// <summary />
@@ -134,9 +134,9 @@ namespace SOLNOTEC.SDK.Extension
             {
                 return;
             }
-            foreach (var b in this.Buttons)
+            foreach (var button in this.Buttons)
             {
-                b.establishEvents();
+                button.establishEvents();
             }
         }
         /// <summary />
@@ -203,9 +203,9 @@ namespace SOLNOTEC.SDK.Extension
             this.onConsole?.Invoke($"{this.Id}.{this.Key}.initializeUI");
 
             //------------------------------
-            foreach (var b in this.Buttons)
+            foreach (var button in this.Buttons)
             {
-                b.initializeUI();
+                button.initializeUI();
             }
         }
         #endregion

@@ -73,11 +73,11 @@ namespace SOLNOTEC.SDK.Extension
         {
             get; private set;
         }
-        private void applyValue(bool b)
+        private void applyValue(bool closed)
         {
-            this.Value = b;
+            this.Value = closed;
             //------------------------------
-            this.setState(this.feedback_key(), b);
+            this.setState(this.feedback_key(), closed);
         }
         /// <summary />
         public bool isWaiting
@@ -444,9 +444,9 @@ namespace SOLNOTEC.SDK.Extension
             this.onConsole?.Invoke($"{this.Id}.{this.Key}.retrieveAttributes {this.Value}! {this.Stop.active} {this.getSettings().forceStop} {this.getSettings().promptFields}");
             if (this.getSettings().forceStop)
             {
-                if (this.getDevice() is SOLNOTECBaseDeviceOpenCloseStop o)
+                if (this.getDevice() is SOLNOTECBaseDeviceOpenCloseStop coverDevice)
                 {
-                    o.hasStop = true;
+                    coverDevice.hasStop = true;
                 }
             }
 
@@ -564,7 +564,7 @@ namespace SOLNOTEC.SDK.Extension
                 return;
             }
 
-            var l = this.getClosing();
+            var wasClosing = this.getClosing();
             this.cancelTransition();
             this.setMoving(false);
             this.setWaiting(false);
@@ -578,7 +578,7 @@ namespace SOLNOTEC.SDK.Extension
             this.onStopPressed?.Invoke();
 
             //------------------------------
-            if (l)
+            if (wasClosing)
             {
                 this.onTransitionStoppedClosing?.Invoke();
             }
@@ -786,20 +786,20 @@ namespace SOLNOTEC.SDK.Extension
                 this.onException?.Invoke($"{this.Id}.{this.Key}.handleComplete!", ex);
             }
         }
-        private void handleValue(bool b)
+        private void handleValue(bool closed)
         {
-            this.onConsole?.Invoke($"{this.Id}.{this.Key}.handleValue {b}");
-            this.applyValue(b);
+            this.onConsole?.Invoke($"{this.Id}.{this.Key}.handleValue {closed}");
+            this.applyValue(closed);
 
             //------------------------------
             this.storeSaved<string>(this.fieldValue(), this.Value ? "close" : "open");
         }
-        private void handleInternal(bool b)
+        private void handleInternal(bool closed)
         {
-            this.onConsole?.Invoke($"{this.Id}.{this.Key}.handleInternal {b}");
-            if (this.getDevice() is SOLNOTECBaseDeviceOpenCloseStop o)
+            this.onConsole?.Invoke($"{this.Id}.{this.Key}.handleInternal {closed}");
+            if (this.getDevice() is SOLNOTECBaseDeviceOpenCloseStop coverDevice)
             {
-                var duration = b ? o.transitionClose : o.transitionOpen;
+                var duration = closed ? coverDevice.transitionClose : coverDevice.transitionOpen;
                 if (duration == 0)
                 {
                     return;
@@ -815,7 +815,7 @@ namespace SOLNOTEC.SDK.Extension
                     SOLNOTECTimer? timer = default;
                     timer = new SOLNOTECTimer(() => this.handleElapsed(timer), duration, false, true);
                     this.setMovingTimer(timer);
-                    this.setClosing(b);
+                    this.setClosing(closed);
                     this.setMoving(true);
                 }
             }
@@ -889,10 +889,10 @@ namespace SOLNOTEC.SDK.Extension
                 this.onException?.Invoke($"{this.Id}.{this.Key}.establishEvents", ex);
             }
         }
-        private bool shouldRaise(int event2)
+        private bool shouldRaise(int eventKind)
         {
-            var value = this.getHasEvent() && !this.getBusy() && (this.getInternalEvent() != event2 || this.getAlways());
-            this.setInternalEvent(event2);
+            var value = this.getHasEvent() && !this.getBusy() && (this.getInternalEvent() != eventKind || this.getAlways());
+            this.setInternalEvent(eventKind);
             return value;
         }
         private void raiseOpening()

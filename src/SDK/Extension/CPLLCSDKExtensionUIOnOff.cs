@@ -71,11 +71,11 @@ namespace SOLNOTEC.SDK.Extension
         /// <summary>
         /// This method sets the value of the property and updates the state accordingly.
         /// </summary>
-        /// <param name="b">The boolean value to be assigned to the property.</param>
-        private void storeValue(bool b)
+        /// <param name="state">The boolean value to be assigned to the property.</param>
+        private void storeValue(bool state)
         {
-            bValue = b;
-            setState(stateId(), b);
+            bValue = state;
+            setState(stateId(), state);
         }
 
         /// <summary>
@@ -320,13 +320,13 @@ namespace SOLNOTEC.SDK.Extension
         /// <summary>
         /// This function sets the state and saves it
         /// </summary>
-        /// <param name="b">The state.</param>
-        private void setState(bool b)
+        /// <param name="state">The state.</param>
+        private void setState(bool state)
         {
-            onConsole?.Invoke(string.Format("{0}: {1}, Set state {2} ...", Id, getName(), b));
+            onConsole?.Invoke(string.Format("{0}: {1}, Set state {2} ...", Id, getName(), state));
 
             // store the state
-            storeValue(b);
+            storeValue(state);
 
             // save state
             storeSaved(ioSave, Value ? CPLLCSDKUI.prOneS : CPLLCSDKUI.prFalse);

@@ -48,7 +48,7 @@ namespace SOLNOTEC.SDK.Extension
         SOLNOTEC.Support.SOLNOTECTimer tHide;
         bool bTimer;
         string pcBase;
-        string pcBaseR;
+        string pcDefault;
         string pinCode;
         long secRehide;
         bool bBaseVerified;
@@ -243,13 +243,13 @@ namespace SOLNOTEC.SDK.Extension
         /// Get the default pin code from the settings.
         /// </summary>
         private string defaultPinCode()
-            => pcBaseR;
+            => pcDefault;
 
         /// <summary>
         /// Set the default pin code from the settings.
         /// </summary>
         private void setDefaultPinCode(string b)
-            => pcBaseR = b;
+            => pcDefault = b;
 
         /// <summary>
         /// Get the secure pin code.
@@ -393,20 +393,20 @@ namespace SOLNOTEC.SDK.Extension
                 setRehideSeconds(10);
 
             // if new pin code (saved is an empty the same or a new pin code)
-            var scSave = getSaved(savedDefaultId(), string.Empty);
+            var savedDefault = getSaved(savedDefaultId(), string.Empty);
 
             // base pin code default, not saved
             if (!string.IsNullOrEmpty(basePinCode()))
             {
                 // if empty, save
-                if (string.IsNullOrEmpty(scSave))
+                if (string.IsNullOrEmpty(savedDefault))
                 {
                     // use the default pin code
                     storeSaved(savedDefaultId(), defaultPinCode() ?? string.Empty);
                 }
                 else
                     // dont change current code
-                    if (scSave != defaultPinCode())
+                    if (savedDefault != defaultPinCode())
                     {
                         // clear the base pin code
                         setBasePinCode(string.Empty);

@@ -117,17 +117,17 @@ namespace SOLNOTEC.SDK.Extension
             onConsole?.Invoke(string.Format("{0}: {1}, Polling at {2} rate seconds (min {3}/max {4}) ...", Id, getName(), getDevice().pollingSeconds, getDevice().pollingMin, getDevice().pollingMax));
 
             // validate
-            var mn = Math.Max(1, getDevice().pollingMin);
-            var mx = Math.Max(mn, getDevice().pollingMax);
+            var minSeconds = Math.Max(1, getDevice().pollingMin);
+            var maxSeconds = Math.Max(minSeconds, getDevice().pollingMax);
 
             // within range
-            var sec = getDevice().pollingSeconds < mn || getDevice().pollingSeconds > mx ? mn : getDevice().pollingSeconds;
+            var seconds = getDevice().pollingSeconds < minSeconds || getDevice().pollingSeconds > maxSeconds ? minSeconds : getDevice().pollingSeconds;
 
             // polling device
             getOwner().nd.addBoolean(enabledId(), CPLLCSDKUIX.plDisabled, CPLLCSDKUIX.plEnabled, false, false, false);
 
             // polling seconds now created with the initial value
-            getOwner().nd.addNumber(secondsId(), CPLLCSDKUIX.plRate, CPLLCSDKUIX.plFreq, sec, mn, mx, false, false);
+            getOwner().nd.addNumber(secondsId(), CPLLCSDKUIX.plRate, CPLLCSDKUIX.plFreq, seconds, minSeconds, maxSeconds, false, false);
         }
 
         /// <summary>

@@ -119,11 +119,11 @@ namespace SOLNOTEC.SDK.Extension
 
 			addProperty<string>(prLabel);
 
-			var a = typeof(T) == typeof(double) ?
+			var range = typeof(T) == typeof(double) ?
 				new DriverEntityValueRange(Convert.ToDouble(Minimum), Convert.ToDouble(Maximum), 0.1) :
 				new DriverEntityValueRange(Convert.ToInt64(Minimum), Convert.ToInt64(Maximum), 1);
 
-			addProperty<DriverEntityValueRange>(prRange).Value = a;
+			addProperty<DriverEntityValueRange>(prRange).Value = range;
 			addProperty<T>(prValue, prRange, null, true, getName());
 
 			addProperty<string>(prLine1);

@@ -127,11 +127,11 @@ namespace SOLNOTEC.SDK.Extension
 
 		private string stateKey() { return string.Format(ab.ka(843573832), getVar()); }
 
-		private string iconKey(string a) { return string.Format(ab.ka(843573882), getVar(), a); }
+		private string iconKey(string state) { return string.Format(ab.ka(843573882), getVar(), state); }
 
-		private string textKey(string a) { return string.Format(ab.ka(843573779), getVar(), a); }
+		private string textKey(string state) { return string.Format(ab.ka(843573779), getVar(), state); }
 
-		private string feedbackKey(string a) { return string.Format(ab.ka(843573768), getVar(), a); }
+		private string feedbackKey(string state) { return string.Format(ab.ka(843573768), getVar(), state); }
 
 		public override string Name
 		{
@@ -357,7 +357,7 @@ namespace SOLNOTEC.SDK.Extension
 
 			if (suppressChanges()) { return; }
 
-			var v = state ? 1 : 2;
+			var index = state ? 1 : 2;
 
 			if (isPassive())
 			{
@@ -365,7 +365,7 @@ namespace SOLNOTEC.SDK.Extension
 				//	if new value is different and this is active, then perform action of new value
 				//----------------------------------------------------------------------------------------
 
-				if (lastIndex() == 0 || lastIndex() == v || !isActive) { lastIndex(v); }
+				if (lastIndex() == 0 || lastIndex() == index || !isActive) { lastIndex(index); }
 				else
 				{
 					if (state) { triggerOn(); } else { triggerOff(); }
@@ -377,19 +377,19 @@ namespace SOLNOTEC.SDK.Extension
 				//	just save new index
 				//----------------------------------------------------------------------------------------
 
-				lastIndex(v);
+				lastIndex(index);
 			}
 		}
 
 		//----------------------------------------------------------------------------------------
-		//	<param name="b">native value</param>
+		//	<param name="state">native value</param>
 		//----------------------------------------------------------------------------------------
 
-		private void setValue(bool b, bool d)
+		private void setValue(bool state, bool isFeedback)
 		{
 			try
 			{
-				onConsole?.Invoke(string.Format(ab.ka(843573892), Id, getName(), b, d, getSettings().useOnlyFeedback));
+				onConsole?.Invoke(string.Format(ab.ka(843573892), Id, getName(), state, isFeedback, getSettings().useOnlyFeedback));
 
 				if (!isActive) { return; }
 
@@ -397,36 +397,36 @@ namespace SOLNOTEC.SDK.Extension
 				//	disable 'changed' event detection while synchronizing updates
 				//--------------------------------------------------------------------------
 
-				var z2 = suppressChanges();
-				if (!d) { suppressChanges(true); }
+				var wasSuppressed = suppressChanges();
+				if (!isFeedback) { suppressChanges(true); }
 				try
 				{
-					using (((Crestron.DeviceDrivers.SDK.EntityModel.BaseDriverEntity)getOwner().Base).PropertyChangeTracker.StartBatchedUpdate(false))
+					using (getOwner().Base.PropertyChangeTracker.StartBatchedUpdate(false))
 					{
-						isWaiting = getSettings().useOnlyFeedback && !d;
-						if (!isWaiting) { storeValue(b); }
+						isWaiting = getSettings().useOnlyFeedback && !isFeedback;
+						if (!isWaiting) { storeValue(state); }
 
 						updateUI(true, true);
 
 						onStateChanged?.Invoke(getIcon(), getFB());
 
-						if (!d) { onValueChanged?.Invoke(b); }
+						if (!isFeedback) { onValueChanged?.Invoke(state); }
 					}
 				}
 				finally
 				{
-					suppressChanges(z2);
+					suppressChanges(wasSuppressed);
 				}
 
-				if (b) { triggerOn(); } else { triggerOff(); }
+				if (state) { triggerOn(); } else { triggerOff(); }
 			}
-			catch (Exception t2) { onException?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843454792), t2); }
+			catch (Exception ex) { onException?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843454792), ex); }
 		}
 
-		private void storeValue(bool b)
+		private void storeValue(bool state)
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843454820), Id, getName(), b));
-			Value = b;
+			onConsole?.Invoke(string.Format(ab.ka(843454820), Id, getName(), state));
+			Value = state;
 			storeSaved<string>(savedKey(), Value ? ab.ka(843508714) : ab.ka(843508704));
 			setState<bool>(stateKey(), Value);
 		}

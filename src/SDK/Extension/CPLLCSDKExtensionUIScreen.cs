@@ -51,9 +51,9 @@ namespace SOLNOTEC.SDK.Extension
 		{
 			onConsole?.Invoke(Id + ab.ka(843464556) + getName() + ab.ka(843464133));
 
-			var e = getSettings().hasUi && getSettings().promptScreen;
-			getSettings().hasHome = e ? getOwner().nd.getBool(homeKey()) : getSettings().defHome;
-			getSettings().hasRoom = e ? getOwner().nd.getBool(roomKey()) : getSettings().defRoom;
+			var prompted = getSettings().hasUi && getSettings().promptScreen;
+			getSettings().hasHome = prompted ? getOwner().nd.getBool(homeKey()) : getSettings().defHome;
+			getSettings().hasRoom = prompted ? getOwner().nd.getBool(roomKey()) : getSettings().defRoom;
 		}
 
 		public override void establishProperties()

@@ -10,8 +10,8 @@ namespace SOLNOTEC.SDK.Extension
 
 		public Action<bool> onStateChanged;
 
-		private int _index;
-		private string _label = string.Empty;
+		private int _number;
+		private string _signalName = string.Empty;
 		private bool _state;
 
 		public CPLLCSDKExtensionUISignal(ICPLLCOwner owner, int id, int number) : base(owner, string.Format(ab.ka(843574242), number), id, new CPLLCSDKUIXButton() { index = number - 1, hasAction = true, hasNavigation = false, hasStatusIcon = true, uiText = ab.ka(843574174) })
@@ -28,24 +28,24 @@ namespace SOLNOTEC.SDK.Extension
 
 		public int Number
 		{
-			get  { return _index; }
+			get  { return _number; }
 		}
 
-		private void setNumber(int b) { _index = b; }
+		private void setNumber(int number) { _number = number; }
 
 		public string SignalName
 		{
-			get { return _label; }
+			get { return _signalName; }
 		}
 
-		private void setSignalName(string b) { _label = b; }
+		private void setSignalName(string name) { _signalName = name; }
 
 		public bool State
 		{
 			get { return _state; }
 		}
 
-		private void storeState(bool b) { _state = b; }
+		private void storeState(bool state) { _state = state; }
 
 		public bool isUsed
 		{
@@ -108,14 +108,14 @@ namespace SOLNOTEC.SDK.Extension
 			changeState(false);
 		}
 
-		private void changeState(bool b)
+		private void changeState(bool state)
 		{
-			onConsole?.Invoke(string.Format(ab.ka(843573396), Id, getName(), b, isActive, isUsed));
+			onConsole?.Invoke(string.Format(ab.ka(843573396), Id, getName(), state, isActive, isUsed));
 			if (!isActive || !isUsed) { return; }
 
-			setState(b);
+			setState(state);
 
-			onStateChanged?.Invoke(b);
+			onStateChanged?.Invoke(state);
 		}
 
 		public override void initializeUI()

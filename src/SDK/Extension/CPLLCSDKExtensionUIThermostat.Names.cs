@@ -1,7 +1,7 @@
 namespace SOLNOTEC.SDK.Extension
 {
     /// <summary>
-    /// The thermostat's saved keys, property, action and event names: formats of its Id (ppVars).
+    /// The thermostat's saved keys, property, action and event names: formats of its Id (formatArgs).
     /// </summary>
     public partial class CPLLCSDKExtensionUIThermostat<T>
     {
@@ -43,7 +43,7 @@ namespace SOLNOTEC.SDK.Extension
         private const string eTriggerDownLabel = "Temperature Below Setpoint";
 
         /// <summary>The format arguments of the names above.</summary>
-        private object[] ppVars() => new object[] { Id };
+        private object[] formatArgs() => new object[] { Id };
 
         /// <summary>Shares its UI with other ids: then it leaves the owner's icon/label alone.</summary>
         private bool multipleIDs() => totalIDs > 1;

@@ -34,30 +34,30 @@ namespace SOLNOTEC.SDK.Extension
 
         //  FIELDS
         //  ************************************************************************************************
-        private SOLNOTEC.BaseClass.CPLLCHVACDevice _package;
-        private string _context;
+        private SOLNOTEC.BaseClass.CPLLCHVACDevice _hvacDevice;
+        private string _scaleName;
         private string _icon;
 
         private string _label;
 
-        private double _future = double.NaN;
+        private double _lastPushedCool = double.NaN;
 
         private T _heat;
         private T _cool;
         private T _auto;
 
-        private string _pending = string.Empty;
-        private int _trigger;
-        private int _tstatus;
-        private bool _hSet;
-        private bool _cSet;
-        private bool _aSet;
+        private string _crossingMode = string.Empty;
+        private int _crossing;
+        private int _lastOnOff;
+        private bool _heatSupported;
+        private bool _coolSupported;
+        private bool _autoSupported;
         private string _modeId;
 
-        private double _spMin = double.NegativeInfinity;
-        private double _spMax = double.PositiveInfinity;
-        private double _otMin = double.NegativeInfinity;
-        private double _otMax = double.PositiveInfinity;
+        private double _heatMin = double.NegativeInfinity;
+        private double _heatMax = double.PositiveInfinity;
+        private double _coolMin = double.NegativeInfinity;
+        private double _coolMax = double.PositiveInfinity;
         //  ************************************************************************************************
 
 
@@ -74,21 +74,21 @@ namespace SOLNOTEC.SDK.Extension
 
             Prefix = "thermostat";
 
-            this.settingsThermostat(device);
+            this.hvacDevice(device);
         }
 
 
 
         //  INTERNAL METHODS
         //  ************************************************************************************************
-        private SOLNOTEC.BaseClass.CPLLCHVACDevice settingsThermostat()
+        private SOLNOTEC.BaseClass.CPLLCHVACDevice hvacDevice()
         {
-            return _package;
+            return _hvacDevice;
         }
 
-        private void settingsThermostat(SOLNOTEC.BaseClass.CPLLCHVACDevice b)
+        private void hvacDevice(SOLNOTEC.BaseClass.CPLLCHVACDevice value)
         {
-            _package = b;
+            _hvacDevice = value;
         }
 
 
@@ -114,25 +114,25 @@ namespace SOLNOTEC.SDK.Extension
         }
 
 
-        private string context()
+        private string scaleName()
         {
-            return _context;
+            return _scaleName;
         }
 
-        private void context(string b)
+        private void scaleName(string b)
         {
-            _context = b;
+            _scaleName = b;
         }
 
 
-        private double future()
+        private double lastPushedCool()
         {
-            return _future;
+            return _lastPushedCool;
         }
 
-        private void future(double b)
+        private void lastPushedCool(double b)
         {
-            _future = b;
+            _lastPushedCool = b;
         }
 
 
@@ -169,36 +169,36 @@ namespace SOLNOTEC.SDK.Extension
         }
 
 
-        private string pending()
+        private string crossingMode()
         {
-            return _pending;
+            return _crossingMode;
         }
 
-        private void pending(string b)
+        private void crossingMode(string b)
         {
-            _pending = b;
-        }
-
-
-        private int trigger()
-        {
-            return _trigger;
-        }
-
-        private void trigger(int b)
-        {
-            _trigger = b;
+            _crossingMode = b;
         }
 
 
-        private int tstatus()
+        private int crossing()
         {
-            return _tstatus;
+            return _crossing;
         }
 
-        private void tstatus(int b)
+        private void crossing(int b)
         {
-            _tstatus = b;
+            _crossing = b;
+        }
+
+
+        private int lastOnOff()
+        {
+            return _lastOnOff;
+        }
+
+        private void lastOnOff(int b)
+        {
+            _lastOnOff = b;
         }
 
 
@@ -213,58 +213,58 @@ namespace SOLNOTEC.SDK.Extension
         }
 
 
-        private bool hSet()
+        private bool heatSupported()
         {
-            return _hSet;
+            return _heatSupported;
         }
 
-        private void hSet(bool b)
+        private void heatSupported(bool b)
         {
-            _hSet = b;
-        }
-
-
-        private bool cSet()
-        {
-            return _cSet;
-        }
-
-        private void cSet(bool b)
-        {
-            _cSet = b;
+            _heatSupported = b;
         }
 
 
-        private bool aSet()
+        private bool coolSupported()
         {
-            return _aSet;
+            return _coolSupported;
         }
 
-        private void aSet(bool b)
+        private void coolSupported(bool b)
         {
-            _aSet = b;
+            _coolSupported = b;
+        }
+
+
+        private bool autoSupported()
+        {
+            return _autoSupported;
+        }
+
+        private void autoSupported(bool b)
+        {
+            _autoSupported = b;
         }
 
 
 
         private string heatSP()
         {
-            return string.Format(heatSPFormat, ppVars());
+            return string.Format(heatSPFormat, formatArgs());
         }
 
         private string coolSP()
         {
-            return string.Format(coolSPFormat, ppVars());
+            return string.Format(coolSPFormat, formatArgs());
         }
 
         private string autoSP()
         {
-            return string.Format(autoSPFormat, ppVars());
+            return string.Format(autoSPFormat, formatArgs());
         }
 
         private string modeID()
         {
-            return string.Format(modeIDFormat, ppVars());
+            return string.Format(modeIDFormat, formatArgs());
         }
 
 
@@ -272,111 +272,111 @@ namespace SOLNOTEC.SDK.Extension
 
         private string prHeatRange()
         {
-            return string.Format(prHeatRangeFormat, ppVars());
+            return string.Format(prHeatRangeFormat, formatArgs());
         }
 
         private string prCoolRange()
         {
-            return string.Format(prCoolRangeFormat, ppVars());
+            return string.Format(prCoolRangeFormat, formatArgs());
         }
 
         private string prHeatSP()
         {
-            return string.Format(prHeatSPFormat, ppVars());
+            return string.Format(prHeatSPFormat, formatArgs());
         }
 
         private string prCoolSP()
         {
-            return string.Format(prCoolSPFormat, ppVars());
+            return string.Format(prCoolSPFormat, formatArgs());
         }
 
         private string prAutoSP()
         {
-            return string.Format(prAutoSPFormat, ppVars());
+            return string.Format(prAutoSPFormat, formatArgs());
         }
 
         private string prCurrentTemp()
         {
-            return string.Format(prCurrentTempFormat, ppVars());
+            return string.Format(prCurrentTempFormat, formatArgs());
         }
 
         private string prcDeviceLabel()
         {
-            return string.Format(prcDeviceLabelFormat, ppVars());
+            return string.Format(prcDeviceLabelFormat, formatArgs());
         }
 
         private string prHeatModeSupported()
         {
-            return string.Format(prHeatModeSupportedFormat, ppVars());
+            return string.Format(prHeatModeSupportedFormat, formatArgs());
         }
 
         private string prCoolModeSupported()
         {
-            return string.Format(prCoolModeSupportedFormat, ppVars());
+            return string.Format(prCoolModeSupportedFormat, formatArgs());
         }
 
         private string prAutoModeSupported()
         {
-            return string.Format(prAutoModeSupportedFormat, ppVars());
+            return string.Format(prAutoModeSupportedFormat, formatArgs());
         }
 
         private string prcDeviceIcon()
         {
-            return string.Format(prcDeviceIconFormat, ppVars());
+            return string.Format(prcDeviceIconFormat, formatArgs());
         }
 
         private string prIcon()
         {
-            return string.Format(prIconFormat, ppVars());
+            return string.Format(prIconFormat, formatArgs());
         }
 
         private string prState()
         {
-            return string.Format(prStateFormat, ppVars());
+            return string.Format(prStateFormat, formatArgs());
         }
 
         private string prActMode()
         {
-            return string.Format(prActModeFormat, ppVars());
+            return string.Format(prActModeFormat, formatArgs());
         }
 
 
         // ACTIONS
         private string asHeatSP()
         {
-            return string.Format(asHeatSPFormat, ppVars());
+            return string.Format(asHeatSPFormat, formatArgs());
         }
 
         private string asCoolSP()
         {
-            return string.Format(asCoolSPFormat, ppVars());
+            return string.Format(asCoolSPFormat, formatArgs());
         }
 
         private string asAutoSP()
         {
-            return string.Format(asAutoSPFormat, ppVars());
+            return string.Format(asAutoSPFormat, formatArgs());
         }
 
 
 
         private string eTriggerOn()
         {
-            return string.Format(eTriggerOnId, ppVars());
+            return string.Format(eTriggerOnId, formatArgs());
         }
 
         private string eTriggerOff()
         {
-            return string.Format(eTriggerOffId, ppVars());
+            return string.Format(eTriggerOffId, formatArgs());
         }
 
         private string eTriggerUp()
         {
-            return string.Format(eTriggerUpId, ppVars());
+            return string.Format(eTriggerUpId, formatArgs());
         }
 
         private string eTriggerDown()
         {
-            return string.Format(eTriggerDownId, ppVars());
+            return string.Format(eTriggerDownId, formatArgs());
         }
 
 
@@ -416,7 +416,7 @@ namespace SOLNOTEC.SDK.Extension
         }
 
 
-        private bool isGenericIsLong()
+        private bool isLongType()
         {
             return typeof(T) == typeof(long);
         }
@@ -425,12 +425,12 @@ namespace SOLNOTEC.SDK.Extension
         // SCALED-RANGE DEVICE ACCESS
         private CPLLCSDKHVACScaled scaledAccess()
         {
-            return settingsThermostat() as CPLLCSDKHVACScaled;
+            return hvacDevice() as CPLLCSDKHVACScaled;
         }
 
         private SOLNOTEC.BaseClass.CPLLCHVACDevice scaledThermostatDevice()
         {
-            return scaledAccess()?.Device ?? settingsThermostat();
+            return scaledAccess()?.Device ?? hvacDevice();
         }
 
         private bool isFahrenheitCPLLCSDK()
@@ -451,9 +451,9 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishAttributes()
         {
-            double heatVal = (double)this.scaledThermostatDevice().heat.value;
-            double coolVal = (double)this.scaledThermostatDevice().cool.value;
-            double autoVal = (double)this.scaledThermostatDevice().auto.value;
+            double heatVal = this.scaledThermostatDevice().heat.value;
+            double coolVal = this.scaledThermostatDevice().cool.value;
+            double autoVal = this.scaledThermostatDevice().auto.value;
             string modeVal = this.scaledThermostatDevice().currentMode;
 
             this.onConsole?.Invoke($"{Id} = ESTABLISHATTRIBUTES {getName()} {"{"} heat: {heatVal} cool: {coolVal} auto: {autoVal} mode: {modeVal} {"}"}");
@@ -477,17 +477,17 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void retrieveAttributes()
         {
-            bool imp = this.getSettings().useSaveState;
-            string mode = imp ? this.getSaved(modeID(), string.Empty) : this.settingsThermostat().currentMode;
+            bool useSaved = this.getSettings().useSaveState;
+            string mode = useSaved ? this.getSaved(modeID(), string.Empty) : this.hvacDevice().currentMode;
 
-            this.onConsole?.Invoke($"{Id} = RETRIEVEATTRIBUTES {getName()} {"{"} importing: {imp} mode: {mode} {"}"}");
+            this.onConsole?.Invoke($"{Id} = RETRIEVEATTRIBUTES {getName()} {"{"} importing: {useSaved} mode: {mode} {"}"}");
 
-            if (!imp)
+            if (!useSaved)
             {
                 // reset
-                heat(makeGeneric(this.settingsThermostat().heat.value));
-                cool(makeGeneric(this.settingsThermostat().cool.value));
-                auto(makeGeneric(this.settingsThermostat().auto.value));
+                heat(makeGeneric(this.hvacDevice().heat.value));
+                cool(makeGeneric(this.hvacDevice().cool.value));
+                auto(makeGeneric(this.hvacDevice().auto.value));
                 this.setMode(mode, false);
             }
             else
@@ -514,12 +514,12 @@ namespace SOLNOTEC.SDK.Extension
                     backing.auto.value = Convert.ToDouble(this.auto());
                 }
 
-                string targetKey = this.settingsThermostat().modes.Keys.FirstOrDefault(key => string.Equals(key, mode, StringComparison.OrdinalIgnoreCase));
+                string targetKey = this.hvacDevice().modes.Keys.FirstOrDefault(key => string.Equals(key, mode, StringComparison.OrdinalIgnoreCase));
 
                 if (targetKey != null)
                 {
                     this.scaledThermostatDevice().currentMode = targetKey;
-                    this.settingsThermostat().currentMode = targetKey;
+                    this.hvacDevice().currentMode = targetKey;
                 }
 
                 this.setMode(mode, false);
@@ -527,44 +527,44 @@ namespace SOLNOTEC.SDK.Extension
         }
 
 
-        private static T hostGeneric(object importValue)
+        private static T toGeneric(object value)
         {
-            return (T)Convert.ChangeType(importValue, typeof(T));
+            return (T)Convert.ChangeType(value, typeof(T));
         }
 
         private T makeGeneric(double value)
         {
-            if (!this.isGenericIsLong())
+            if (!this.isLongType())
             {
-                return CPLLCSDKExtensionUIThermostat<T>.hostGeneric(value);
+                return CPLLCSDKExtensionUIThermostat<T>.toGeneric(value);
             }
-            return CPLLCSDKExtensionUIThermostat<T>.hostGeneric((long)value);
+            return CPLLCSDKExtensionUIThermostat<T>.toGeneric((long)value);
         }
 
-        private double retrieveSavedSetpoint(string b)
+        private double retrieveSavedSetpoint(string key)
         {
-            this.onConsole?.Invoke($"{Id} = RETRIEVESAVEDSETPOINT {getName()} {"{"} variable: {b} fahrenheit: {isFahrenheitCPLLCSDK()} {"}"}");
+            this.onConsole?.Invoke($"{Id} = RETRIEVESAVEDSETPOINT {getName()} {"{"} variable: {key} fahrenheit: {isFahrenheitCPLLCSDK()} {"}"}");
 
             if (!isFahrenheitCPLLCSDK())
             {
-                return this.getSaved(b, 0d);
+                return this.getSaved(key, 0d);
             }
-            return this.getSaved(b, 0L);
+            return this.getSaved(key, 0L);
         }
 
-        private void saveSetpointDevice(string b, T d, SOLNOTEC.BaseClass.SOLNOTECRange e)
+        private void saveSetpointDevice(string key, T shown, SOLNOTEC.BaseClass.SOLNOTECRange range)
         {
-            this.onConsole?.Invoke($"{Id} = SAVESETPOINTDEVICE {getName()} {"{"} variable: {b} shown: {d} {"}"}");
+            this.onConsole?.Invoke($"{Id} = SAVESETPOINTDEVICE {getName()} {"{"} variable: {key} shown: {shown} {"}"}");
 
-            double deviceSetpointValue = this.scaledAccess()?.toDevice(Convert.ToDouble(d), e) ?? Convert.ToDouble(d);
+            double deviceSetpointValue = this.scaledAccess()?.toDevice(Convert.ToDouble(shown), range) ?? Convert.ToDouble(shown);
 
             if (isFahrenheitCPLLCSDK())
             {
-                this.storeSaved(b, (long)Math.Round(deviceSetpointValue, MidpointRounding.AwayFromZero));
+                this.storeSaved(key, (long)Math.Round(deviceSetpointValue, MidpointRounding.AwayFromZero));
             }
             else
             {
-                this.storeSaved(b, deviceSetpointValue);
+                this.storeSaved(key, deviceSetpointValue);
             }
         }
 
@@ -605,14 +605,14 @@ namespace SOLNOTEC.SDK.Extension
             onConsole?.Invoke($"{Id} = REMOVEPROPERTIES {getName()} {"{"} COMPLETE {"}"}");
 
             // Remove actions
-            foreach (string b in new string[]
+            foreach (string name in new string[]
             {
                 prHeatSP(),
                 prCoolSP(),
                 prAutoSP()
             })
             {
-                this.removeAction(setCommand(b));
+                this.removeAction(setCommand(name));
             }
             this.removeAction(asHeatSP());
             this.removeAction(asCoolSP());
@@ -620,7 +620,7 @@ namespace SOLNOTEC.SDK.Extension
 
 
             // Remove properties
-            foreach (string b in new string[]
+            foreach (string name in new string[]
             {
                 prHeatRange(),
                 prCoolRange(),
@@ -640,7 +640,7 @@ namespace SOLNOTEC.SDK.Extension
                 prcDeviceLabel()
             })
             {
-                this.removeProperty(b);
+                this.removeProperty(name);
             }
         }
 
@@ -648,12 +648,12 @@ namespace SOLNOTEC.SDK.Extension
 
         private T constrainHeatAgainstLimits(T value)
         {
-            return CPLLCSDKExtensionUIThermostat<T>.clampToBounds(value, this._spMin, this._spMax);
+            return CPLLCSDKExtensionUIThermostat<T>.clampToBounds(value, this._heatMin, this._heatMax);
         }
 
         private T constrainCoolAgainstLimits(T value)
         {
-            return CPLLCSDKExtensionUIThermostat<T>.clampToBounds(value, this._otMin, this._otMax);
+            return CPLLCSDKExtensionUIThermostat<T>.clampToBounds(value, this._coolMin, this._coolMax);
         }
 
         private static T clampToBounds(T value, double minimum, double maximum)
@@ -666,11 +666,11 @@ namespace SOLNOTEC.SDK.Extension
             }
             if (sourceValue < minimum)
             {
-                return CPLLCSDKExtensionUIThermostat<T>.hostGeneric(minimum);
+                return CPLLCSDKExtensionUIThermostat<T>.toGeneric(minimum);
             }
             if (sourceValue > maximum)
             {
-                return CPLLCSDKExtensionUIThermostat<T>.hostGeneric(maximum);
+                return CPLLCSDKExtensionUIThermostat<T>.toGeneric(maximum);
             }
             return value;
         }
@@ -679,68 +679,68 @@ namespace SOLNOTEC.SDK.Extension
         {
             this.onConsole?.Invoke($"{Id} = UPDATESETPOINTBOUNDS {getName()} {"{"} heat: {heatRange} cool: {coolRange} {"}"}");
 
-            var spCeiling = heatRange.max;
-            var otCap = coolRange.min;
+            var heatMax = heatRange.max;
+            var coolMin = coolRange.min;
 
-            if (!this.settingsThermostat().useSingleSetPoint)
+            if (!this.hvacDevice().useSingleSetPoint)
             {
-                if (spCeiling >= coolRange.max)
+                if (heatMax >= coolRange.max)
                 {
-                    spCeiling = coolRange.max - heatRange.step;
+                    heatMax = coolRange.max - heatRange.step;
                 }
 
-                if (otCap <= heatRange.min)
+                if (coolMin <= heatRange.min)
                 {
-                    otCap = heatRange.min + coolRange.step;
+                    coolMin = heatRange.min + coolRange.step;
                 }
             }
 
-            this._spMin = heatRange.min;
-            this._spMax = spCeiling;
-            this._otMin = otCap;
-            this._otMax = coolRange.max;
+            this._heatMin = heatRange.min;
+            this._heatMax = heatMax;
+            this._coolMin = coolMin;
+            this._coolMax = coolRange.max;
 
-            if (this.isGenericIsLong())
+            if (this.isLongType())
             {
-                this.setProperty(this.prHeatRange(), new DriverEntityValueRange(new double?((long)heatRange.min), new double?((long)spCeiling), new double?((long)heatRange.step)));
-                this.setProperty(this.prCoolRange(), new DriverEntityValueRange(new double?((long)otCap), new double?((long)coolRange.max), new double?((long)coolRange.step)));
-                this.context("fahrenheit");
+                this.setProperty(this.prHeatRange(), new DriverEntityValueRange(new double?((long)heatRange.min), new double?((long)heatMax), new double?((long)heatRange.step)));
+                this.setProperty(this.prCoolRange(), new DriverEntityValueRange(new double?((long)coolMin), new double?((long)coolRange.max), new double?((long)coolRange.step)));
+                this.scaleName("fahrenheit");
             }
 
             else
             {
-                this.setProperty(this.prHeatRange(), new DriverEntityValueRange(new double?(heatRange.min), new double?(spCeiling), new double?(heatRange.step)));
-                this.setProperty(this.prCoolRange(), new DriverEntityValueRange(new double?(otCap), new double?(coolRange.max), new double?(coolRange.step)));
-                this.context("celsius");
+                this.setProperty(this.prHeatRange(), new DriverEntityValueRange(new double?(heatRange.min), new double?(heatMax), new double?(heatRange.step)));
+                this.setProperty(this.prCoolRange(), new DriverEntityValueRange(new double?(coolMin), new double?(coolRange.max), new double?(coolRange.step)));
+                this.scaleName("celsius");
             }
         }
 
 
         public override void establishActions()
         {
-            this.onConsole?.Invoke($"{Id} = ESTABLISHACTIONS {getName()} {"{"} single: {this.settingsThermostat().useSingleSetPoint} {"}"}");
+            this.onConsole?.Invoke($"{Id} = ESTABLISHACTIONS {getName()} {"{"} single: {this.hvacDevice().useSingleSetPoint} {"}"}");
 
-            bool single = this.settingsThermostat().useSingleSetPoint;
+            bool single = this.hvacDevice().useSingleSetPoint;
 
             this.removeAction(this.asHeatSP());
 
-            if (this.settingsThermostat().modes.ContainsKey("heat") && !single)
+            if (this.hvacDevice().modes.ContainsKey("heat") && !single)
             {
-                this.addSequenceAction<T>(this.asHeatSP(), "\x00002668 Set Heat", "\x00002668 Set Heat", new System.Action<T>(this.handleHeatSetpoint), context(), this.prHeatRange());
+                this.addSequenceAction<T>(this.asHeatSP(), "\x00002668 Set Heat", "\x00002668 Set Heat", new System.Action<T>(this.handleHeatSetpoint), scaleName(), this.prHeatRange());
             }
 
             this.removeAction(this.asCoolSP());
 
-            if (this.settingsThermostat().modes.ContainsKey("cool") && !single)
+            if (this.hvacDevice().modes.ContainsKey("cool") && !single)
             {
-                this.addSequenceAction<T>(this.asCoolSP(), "\x00002745 Set Cool", "\x00002745 Set Cool", new System.Action<T>(this.handleCoolSetpoint), context(), this.prCoolRange());
+                this.addSequenceAction<T>(this.asCoolSP(), "\x00002745 Set Cool", "\x00002745 Set Cool", new System.Action<T>(this.handleCoolSetpoint), scaleName(), this.prCoolRange());
             }
 
             this.removeAction(this.asAutoSP());
 
-            if (this.settingsThermostat().modes.ContainsKey("auto") || single)
+            if (this.hvacDevice().modes.ContainsKey("auto") || single)
             {
-                this.addSequenceAction<T>(this.asAutoSP(), single ? "\x000267b Set SP" : "\x000267b Set Auto", "\x000267b Set Auto", new System.Action<T>(this.handleAutoSetpoint), context(), this.prHeatRange());
+                this.addSequenceAction<T>(this.asAutoSP(), single ? "\x000267b Set SP" : "\x000267b Set Auto", "\x000267b Set Auto", new System.Action<T>(this.handleAutoSetpoint), scaleName(), this.prHeatRange());
             }
 
             this.addSetAction<T>(this.prHeatSP(), new System.Action<T>(this.applyHeatSetpointSurfaceValue));
@@ -774,12 +774,12 @@ namespace SOLNOTEC.SDK.Extension
             this.heat(value);
             this.Value = value;
 
-            this.settingsThermostat().heat.value = this.getDouble();
+            this.hvacDevice().heat.value = this.getDouble();
             this.scaledAccess()?.pushHeat();
 
             this.saveSetpointDevice(this.heatSP(), this.heat(), this.scaledThermostatDevice().heat);
 
-            using (((BaseDriverEntity)this.getOwner().Base).PropertyChangeTracker.StartBatchedUpdate(false))
+            using (this.getOwner().Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
                 this.setProperty(this.prHeatSP(), this.constrainHeatAgainstLimits(this.heat()));
                 onSetpointChanged?.Invoke();
@@ -799,14 +799,14 @@ namespace SOLNOTEC.SDK.Extension
 
             this.cool(value);
             this.Value = value;
-            this._future = double.NaN;
+            this._lastPushedCool = double.NaN;
 
-            this.settingsThermostat().cool.value = this.getDouble();
+            this.hvacDevice().cool.value = this.getDouble();
             this.scaledAccess()?.pushCool();
 
             this.saveSetpointDevice(this.coolSP(), this.cool(), this.scaledThermostatDevice().cool);
 
-            using (((BaseDriverEntity)this.getOwner().Base).PropertyChangeTracker.StartBatchedUpdate(false))
+            using (this.getOwner().Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
                 this.setProperty(this.prCoolSP(), this.constrainCoolAgainstLimits(this.cool()));
                 onSetpointChanged?.Invoke();
@@ -827,12 +827,12 @@ namespace SOLNOTEC.SDK.Extension
             this.auto(value);
             this.Value = value;
 
-            this.settingsThermostat().auto.value = this.getDouble();
+            this.hvacDevice().auto.value = this.getDouble();
             this.scaledAccess()?.pushAuto();
 
             this.saveSetpointDevice(this.autoSP(), this.auto(), this.scaledThermostatDevice().auto);
 
-            using (((BaseDriverEntity)this.getOwner().Base).PropertyChangeTracker.StartBatchedUpdate(false))
+            using (this.getOwner().Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
                 this.setProperty(this.prAutoSP(), this.constrainHeatAgainstLimits(this.auto()));
                 onSetpointChanged?.Invoke();
@@ -843,24 +843,24 @@ namespace SOLNOTEC.SDK.Extension
 
         private void invalidateModeSupportState()
         {
-            this.onConsole?.Invoke($"{Id} = INVALIDATEMODESUPPORTSTATE {getName()} {"{"} mode: {modeId()} hasCurrentTemp: {this.settingsThermostat().hasCurrentTemp} {"}"}");
+            this.onConsole?.Invoke($"{Id} = INVALIDATEMODESUPPORTSTATE {getName()} {"{"} mode: {modeId()} hasCurrentTemp: {this.hvacDevice().hasCurrentTemp} {"}"}");
 
-            if (this.settingsThermostat().hasCurrentTemp)
+            if (this.hvacDevice().hasCurrentTemp)
             {
                 return;
             }
 
-            bool single = this.settingsThermostat().useSingleSetPoint;
-            string b = modeId();
-            if (b == "heat" || b == "emergency heat")
+            bool single = this.hvacDevice().useSingleSetPoint;
+            string mode = modeId();
+            if (mode == "heat" || mode == "emergency heat")
             {
                 this.Value = single ? auto() : heat();
             }
-            else if (b == "cool")
+            else if (mode == "cool")
             {
                 this.Value = single ? auto() : cool();
             }
-            else if (b == "auto")
+            else if (mode == "auto")
             {
                 this.Value = auto();
             }
@@ -883,31 +883,31 @@ namespace SOLNOTEC.SDK.Extension
 
         private void triggerThermostat()
         {
-            this.onConsole?.Invoke($"{Id} = TRIGGERTHERMOSTAT {getName()} {"{"} mode: {modeId()} temp: {currentTemp} old: {trigger()} hasCurrentTemp: {this.settingsThermostat().hasCurrentTemp} {"}"}");
+            this.onConsole?.Invoke($"{Id} = TRIGGERTHERMOSTAT {getName()} {"{"} mode: {modeId()} temp: {currentTemp} old: {crossing()} hasCurrentTemp: {this.hvacDevice().hasCurrentTemp} {"}"}");
 
-            if (!this.settingsThermostat().hasCurrentTemp)
+            if (!this.hvacDevice().hasCurrentTemp)
             {
                 return;
             }
 
-            if (modeId() != pending())
+            if (modeId() != crossingMode())
             {
-                pending(modeId());
-                trigger(0);
+                crossingMode(modeId());
+                crossing(0);
             }
 
-            bool single = this.settingsThermostat().useSingleSetPoint;
+            bool single = this.hvacDevice().useSingleSetPoint;
             double limit;
-            string a = modeId();
-            if (a == "heat" || a == "emergency heat")
+            string mode = modeId();
+            if (mode == "heat" || mode == "emergency heat")
             {
                 limit = System.Convert.ToDouble(single ? auto() : heat());
             }
-            else if (a == "cool")
+            else if (mode == "cool")
             {
                 limit = System.Convert.ToDouble(single ? auto() : cool());
             }
-            else if (a == "auto")
+            else if (mode == "auto")
             {
                 limit = System.Convert.ToDouble(auto());
             }
@@ -918,18 +918,18 @@ namespace SOLNOTEC.SDK.Extension
 
             double temp = System.Convert.ToDouble(currentTemp);
 
-            int num = temp > limit ? 1 : (temp < limit ? -1 : 0);
+            int newCrossing = temp > limit ? 1 : (temp < limit ? -1 : 0);
 
-            if (num == 0 || num == trigger())
+            if (newCrossing == 0 || newCrossing == crossing())
             {
                 return;
             }
 
-            trigger(num);
+            crossing(newCrossing);
 
             if (eventsReady())
             {
-                this.raiseEvent((num > 0) ? eTriggerUp() : eTriggerDown());
+                this.raiseEvent((newCrossing > 0) ? eTriggerUp() : eTriggerDown());
             }
         }
 
@@ -938,12 +938,12 @@ namespace SOLNOTEC.SDK.Extension
         {
             this.onConsole?.Invoke($"{Id} = TRIGGERON {getName()} {"{"} COMPLETE {"}"}");
 
-            if (tstatus() != 2 && eventsReady())
+            if (lastOnOff() != 2 && eventsReady())
             {
                 this.raiseEvent(eTriggerOn());
             }
 
-            this.tstatus(2);
+            this.lastOnOff(2);
         }
 
 
@@ -951,12 +951,12 @@ namespace SOLNOTEC.SDK.Extension
         {
             this.onConsole?.Invoke($"{Id} = TRIGGEROFF {getName()} {"{"} COMPLETE {"}"}");
 
-            if (tstatus() != 3 && eventsReady())
+            if (lastOnOff() != 3 && eventsReady())
             {
                 this.raiseEvent(eTriggerOff());
             }
 
-            this.tstatus(3);
+            this.lastOnOff(3);
         }
 
 
@@ -967,7 +967,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public override string createUI(int indent = 15)
         {
-            onConsole?.Invoke($"{Id} = CREATEUI {getName()} {"{"} indent: {indent} context: {context()} {"}"}");
+            onConsole?.Invoke($"{Id} = CREATEUI {getName()} {"{"} indent: {indent} context: {scaleName()} {"}"}");
 
             return CPLLCSDKUIX.uiBeginOfLine("\"td-mini-card-header-3\": ", indent) + CPLLCSDKUIX.uiId(Id) + CPLLCSDKUIX.uiBound("label", prcDeviceIcon()) + CPLLCSDKUIX.uiBound("icon", prState()) + CPLLCSDKUIX.uiEndofLine(false) +
 
@@ -997,7 +997,7 @@ namespace SOLNOTEC.SDK.Extension
                 return;
             }
 
-            bool single = this.settingsThermostat().useSingleSetPoint;
+            bool single = this.hvacDevice().useSingleSetPoint;
 
             this.modeId(mode.ToLower());
 
@@ -1040,7 +1040,7 @@ namespace SOLNOTEC.SDK.Extension
                 case "resume schedule":
                     if (System.Convert.ToDouble(heat()) >= System.Convert.ToDouble(cool()))
                     {
-                        this.cool(CPLLCSDKExtensionUIThermostat<T>.hostGeneric(System.Convert.ToDouble(cool()) + 1.0));
+                        this.cool(CPLLCSDKExtensionUIThermostat<T>.toGeneric(System.Convert.ToDouble(cool()) + 1.0));
                         this.saveSetpointDevice(this.coolSP(), this.cool(), this.scaledThermostatDevice().cool);
                         this.setProperty(this.prCoolSP(), this.constrainCoolAgainstLimits(this.cool()));
                         this.refreshCoolFromDevice();
@@ -1075,17 +1075,17 @@ namespace SOLNOTEC.SDK.Extension
 
         private void refreshCoolFromDevice()
         {
-            this.onConsole?.Invoke($"{Id} = REFRESHCOOLFROMDEVICE {getName()} {"{"} cool: {cool()} future: {future()} active: {this.isActive} {"}"}");
+            this.onConsole?.Invoke($"{Id} = REFRESHCOOLFROMDEVICE {getName()} {"{"} cool: {cool()} future: {lastPushedCool()} active: {this.isActive} {"}"}");
 
             double currentCool = Convert.ToDouble(cool());
-            if (!this.isActive || currentCool == future())
+            if (!this.isActive || currentCool == lastPushedCool())
             {
                 return;
             }
 
-            this.future(currentCool);
+            this.lastPushedCool(currentCool);
 
-            this.settingsThermostat().cool.value = currentCool;
+            this.hvacDevice().cool.value = currentCool;
             this.scaledAccess()?.pushCool();
 
             T savedValue = this.Value;
@@ -1096,32 +1096,32 @@ namespace SOLNOTEC.SDK.Extension
         }
 
 
-        private void updateSetpointEnabledStates(bool h, bool c, bool a)
+        private void updateSetpointEnabledStates(bool heatOn, bool coolOn, bool autoOn)
         {
-            onConsole?.Invoke($"{Id} = UPDATESETPOINTENABLEDSTATES {getName()} {"{"} h: {h} c: {c} a: {a} {"}"}");
+            onConsole?.Invoke($"{Id} = UPDATESETPOINTENABLEDSTATES {getName()} {"{"} h: {heatOn} c: {coolOn} a: {autoOn} {"}"}");
 
-            bool svc = this.settingsThermostat().useSingleSetPoint;
-            bool v = (h || c || a) && (a || svc);
+            bool single = this.hvacDevice().useSingleSetPoint;
+            bool autoEnabled = (heatOn || coolOn || autoOn) && (autoOn || single);
 
-            this.hSet(h && !svc);
-            this.cSet(c && !svc);
-            this.aSet(v);
+            this.heatSupported(heatOn && !single);
+            this.coolSupported(coolOn && !single);
+            this.autoSupported(autoEnabled);
 
-            using (((BaseDriverEntity)this.getOwner().Base).PropertyChangeTracker.StartBatchedUpdate(false))
+            using (this.getOwner().Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                this.setProperty(this.prHeatModeSupported(), h && !svc);
-                this.setProperty(this.prCoolModeSupported(), c && !svc);
-                this.setProperty(this.prAutoModeSupported(), v);
+                this.setProperty(this.prHeatModeSupported(), heatOn && !single);
+                this.setProperty(this.prCoolModeSupported(), coolOn && !single);
+                this.setProperty(this.prAutoModeSupported(), autoEnabled);
             }
         }
 
 
         public override void initializeUI()
         {
-            this.onConsole?.Invoke($"{Id} = INITIALIZEUI {getName()} {"{"} context: {context()} value: {Value} {"}"}");
+            this.onConsole?.Invoke($"{Id} = INITIALIZEUI {getName()} {"{"} context: {scaleName()} value: {Value} {"}"}");
 
-            this.setProperty(this.prcDeviceLabel(), this.context());
-            this.setProperty(this.prActMode(), this.context());
+            this.setProperty(this.prcDeviceLabel(), this.scaleName());
+            this.setProperty(this.prActMode(), this.scaleName());
             this.setProperty(this.prCurrentTemp(), this.Value);
             this.setProperty(this.prHeatSP(), constrainHeatAgainstLimits(heat()));
             this.setProperty(this.prCoolSP(), constrainCoolAgainstLimits(cool()));
@@ -1135,12 +1135,12 @@ namespace SOLNOTEC.SDK.Extension
         {
             onConsole?.Invoke($"{Id} = UPDATEDEVICEVALUES {getName()} {"{"} COMPLETE {"}"}");
 
-            this.currentTemp = CPLLCSDKExtensionUIThermostat<T>.hostGeneric(this.settingsThermostat().currentTemp);
-            this.auto(CPLLCSDKExtensionUIThermostat<T>.hostGeneric(this.settingsThermostat().auto.value));
-            this.heat(CPLLCSDKExtensionUIThermostat<T>.hostGeneric(this.settingsThermostat().heat.value));
-            this.cool(CPLLCSDKExtensionUIThermostat<T>.hostGeneric(this.settingsThermostat().cool.value));
+            this.currentTemp = CPLLCSDKExtensionUIThermostat<T>.toGeneric(this.hvacDevice().currentTemp);
+            this.auto(CPLLCSDKExtensionUIThermostat<T>.toGeneric(this.hvacDevice().auto.value));
+            this.heat(CPLLCSDKExtensionUIThermostat<T>.toGeneric(this.hvacDevice().heat.value));
+            this.cool(CPLLCSDKExtensionUIThermostat<T>.toGeneric(this.hvacDevice().cool.value));
             
-            this.setMode(this.settingsThermostat().currentMode, false);
+            this.setMode(this.hvacDevice().currentMode, false);
             
             this.triggerThermostat();
         }
@@ -1165,45 +1165,45 @@ namespace SOLNOTEC.SDK.Extension
 
             base.updateUI(visible, enabled);
 
-            this.setProperty(this.prCurrentTemp(), this.settingsThermostat().hasCurrentTemp ? currentTemp : Value);
+            this.setProperty(this.prCurrentTemp(), this.hvacDevice().hasCurrentTemp ? currentTemp : Value);
             this.setProperty(this.prHeatSP(), constrainHeatAgainstLimits(heat()));
             this.setProperty(this.prCoolSP(), constrainCoolAgainstLimits(cool()));
             this.setProperty(this.prAutoSP(), constrainHeatAgainstLimits(auto()));
 
-            string a = this.getIcon();
-            string b = this.getLabel();
+            string currentIcon = this.getIcon();
+            string currentLabel = this.getLabel();
 
-            this.setProperty(this.prcDeviceIcon(), a);
-            this.setProperty(this.prIcon(), a);
-            this.setProperty(this.prcDeviceLabel(), this.settingsThermostat().hasCurrentTemp ? b : "Setpoint");
-            this.setProperty(this.prState(), b);
+            this.setProperty(this.prcDeviceIcon(), currentIcon);
+            this.setProperty(this.prIcon(), currentIcon);
+            this.setProperty(this.prcDeviceLabel(), this.hvacDevice().hasCurrentTemp ? currentLabel : "Setpoint");
+            this.setProperty(this.prState(), currentLabel);
 
             if (this.multipleIDs())
             {
                 return;
             }
 
-            this.setProperty("icon", a);
-            this.setProperty("active", b);
-            this.setProperty("label", b);
+            this.setProperty("icon", currentIcon);
+            this.setProperty("active", currentLabel);
+            this.setProperty("label", currentLabel);
         }
 
 
-        private void applyHeatSetpointSurfaceValue(T b)
+        private void applyHeatSetpointSurfaceValue(T value)
         {
-            this.applySetpointValue(this.hSet(), this.prHeatSP(), constrainHeatAgainstLimits(heat()), b, handleHeatSetpoint);
+            this.applySetpointValue(this.heatSupported(), this.prHeatSP(), constrainHeatAgainstLimits(heat()), value, handleHeatSetpoint);
         }
 
 
-        private void applyCoolSetpointSurfaceValue(T b)
+        private void applyCoolSetpointSurfaceValue(T value)
         {
-            this.applySetpointValue(this.cSet(), this.prCoolSP(), constrainCoolAgainstLimits(cool()), b, handleCoolSetpoint);
+            this.applySetpointValue(this.coolSupported(), this.prCoolSP(), constrainCoolAgainstLimits(cool()), value, handleCoolSetpoint);
         }
 
 
-        private void applyAutoSetpointSurfaceValue(T b)
+        private void applyAutoSetpointSurfaceValue(T value)
         {
-            this.applySetpointValue(this.aSet(), this.prAutoSP(), constrainHeatAgainstLimits(auto()), b, handleAutoSetpoint);
+            this.applySetpointValue(this.autoSupported(), this.prAutoSP(), constrainHeatAgainstLimits(auto()), value, handleAutoSetpoint);
         }
     }
 }

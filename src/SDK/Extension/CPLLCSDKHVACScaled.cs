@@ -4,12 +4,12 @@ namespace SOLNOTEC.SDK.Extension
 {
     public class CPLLCSDKHVACScaled : CPLLCHVACDevice
     {
-        private CPLLCHVACDevice dcg;
-        private ICPLLCOwner dch;
+        private CPLLCHVACDevice device;
+        private ICPLLCOwner owner;
 
         public CPLLCSDKHVACScaled(ICPLLCOwner owner, CPLLCHVACDevice device, bool celsius)
         {
-            Owner(owner);
+            setOwner(owner);
             setDevice(device);
             isCentigrade = celsius;
             ID = device.ID;
@@ -25,27 +25,27 @@ namespace SOLNOTEC.SDK.Extension
 
         public CPLLCHVACDevice Device
         {
-            get => dcg;
+            get => device;
         }
 
         private void setDevice(CPLLCHVACDevice b)
         {
-            dcg = b;
+            device = b;
         }
 
-        private ICPLLCOwner Owner()
+        private ICPLLCOwner getOwner()
         {
-            return dch;
+            return owner;
         }
 
-        private void Owner(ICPLLCOwner b)
+        private void setOwner(ICPLLCOwner value)
         {
-            dch = b;
+            owner = value;
         }
 
         private System.Action<string> testConsole()
         {
-            return Owner()?.isTesting ?? true
+            return getOwner()?.isTesting ?? true
                 ? this.onConsole
                 : null;
         }
@@ -142,8 +142,8 @@ namespace SOLNOTEC.SDK.Extension
                 return result;
             }
 
-            SOLNOTECRange bothValues = toShownSetpoint(range);
-            return System.Math.Min(System.Math.Max(result, bothValues.min), bothValues.max);
+            SOLNOTECRange shownRange = toShownSetpoint(range);
+            return System.Math.Min(System.Math.Max(result, shownRange.min), shownRange.max);
         }
 
         private SOLNOTECRange toShownSetpoint(SOLNOTECRange range)
