@@ -171,6 +171,14 @@ namespace SOLNOTEC.SDK
         /// </summary>
         public static Type keyValueType (Type t)
         {
+            return keyValueArguments (t)?[1];
+        }
+
+        /// <summary>
+        /// K and V for IDictionary of K,V or IEnumerable-of-KeyValuePair, null when not a dictionary.
+        /// </summary>
+        private static Type[] keyValueArguments (Type t)
+        {
             if (t == null) return null;
 
             var match = new[] { t }.Concat (t.GetInterfaces ())
@@ -180,7 +188,7 @@ namespace SOLNOTEC.SDK
                 .FirstOrDefault (i => i.IsGenericType
                     && (i.GetGenericTypeDefinition () == typeof (IDictionary<,>) || i.GetGenericTypeDefinition () == typeof (KeyValuePair<,>)));
 
-            return match?.GetGenericArguments ()[1];
+            return match?.GetGenericArguments ();
         }
 
         /// <summary>
@@ -811,11 +819,9 @@ namespace SOLNOTEC.SDK
             DriverEntityValueDictionary dictionary = null;
             if (! value.TryGetValue (ref dictionary) || dictionary == null) return null;
 
-            Type valueType = keyValueType (type) ?? typeof (object);
-            Type keyType = new[] { type }.Concat (type.GetInterfaces ())
-                .FirstOrDefault (i => i.IsGenericType
-                    && (i.GetGenericTypeDefinition () == typeof (IDictionary<,>) || i.GetGenericTypeDefinition () == typeof (IReadOnlyDictionary<,>)))
-                ?.GetGenericArguments ()[0] ?? typeof (string);
+            Type[] arguments = keyValueArguments (type);
+            Type keyType = arguments?[0] ?? typeof (string);
+            Type valueType = arguments?[1] ?? typeof (object);
             Type concrete = type.IsInterface || type.IsAbstract ? typeof (Dictionary<,>).MakeGenericType (keyType, valueType) : type;
 
             IDictionary instance = (IDictionary) Activator.CreateInstance (concrete);
