@@ -52,6 +52,11 @@ namespace SOLNOTEC.Tests
         public double Value { get; set; }
     }
 
+    public class CountedReading : Reading
+    {
+        public long Count { get; set; }
+    }
+
     public class SdkCoreTests
     {
         [Fact]
@@ -191,11 +196,13 @@ namespace SOLNOTEC.Tests
             {
                 { "days", SOLNOTECEntityConvert.toValue(new List<long> { 1, 2 }) },
                 { "names", SOLNOTECEntityConvert.toValue(new Dictionary<int, string> { { 3, "c" } }) },
-                { "pairs", SOLNOTECEntityConvert.toValue(new List<Tuple<int, string>> { Tuple.Create(4, "d") }) }
+                { "pairs", SOLNOTECEntityConvert.toValue(new List<Tuple<int, string>> { Tuple.Create(4, "d") }) },
+                { "counted", SOLNOTECEntityConvert.toValue(new CountedReading { Name = "e", Count = 5 }) }
             };
             Assert.Equal(new HashSet<long> { 1, 2 }, SOLNOTECAction.getType<HashSet<long>>(parameters, "days"));
             Assert.Equal("c", SOLNOTECAction.getType<Dictionary<int, string>>(parameters, "names")[3]);
             Assert.Equal(4L, parameters["pairs"].GetValueAsList<DriverEntityValueDictionary>()[0]["item1"].GetValue<long>());
+            Assert.Equal("e", SOLNOTECAction.getType<CountedReading>(parameters, "counted").Name);
         }
     }
 }

@@ -389,8 +389,7 @@ namespace SOLNOTEC.SDK
                 if (memberCache.TryGetValue (type, out var cached)) return cached;
 
                 List<MemberInfo> serializable = type.GetProperties (BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Where (p => p.GetIndexParameters ().Length == 0).Cast<MemberInfo>()
-                    .Concat (type.GetFields (BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                    .Where (member => member.DeclaringType == type).ToList();
+                    .Concat (type.GetFields (BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)).ToList();
 
                 if (serializable.Count == 0)
                 {
